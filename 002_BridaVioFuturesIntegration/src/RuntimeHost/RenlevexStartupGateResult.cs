@@ -1,0 +1,10 @@
+namespace BridaVio.Futures.Integration.RuntimeHost
+{
+    public enum RenlevexStartupGateResult
+    {
+        Continue,
+        ExitApplication,
+        RestartRequired
+    }
+
+}

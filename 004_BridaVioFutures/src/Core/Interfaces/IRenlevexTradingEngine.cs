@@ -1,0 +1,11 @@
+using System.Threading;
+using System.Threading.Tasks;
+using BridaVio.Futures.Core.Models;
+
+namespace BridaVio.Futures.Core.Interfaces
+{
+    public interface IRenlevexTradingEngine
+    {
+        Task<TradingCycleResult> RunFuturesAnalysisAsync(CancellationToken cancellationToken);
+    }
+}

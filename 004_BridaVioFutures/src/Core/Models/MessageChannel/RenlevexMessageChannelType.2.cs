@@ -1,0 +1,12 @@
+namespace BridaVio.Futures.Core.Models.MessageChannel
+{
+    public enum RenlevexMessageChannelType
+    {
+        Unknown,
+        Advisory,
+        PackagePricing,
+        TradingControl,
+        Batch
+    }
+
+}
