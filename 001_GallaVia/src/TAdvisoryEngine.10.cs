@@ -13,6 +13,7 @@ using System.Linq;
 using Advisory;
 using GallaVia;
 using BridaVio.Advisory;
+namespace BridaVio.Advisory;
 
 public partial class TAdvisoryEngine
 {

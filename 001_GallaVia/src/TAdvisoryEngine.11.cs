@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GallaVia;
 using BridaVio.Advisory;
+namespace BridaVio.Advisory;
 
 public partial class TAdvisoryEngine {
 	#region public methods...

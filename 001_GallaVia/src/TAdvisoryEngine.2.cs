@@ -16,6 +16,7 @@ using Binance.Net.Interfaces.Clients.UsdFuturesApi;
 using Binance.Net.Objects.Models.Futures;
 using CryptoExchange.Net.Authentication;
 using BridaVio.Advisory;
+namespace BridaVio.Advisory;
 
 public partial class TAdvisoryEngine
 {

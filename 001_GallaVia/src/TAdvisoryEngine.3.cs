@@ -19,6 +19,7 @@ using Advisory;
 using GallaVia;
 using BridaVio;
 using BridaVio.Advisory;
+namespace BridaVio.Advisory;
 
 /// <summary>
 /// Multi-TF tuned advisory engine (Exec + Regime).

@@ -16,6 +16,7 @@ using Binance.Net.Enums;
 using BridaVio.Advisory;
 
 using BridaVio;
+namespace BridaVio.Advisory;
 
 public partial class TAdvisoryEngine {
     private BridaVio.Advisory.TExecutionLevels mComputeExecutionLevels_Old_March(

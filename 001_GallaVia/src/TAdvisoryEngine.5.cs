@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static BridaVio.Advisory.TMarketStateEvaluator;
+namespace BridaVio.Advisory;
 
 /// <summary>
 /// Advisory engine:

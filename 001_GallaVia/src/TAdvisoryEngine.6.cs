@@ -1,3 +1,4 @@
+namespace BridaVio.Advisory;
 public partial class TAdvisoryEngine {
     /// <summary>
     /// Each step adds or subtracts a fixed amount from a 0.45 base, and the result depends only on

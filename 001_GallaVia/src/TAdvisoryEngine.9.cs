@@ -12,6 +12,7 @@ using BridaVio.Advisory;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+namespace BridaVio.Advisory;
 
 public partial class TAdvisoryEngine
 {

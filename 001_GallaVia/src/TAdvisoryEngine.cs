@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+namespace BridaVio.Advisory;
 
 /// <summary>
 /// TAdvisoryEngine

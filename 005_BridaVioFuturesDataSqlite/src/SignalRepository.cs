@@ -88,7 +88,7 @@ namespace BridaVio.Futures.Data.Sqlite
             if (q.Gate.HasValue) { w.Add("Gate=@gate"); Sql.P(c, "@gate", (int)q.Gate.Value); }
             if (q.Outcome.HasValue) { w.Add("Outcome=@oc"); Sql.P(c, "@oc", (int)q.Outcome.Value); }
             if (q.Executed.HasValue) { w.Add("ExecutedOnBinance=@ex"); Sql.P(c, "@ex", q.Executed.Value ? 1 : 0); }
-            if (q.OpenOnly == true) { w.Add("Status=@st"); Sql.P(c, "@st", (int)SignalStatus.Open); }
+            if (q.OpenOnly == true) { w.Add("Status=@st"); Sql.P(c, "@st", (int)SignalStatus.Pending); }
             if (q.FromUtc.HasValue) { w.Add("CreatedAtUtc >= @f"); Sql.P(c, "@f", Sql.Utc(q.FromUtc)); }
             if (q.ToUtc.HasValue) { w.Add("CreatedAtUtc <= @t"); Sql.P(c, "@t", Sql.Utc(q.ToUtc)); }
             return w.Count == 0 ? "" : " WHERE " + string.Join(" AND ", w);
