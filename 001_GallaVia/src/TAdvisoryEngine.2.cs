@@ -10,11 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Binance.Net.Clients;
-using Binance.Net.Enums;
-using Binance.Net.Interfaces.Clients.UsdFuturesApi;
-using Binance.Net.Objects.Models.Futures;
-using CryptoExchange.Net.Authentication;
 using BridaVio.Advisory;
 namespace BridaVio.Advisory;
 
@@ -113,13 +108,13 @@ public partial class TAdvisoryEngine
         // low/high volatility thresholds; the second call rescales it for the regime timeframe
         // string.
         decimal volFinalThreshold = TVolatilityAnalyzer.ComputeVolatilityThreshold(
-            regimeCandles: regimeCandles,
+            candles: regimeCandles,
             atrPeriod: 14,
-            lookback: 50,
-            atrFactor: 0.6m,
-            volFactor: 0.4m,
-            minVol: 0.5m,
-            pctl: 3.0m);
+            stdLookback: 50,
+            atrWeight: 0.6m,
+            stdWeight: 0.4m,
+            minPct: 0.5m,
+            maxPct: 3.0m);
 
         volFinalThreshold = TVolatilityAnalyzer.ApplyTimeframeMultiplier(
             volFinalThreshold,

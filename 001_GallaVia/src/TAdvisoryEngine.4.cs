@@ -10,9 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CryptoExchange.Net.CommonObjects;
-using Binance.Net.Clients;
-using Binance.Net.Enums;
 using BridaVio.Advisory;
 
 using BridaVio;

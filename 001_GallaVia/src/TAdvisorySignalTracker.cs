@@ -19,6 +19,7 @@ using Binance.Net.Objects.Models.Futures;
 using GallaVia;
 using BridaVio.Advisory;
 using MeldaNo;
+using Logger = MeldaNo.Logger;
 using Newtonsoft.Json;
 
 /// <summary>

@@ -140,9 +140,9 @@ internal static class Program
         }
 
         // Mandatory BridaVio-user login/registration.
-        if (RenlevexStartupGate.EnsureMandatoryUser(runtime.LicenseManager) != RenlevexStartupGateResult.Allowed)
+        if (RenlevexStartupGate.EnsureMandatoryUser(runtime.LicenseManager) != RenlevexStartupGateResult.Continue)
         {
-            // Any gate result other than Allowed disposes the runtime and exits before the vault
+            // Any gate result other than Continue disposes the runtime and exits before the vault
             // dialog appears.
             runtime.Dispose();
             return;
@@ -319,7 +319,7 @@ internal static class Program
         {
             // Unlike compliance, a licence-monitoring failure is fatal: the runtime is disposed
             // and Main exits.
-            runtime.ActivateLicenseMonitoringAsync(vaultPassword).GetAwaiter().GetResult();
+            runtime.ActivateLicenseMonitoringAsync(vaultPassword, false, CancellationToken.None).GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {
@@ -358,7 +358,7 @@ internal static class Program
         // swallowed so a logging failure never reaches the code that logged.
         TLogger.mSetExternalLogHandler(message =>
         {
-            try { log.Emit(LogChannel.Engine, message); } catch { }
+            try { log.Emit(LogChannel.Info, message); } catch { }
         });
 
         try
@@ -439,7 +439,7 @@ internal static class Program
                     var currentPerformanceAccount = runtime.PerformanceAccountStore.Load();
 
                     log.Emit(
-                        BridaVio.Futures.Core.Enums.LogChannel.System,
+                        BridaVio.Futures.Core.Enums.LogChannel.Info,
                         "[HWM DEBUG] Current account=" +
                         (currentPerformanceAccount == null ? "NONE" : currentPerformanceAccount.AccountId.ToString()) +
                         ", Local agreement=" +
@@ -455,11 +455,11 @@ internal static class Program
                         .GetResult();
 
                     log.Emit(
-                        BridaVio.Futures.Core.Enums.LogChannel.System,
+                        BridaVio.Futures.Core.Enums.LogChannel.Info,
                         "[HWM DEBUG] Rollover applied=" + hwmRolloverApplied);
 
                     log.Emit(
-                        LogChannel.System,
+                        LogChannel.Info,
                         "[HWM] WordPress agreement synchronized. Agreement=" +
                         wpHwmAgreement.AgreementId +
                         ", Version=" +
@@ -506,13 +506,13 @@ internal static class Program
         // The scheduler starts before the main form is constructed, so trading work can already
         // run while the window is being built.
         provider.GetRequiredService<ITradingScheduler>().Start();
-        log.Emit(LogChannel.System, $"BridaVio Futures started · LIVE RENLEVEX engine · db {db.Path}");
+        log.Emit(LogChannel.Info, $"BridaVio Futures started · LIVE RENLEVEX engine · db {db.Path}");
 
         try
         {
-            // The compliance manager, message channel processor and update scheduler are passed in
-            // from the runtime directly rather than resolved from the container.
-            _mainForm = new MainForm(provider, runtime.ComplianceManager, runtime.MessageChannelProcessor, runtime.UpdateScheduler);
+            // The message channel processor and update scheduler are passed in from the runtime
+            // directly rather than resolved from the container.
+            _mainForm = new MainForm(provider, runtime.MessageChannelProcessor, runtime.UpdateScheduler);
             Application.Run(_mainForm);
         }
         finally

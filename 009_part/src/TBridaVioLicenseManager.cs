@@ -1,4 +1,5 @@
 using TorreRa;
+using BridaVioNetLibrary;
 using MimeKit;
 using MailKit;
 using MailKit.Net.Smtp;

@@ -20,7 +20,11 @@ public static class TDpapiHelper
     public static string mUnprotect(byte[] encryptedData)
     {
         if (encryptedData.Length == 0) return "";
-        byte[] decryptedData_ = ProtectedData.Unprotect(encryptedData, null, DataProtectionScope.CurrentUser);
+        byte[] decryptedData_;
+        // The installer (008 PostInstall) protects configClient.dat with LocalMachine scope; Windows
+        // unprotects either scope here, Mono only the scope it is asked for.
+        try { decryptedData_ = ProtectedData.Unprotect(encryptedData, null, DataProtectionScope.CurrentUser); }
+        catch (CryptographicException) { decryptedData_ = ProtectedData.Unprotect(encryptedData, null, DataProtectionScope.LocalMachine); }
         return System.Text.Encoding.UTF8.GetString(decryptedData_);
     }
 

@@ -123,7 +123,7 @@ namespace GallaVia
         {
             var vList = tracker.GetPriceHistoryAll();
             if (vList != null && vList.Count >0)
-            return vList.Select(x => x.price).ToList();
+            return vList.Select(x => x.Value).ToList();
             else if(vSandBox)
             {
                 List<decimal> Result_Pri = new List<decimal>();

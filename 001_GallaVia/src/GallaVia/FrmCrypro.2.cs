@@ -585,7 +585,7 @@ namespace GallaVia
                     bool closureChanged = false;
 
                     // 1) Always detect TP/SL/manual closure for locally open paper/live positions.
-                    closureChanged = await _botCtrl.mCheckFuturesTpSlClosuresAsyncV2();
+                    closureChanged = await _botCtrl.mCheckFuturesTpSlClosuresAsync();
                     // A detected closure also counts as a tracker change, so it is always saved
                     // even when the exchange sync is skipped.
                     trackerChanged |= closureChanged;
@@ -808,7 +808,7 @@ namespace GallaVia
             }
             try
             {
-                await AdvisorTickAsync();
+                await mAnalyseSymb();
             }
             catch (Exception ex)
             {
@@ -847,19 +847,19 @@ namespace GallaVia
 
 
         /// <summary>
-        /// Timer threads cannot read controls, so Control.Invoke runs ReadAdvisorInputs on the UI
+        /// Timer threads cannot read controls, so Control.Invoke runs GetAdvisorySettings on the UI
         /// thread and blocks until it returns; Invoke returns object, hence the cast back to the
         /// tuple.
         /// </summary>
         private (string symbol, string timeFrame, decimal ConfThreshold, int MinAgree, decimal Horizon,
-            decimal minMove, TAdvisoryModelType AdvisoryModelType, (bool UseHigherTFConfirmation, bool UseV3SignalDriven)) ReadAdvisorInputsThreadSafe()
+            decimal minMove, TAdvisoryModelType AdvisoryModelType, bool UseHigherTFConfirmation, bool UseV3SignalDriven) ReadAdvisorInputsThreadSafe()
         {
             if (InvokeRequired)
             {
                 return ((string symbol, string timeFrame, decimal ConfThreshold, int MinAgree, decimal Horizon,
-            decimal minMove, TAdvisoryModelType AdvisoryModelType, (bool UseHigherTFConfirmation, bool UseV3SignalDriven)))Invoke(new Func<(string, string, decimal, int, decimal, decimal, TAdvisoryModelType, (bool, bool))>(ReadAdvisorInputs));
+            decimal minMove, TAdvisoryModelType AdvisoryModelType, bool UseHigherTFConfirmation, bool UseV3SignalDriven))Invoke(new Func<(string, string, decimal, int, decimal, decimal, TAdvisoryModelType, bool, bool)>(GetAdvisorySettings));
             }
-            return ReadAdvisorInputs();
+            return GetAdvisorySettings();
         }
 
         private (string symbol, string timeFrame, decimal ConfThreshold, decimal MinAgree, decimal Horizon, decimal minMove,
@@ -867,9 +867,9 @@ namespace GallaVia
         {
             if (InvokeRequired)
             {
-                return new Func<(string, string, decimal, decimal, decimal, decimal, decimal, TAdvisoryModelType)>(ReadAdvisorInputsOld).Invoke();
+                return new Func<(string, string, decimal, decimal, decimal, decimal, decimal, TAdvisoryModelType)>(GetPositionSettings).Invoke();
             }
-            return ReadAdvisorInputsOld();
+            return GetPositionSettings();
         }
 
         /// <summary>

@@ -43,10 +43,6 @@ namespace GallaVia
 {
   public partial class FrmCrypro : Form
   {
-    /// <summary>
-    /// Used here only to fetch the first open exchange position for a symbol in the scale-in path.
-    /// </summary>
-    private TBotController _botCtrl;
 
     #region ENTRY
 

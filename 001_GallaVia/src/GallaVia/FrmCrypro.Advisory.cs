@@ -180,7 +180,7 @@ namespace GallaVia
         /// </summary>
         private async Task AdvisorTickAsyncOldLast()
         {
-            var (symbol, tf, balance, leverage, btcPercent, confthr, modelType, (useTP2, _)) = ReadAdvisorInputsThreadSafe();
+            var (symbol, tf, balance, leverage, btcPercent, confthr, modelType, useTP2, _) = ReadAdvisorInputsThreadSafe();
 
             bool noBalanceMode = false;
 
@@ -487,7 +487,7 @@ namespace GallaVia
         /// </summary>
         private async Task AdvisorTickAsyncOld3()
         {
-            var (symbol, tf, balance, leverage, btcPercent, confthr, modelType, (useTP2, _)) = ReadAdvisorInputsThreadSafe();
+            var (symbol, tf, balance, leverage, btcPercent, confthr, modelType, useTP2, _) = ReadAdvisorInputsThreadSafe();
 
             bool noBalanceMode = false;
 

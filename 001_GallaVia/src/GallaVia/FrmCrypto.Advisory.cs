@@ -125,6 +125,7 @@ namespace GallaVia
                 }
         }
 
+#if FRMCRYPTO_ADVISOR_PANEL // left out of the build: this pass belongs to another form (lblAdvisoryOutput, nudConfidenceThr, AdvisorOptions, AdvisorEmailOption, FrmHidden, TIntelligenceBroker, Alert, ... exist nowhere here); the scheduler runs mAnalyseSymb (FrmCrypro.11.cs)
         /// <summary>
         /// One advisory pass, with steps in a fixed order: choose the result, show it, read the
         /// gate thresholds, evaluate the net gate, store and record the result, then mail and
@@ -462,6 +463,7 @@ namespace GallaVia
 
       
         }
+#endif
 
         /// <summary>
         /// Limits v to the range lo..hi, so 120 with bounds 0 and 100 gives 100; when lo exceeds hi
@@ -499,30 +501,6 @@ namespace GallaVia
         }
 
 
-
-        /// <summary>
-        /// Result of one gate call. Ok and Reason are set on every return, the metric fields and
-        /// Quality are filled only on a pass and stay zero on a rejection, and Detail gathers the
-        /// diagnostic lines written before the decision.
-        /// </summary>
-        private record NetGate
-        {
-            public bool Ok { get; set; }
-            public string Reason { get; set; } = "";
-            public string Detail { get; set; } = "";
-            public decimal TradeCost { get; set; }
-            public decimal NetWin { get; set; }
-            public decimal NetLoss { get; set; }
-            public decimal RRNet { get; set; }
-            public decimal EVNet { get; set; }
-            public decimal TP1Pct { get; set; }
-            public decimal P { get; set; }
-            /// <summary>
-            /// Quality is a weighted sum of confidence, expected value and RRnet minus penalties
-            /// and has no fixed range.
-            /// </summary>
-            public decimal Quality { get; set; }
-        }
 
         /// <summary>
         /// Runs checks in order and returns at the first failure: signal shape, TP1 and stop loss,

@@ -127,9 +127,9 @@ namespace GallaVia {
                         entryPrice: entryPrice,
                         quantity: posAmt,
                         leverage: 1,
-                        tp: tpPrice,
-                        sl: slPrice,
-                        entryOrderId: null,
+                        takeProfitPrice: tpPrice,
+                        stopLossPrice: slPrice,
+                        openOrderId: null,
                         tpOrderId: tpOrderId,
                         slOrderId: slOrderId);
                 }

@@ -14,7 +14,6 @@ using Binance.Net.Interfaces;
 using Binance.Net.Objects.Models.Futures;
 using CryptoExchange.Net.Objects;
 using BridaVio.Advisory;
-using BridaVio.Indicators;
 using BridaVio.Recovery;
 using BridaVio.Risk;
 using MeldaNo.Logger;
@@ -338,13 +337,13 @@ namespace GallaVia
 
             try
             {
-                // With at least one signal the calibrator is fitted, using minCount 20 and
-                // windowSize 30. With no signals, or when fitting throws, it falls back to the
+                // With at least one signal the calibrator is fitted, using bucketSize 20 and
+                // minSignalsPerBucket 30. With no signals, or when fitting throws, it falls back to the
                 // defaults, so _calibrator is always set.
                 if (all.Count > 0)
                 {
                     _calibrator = TAdvisoryEngine.TBucketAdvisoryCalibrator
-                        .CreateFromSignals(all, minCount: 20, windowSize: 30);
+                        .CreateFromSignals(all, bucketSize: 20, minSignalsPerBucket: 30);
                 }
                 else
                 {
@@ -364,20 +363,20 @@ namespace GallaVia
             // uses.
             futureProvider = new RenlevexFuturesCandleProvider(
 
-                mGetCandlesFuture: this.botCtrl.mGetCandlesForFutureAsync,
+                getCandles: this.botCtrl.mGetCandlesForFutureAsync,
 
-                mGetRiskGate15mCandles: this.botCtrl.mGetRiskGate15mCandlesAsync);
+                getRiskGateCandles: this.botCtrl.mGetRiskGate15mCandlesAsync);
 
             logger = new RenlevexRiskGateLogger(
-                mWriteToLog: msg => TLogger.mLog(msg),
-                mWriteToDebugLog: msg => TLogger.mLog(msg),
-                mWriteToErrLog: (msg, ex) => TLogger.mLog(msg + " " + ex));
+                info: msg => TLogger.mLog(msg),
+                warning: msg => TLogger.mLog(msg),
+                error: (msg, ex) => TLogger.mLog(msg + " " + ex));
             // The candle counts follow from 15-minute candles: 96 candles are 24 hours, 16 candles
             // are 4 hours, and a lag of 30 minutes is two candles.
             _preOrderRiskGate = new RenlevexPreOrderRiskGate(
-        pFuturesCandleProvider: futureProvider,
-        pLogger: logger,
-        pSettings: new RiskGateSettings
+        provider: futureProvider,
+        logger: logger,
+        settings: new RiskGateSettings
         {
             EThreshold = 0.80m,
             MaxRelativeVolumeForEHold = 2.00m,
@@ -1236,8 +1235,8 @@ namespace GallaVia
                     + " " + estimateText
                     + " reason=" + decision.Reason);
 
-                // Only automated runs act on ExitCandidate; manual runs just log the decision.
-                if (decision.Action == RecoveryAction.ExitCandidate
+                // Only automated runs act on RecommendExitCandidate; manual runs just log the decision.
+                if (decision.Action == RecoveryAction.RecommendExitCandidate
                     && isAutomated)
                 {
                     if (tracked.NearTpExecutionPending) { return; }
@@ -1927,40 +1926,40 @@ namespace GallaVia
                 // 6) Run engine (multi-timeframe: regime + exec)
                 // ------------------------------------------------------------
                 TAdvisoryResult advisory = _engine.AnalyzeMultiTf(
-                    pSymbol: vsymbol,
+                    symbol: vsymbol,
 
                     // 4h = regime gate
-                    pTimeframeRegime: regimeTf,
-                    pCandlesRegime: regimeCandles,
+                    regimeTimeframe: regimeTf,
+                    regimeCandles: regimeCandles,
 
                     // futures source = telemetry + P/L
-                    pPositions: pPositions,
+                    recentTrades: pPositions,
 
                     // 15m = execution candle stream
-                    pTimeframeExec: execTf,
-                    pCandlesExec: execCandles,
+                    execTimeframe: execTf,
+                    execCandles: execCandles,
 
-                    pCandles15m: midCandles,
+                    midCandles: midCandles,
 
                     // Binance flow gate
-                    pBinanceOk: true,
+                    includeOpenPositions: true,
 
                     // historical scale
-                    pMaxHistoryHours: 30,
+                    lookbackTrades: 30,
 
-                    pBtcTrade: btcTrade,
-                    pUsdtTradeX: btcTradePercent,
-                    pModelType: vmodeltype,
+                    btcTradeAmount: btcTrade,
+                    btcTradePercent: btcTradePercent,
+                    modelType: vmodeltype,
 
                     // TP2 mode
-                    pUseTPs: vuseTP2,
-                    pPriceTracker: botCtrl.PriceTracker,
-                    pThresholdLow: 1.2m,
-                    pThresholdMid: 1.8m,
-                    pThresholdHigh: 3.0m,
+                    useTP2: vuseTP2,
+                    tracker: botCtrl.PriceTracker,
+                    atrSLmult: 1.2m,
+                    atrTP1mult: 1.8m,
+                    atrTP2mult: 3.0m,
 
-                    pLeverage: leverage,
-                    pLogTrades: logTrades
+                    leverage: leverage,
+                    logTrades: logTrades
                 );
 
 
@@ -2001,7 +2000,7 @@ namespace GallaVia
                 var candles = await botCtrl.mGetCandlesForFutureAsync(vsymbol, tf, 400, 3, false);
 
                 // 3) История торгов (если есть запись сделок)
-                var bTrades = botCtrl.Trades.mGetAllTrades(includeVirtual: true);
+                var bTrades = botCtrl.Trades.mGetAllTrades(vBotOnly: false);
                 // Converts the recorded trades into the bot-trade form that Analyze accepts.
                 var trd = TradeMapper.ToBotTrades(bTrades);
 
@@ -2011,16 +2010,16 @@ namespace GallaVia
                     tf,
                     candles,
                     trd,
-                    useTP2: true,
-                    maxHistoryHours: 100,
+                    includeOpenPositions: true,
+                    lookbackTrades: 100,
                     btcTrade,
                     btcTradePercent,
                     vmodeltype,
-                    pPriceTracker: botCtrl.PriceTracker,       // <--- GLOBAL TRACKER
+                    tracker: botCtrl.PriceTracker,       // <--- GLOBAL TRACKER
 
-                    pThresholdLow: 1.2m,
-                    pThresholdMid: 1.8m,
-                    pThresholdHigh: 3.0m
+                    atrSLmult: 1.2m,
+                    atrTP1mult: 1.8m,
+                    atrTP2mult: 3.0m
                 );
                 return advisory;
             }

@@ -9,7 +9,6 @@
  */
 using Binance.Net.Enums;
 using Binance.Net.Objects.Models.Futures;
-using BridaVioNetLibrary;
 using System;
 using System.Threading.Tasks;
 
@@ -220,11 +219,11 @@ namespace GallaVia
                 // any exit order is placed.
                 var pos = await GetCurrentPositionAsync(symbol);
 
-                if (pos.qty == 0 || pos.isLong != isLong)
+                if (pos.quantity == 0 || pos.isLong != isLong)
                 {
                     result.Success = false;
                     result.Error = $"Open position verification failed. Expected={(isLong ? "LONG" : "SHORT")}, " +
-                                   $"ActualQty={pos.qty}, ActualSide={(pos.isLong ? "LONG" : "SHORT")}";
+                                   $"ActualQty={pos.quantity}, ActualSide={(pos.isLong ? "LONG" : "SHORT")}";
                     return result;
                 }
 

@@ -9,9 +9,6 @@
 using Binance.Net.Enums;
 using Binance.Net.Interfaces.Clients.UsdFuturesApi;
 using CryptoExchange.Net.Objects;
-using RENLEVEXLogger.Logging;
-using BridaVioNetLibrary.api.binance;
-using BridaVioNetLibrary.utils.converters;
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
@@ -125,7 +122,7 @@ namespace GallaVia
                             quantity: bHedgeMode ? (decimal?)null : executedQty,
                             positionSide: smPosSide,                // set when hedge mode
                             reduceOnly: bHedgeMode ? (bool?)null : true,    // true when ONE-WAY
-                            triggerPrice: normalizedTpPrice.Value,
+                            stopPrice: normalizedTpPrice.Value,
                             workingType: WorkingType.Mark,            // match SL
                             closePosition: bHedgeMode ? (bool?)true : null  // true when hedge mode
                         );
@@ -155,7 +152,7 @@ namespace GallaVia
                             quantity: bHedgeMode ? (decimal?)null : executedQty,
                             positionSide: smPosSide,                // set when hedge mode
                             reduceOnly: bHedgeMode ? (bool?)null : true,    // true when ONE-WAY
-                            triggerPrice: normalizedSlPrice.Value,
+                            stopPrice: normalizedSlPrice.Value,
                             workingType: WorkingType.Mark,            // avoid spike issues
                             closePosition: bHedgeMode ? (bool?)true : null  // true when hedge mode
                         );

@@ -9,7 +9,6 @@
  */
 using Binance.Net.Enums;
 using Binance.Net.Objects.Models.Futures;
-using BridaVioNetLibrary;
 using System;
 using System.Threading.Tasks;
 

@@ -118,7 +118,7 @@ namespace GallaVia
                 // cancelled is flagged for recovery.
                 bool lConfigurationMatches =
                     lVerifiedOrder.Id == lSlResponse.Data.Id
-                    && lVerifiedOrder.Status == OrderStatus.New
+                    && lVerifiedOrder.Status == AlgoOrderStatus.New
                     && lVerifiedOrder.Type == FuturesOrderType.StopMarket
                     && lVerifiedOrder.Side == lSlSide
                     && lVerifiedOrder.PositionSide == PositionSide.Both
@@ -239,7 +239,7 @@ namespace GallaVia
                 // this order type has that the stop-loss lacks.
                 bool lConfigurationMatches =
                     lVerifiedOrder.Id == lTpResponse.Data.Id
-                    && lVerifiedOrder.Status == OrderStatus.New
+                    && lVerifiedOrder.Status == AlgoOrderStatus.New
                     && lVerifiedOrder.Type == FuturesOrderType.TakeProfit
                     && lVerifiedOrder.Side == lTpSide
                     && lVerifiedOrder.PositionSide == PositionSide.Both

@@ -174,7 +174,7 @@ bool isLong)
     price: tpPrice,
     positionSide: null,
     reduceOnly: true,
-    triggerPrice: tpTrigger,
+    stopPrice: tpTrigger,
     workingType: originalTp.WorkingType,
     closePosition: null);
             if (!createTp.Success || createTp.Data == null)
@@ -194,7 +194,7 @@ bool isLong)
     price: null,
     positionSide: null,
     reduceOnly: true,
-    triggerPrice: slTrigger,
+    stopPrice: slTrigger,
     workingType: originalSl.WorkingType,
     closePosition: null);
             if (!createSl.Success || createSl.Data == null)

@@ -38,12 +38,12 @@ namespace GallaVia
 
                 // The sign of Qty carries the direction, and its magnitude is the target order
                 // size. A flat position gives zero and aborts below.
-                decimal qty = Math.Abs(position.Qty);
+                decimal qty = Math.Abs(position.qty);
 
                 if (qty <= 0)
                     throw new Exception("No open position.");
 
-                bool isLong = position.Qty > 0;
+                bool isLong = position.qty > 0;
 
                 // Example: Qty = -0.5 gives qty 0.5, isLong false and closeSide Buy, so both
                 // protective orders must be buys.
@@ -146,7 +146,7 @@ namespace GallaVia
 
                 // Qty is compared signed, so a size change or a flip of direction both abort
                 // before any order is touched.
-                if (recheck.Qty != position.Qty)
+                if (recheck.qty != position.qty)
                     throw new Exception(
                         "Position changed before resize.");
 
@@ -238,7 +238,7 @@ namespace GallaVia
 
                 // From here on, a failure leaves the new stop in place beside the old take-profit,
                 // and the method returns false.
-                if (recheckBeforeTp.Qty != position.Qty)
+                if (recheckBeforeTp.qty != position.qty)
                     throw new Exception(
                         "Position changed during resize.");
 
@@ -328,7 +328,7 @@ namespace GallaVia
                 // A count of exactly 2 that includes both new ids means both originals are gone
                 // and nothing else was added. The position must also still equal the baseline.
                 bool success =
-                    finalPos.Qty == position.Qty &&
+                    finalPos.qty == position.qty &&
                     orderList.Count == 2 &&
                     orderList.Any(o =>
                         o.Id == newTpId) &&

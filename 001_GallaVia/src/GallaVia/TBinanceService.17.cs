@@ -17,7 +17,6 @@ using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Interfaces;
 using CryptoExchange.Net.Objects;
 using CryptoExchange.Net.Objects.Sockets;
-using MeltaRen.Properties;
 using MeldaNo;
 
 namespace GallaVia
@@ -78,7 +77,7 @@ namespace GallaVia
                 // NetQty is signed: positive means long, negative means short, and zero means
                 // there is no position to scale into.
                 var ResultNetPos = await GetNetPositionAsync(symbol);
-                decimal netPositionContracts = ResultNetPos.NetQty;
+                decimal netPositionContracts = ResultNetPos.qty;
                 if (netPositionContracts == 0m)
                 {
                     openResult.Success = false;
@@ -168,10 +167,10 @@ namespace GallaVia
 
                     netPosNow = await GetNetPositionAsync(symbol);
 
-                    if (netPosNow.NetQty != 0m)
+                    if (netPosNow.qty != 0m)
                     {
-                        bool nowIsLong = netPosNow.NetQty > 0m;
-                        decimal nowAbs = Math.Abs(netPosNow.NetQty);
+                        bool nowIsLong = netPosNow.qty > 0m;
+                        decimal nowAbs = Math.Abs(netPosNow.qty);
 
                         if (nowIsLong == isLong && nowAbs >= expectedPosQty - minNewQtyTolerance)
                         {
@@ -215,14 +214,14 @@ namespace GallaVia
                     await Task.Delay(250);
 
                     netPosNow = await GetNetPositionAsync(symbol);
-                    if (netPosNow.NetQty == 0m)
+                    if (netPosNow.qty == 0m)
                     {
                         openResult.Success = false;
                         openResult.Error = "Scale-in succeeded but position not found.";
                         return openResult;
                     }
 
-                    bool nowIsLong = netPosNow.NetQty > 0m;
+                    bool nowIsLong = netPosNow.qty > 0m;
                     if (nowIsLong != isLong)
                     {
                         openResult.Success = false;
@@ -232,7 +231,7 @@ namespace GallaVia
                 }
 
                 // Sync opened result to actual
-                decimal openedAbsQty = FloorToStep(Math.Abs(netPosNow.NetQty), instStepSize);
+                decimal openedAbsQty = FloorToStep(Math.Abs(netPosNow.qty), instStepSize);
 
                 // The reported Quantity is the whole position size after scaling in, floored to
                 // the step, not only the added amount.
@@ -244,7 +243,7 @@ namespace GallaVia
                 }
 
                 openResult.Quantity = openedAbsQty;
-                openResult.EntryPrice = netPosNow.EntryPrice;
+                openResult.EntryPrice = netPosNow.entry;
 
                 // Cancel all existing open conditional TP/SL orders.
                 try

@@ -17,7 +17,6 @@ using Binance.Net.Enums;
 using Binance.Net.Objects.Models.Futures;
 using CryptoExchange.Net.Objects;
 using MeldaNo.Logger;
-using GallaVia.MyDataStore;
 
 namespace GallaVia
 {
@@ -92,7 +91,7 @@ namespace GallaVia
                     symbol,
                     System.StringComparison.OrdinalIgnoreCase) &&
 
-                    o.Status == OrderStatus.New &&
+                    o.Status == AlgoOrderStatus.New &&
                     o.PositionSide == PositionSide.Both &&
                     o.Side == expectedSide &&
                     o.ReduceOnly &&
@@ -222,8 +221,8 @@ namespace GallaVia
                 var constraints =
                     await GetFuturesSymbolConstraintsAsync(symbol);
 
-                decimal stepSize = constraints.StepSize;
-                decimal minQty = constraints.MinQty;
+                decimal stepSize = constraints.stepSize;
+                decimal minQty = constraints.minQty;
 
                 // Zero or negative limits stop here, before they reach FloorToStep or the minimum
                 // check.
@@ -364,14 +363,14 @@ namespace GallaVia
             // A Buy record means long, so protection must be Sell; any other recorded side,
             // including Sell, expects Buy.
             OrderSide expectedSide =
-                record.Side == OrderSide.Buy
+                record.Side == TFuturesSide.Long
                     ? OrderSide.Sell
                     : OrderSide.Buy;
 
             // The TP must be a limit TakeProfit with a positive Price and trigger. A
             // TakeProfitMarket order fails here even though the near-TP filter above accepts it.
             bool tpOk =
-                tpOrder.Status == OrderStatus.New &&
+                tpOrder.Status == AlgoOrderStatus.New &&
                 tpOrder.PositionSide == PositionSide.Both &&
                 tpOrder.Side == expectedSide &&
                 tpOrder.ReduceOnly == true &&
@@ -385,7 +384,7 @@ namespace GallaVia
             // The SL must be a StopMarket with a positive trigger; a Stop order fails, and the
             // limit price is not checked.
             bool slOk =
-                slOrder.Status == OrderStatus.New &&
+                slOrder.Status == AlgoOrderStatus.New &&
                 slOrder.PositionSide == PositionSide.Both &&
                 slOrder.Side == expectedSide &&
                 slOrder.ReduceOnly == true &&
@@ -722,7 +721,7 @@ namespace GallaVia
                             symbol,
                             StringComparison.OrdinalIgnoreCase) &&
 
-                        o.Status == OrderStatus.New &&
+                        o.Status == AlgoOrderStatus.New &&
 
                         o.ReduceOnly == true &&
                         (
@@ -872,7 +871,7 @@ namespace GallaVia
 
             // Collect both take-profit and stop orders so neither is left dangling.
             var orphanConditionals = condRes.Data.Where(o =>
-                o.Symbol == symbol && o.Status == OrderStatus.New &&
+                o.Symbol == symbol && o.Status == AlgoOrderStatus.New &&
                 (o.Type == FuturesOrderType.TakeProfitMarket || o.Type == FuturesOrderType.TakeProfit ||
                  o.Type == FuturesOrderType.StopMarket || o.Type == FuturesOrderType.Stop) &&
                 (hedge || o.PositionSide == PositionSide.Both)).ToList();

@@ -362,7 +362,7 @@ namespace GallaVia
 
                 // Only orders with status New for this symbol count as active protection.
                 List<BinanceFuturesConditionalOrder> activeOrders = conditionalResult.Data
-                    .Where(o => o.Status == OrderStatus.New && string.Equals(o.Symbol, record.Symbol, StringComparison.OrdinalIgnoreCase))
+                    .Where(o => o.Status == AlgoOrderStatus.New && string.Equals(o.Symbol, record.Symbol, StringComparison.OrdinalIgnoreCase))
                     .ToList();
 
                 // Replacement order IDs take precedence over the original TP and SL IDs when both

@@ -25,7 +25,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using CryptoNetLibrary;
 using Newtonsoft.Json.Linq;
 namespace GallaVia
 {
@@ -160,7 +159,7 @@ namespace GallaVia
                         // expected side is the opposite of the position.
                         var closeSide =
                             record.Side ==
-                            TPositionSide.Long
+                            TFuturesSide.Long
                                 ? OrderSide.Sell
                                 : OrderSide.Buy;
                     
@@ -188,7 +187,7 @@ namespace GallaVia
                         // 0.05 = 2007.4: a long floors to 2007 × 0.05 = 100.35, and a short ceils
                         // to 2008 × 0.05 = 100.40.
                         if (record.Side ==
-                            TPositionSide.Long)
+                            TFuturesSide.Long)
                         {
                             expectedSlTrigger =
                                 Math.Floor(

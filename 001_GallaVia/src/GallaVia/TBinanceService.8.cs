@@ -16,7 +16,7 @@ using Binance.Net.Objects.Models.Spot;
 using Binance.Net.Objects.Models.Spot.Socket;
 using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Objects.Sockets;
-using MeldaNo;
+using Logger = MeldaNo.Logger;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -228,7 +228,7 @@ namespace GallaVia
             if (!openResult.Success)
             {
                 Logger.TLogger.mLog($"[Futures] Open failed: {openResult.Error}");
-                return new TFuturesOpenResult { Success = false, ErrorMessage = openResult.Error.ToString() };
+                return new TFuturesOpenResult { Success = false, Error = openResult.Error.ToString() };
             }
 
             Logger.TLogger.mLog($"[Futures] MarketOpen OrderID = {openResult.Data.Id}");
@@ -253,7 +253,7 @@ namespace GallaVia
                 if (!tp.Success)
                 {
                     Logger.TLogger.mLog($"[Futures] TP order failed: {tp.Error}");
-                    return new TFuturesOpenResult { Success = false, ErrorMessage = tp.Error.ToString() };
+                    return new TFuturesOpenResult { Success = false, Error = tp.Error.ToString() };
                 }
             }
 
@@ -270,18 +270,18 @@ namespace GallaVia
                 if (!sl.Success)
                 {
                     Logger.TLogger.mLog($"[Futures] SL order failed: {sl.Error}");
-                    return new TFuturesOpenResult { Success = false, ErrorMessage = sl.Error.ToString() };
+                    return new TFuturesOpenResult { Success = false, Error = sl.Error.ToString() };
                 }
             }
 
             Logger.TLogger.mLog($"[Futures] TP/SL attached: TP={takeProfitPrice}, SL={stopLossPrice}, qty={quantity}");
 
-            // PositionSize is the requested quantity as an absolute value, not a fill size read
+            // Quantity is the requested quantity as an absolute value, not a fill size read
             // back from the exchange.
             return new TFuturesOpenResult
             {
                 Success = true,
-                PositionSize = Math.Abs(quantity)
+                Quantity = Math.Abs(quantity)
             };
         }
 
@@ -325,7 +325,7 @@ namespace GallaVia
                 return new TFuturesOpenResult
                 {
                     Success = false,
-                    ErrorMessage = openResult.Error.ToString()
+                    Error = openResult.Error.ToString()
                 };
             }
 
@@ -354,7 +354,7 @@ namespace GallaVia
                     return new TFuturesOpenResult
                     {
                         Success = false,
-                        ErrorMessage = tp.Error.ToString()
+                        Error = tp.Error.ToString()
                     };
                 }
             }
@@ -377,7 +377,7 @@ namespace GallaVia
                     return new TFuturesOpenResult
                     {
                         Success = false,
-                        ErrorMessage = sl.Error.ToString()
+                        Error = sl.Error.ToString()
                     };
                 }
             }
@@ -385,11 +385,11 @@ namespace GallaVia
             Logger.TLogger.mLog(
                 $"[Futures] TP/SL attached: TP={takeProfitPrice}, SL={stopLossPrice}, qty={quantity}");
 
-            // PositionSize echoes the absolute requested quantity rather than an executed amount.
+            // Quantity echoes the absolute requested quantity rather than an executed amount.
             return new TFuturesOpenResult
             {
                 Success = true,
-                PositionSize = Math.Abs(quantity)
+                Quantity = Math.Abs(quantity)
             };
         }
 
@@ -519,7 +519,7 @@ namespace GallaVia
 
 
         // ---------- MARKET BUY ----------
-        public async Task<(bool, decimal, decimal)> mPlaceMarketBuy(string symbol, decimal amountInUSDT, decimal costBasis, TTradeFlowManager vTrades)
+        public async Task<(bool Success, decimal Quantity, decimal Price)> mPlaceMarketBuy(string symbol, decimal amountInUSDT, decimal costBasis, TTradeFlowManager vTrades)
         {
             // The price is read once before the order. The same value is used for sizing, for the
             // recorded trade and for the returned tuple, never the fill price.
@@ -580,7 +580,7 @@ namespace GallaVia
         }
 
         // ---------- MARKET SELL ----------
-        public async Task<(bool, decimal, decimal)> mPlaceMarketSell(string symbol, decimal amountInUSDT, decimal costBasis, TTradeFlowManager vTrades)
+        public async Task<(bool Success, decimal Quantity, decimal Price)> mPlaceMarketSell(string symbol, decimal amountInUSDT, decimal costBasis, TTradeFlowManager vTrades)
         {
 
 

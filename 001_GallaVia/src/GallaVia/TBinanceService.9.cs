@@ -18,7 +18,6 @@ using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Logging.Extensions;
 using CryptoExchange.Net.Objects;
 using CryptoExchange.Net.Objects.Sockets;
-using MeltaRen;
 using MeldaNo.Logger;
 using Newtonsoft.Json.Linq;
 using System;
@@ -31,15 +30,9 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static MeltaRen.MainForm;
 
 namespace GallaVia {
     public partial class TBinanceService {
-        /// <summary>
-        /// Read by every method below without a null check, so it must be assigned before the first
-        /// call.
-        /// </summary>
-        private BinanceRestClient client;
 
 
         /// <summary>

@@ -21,8 +21,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using static GallaVia.TGlobals;
-using static GallaVia.TLoggerIds;
 
 namespace GallaVia
 {

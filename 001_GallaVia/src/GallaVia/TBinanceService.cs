@@ -18,8 +18,6 @@ using Binance.Net.Objects.Models.Spot;
 using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Objects;
 using MeldaNo.Logger;
-using RenlevexLpc3;
-using RenlevexLpp2;
 using Microsoft.ML.Data;
 using System.Collections.Generic;
 using System.Security.Authentication;
@@ -67,11 +65,17 @@ namespace GallaVia {
             _incomeCacheSemaphores = new();
 
         /// <summary>
+        /// The constructor's useTestnet flag; mExportKlinesToCsv writes nothing while it is set.
+        /// </summary>
+        public bool TestMode { get; }
+
+        /// <summary>
         /// No call is made to the exchange here, so bad keys only show up on the first
         /// authenticated request.
         /// </summary>
         public TBinanceService( string apiKey, string secretKey, bool useTestnet ) {
 
+            TestMode = useTestnet;
             TLogger.mLog( "Creating the Binance Client..." );
             this.client = new BinanceRestClient();
 

@@ -28,7 +28,6 @@ using System.IO;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using MeldaNo.Logger;
-using BridaVioNetLibrary;
 using UserControl = System.Windows.Controls.UserControl;
 using GallaVia;
 
@@ -36,12 +35,6 @@ namespace GallaVia
 {
     public partial class TBotController
     {
-        /// <summary>
-        /// Exchange service behind every call in this class; none of the calls here checks it for
-        /// null.
-        /// </summary>
-        private TBinanceService binance;
-
         /// <summary>
         /// Returns true for a shadow-mode dry run, or the result of protective reconciliation after
         /// an exact confirmed close. It returns false when nothing was sent, or the result of
@@ -307,7 +300,7 @@ namespace GallaVia
                     slPrice = slOrder.StopPrice ?? slOrder.Price;
                 }
 
-                // Leverage is recorded as 1 and the SMA value as null, because neither is read
+                // Leverage is recorded as 1 and the open order id as null, because neither is read
                 // from the exchange data here.
                 FuturesTracker.mRecordEntry(
                     symbol: symbolName,
@@ -317,7 +310,7 @@ namespace GallaVia
                     leverage: 1,
                     takeProfitPrice: tpPrice,
                     stopLossPrice: slPrice,
-                    smaVal: null,
+                    openOrderId: null,
                     tpOrderId: tpOrderId,
                     slOrderId: slOrderId
                 );
@@ -455,7 +448,7 @@ namespace GallaVia
                     leverage: 1,
                     takeProfitPrice: tpPrice,
                     stopLossPrice: slPrice,
-                    smaVal: null,
+                    openOrderId: null,
                     tpOrderId: tpOrderId,
                     slOrderId: slOrderId
                 );

@@ -22,7 +22,6 @@ using System.Net.Mail;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static GallaVia.TBotController;
-using static GallaVia.TBotEngine;
 
 namespace GallaVia
 {
@@ -465,24 +464,24 @@ namespace GallaVia
             foreach (var holding in holdings)
             {
                 // The comparison is exact and case-sensitive, so only "USDT" takes the 1:1 path.
-                if (holding.symbol == "USDT")
+                if (holding.Symbol == "USDT")
                 {
-                    total += holding.quantity; // Stablecoin = 1:1 with USD
+                    total += holding.Available; // Stablecoin = 1:1 with USD
                 }
                 else
                 {
-                    decimal price = await binance.mGetCurrentBtcPriceAsync(holding.symbol + "USDT");
+                    decimal price = await binance.mGetCurrentBtcPriceAsync(holding.Symbol + "USDT");
 
                     // A zero price leaves the asset out of the total and logs it, so the result
                     // can understate the real value.
                     if (price != 0)
                     {
                         decimal precomputedPrice = price;
-                        total += holding.quantity * precomputedPrice;
+                        total += holding.Available * precomputedPrice;
                     }
                     else
                     {
-                        TLogger.mLog($"Price for {holding.symbol}USDT not found.");
+                        TLogger.mLog($"Price for {holding.Symbol}USDT not found.");
                     }
                 }
             }
@@ -560,11 +559,11 @@ namespace GallaVia
             decimal adaptiveVolThresh = TVolatilityAnalyzer.ComputeVolatilityThreshold(
                 candles,
                 atrPeriod: 14,
-                vwapPeriod: 50,
-                minThresh: new decimal(6) / new decimal(10),
-                maxThresh: new decimal(4) / new decimal(10),
-                scale: new decimal(5) / new decimal(10),
-                maxTotal: new decimal(30) / new decimal(10)
+                stdLookback: 50,
+                atrWeight: new decimal(6) / new decimal(10),
+                stdWeight: new decimal(4) / new decimal(10),
+                minPct: new decimal(5) / new decimal(10),
+                maxPct: new decimal(30) / new decimal(10)
             );
             // The "24h" multiplier is applied before smoothing.
             adaptiveVolThresh = TVolatilityAnalyzer.ApplyTimeframeMultiplier(adaptiveVolThresh, "24h");
@@ -752,7 +751,7 @@ namespace GallaVia
         public TDcaLevel mExecuteMarketTrendsStrategy(decimal currentPrice)
         {
             TDcaLevel nextLevel = dca.Levels.FirstOrDefault(l => !l.Executed);
-            decimal avgVolatility = priceTracker.ComputeVolatilityVariation(7, VolatilityThreshold);
+            priceTracker.ComputeVolatilityVariation(7, VolatilityThreshold);
             if (nextLevel == null)
             {
                 TDcaLevel lastExecutedLevel = dca.Levels.Where(x => x.Executed && x.ExecutedPrice.HasValue)
@@ -842,7 +841,7 @@ namespace GallaVia
         /// the snapshot and waits the given minutes. Errors are logged and the loop continues after
         /// the delay. The task is discarded, so nothing outside this loop sees its failures.
         /// </summary>
-        public void mStartCandlesAutoRefresh(string symbol, string timeframe, int minutes = 2)
+        public void mStartCandlesAutoRefresh(string symbol, string timeframe = "1h", int minutes = 2)
         {
             _ = Task.Run(async () =>
             {
@@ -850,7 +849,7 @@ namespace GallaVia
                 {
                     try
                     {
-                        var fresh = await binance.mGetHistoricalKlinesAsync(symbol, timeframe, lookbackDays: 7);
+                        var fresh = await mGetCandlesForFutureAsync(symbol, timeframe, 7 * 24);
 
                         // 1) drop in-progress candle
                         var last = fresh.Last();
@@ -858,7 +857,9 @@ namespace GallaVia
                         // the snapshot stays unchanged until the next pass.
                         var safe = new List<BridaVio.Advisory.TCandle>(fresh);
 
-                        if (IBinanceExtensions.IsCandleFinal(last))
+                        // The newest candle is still open while its start plus one candle spacing
+                        // lies in the future.
+                        if (safe.Count > 1 && last.Time + (last.Time - safe[safe.Count - 2].Time) > DateTime.UtcNow)
                         {
                             safe.RemoveAt(safe.Count - 1);
                         }

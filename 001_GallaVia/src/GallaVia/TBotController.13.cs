@@ -15,9 +15,6 @@ using Binance.Net.Objects.Options;
 using CryptoExchange.Net.Authentication;
 using BridaVio;
 using BridaVio.Advisory;
-using BridaVioLibrary.AppLogic;
-using BridaVioLibrary.CryptoLibrary.Binance;
-using BridaVioLibrary.Models.Binance;
 using MeldaNo.Logger;
 using Microsoft.ML.Data;
 using Newtonsoft.Json;
@@ -32,9 +29,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static BridaVio.Advisory.TAdvisoryService;
-using static BridaVioLibrary.CryptoLibrary.Binance.TBinanceHelpers;
-using static BridaVioLibrary.Models.Binance.TBinanceExchangeRules;
 using Task = System.Threading.Tasks.Task;
 
 
@@ -552,8 +546,8 @@ namespace GallaVia
                 // uptrend or volatility is above 3.0.
                 bool strictParentCap = !buyState.StableUp || buyState.Vol_Final > 3.0m;
                 // Awaited so that sell creation finishes before this method logs or returns.
-                await mCreateSellLevelFromSignals(vsymbol, currentPrice, minIncrement, buyState.Vol_Final,
-                    buyState.StableUp, buyLevel, vSellv2, strictParentCap);
+                await mTryAddSellLevelAsync(buyLevel, currentPrice, minIncrement, buyState.Vol_Final,
+                    buyState.StableUp, strictParentCap, vsymbol, vSellv2);
             }
 
             // Here buyLevel is non-null exactly when canBuy held and amount was positive, so the
@@ -680,8 +674,8 @@ namespace GallaVia
             if (peakReset && (PriceTracker.PositionSize > 0 || isTrigger))
             {
                 bool strictParentCap = !buyState.StableUp || buyState.Vol_Final > 3.0m;
-                await mCreateSellLevelFromSignals(vsymbol, currentPrice, minIncrement, buyState.Vol_Final,
-                    buyState.StableUp, buyLevel, vSellv2, strictParentCap);
+                await mTryAddSellLevelAsync(buyLevel, currentPrice, minIncrement, buyState.Vol_Final,
+                    buyState.StableUp, strictParentCap, vsymbol, vSellv2);
             }
 
             // With canBuy true the level was always created above, so the returned value is

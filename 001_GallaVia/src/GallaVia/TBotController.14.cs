@@ -113,7 +113,7 @@ namespace GallaVia
                     // The tracker and the candle cache are fed every valid price, even when no
                     // level fires.
                     priceTracker.Update(price);
-                    await mEnsureRecentCandlesAsync(symbol);
+                    await mEnsureRecentCandlesAsync(symbol, "24h");
 
                     var trigger = dca.mCheckTrigger(price, transTime);
 
@@ -290,7 +290,7 @@ namespace GallaVia
                     priceTracker.Update(currentPrice);
                     // The refresh task is started but not awaited, so the trigger check below does
                     // not wait for it.
-                    mEnsureRecentCandlesAsync(symbol).ConfigureAwait(true);
+                    mEnsureRecentCandlesAsync(symbol, "24h").ConfigureAwait(true);
                     var trigger = dca.mCheckTrigger(currentPrice, DateTime.UtcNow);
 
                     if (trigger == null)
@@ -617,7 +617,7 @@ namespace GallaVia
             // Starting capital also becomes the tracker's current balance and original investment.
             decimal cashBalance = _maxcashInvestment; // Starting capital
             decimal cuminvested = 0;
-            var _stats = Trades.mGetLiveTradeStats();
+            var _stats = Trades.mGetLiveTradeStats(true);
             decimal costBasis = 0;
 
             // Chained assignment zeroes both the tracker position and the local pos.
@@ -650,7 +650,7 @@ namespace GallaVia
                 DateTime transTime = kline.OpenTime;
                 // Refreshed at the start of each candle, so the final PnL log reflects stats from
                 // before the last candle's trades.
-                _stats = Trades.mGetLiveTradeStats();
+                _stats = Trades.mGetLiveTradeStats(true);
 
                 bool success = false;
                 decimal vquantity = 0;
@@ -692,7 +692,7 @@ namespace GallaVia
                 // current VolatilityThreshold.
                 PriceTracker.ComputeVolatilityVariation(7, VolatilityThreshold);
             }
-            TLogger.mLog(message: $"Backtesting completed...");
+            TLogger.mLog($"Backtesting completed...");
 
             TLogger.mSaveLog("BackTesting.log");
 

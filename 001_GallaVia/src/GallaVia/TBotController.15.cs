@@ -9,9 +9,7 @@
  * types are small result holders, a semaphore lease and a kline implementation.
  */
 using Binance.Net.Enums;
-using BridaVioNetLibrary;
 using MeldaNo.Logger;
-using RenlevexRealTime;
 using Microsoft.ML;
 using System;
 using System.Collections.Concurrent;
@@ -21,9 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Forms;
-using GallaVia.Controls;
 using BridaVio.Advisory;
-using BridaVio.Cache;
 
 
 namespace GallaVia
@@ -484,7 +480,7 @@ namespace GallaVia
         /// sale and calls mUpdatePosition with the sale amount and false. It keeps the trigger in
         /// sellService.Levels and saves levels only outside simulation.
         /// </summary>
-        private void mMarkSellTriggerExecuted(TSellLevel trigger, decimal amountUsdToSell, decimal price, decimal quantity, ref TBotController.mi context)
+        private void mMarkSellTriggerExecuted(TSellLevel trigger, decimal amountUsdToSell, decimal price, decimal quantity, ref (string symbol, bool vSimMode) context)
         {
             trigger.Executed = true;
             trigger.ExecutedPrice = new Decimal?(price);
@@ -603,26 +599,6 @@ namespace GallaVia
                 gate?.Release();
             }
         }
-
-		/// <summary>
-		/// Implements IBinanceKline through explicit interface members only, so its properties are
-		/// readable and settable only through an IBinanceKline reference.
-		/// </summary>
-		private class TMyBinanceKline :
-			Binance.Net.Interfaces.IBinanceKline
-		{
-			DateTime Binance.Net.Interfaces.IBinanceKline.OpenTime { get; set; }
-			decimal Binance.Net.Interfaces.IBinanceKline.OpenPrice { get; set; }
-			decimal Binance.Net.Interfaces.IBinanceKline.HighPrice { get; set; }
-			decimal Binance.Net.Interfaces.IBinanceKline.LowPrice { get; set; }
-			decimal Binance.Net.Interfaces.IBinanceKline.ClosePrice { get; set; }
-			decimal Binance.Net.Interfaces.IBinanceKline.Volume { get; set; }
-			DateTime Binance.Net.Interfaces.IBinanceKline.CloseTime { get; set; }
-			decimal Binance.Net.Interfaces.IBinanceKline.QuoteVolume { get; set; }
-			int Binance.Net.Interfaces.IBinanceKline.TradeCount { get; set; }
-			decimal Binance.Net.Interfaces.IBinanceKline.TakerBuyBaseVolume { get; set; }
-			decimal Binance.Net.Interfaces.IBinanceKline.TakerBuyQuoteVolume { get; set; }
-		}
 
 		/// <summary>
 		/// A cached span of candles from FromUtc to ToUtc, with LoadedAtUtc recording when it was

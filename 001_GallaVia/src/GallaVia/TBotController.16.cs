@@ -20,7 +20,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using BridaVioNetLibrary;
 using MeldaNo.Logger;
 
 namespace GallaVia {
@@ -317,8 +316,8 @@ namespace GallaVia {
                      var cancelResult =
                         await binance.mCancelFutureTpSlConditionAsync(tracked.TpOrderId, tracked.SlOrderId);
 
-                     cancelledTp = cancelResult.CancelledTp;
-                     cancelledSl = cancelResult.CancelledSl;
+                     cancelledTp = cancelResult.TpCanceled;
+                     cancelledSl = cancelResult.SlCanceled;
                   }
                } catch (Exception ex) {
                   TLogger.mLog("[Futures Closure] Cancel TP/SL warning " + symbol + ": " + ex.Message);

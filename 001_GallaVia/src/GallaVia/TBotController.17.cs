@@ -18,51 +18,12 @@ using System.Windows;
 using Binance.Net.Interfaces;
 using GallaVia; //Bring UI enums/classes into scope
 using BridaVio.Advisory;
-using BridaVio.LicenseManager;
-using BridaVio.Sim;
 using MeldaNo.Logger;
 
 namespace GallaVia
 {
     public partial class TBotController
     {
-        /// <summary>
-        /// Writes one header row plus one row per candle, in input order, and overwrites any file
-        /// at filePath. Times use a fixed yyyy-MM-dd HH:mm:ss format and numbers use their default
-        /// text. Any failure is only logged, so callers get no signal that nothing was written.
-        /// </summary>
-        private static async void mExportKlinesToCsv(List<IBinanceKline> klines, string filePath)
-        {
-            try
-            {
-                var sb = new StringBuilder();
-                sb.AppendLine("OpenTime,OpenPrice,HighPrice,LowPrice,ClosePrice,Volume,CloseTime,QuoteAssetVolume,NumberOfTrades,TakerBuyBaseAssetVolume,TakerBuyQuoteAssetVolume");
-
-                foreach (var k in klines)
-                {
-                    sb.AppendLine($"{k.OpenTime:yyyy-MM-dd HH:mm:ss}," +
-                                  $"{k.OpenPrice}," +
-                                  $"{k.HighPrice}," +
-                                  $"{k.LowPrice}," +
-                                  $"{k.ClosePrice}," +
-                                  $"{k.Volume}," +
-                                  $"{k.CloseTime:yyyy-MM-dd HH:mm:ss}," +
-                                  $"{k.QuoteVolume}," +
-                                  $"{k.TradeCount}," +
-                                  $"{k.TakerBuyBaseVolume}," +
-                                  $"{k.TakerBuyQuoteVolume}");
-                }
-
-                File.WriteAllText(filePath, sb.ToString(), Encoding.UTF8);
-
-                TLogger.mLog($"✅ Exported {klines.Count} klines to {filePath}");
-            }
-            catch (Exception ex)
-            {
-                TLogger.mLog($"❌ Failed to export klines to CSV: {ex.Message}");
-            }
-        }        
-
         /// <summary>
         /// Every rejecting rule simply returns, so a call may or may not grow vSellv2.Levels.
         /// buyLevel is read on the first check and must not be null.

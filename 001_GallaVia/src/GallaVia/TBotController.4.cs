@@ -18,8 +18,6 @@ using Binance.Net.Objects.Models.Futures;
 using Binance.Net.Objects.Models.Spot;
 using CryptoExchange.Net;
 using CryptoExchange.Net.Objects;
-using MeltaRen;
-using BridaVioNetLibrary;
 using MeldaNo.Logger;
 using Microsoft.ML.Runtime;
 
@@ -108,12 +106,12 @@ namespace GallaVia
                 // A LONG position is entered by buying and exited by selling; any other side value
                 // is treated as short.
                 OrderSide entrySide =
-                    tracked.Side == enumTradePosition.LONG
+                    tracked.Side == TFuturesSide.Long
                         ? OrderSide.Buy
                         : OrderSide.Sell;
 
                 OrderSide exitSide =
-                    tracked.Side == enumTradePosition.LONG
+                    tracked.Side == TFuturesSide.Long
                         ? OrderSide.Sell
                         : OrderSide.Buy;
 

@@ -58,12 +58,12 @@ namespace GallaVia
             }
 
             OrderSide EntrySide =
-               tracked.Side == EPositionSide.LONG
+               tracked.Side == TFuturesSide.Long
                   ? OrderSide.Buy
                   : OrderSide.Sell;
 
             OrderSide ExitSide =
-               tracked.Side == EPositionSide.LONG
+               tracked.Side == TFuturesSide.Long
                   ? OrderSide.Sell
                   : OrderSide.Buy;
 

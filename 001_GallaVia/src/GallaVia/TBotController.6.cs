@@ -339,7 +339,7 @@ namespace GallaVia {
                         : 1,
                     recoveredTpPrice,
                     recoveredSlPrice,
-                    entryOrderId: recoveredOpenOrderId,
+                    openOrderId: recoveredOpenOrderId,
                     tpOrderId: recoveredTpOrderId,
                     slOrderId: recoveredSlOrderId);
 
@@ -515,7 +515,7 @@ namespace GallaVia {
                 exPos.Leverage.HasValue ? (int)exPos.Leverage.Value : 1,
                 recoveredTpPrice,
                 recoveredSlPrice,
-                entryOrderId: null,
+                openOrderId: null,
                 tpOrderId: recoveredTpOrderId,
                 slOrderId: recoveredSlOrderId);
 

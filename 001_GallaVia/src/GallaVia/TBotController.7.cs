@@ -270,6 +270,7 @@ namespace GallaVia
 						pos.Leverage.HasValue ? (int)pos.Leverage.Value : 1,
 						tpPrice,
 						slPrice,
+						null,
 						tpOrderId: tpOrderId,
 						slOrderId: slOrderId);
 					changed = true;

@@ -159,7 +159,7 @@ namespace GallaVia
                     .FirstOrDefault(p => p != null &&
                                            p.IsOpen &&
                                            string.Equals(p.Symbol, currentSymbol, StringComparison.OrdinalIgnoreCase) &&
-                                           p.Side == (isLong ? TFuturesPositionSide.Long : TFuturesPositionSide.Short));
+                                           p.Side == (isLong ? TFuturesSide.Long : TFuturesSide.Short));
 
                 if (tracked == null)
                 {

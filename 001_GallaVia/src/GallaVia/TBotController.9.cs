@@ -666,7 +666,7 @@ namespace GallaVia
                 // The resize call receives only the symbol, not the remainder, which is why the
                 // refreshed orders are checked against it afterwards. A failure is not retried,
                 // since the orders may already be partly changed.
-                if (!await binance.mResizeFuturesTpSlAsync(record.Symbol))
+                if (!await binance.TryResizeProtectiveOrdersAsync(record.Symbol))
                     return mSetNearTpRecoveryRequired(record, futureFile,
                         "TP/SL resize failed; inspect exchange before retrying.");
 

@@ -6,7 +6,6 @@
  * position with the same key as a validated one is treated as a duplicate, and it is removed from
  * the tracker only in apply mode. Both sets and all the counters feed the returned summary.
  */
-using BinanceAPIStuff;
 using MeldaNo.Logger;
 using System;
 using System.Collections.Generic;

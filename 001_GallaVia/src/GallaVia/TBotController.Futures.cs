@@ -25,12 +25,14 @@ namespace GallaVia
       // Detect futures positions closed via Futures TP/SL algo orders.
       // Detection path: query both algo orders, classify exit by Status==Finished
       // on the TP order (TAKE_PROFIT side) or SL order (STOP side).
-      private async Task mCheckFuturesTpSlClosuresAsync()
+      // Returns true when at least one position was found closed and recorded.
+      public async Task<bool> mCheckFuturesTpSlClosuresAsync()
       {
+         bool closureRecorded = false;
          // ToList fixes the set of positions for this pass before any exits are recorded in the
          // loop; with no open positions, no exchange call is made.
          var tracked = FuturesTracker.Positions.Where(p => p.IsOpen).ToList();
-         if(tracked.Count == 0) return;
+         if(tracked.Count == 0) return false;
 
          // Single position info fetch - symbol=null returns all
          var allPositions = await binance.GetPositionInformationAsync(null).ConfigureAwait(false);
@@ -39,7 +41,7 @@ namespace GallaVia
          if(allPositions == null || !allPositions.Success || allPositions.Data == null)
          {
             MeldaNo.Logger.TLogger.mLog("[Futures] CheckFutures Closures: GetPositionInformation error: " + allPositions?.Error);
-            return;
+            return false;
          }
 
          // Index by symbol - prefer the actual position record (PositionAmt != 0)
@@ -141,6 +143,7 @@ namespace GallaVia
                // The exit is recorded before any cancellation or e-mail, so failures in those
                // later steps do not undo it.
                FuturesTracker.mRecordExit(tracked_.Id, exitPrice, exitReason);
+               closureRecorded = true;
 
                // Cancel the remaining TP/SL pair server-side
                bool tpCancelled = false;
@@ -237,6 +240,7 @@ namespace GallaVia
                   tracked_?.Symbol, exc));
             }
          }
+         return closureRecorded;
       }
 
    }

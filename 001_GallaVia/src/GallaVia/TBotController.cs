@@ -20,7 +20,6 @@ using Binance.Net.Objects.Models.Futures;
 using CryptoExchange.Net.CommonObjects;
 using CryptoExchange.Net.Objects;
 using BridaVio.Advisory;
-using BridaVio.TradePerformanceAnalyzer;
 using MeldaNo.Logger;
 
 
@@ -260,7 +259,7 @@ namespace GallaVia
         public async Task<bool> mProbeLivePartialCloseOnceAsyncV2(string symbol, bool enableRealOrder = false)
         {
            
-            return await binance.mProbeLivePartialCloseOnceAsyncV2(symbol, enableRealOrder);
+            return await binance.mProbeLivePartialCloseOnceAsync(symbol, enableRealOrder);
             
         }
 
@@ -482,8 +481,8 @@ namespace GallaVia
                   string symbol,
                   DateTime startUtc,
                   DateTime endUtc,
-                  CancellationToken ct,
-                  TimeSpan? freshNess)
+                  CancellationToken ct = default,
+                  TimeSpan? freshNess = null)
         {
            
             return await binance.mGetAllUserTradesAsync(symbol, startUtc, endUtc,  ct, freshNess);
@@ -519,19 +518,19 @@ namespace GallaVia
         {
             TFuturesExecResult result= new TFuturesExecResult();
            
-             var executionResult = await binance.mScaleInFuturesTPSLAsync(symbol, isLong, addQuantity, leverage, takeProfitPrice, stopLossPrice);
+             var executionResult = await binance.ProcessOpenFuturesPositionAsync(symbol, isLong, addQuantity, leverage, takeProfitPrice, stopLossPrice);
            
             if (executionResult.Success)
             {
                 // The tracker records the exchange's fill price but the requested addQuantity. It
                 // is updated only after the exchange reports success.
                 FuturesTracker.mRecordScaleIn(
-                    positionRecordId: positionRecordId,
-                    additionalEntry: executionResult.EntryPrice,
-                    additionalQty: addQuantity,
+                    recordId: positionRecordId,
+                    scaleInEntryPrice: executionResult.EntryPrice,
+                    addQuantity: addQuantity,
                     leverage: leverage,
-                    newTakeProfit: executionResult.TakeProfitPrice,
-                    newStopLoss: executionResult.StopLossPrice,
+                    takeProfitPrice: executionResult.TakeProfitPrice,
+                    stopLossPrice: executionResult.StopLossPrice,
                     openOrderId: executionResult.OpenOrderId,
                     tpOrderId: executionResult.TpOrderId,
                     slOrderId: executionResult.SlOrderId
@@ -622,7 +621,7 @@ namespace GallaVia
                 return _result;
             }
 
-            var openResult = await this.binance.mOpenFuturesTPSLAsync(symbol, isLong, quantity, leverage, takeProfitPrice, stopLossPrice);
+            var openResult = await this.binance.OpenFuturesPositionWithTpSlAsync(symbol, isLong, quantity, leverage, takeProfitPrice, stopLossPrice);
             if (openResult.Success)
             {
 

@@ -12,9 +12,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GallaVia;
-using GallaVia.Filters;
 using Binance.Net.Interfaces;
-using MeldaNo;
+using Logger = MeldaNo.Logger;
 using MeldaNo.Logger;
 using static GallaVia.TBinanceService;
 using static BridaVio.Advisory.TMarketStateEvaluator;
@@ -51,7 +50,7 @@ namespace GallaVia
 
             // Live holdings from the exchange cap the sale and are the base for the Portion rule.
             var holdings = await binance.mGetHoldingAsync(symbol);
-            decimal totalHoldings = holdings.Holdings;
+            decimal totalHoldings = holdings.Available;
 
             decimal qtyTarget = 0m;
 
@@ -127,7 +126,7 @@ namespace GallaVia
             if (trail == null) return false;
 
             var holdings = await binance.mGetHoldingAsync(symbol);
-            decimal totalHoldings = holdings.Holdings;
+            decimal totalHoldings = holdings.Available;
             // Unlike the stop-loss path, an empty holding is rejected before any sizing.
             if (totalHoldings <= 0m)
             {
@@ -359,7 +358,7 @@ namespace GallaVia
                     // The candle refresh is skipped in simulation, so the snapshot then uses the
                     // candles already held.
                     if (!vSimMode)
-                        await mEnsureRecentCandlesAsync(symbol, "24h", 24, minBars: 3);
+                        await mEnsureRecentCandlesAsync(symbol, "24h", 24, maxAgeMinutes: 3);
 
                     // 3) Engines (named clearly) + advisory snapshot
                     var dcaV2 = new TDcaServiceV2(DCA.LastHigh, DCA.Levels, this);
@@ -372,7 +371,7 @@ namespace GallaVia
                     var market = Advisory.TMarketStateEvaluator.Evaluate(
                                     candles: candles,
                                     pt: PriceTracker,
-                                    symbol: null);
+                                    execCandles: null);
 
                     // 4) DCA trigger
                     bool hasPendingDca = DCA.Levels.Any(l => !l.Executed && l.LevelId != 0 && l.EntryPrice > 0m);
@@ -534,15 +533,15 @@ namespace GallaVia
                     // Sell levels are built from the fill price, the trigger's percent and the
                     // snapshot. For the last flag, StableUp false or a Vol_Final of 0.4 makes
                     // wantJackpot true; StableUp true with a Vol_Final of 0.2 makes it false.
-                    await mCreateSellLevelFromSignals(
-                        symbol,
-                        avgFill,
-                        trigger.TriggerPercent,
-                        market.Vol_Final,
-                        market.StableUp,
-                        trigger,             // underlyingDca
-                        sellV2,              // sell engine
-                        wantJackpot
+                    await mTryAddSellLevelAsync(
+                        symbol: symbol,
+                        currentPrice: avgFill,
+                        buyPercent: trigger.TriggerPercent,
+                        volFinal: market.Vol_Final,
+                        stableUp: market.StableUp,
+                        buyLevel: trigger,             // underlyingDca
+                        vSellv2: sellV2,              // sell engine
+                        strictParentCap: wantJackpot
                     );
 
                     // Saving after the sell levels are created persists the filled DCA level and
@@ -611,10 +610,10 @@ namespace GallaVia
                     var market = Advisory.TMarketStateEvaluator.Evaluate(
                                     candles: candles,
                                     pt: PriceTracker,
-                                    symbol: null);
+                                    execCandles: null);
 
                     // 4) DCA trigger
-                    await mEnsureRecentCandlesAsync(symbol, "24h", 24, minBars: 3);
+                    await mEnsureRecentCandlesAsync(symbol, "24h", 24, maxAgeMinutes: 3);
 
                     var trigger = await dcaV2.CheckTriggerV2(symbol, market, price, transTimeUtc, sellV2);
                     if (trigger == null)
@@ -723,15 +722,15 @@ namespace GallaVia
                         !market.StableUp ||                         // falling: we intend to exit
                         market.Vol_Final > 0.3m;                    // or very cold → harvest bands
 
-                    await mCreateSellLevelFromSignals(
-                        symbol,
-                        avgFill,
-                        trigger.TriggerPercent,
-                        market.Vol_Final,
-                        market.StableUp,
-                        trigger,             // underlyingDca
-                        sellV2,              // sell engine
-                        wantJackpot
+                    await mTryAddSellLevelAsync(
+                        symbol: symbol,
+                        currentPrice: avgFill,
+                        buyPercent: trigger.TriggerPercent,
+                        volFinal: market.Vol_Final,
+                        stableUp: market.StableUp,
+                        buyLevel: trigger,             // underlyingDca
+                        vSellv2: sellV2,              // sell engine
+                        strictParentCap: wantJackpot
                     );
 
                     LevelStorage.mSaveDcaSell(new TDcaSellData { LastHigh = DCA.LastHigh, LastLow = SellService.LastLow, DcaLevels = DCA.Levels, SellLevels = SellService.Levels });

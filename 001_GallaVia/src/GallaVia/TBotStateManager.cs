@@ -17,8 +17,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
 using Binance.Net.Interfaces;
-using BridaVio.LicenseManager;
-using BridaVio.Sim;
 using MeldaNo.Logger;
 
 namespace GallaVia

@@ -6,7 +6,6 @@
  * until the streak breaks. Win-rate methods return a fraction of wins, or null when too few trades
  * qualify. The opposite-direction rate reuses the win rate with the other side.
  */
-using MeltaRen.Classes;
 using System;
 using System.Linq;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using Binance.Net.Enums;
 using BridaVio.Advisory;
-using BridaVioNetLibrary;
 using MeldaNo;
 
 namespace GallaVia

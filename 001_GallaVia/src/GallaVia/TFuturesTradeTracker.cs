@@ -15,9 +15,6 @@ using Binance.Net.Enums;
 using Binance.Net.Objects.Models;
 using Binance.Net.Objects.Models.Futures;
 using BridaVio.Advisory;
-using BridaVio.Common;
-using BridaVio.Forecast;
-using BridaVio.Models;
 using MeldaNo.Logger;
 using System;
 using System.Collections.Generic;
@@ -32,7 +29,6 @@ using System.Windows.Forms;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.ML.Trainers;
-using BridaVio.Trading;
 using JsonConvert = Newtonsoft.Json.JsonConvert;
 using Formatting = Newtonsoft.Json.Formatting;
 

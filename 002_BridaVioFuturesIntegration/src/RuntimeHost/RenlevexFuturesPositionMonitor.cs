@@ -122,7 +122,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 bool trackerChanged = false;
                 bool closureChanged = false;
 
-                closureChanged = await _botCtrl.mCheckFuturesTpSlClosuresAsyncV2();
+                closureChanged = await _botCtrl.mCheckFuturesTpSlClosuresAsync();
                 trackerChanged |= closureChanged;
 
                 var hasOpenPosition = _botCtrl.FuturesTracker.Positions.Any(p =>

@@ -1,4 +1,5 @@
 using BridaVioNetLibrary;
+using TradingBot.Common;
 
 namespace BridaVio.Futures.Integration.RuntimeHost
 {

@@ -11,6 +11,7 @@ using BridaVio.Advisory;
 using BridaVio.Futures.Core;
 using BridaVio.Futures.Core.Models;
 using MeldaNo;
+using Logger = MeldaNo.Logger;
 
 namespace BridaVio.Futures.Integration.RuntimeHost
 {
@@ -78,7 +79,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 symbol,
                 safeFrom,
                 safeTo,
-                includeFees: true,
+                includeFeesFunding: true,
                 TimeZoneInfo.Utc,
                 System.Threading.CancellationToken.None,
                 "mBindingGetIncomeHistoryAsync");
@@ -125,7 +126,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 symbol,
                 safeFrom,
                 safeTo,
-                includeFees: true,
+                includeFeesFunding: true,
                 TimeZoneInfo.Utc,
                 CancellationToken.None,
                 "mBindingGetBinanceSummaryAsync");
@@ -217,7 +218,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 since,
                 until,
                 CancellationToken.None,
-                apiTimeout: TimeSpan.FromSeconds(30));
+                freshNess: TimeSpan.FromSeconds(30));
             global::TAdvisorySignalTracker.mRecoverMissingClosedSignalsFromBinanceAsync(symbol, tf, currentVersion, binanceTrades);
             var after = global::TAdvisorySignalTracker.mGetAllSignals().Count;
 
@@ -245,7 +246,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             var legacyResult = await _botCtrl.mRepairHistoricalFuturesPositionsAsync(
                 from,
                 to,
-                confirmOrphanRemoval: true);
+                applyChanges: true);
 
             var result = new HistoricalRepairResult
             {

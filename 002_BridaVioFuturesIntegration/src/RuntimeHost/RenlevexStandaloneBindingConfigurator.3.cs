@@ -64,7 +64,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
         private async Task<BridaVio.Futures.Core.Models.PerformanceSummary> mBindingGeneratePerformanceSummaryAsync(DateTime fromUtc, DateTime toUtc, BridaVio.Futures.Core.Enums.PerspectiveMode perspective)
         {
-            if (perspective == BridaVio.Futures.Core.Enums.PerspectiveMode.BinanceTruth)
+            if (perspective == BridaVio.Futures.Core.Enums.PerspectiveMode.Binance)
                 return await mBindingGenerateBinancePerformanceSummaryAsync(fromUtc, toUtc);
             return mBindingGenerateBotPerformanceSummary(fromUtc, toUtc);
         }

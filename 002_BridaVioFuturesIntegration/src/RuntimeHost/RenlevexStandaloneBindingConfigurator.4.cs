@@ -36,7 +36,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             decimal num2 = list2.Sum((x) => x.Pnl);
             PerformanceSummary performanceSummary = new PerformanceSummary
             {
-                Perspective = PerspectiveMode.Aggregate,
+                Perspective = PerspectiveMode.Bot,
                 FromUtc = utc,
                 ToUtc = targetUtc,
                 TotalTrades = allTrackedPositions.Count,
@@ -53,8 +53,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 LargestWin = ((list3.Count > 0) ? list3.Max((x) => x.Pnl) : 0m),
                 LargestLoss = ((list4.Count > 0) ? list4.Min((x) => x.Pnl) : 0m),
                 AverageDuration = ((allTrackedPositions.Count > 0) ? TimeSpan.FromTicks((long)allTrackedPositions.Average((GallaVia.TFuturesPositionRecord p) => (p.CloseTimeUtc!.Value - p.OpenTimeUtc).Ticks)) : TimeSpan.Zero),
-                MaxConsecutiveWins = mMaxConsecutive(list2.Select((x) => x.Pnl), want: true),
-                MaxConsecutiveLosses = mMaxConsecutive(list2.Select((x) => x.Pnl), want: false)
+                MaxConsecutiveWins = mMaxConsecutive(list2.Select((x) => x.Pnl), wins: true),
+                MaxConsecutiveLosses = mMaxConsecutive(list2.Select((x) => x.Pnl), wins: false)
             };
             PerformanceSummary performanceSummary2 = performanceSummary;
             performanceSummary2.TodayPnl = mPnlSince(DateTime.UtcNow.Date);

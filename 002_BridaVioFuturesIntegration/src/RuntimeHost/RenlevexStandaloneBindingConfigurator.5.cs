@@ -8,27 +8,20 @@ using BridaVio.Futures.Core.Models;
 
 using BridaVio.Advisory;
 
-using BridaVio.Futures.Core.Services;
 
 using BridaVio.Futures.Core;
 
-using BridaVio.Futures.Core.Exchange;
-
-using BridaVio.Futures.Core.ViewModels;
-
-using BridaVio.Futures.Core.Core;
 
 
 
-using BinanceLive;
+
+
 
 
 
 using Microsoft.Extensions.DependencyInjection;
 
-using BridaVio.Futures.Integration.Services;
 
-using BridaVio.Futures.Integration.Services.Runtime;
 
 
 
@@ -57,9 +50,7 @@ using System.Net.Http;
 
 using System.Reflection;
 
-using BridaVio.Futures.Integration.Apa.NextGeneration.Core.Contracts;
 
-using BridaVio.Futures.Integration.Apa.NextGeneration.Core;
 
 
 using System.Threading;
@@ -70,7 +61,6 @@ using System.Windows.Forms;
 
 using static GallaVia.TFuturesPositionRecord;
 
-using static BridaVio.Futures.Core.Models.CoreModel;
 
 
 
@@ -1792,6 +1782,82 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
             return false;
 
+        }
+
+        private static object mReadMember(object source, string[] names)
+        {
+            if (source == null || names == null) return null;
+
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.IgnoreCase;
+
+            foreach (var name in names)
+            {
+                if (string.IsNullOrWhiteSpace(name)) continue;
+
+                try
+                {
+                    var property = source.GetType().GetProperty(name, flags);
+                    if (property != null && property.CanRead && property.GetIndexParameters().Length == 0)
+                        return property.GetValue(source, null);
+
+                    var field = source.GetType().GetField(name, flags);
+                    if (field != null)
+                        return field.GetValue(source);
+                }
+                catch
+                {
+                }
+            }
+
+            return null;
+        }
+
+        private static bool mReadBool(object source, params string[] names)
+        {
+            return mTryConvert(mReadMember(source, names), typeof(bool), out var converted) && converted is bool value && value;
+        }
+
+        private static string mReadString(object source, params string[] names)
+        {
+            var raw = mReadMember(source, names);
+            return raw == null ? null : Convert.ToString(raw, CultureInfo.InvariantCulture);
+        }
+
+        private static decimal mReadDecimal(object source, params string[] names)
+        {
+            return mTryConvert(mReadMember(source, names), typeof(decimal), out var converted) && converted is decimal value ? value : 0m;
+        }
+
+        private static object mInvokeTrackerMethod(object target, string[] names, object[] args)
+        {
+            if (target == null) throw new ArgumentNullException(nameof(target));
+
+            args = args ?? new object[0];
+
+            foreach (var name in names ?? new string[0])
+            {
+                var method = target.GetType()
+                    .GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == args.Length);
+
+                if (method != null)
+                    return method.Invoke(target, args);
+            }
+
+            throw new MissingMethodException(target.GetType().FullName, string.Join("/", names ?? new string[0]));
+        }
+
+        private static IEnumerable<string> mToStringEnumerable(object value)
+        {
+            if (value == null) return null;
+
+            if (value is string text)
+                return new[] { text };
+
+            if (value is System.Collections.IEnumerable items)
+                return items.Cast<object>().Select(x => x == null ? null : Convert.ToString(x, CultureInfo.InvariantCulture)).ToList();
+
+            return null;
         }
 
     }

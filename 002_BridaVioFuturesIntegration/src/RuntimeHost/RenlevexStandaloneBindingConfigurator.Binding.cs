@@ -21,7 +21,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             {
                 return new PerformanceSummary
                 {
-                    Perspective = Core.Enums.PerspectiveMode.LiveBinance,
+                    Perspective = Core.Enums.PerspectiveMode.Binance,
                     FromUtc = from,
                     ToUtc = to
                 };
@@ -29,7 +29,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
             var symbol = mBindingGetCurrentSymbol();
             var pnlData = await _pnlService.GetPnlDataAsync(symbol, from, to, true, TimeZoneInfo.Utc, CancellationToken.None, "mBindingGenerateBinancePerformanceSummaryAsync");
-            var incomeSource = pnlData?.RealizedIncome ?? new List<Binance.Net.Objects.Models.Futures.BinanceFuturesIncomeHistory>();
+            var incomeSource = pnlData?.RealizedIncome ?? new List<global::Binance.Net.Objects.Models.Futures.BinanceFuturesIncomeHistory>();
             var incomes = incomeSource
                 .Where(x => x != null && x.Timestamp >= from && x.Timestamp <= to)
                 .OrderBy(x => x.Timestamp)
@@ -50,7 +50,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
             return new PerformanceSummary
             {
-                Perspective = Core.Enums.PerspectiveMode.LiveBinance,
+                Perspective = Core.Enums.PerspectiveMode.Binance,
                 FromUtc = from,
                 ToUtc = to,
                 TotalTrades = wins.Count + losses.Count,

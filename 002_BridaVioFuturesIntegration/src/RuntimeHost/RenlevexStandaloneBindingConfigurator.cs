@@ -99,7 +99,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 GetExecutedTradesAsync = (from, to) => mBindingGetExecutedTradesAsync(from, to),
 
                 GeneratePositionDashboardAsync = () =>
-                    mBindingGeneratePerformanceSummaryAsync(DateTime.MinValue, DateTime.UtcNow, PerspectiveMode.Gross),
+                    mBindingGeneratePerformanceSummaryAsync(DateTime.MinValue, DateTime.UtcNow, PerspectiveMode.Bot),
 
                 ExportPositionsCsvAsync = path => mBindingExportPositionsCsvAsync(path),
                 SavePositionsAsync = () => mBindingSavePositionsAsync(),

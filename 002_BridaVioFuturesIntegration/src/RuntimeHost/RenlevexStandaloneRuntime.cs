@@ -6,14 +6,15 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GallaVia;
-using GallaVia.TFuturesTradeTracker;
+using static GallaVia.TFuturesTradeTracker;
+using TradingBot.Common;
+using BridaVio.Compliance;
 using BridaVio.Futures.Core.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using BridaVio.Futures.Core.Enums;
 using BridaVio.Futures.Core.Models;
 using BridaVio.Futures.Core.Models.MessageChannel;
 using BridaVio.Futures.Core.Scheduling;
-using BridaVio.Futures.Core.Services;
 using BridaVio.Futures.Integration;
 using BridaVio.Futures.Integration.MessageChannel;
 using BridaVio.Futures.Integration.Performance;
@@ -43,6 +44,9 @@ namespace BridaVio.Futures.Integration.RuntimeHost
         public IRenlevexTradingActivityReportService TradingActivityReportService { get; private set; }
         public RenlevexMessageChannelStore MessageChannelStore { get; private set; }
         public IRenlevexMessageChannelService MessageChannelProcessor { get; private set; }
+        public RenlevexComplianceManager ComplianceManager { get; private set; }
+        public RenlevexHwmMonthlyRollover HwmRollover { get; private set; }
+        public string CurrentVersion { get { return _options.CurrentVersion; } }
 
         /// <summary>
         /// Trading/signal gate. Advisory reports still continue when false.
@@ -103,7 +107,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 try
                 {
                     if (_log != null)
-                        _log.Emit(LogChannel.ERRORS, "[MessageChannel] Processing failed: " + ex.Message);
+                        _log.Emit(LogChannel.Error, "[MessageChannel] Processing failed: " + ex.Message);
                 }
                 catch { }
             }
@@ -132,6 +136,21 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 + (LicenseManager.BridaVioUser != null ? "Present" : "Missing"));
 
             return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Creates the compliance manager for this machine against the compliance server named by
+        /// the BRIDAVIO_COMPLIANCE_URL setting and reads its status. True when the server confirmed
+        /// a status; otherwise LastStatus stays empty and pairing is required.
+        /// </summary>
+        public async Task<bool> InitializeComplianceAsync(string machineId)
+        {
+            ComplianceManager = new RenlevexComplianceManager(
+                machineId,
+                Environment.GetEnvironmentVariable(RenlevexComplianceManager.ServerUrlSetting));
+
+            var status = await ComplianceManager.RefreshStatusAsync(CancellationToken.None).ConfigureAwait(false);
+            return status != null;
         }
 
         private void RuntimeLicenseManager_OnNewLicense(
@@ -296,8 +315,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 List<GallaVia.TFuturesPositionRecord> duplicateAffectedRecords = new List<TFuturesPositionRecord>();
                 int duplicateRemoved =
                     BotController.FuturesTracker.mCleanupDuplicatePositions(
-                        logChanges: true,
-                        affectedRecords: duplicateAffectedRecords);
+                        applyChanges: true,
+                        affectedPositions: duplicateAffectedRecords);
 
                 if (duplicateRemoved > 0)
                 {
@@ -338,8 +357,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
                         int fallbackRemoved =
                             BotController.FuturesTracker.mCleanupDuplicatePositions(
-                                logChanges: true,
-                                affectedRecords: null);
+                                applyChanges: true,
+                                affectedPositions: null);
 
                         if (fallbackRemoved > 0)
                         {
@@ -427,7 +446,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     AdvisoryService,
                     LicenseManager,
                     _options.SettingsProvider,
-                    _options.CurrentVersion);
+                    _options.CurrentVersion,
+                    ComplianceManager);
             PerformanceAccountStore =
                 new RenlevexPerformanceAccountStore();
 
@@ -453,9 +473,17 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     emailService,
                     _log);
 
+            HwmRollover =
+                new RenlevexHwmMonthlyRollover(
+                    PerformanceAccountStore,
+                    performanceService,
+                    repository);
+            repository.SetHwmRollover(HwmRollover);
+
             PerformanceCycle =
                 new RenlevexPerformanceCycleService(
-                    performanceService);
+                    performanceService,
+                    HwmRollover);
 
             PerformanceScheduler =
                 new RenlevexPerformanceStatementScheduler(
@@ -734,7 +762,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     AdvisoryService,
                     LicenseManager,
                     _options.SettingsProvider,
-                    _options.CurrentVersion);
+                    _options.CurrentVersion,
+                    ComplianceManager);
 
             FuturesPositionMonitor =
                 new RenlevexFuturesPositionMonitor(
@@ -878,9 +907,9 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 decimal maxCashInvestment = state.Item5;
                 DateTime tradingStartDate = state.Item6;
                 decimal buyThreshold = state.Item7;
-                decimal sellThreshold = state.Item8.Item1;
-                string licenseyKey = state.Item8.Item2;
-                string emailAdvisory = state.Item8.Item3;
+                decimal sellThreshold = state.Item8;
+                string licenseyKey = state.Item9;
+                string emailAdvisory = state.Item10;
 
                 BotController.mSetPositionSizeUSD(positionSizeUSD);
                 BotController.MaxAllowTradesPerDay = maxAllowTradesPerDay;

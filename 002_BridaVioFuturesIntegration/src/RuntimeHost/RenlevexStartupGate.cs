@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using BridaVio;
+using TradingBot.Common;
 
 namespace BridaVio.Futures.Integration.RuntimeHost
 {

@@ -71,7 +71,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 await _bindings.GeneratePerformanceSummaryAsync(
                         fromUtc,
                         toUtc,
-                        BridaVio.Futures.Core.Enums.PerspectiveMode.BotActual);
+                        BridaVio.Futures.Core.Enums.PerspectiveMode.Bot);
 
             ct.ThrowIfCancellationRequested();
 

@@ -17,12 +17,11 @@ using BridaVio.Advisory;
 using BridaVio.Compliance;
 using BridaVio.Futures.Core.Models;
 using BridaVio.Risk;
-using BridaVio.Services;
 using MeldaNo.Logger;
+using Logger = MeldaNo.Logger;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using static BridaVio.BridaVioLicenseInfo;
 
 namespace BridaVio.Futures.Integration.RuntimeHost
 {
@@ -357,15 +356,13 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             // F) Run engine analysis (one-shot)
             // ---------------------------------------------
             var res = await _advisorService.mGenerateAdvisory(
-                symbol: symbol,
-                timeframe: tf,
-                accountBalanceUsdt: fixedNominal,                 // core expects USDT (BTC * leverage as proxy exposure cap)
-                btcSuggestionPercent: btcPercent,
-                modelType: modelType,
-                allowLowerActiveTimeframeOverride: true,
-                enableTp2: enableTp2,
-                leverage: leverage,
-                autoFetchWithLiveExecutedCandle: false
+                vsymbol: symbol,
+                vtimeframe: tf,
+                btcTrade: fixedNominal,                 // core expects USDT (BTC * leverage as proxy exposure cap)
+                btcTradePercent: btcPercent,
+                vmodeltype: modelType,
+                vuseTP2: enableTp2,
+                leverage: leverage
                 );
 
             // With no result there is nothing to filter, so the pass ends before the micro-flip
@@ -1125,7 +1122,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
                         var liqCheck = _botCtrl.FuturesTracker.mCheckLiquidationSafety(
                             res.Entry, hardSlForLiq, res.Liquidation,
-                            minSlToLiqRatio: 0.15m
+                            minBufferPct: 0.15m
                         );
 
                         bool liqIsWide = false;
@@ -1178,7 +1175,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                             // -----------------------------------------
                             var liqCheck2 = _botCtrl.FuturesTracker.mCheckLiquidationSafety(
                                 res.Entry, hardSlForLiq, res.Liquidation,
-                                minSlToLiqRatio: 0.15m
+                                minBufferPct: 0.15m
                             );
 
                             // The re-check after adjustment is only logged; it does not change
@@ -1540,8 +1537,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
             // In one-way mode a position counts as long when its amount is positive.
             bool existingIsLong =
-                (pos.PositionSide == Binance.Net.Enums.PositionSide.Long) ||
-                (pos.PositionSide == Binance.Net.Enums.PositionSide.Both && pos.PositionAmt > 0m);
+                (pos.PositionSide == global::Binance.Net.Enums.PositionSide.Long) ||
+                (pos.PositionSide == global::Binance.Net.Enums.PositionSide.Both && pos.PositionAmt > 0m);
 
             bool incomingIsLong = res.Recommendation.Equals("LONG", StringComparison.OrdinalIgnoreCase);
 
@@ -2173,7 +2170,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     return fut;
                 }
 
-                if (riskGate.QAdvisory == AdvisoryStatus.Monitor)
+                if (riskGate.QAdvisory == AdvisoryStatus.Warning)
                 {
                     res.Rationale.Add(
                         "[RISK GATE] MONITOR WARNING: E allowed the trade but Q indicates risk. " +

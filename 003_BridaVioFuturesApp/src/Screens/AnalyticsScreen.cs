@@ -74,7 +74,7 @@ namespace BridaVio.Futures.App.Screens
             gridRecon.HeaderLinkClicked += async (s, e) =>
             {
                 int recovered = await Commands.RebuildSignalsAsync();
-                Log.Emit(LogChannel.UI, "Rebuild signals: " + recovered + " recovered");
+                Log.Emit(LogChannel.Info, "Rebuild signals: " + recovered + " recovered");
             };
         }
 
@@ -194,7 +194,7 @@ namespace BridaVio.Futures.App.Screens
             Dictionary<Guid, List<ExecutedTrade>> closes = AllFills.Where(x => x.SignalId.HasValue && string.Equals(x.Action, "Close", StringComparison.OrdinalIgnoreCase))
                 .GroupBy(x => x.SignalId.Value).ToDictionary(g => g.Key, g => g.OrderBy(x => x.TimeUtc).ToList());
 
-            gridRecon.SetRows(sigs.Where(s => s.Gate == GateResult.Passed).OrderByDescending(s => s.CreatedAtUtc).Take(200).Select(s =>
+            gridRecon.SetRows(sigs.Where(s => s.Gate == GateResult.Pass).OrderByDescending(s => s.CreatedAtUtc).Take(200).Select(s =>
             {
                 ExecutedTrade open = null;
                 List<ExecutedTrade> closing = null;

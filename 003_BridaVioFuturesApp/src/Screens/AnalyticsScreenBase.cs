@@ -120,7 +120,7 @@ namespace BridaVio.Futures.App.Screens
                 var signals = await Signals.GetAllSignalsAsync();
                 AllSignals = signals != null ? signals.ToList() : new List<AdvisorySignal>();
 
-                Log.Emit(LogChannel.Ui, "[Analytics] ISignalTracker returned " + AllSignals.Count + " signals.");
+                Log.Emit(LogChannel.Info, "[Analytics] ISignalTracker returned " + AllSignals.Count + " signals.");
 
                 var selectedFromUtc = GetSelectedFromUtc();
                 var fromUtc = selectedFromUtc.HasValue
@@ -132,7 +132,7 @@ namespace BridaVio.Futures.App.Screens
                 if (fromUtc < maxHistoryFrom) fromUtc = maxHistoryFrom;
                 if (fromUtc > toUtc) fromUtc = toUtc;
 
-                Log.Emit(LogChannel.Ui,
+                Log.Emit(LogChannel.Info,
                     "[Analytics] Period=" +
                     (selectedFromUtc.HasValue ? fromUtc.ToString("yyyy-MM-dd HH:mm:ss") : "default") +
                     " | From=" + fromUtc.ToString("yyyy-MM-dd HH:mm:ss") +
@@ -143,12 +143,12 @@ namespace BridaVio.Futures.App.Screens
                     ShowLoadingMessage("Loading executed trades...");
                     var fills = await Positions.GetExecutedTradesAsync(fromUtc, toUtc);
                     AllFills = fills.ToList();
-                    Log.Emit(LogChannel.Ui, "[Analytics] IPositionTracker returned " + AllFills.Count + " executed-trade records.");
+                    Log.Emit(LogChannel.Info, "[Analytics] IPositionTracker returned " + AllFills.Count + " executed-trade records.");
                 }
                 else
                 {
                     AllFills = new List<ExecutedTrade>();
-                    Log.Emit(LogChannel.Ui, "[Analytics] Executed-trade history skipped for " + Title + ".");
+                    Log.Emit(LogChannel.Info, "[Analytics] Executed-trade history skipped for " + Title + ".");
                 }
 
                 if (LoadBinanceIncome)
@@ -190,7 +190,7 @@ namespace BridaVio.Futures.App.Screens
                         incomePnlRows
                             .Sum(x => x.Amount);
 
-                    Log.Emit(LogChannel.Ui,
+                    Log.Emit(LogChannel.Info,
                         "[PNL-COMPARISON]" +
                         " FilledCloses=" +
                         filledTradesWithPnl.Count +
@@ -205,7 +205,7 @@ namespace BridaVio.Futures.App.Screens
 
                     foreach (var fill in filledTradesWithPnl)
                     {
-                        Log.Emit(LogChannel.Ui,
+                        Log.Emit(LogChannel.Info,
                             "[PNL-FILL]" +
                             " " +
                             fill.TimeUtc.ToString("yyyy-MM-dd HH:mm:ss") +
@@ -217,7 +217,7 @@ namespace BridaVio.Futures.App.Screens
 
                     foreach (var income in incomePnlRows)
                     {
-                        Log.Emit(LogChannel.Ui,
+                        Log.Emit(LogChannel.Info,
                             "[PNL-INCOME]" +
                             " " +
                             income.TimeUtc.ToString("yyyy-MM-dd HH:mm:ss") +
@@ -230,7 +230,7 @@ namespace BridaVio.Futures.App.Screens
                         filledRealized
                             .Sum(x => x.Amount);
 
-                    Log.Emit(LogChannel.Ui,
+                    Log.Emit(LogChannel.Info,
                         "[BINANCE-PNL-DIAGNOSTIC]" +
                         " IncomeRows=" + AllIncome.Count +
                         " | RealizedRows=" + filledRealized.Count +
@@ -239,12 +239,12 @@ namespace BridaVio.Futures.App.Screens
                         " | Funding=" + diagnosticFunding +
                         " | Net=" + (diagnosticGross + diagnosticCommission + diagnosticFunding));
 
-                    Log.Emit(LogChannel.Ui, "[Analytics] Binance returned " + AllIncome.Count + " income records.");
+                    Log.Emit(LogChannel.Info, "[Analytics] Binance returned " + AllIncome.Count + " income records.");
                 }
                 else
                 {
                     AllIncome = new List<IncomeRecord>();
-                    Log.Emit(LogChannel.Ui, "[Analytics] Binance income history skipped for " + Title + ".");
+                    Log.Emit(LogChannel.Info, "[Analytics] Binance income history skipped for " + Title + ".");
                 }
 
                 ShowLoadingMessage("Preparing report...");
@@ -253,7 +253,7 @@ namespace BridaVio.Futures.App.Screens
             }
             catch (Exception ex)
             {
-                Log.Emit(LogChannel.Diagnostics, Title + " load: " + ex);
+                Log.Emit(LogChannel.Info, Title + " load: " + ex);
             }
             finally
             {
@@ -290,7 +290,7 @@ namespace BridaVio.Futures.App.Screens
                 if (fromUtc < maxHistoryFrom) fromUtc = maxHistoryFrom;
                 if (fromUtc > toUtc) fromUtc = toUtc;
 
-                Log.Emit(LogChannel.Ui,
+                Log.Emit(LogChannel.Info,
                     "[Analytics] Period refresh" +
                     " | From=" + fromUtc.ToString("yyyy-MM-dd HH:mm:ss") +
                     " | To=" + toUtc.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -300,7 +300,7 @@ namespace BridaVio.Futures.App.Screens
                     ShowLoadingMessage("Loading executed trades...");
                     var fills = await Positions.GetExecutedTradesAsync(fromUtc, toUtc);
                     AllFills = fills.ToList();
-                    Log.Emit(LogChannel.Ui,
+                    Log.Emit(LogChannel.Info,
                         "[Analytics] Period refresh returned " + AllFills.Count + " executed-trade records.");
                 }
                 else
@@ -312,7 +312,7 @@ namespace BridaVio.Futures.App.Screens
                 {
                     ShowLoadingMessage("Loading Binance income...");
                     AllIncome = await LoadIncomeChunkedAsync(fromUtc, toUtc);
-                    Log.Emit(LogChannel.Ui,
+                    Log.Emit(LogChannel.Info,
                         "[Analytics] Period refresh returned " + AllIncome.Count + " Binance income records.");
                 }
                 else
@@ -326,7 +326,7 @@ namespace BridaVio.Futures.App.Screens
             }
             catch (Exception ex)
             {
-                Log.Emit(LogChannel.Diagnostics, Title + " period refresh: " + ex);
+                Log.Emit(LogChannel.Info, Title + " period refresh: " + ex);
             }
             finally
             {
@@ -419,7 +419,7 @@ namespace BridaVio.Futures.App.Screens
             }, null, null, xLabels, false);
         }
 
-        protected void BindLine(LiveChartsHost host, List<SeriesPoint> pts, string name, Color stroke, int fillAlpha, double? yMin, double? yMax)
+        protected void BindLine(LiveChartsHost host, List<SeriesPoint> pts, string name, Color stroke, int fillAlpha, double? yMin = null, double? yMax = null)
         {
             host.Show(ChartKind.Line, new List<ChartSeriesSpec>
             {
@@ -607,7 +607,7 @@ namespace BridaVio.Futures.App.Screens
                 if (dlg.ShowDialog(FindForm()) == DialogResult.OK)
                 {
                     System.IO.File.WriteAllText(dlg.FileName, text);
-                    Log.Emit(LogChannel.Ui, "Report exported to " + dlg.FileName);
+                    Log.Emit(LogChannel.Info, "Report exported to " + dlg.FileName);
                 }
             }
 

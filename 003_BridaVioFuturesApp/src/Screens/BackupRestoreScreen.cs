@@ -43,7 +43,7 @@ namespace BridaVio.Futures.App.Screens
                 try
                 {
                     var info = await _svc.BackupNowAsync();
-                    _log.Emit(LogChannel.Action, "Backup created: " + info.Path + " (" + Fmt(info.SizeBytes) + ")");
+                    _log.Emit(LogChannel.Info, "Backup created: " + info.Path + " (" + Fmt(info.SizeBytes) + ")");
                     await LoadAsync();
                 }
                 catch (Exception ex)
@@ -114,7 +114,7 @@ namespace BridaVio.Futures.App.Screens
             {
                 _scheduler.Stop();
                 await _svc.RestoreAsync(path);
-                _log.Emit(LogChannel.Action, "Restore staged from " + path + " — restarting");
+                _log.Emit(LogChannel.Info, "Restore staged from " + path + " — restarting");
                 Application.Restart();
             }
             catch (Exception ex)

@@ -1,6 +1,5 @@
 namespace BridaVio.Futures.App.Screens
 {
-	using BridaVio.Futures.App.Presentation;
 	using BridaVio.Futures.Core.Analytics;
 	using BridaVio.Futures.Core.Enums;
 	using BridaVio.Futures.Core.Models;
@@ -65,7 +64,7 @@ namespace BridaVio.Futures.App.Screens
 			gridIncome.HeaderLinkClicked += new EventHandler(async (s, e) =>
 			{
 				int num = await Binance.RebuildClosedTradesFromFillsAsync();
-				Log.Emit(LogChannel.Opa, "Rebuild closed trades from fills: " + num.ToString() + " recovered");
+				Log.Emit(LogChannel.Binance, "Rebuild closed trades from fills: " + num.ToString() + " recovered");
 			}
 			);
 			btnExport.Click += new EventHandler(async (s, e) =>

@@ -8,7 +8,6 @@ using BridaVio.Futures.Core.Models;
 using BridaVio.Futures.UI.Controls;
 using BridaVio.Futures.UI.Theme;
 using BridaVio.Futures.UI.Shell;
-using LoggerLibrary;
 
 namespace BridaVio.Futures.App.Screens
 {
@@ -58,7 +57,7 @@ namespace BridaVio.Futures.App.Screens
                 {
                     DateTime toUtc = Now;
                     DateTime fromUtc = From(segPeriod.SelectedIndex) ?? toUtc.AddYears(-1);
-                    var botSummary = await Commands.GeneratePerformanceSummaryAsync(fromUtc, toUtc, PerspectiveMode.BotSignalsVsExecutedTrades);
+                    var botSummary = await Commands.GeneratePerformanceSummaryAsync(fromUtc, toUtc, PerspectiveMode.Bot);
                     await SaveTextAsync("renlevex-bot-performance.txt", ReportText("Bot Performance (" + PeriodName(segPeriod.SelectedIndex) + ")", BotRows(botSummary)));
                 }
                 catch (Exception ex)
@@ -88,7 +87,7 @@ namespace BridaVio.Futures.App.Screens
             _botSummary = await Commands.GeneratePerformanceSummaryAsync(
                 fromUtc,
                 toUtc,
-                PerspectiveMode.BotSignalsVsExecutedTrades);
+                PerspectiveMode.Bot);
         }
 
         private async Task RefreshPerformanceAsync()
@@ -107,7 +106,7 @@ namespace BridaVio.Futures.App.Screens
 
                 ShowLoadingMessage("Loading " + ScreenBase.PeriodName(segPeriod.SelectedIndex) + " performance...");
                 Log.Emit(
-                    LogChannel.Debug,
+                    LogChannel.Info,
                     "[BotPerformance] Period=" + ScreenBase.PeriodName(segPeriod.SelectedIndex)
                     + " | From=" + fromUtc.ToString("yyyy-MM-dd HH:mm:ss")
                     + " | To=" + toUtc.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -115,7 +114,7 @@ namespace BridaVio.Futures.App.Screens
                 _botSummary = await Commands.GeneratePerformanceSummaryAsync(
                     fromUtc,
                     toUtc,
-                    PerspectiveMode.BotSignalsVsExecutedTrades);
+                    PerspectiveMode.Bot);
 
                 Rebind();
             }

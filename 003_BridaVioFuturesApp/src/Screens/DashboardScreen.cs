@@ -86,7 +86,7 @@ namespace BridaVio.Futures.App.Screens
                     if (dlg.ShowDialog(FindForm()) != DialogResult.OK) return;
                 }
                 var closeResult = await _binance.ClosePositionAsync(p.Id);
-                _log.Emit(closeResult.Accepted ? LogChannel.Trade : LogChannel.Error, "Close " + p.Symbol + " → " + closeResult.Message);
+                _log.Emit(closeResult.Accepted ? LogChannel.Execution : LogChannel.Error, "Close " + p.Symbol + " → " + closeResult.Message);
                 _open = await _positions.GetOpenPositionsAsync();
                 BindPositions();
             };
@@ -201,10 +201,10 @@ namespace BridaVio.Futures.App.Screens
                 _income = await _binance.GetIncomeHistoryAsync(from, to);
 
                 ShowLoadingMessage("Loading bot performance...");
-                _bot = await _commands.GeneratePerformanceSummaryAsync(from, to, PerspectiveMode.BotExpected);
+                _bot = await _commands.GeneratePerformanceSummaryAsync(from, to, PerspectiveMode.Bot);
 
                 ShowLoadingMessage("Loading Binance performance...");
-                _bin = await _commands.GeneratePerformanceSummaryAsync(from, to, PerspectiveMode.Actual);
+                _bin = await _commands.GeneratePerformanceSummaryAsync(from, to, PerspectiveMode.Binance);
 
                 ShowLoadingMessage("Loading Funnel Data...");
                 _funnel = await _commands.GetReconciliationFunnelAsync(from, to);
@@ -291,10 +291,10 @@ namespace BridaVio.Futures.App.Screens
                 _income = await _binance.GetIncomeHistoryAsync(from, to);
 
                 ShowLoadingMessage("Loading bot performance...");
-                _bot = await _commands.GeneratePerformanceSummaryAsync(from, to, PerspectiveMode.BotExpected);
+                _bot = await _commands.GeneratePerformanceSummaryAsync(from, to, PerspectiveMode.Bot);
 
                 ShowLoadingMessage("Loading Binance performance...");
-                _bin = await _commands.GeneratePerformanceSummaryAsync(from, to, PerspectiveMode.Actual);
+                _bin = await _commands.GeneratePerformanceSummaryAsync(from, to, PerspectiveMode.Binance);
 
                 ShowLoadingMessage("Loading Funnel Data...");
                 _funnel = await _commands.GetReconciliationFunnelAsync(from, to);
@@ -430,7 +430,7 @@ namespace BridaVio.Futures.App.Screens
 
         private static BadgeValue OutcomeBadge(AdvisorySignal x)
         {
-            if (x.Status == SignalStatus.Open) return new BadgeValue("Open", BadgeTone.Positive);
+            if (x.Status == SignalStatus.Pending) return new BadgeValue("Open", BadgeTone.Positive);
             if (x.Status == SignalStatus.Expired) return new BadgeValue("Expired", BadgeTone.Neutral);
             if (x.Outcome == SignalOutcome.Win) return new BadgeValue("Win · " + x.HitLevel + (x.ExecutedOnBinance ? "" : " (tracked)"), BadgeTone.Positive);
             if (x.Outcome == SignalOutcome.Loss) return new BadgeValue("Loss · " + x.HitLevel, BadgeTone.Negative);

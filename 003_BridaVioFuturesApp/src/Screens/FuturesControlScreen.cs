@@ -99,8 +99,8 @@ namespace BridaVio.Futures.App.Screens
             btnSummary.Click += async delegate
             {
                 var s = await _commands.GeneratePerformanceSummaryAsync(
-                    DateTime.UtcNow.AddYears(-1), DateTime.UtcNow.AddDays(1), PerspectiveMode.OpenClosed);
-                _log.Emit(LogChannel.Activity, "Summary generated: " + s.TotalTrades + " trades, net " + Theme.Money(s.NetRealizedPnl, true));
+                    DateTime.UtcNow.AddYears(-1), DateTime.UtcNow.AddDays(1), PerspectiveMode.Bot);
+                _log.Emit(LogChannel.Info, "Summary generated: " + s.TotalTrades + " trades, net " + Theme.Money(s.NetRealizedPnl, true));
                 Navigate(typeof(PerformanceSummaryScreen));
             };
             btnExportSignals.Click += async delegate
@@ -112,7 +112,7 @@ namespace BridaVio.Futures.App.Screens
                     {
                         var all = await _signals.QueryAsync(new SignalQuery { Take = 100000 });
                         await _export.ExportSignalsAsync(d.FileName, all.Items);
-                        _log.Emit(LogChannel.Activity, "Exported " + all.Items.Count + " signals to " + d.FileName);
+                        _log.Emit(LogChannel.Info, "Exported " + all.Items.Count + " signals to " + d.FileName);
                     }
                 }
             };
@@ -122,7 +122,7 @@ namespace BridaVio.Futures.App.Screens
                 try
                 {
                     int n = await _commands.RebuildSignalsAsync();
-                    _log.Emit(LogChannel.Activity, "Rebuild signals finished (" + n + " recovered)");
+                    _log.Emit(LogChannel.Info, "Rebuild signals finished (" + n + " recovered)");
                 }
                 finally { btnRebuild.Enabled = true; }
             };
@@ -153,7 +153,7 @@ namespace BridaVio.Futures.App.Screens
             btnRepairHistory.Text = "Repairing...";
             try
             {
-                FuturesHistoryRepairResult result =
+                HistoricalRepairResult result =
                     await _commands.RepairFuturesHistoryAsync(fromUtc, nowUtc);
                 using (var resultDlg = new FuturesHistoryRepairResultDialog(result, fromUtc, nowUtc))
                     resultDlg.ShowDialog(this);
@@ -347,7 +347,7 @@ namespace BridaVio.Futures.App.Screens
                 lblInitialBalanceSource.Text = "Saved performance baseline";
                 lblError.Text = "";
                 UpdateDirty();
-                _log.Emit(LogChannel.Activity, "Settings saved");
+                _log.Emit(LogChannel.Info, "Settings saved");
             }
             catch (Exception ex)
             {
@@ -406,7 +406,7 @@ namespace BridaVio.Futures.App.Screens
             }
             catch (Exception ex)
             {
-                _log.Emit(LogChannel.Debug, "Live readouts: " + ex.Message);
+                _log.Emit(LogChannel.Info, "Live readouts: " + ex.Message);
             }
         }
 

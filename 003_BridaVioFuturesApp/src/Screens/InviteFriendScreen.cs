@@ -77,7 +77,7 @@ namespace BridaVio.Futures.App.Screens
                 await _email.SendInvitationAsync(to, _code);
                 lblResult.Text = "✓ Invitation sent to " + to;
                 lblResult.ForeColor = Theme.Current.Positive;
-                _log.Emit(LogChannel.Application, "Invitation sent to " + to);
+                _log.Emit(LogChannel.Info, "Invitation sent to " + to);
                 txtEmail.Text = "";
             }
             catch (Exception ex)

@@ -8,7 +8,6 @@ using BridaVio.Futures.Core.Events;
 using BridaVio.Futures.Core.Interfaces;
 using BridaVio.Futures.Core.Models;
 using BridaVio.Futures.UI.Controls;
-using BridaVio.Futures.UI.Layout;
 using BridaVio.Futures.UI.Shell;
 using BridaVio.Futures.UI.Theme;
 
@@ -172,7 +171,7 @@ namespace BridaVio.Futures.App.Screens
         {
             var req = Build();
             var lic = await _license.GetLicenseInfoAsync();
-            if (lic.Status != LicenseStatus.Active && lic.Status != LicenseStatus.Grace)
+            if (lic.Status != LicenseStatus.Valid && lic.Status != LicenseStatus.Trial)
             {
                 MessageBox.Show(FindForm(), "A valid license is required to place orders.", "Manual Trade", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -188,7 +187,7 @@ namespace BridaVio.Futures.App.Screens
                 var result = await _commands.ExecuteManualFutureAsync(req);
                 pvResult.Text = result.Accepted ? "✓ Order " + result.OrderId + " " + result.Message + " @ " + Theme.Money(result.FillPrice, false, 2) : "✗ " + result.Message;
                 pvResult.ForeColor = result.Accepted ? Theme.Current.Positive : Theme.Current.Negative;
-                _log.Emit(result.Accepted ? LogChannel.Trade : LogChannel.Error, "Manual " + req.Side.ToString().ToUpperInvariant() + " " + req.Quantity.ToString("0.000") + " " + req.Symbol + (result.Accepted ? " → order " + result.OrderId + " @ " + Theme.Money(result.FillPrice, false, 2) : " rejected: " + result.Message));
+                _log.Emit(result.Accepted ? LogChannel.Execution : LogChannel.Error, "Manual " + req.Side.ToString().ToUpperInvariant() + " " + req.Quantity.ToString("0.000") + " " + req.Symbol + (result.Accepted ? " → order " + result.OrderId + " @ " + Theme.Money(result.FillPrice, false, 2) : " rejected: " + result.Message));
             }
             catch (Exception ex)
             {

@@ -96,7 +96,7 @@ namespace BridaVio.Futures.App.Screens
                     }
                     catch (Exception ex)
                     {
-                        _log.Emit(LogChannel.System, "[OpenPositions] Initial price lookup failed for " + firstSymbol + ": " + ex.Message);
+                        _log.Emit(LogChannel.Info, "[OpenPositions] Initial price lookup failed for " + firstSymbol + ": " + ex.Message);
                     }
                 }
 
@@ -129,7 +129,7 @@ namespace BridaVio.Futures.App.Screens
                         }
                         catch (Exception ex)
                         {
-                            _log.Emit(LogChannel.System, "[OpenPositions] Price lookup failed for " + p.Symbol + ": " + ex.Message);
+                            _log.Emit(LogChannel.Info, "[OpenPositions] Price lookup failed for " + p.Symbol + ": " + ex.Message);
                         }
 
                         card.Bind(p, cardMark > 0m ? (decimal?)cardMark : null, now);
@@ -141,12 +141,12 @@ namespace BridaVio.Futures.App.Screens
                         {
                             if (!captured.SignalId.HasValue)
                             {
-                                _log.Emit(LogChannel.System, "[OpenPositions] Position " + captured.Symbol + " has no SignalId.");
+                                _log.Emit(LogChannel.Info, "[OpenPositions] Position " + captured.Symbol + " has no SignalId.");
                                 return;
                             }
                             if (_signals == null)
                             {
-                                _log.Emit(LogChannel.System, "[OpenPositions] ISignalTracker is not available.");
+                                _log.Emit(LogChannel.Info, "[OpenPositions] ISignalTracker is not available.");
                                 return;
                             }
                             try
@@ -154,7 +154,7 @@ namespace BridaVio.Futures.App.Screens
                                 AdvisorySignal sig = await _signals.GetSignalAsync(captured.SignalId.Value);
                                 if (sig == null)
                                 {
-                                    _log.Emit(LogChannel.System, "[OpenPositions] Signal not found: " + captured.SignalId.Value);
+                                    _log.Emit(LogChannel.Info, "[OpenPositions] Signal not found: " + captured.SignalId.Value);
                                     return;
                                 }
                                 detailPanel.Bind(sig);
@@ -242,7 +242,7 @@ namespace BridaVio.Futures.App.Screens
             try
             {
                 ManualOrderResult r = await _binance.ClosePositionAsync(p.Id);
-                _log.Emit(r.Accepted ? LogChannel.Trade : LogChannel.Error,
+                _log.Emit(r.Accepted ? LogChannel.Execution : LogChannel.Error,
                     "Close " + p.Symbol + " " + p.Side.ToString().ToUpperInvariant()
                     + (r.Accepted ? " → " + r.Message + " @ " + Theme.Money(r.FillPrice, false, 2) : " failed: " + r.Message));
 

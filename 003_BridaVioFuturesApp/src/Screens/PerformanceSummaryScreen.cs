@@ -31,14 +31,14 @@ namespace BridaVio.Futures.App.Screens
             {
                 if (_botSummary == null) return;
                 await Email.SendPerformanceSummaryAsync(_botSummary);
-                Log.Emit(Core.Enums.LogChannel.Trading, "Performance summary e-mail requested (" + PeriodName(segPeriod.SelectedIndex) + ")");
+                Log.Emit(Core.Enums.LogChannel.Execution, "Performance summary e-mail requested (" + PeriodName(segPeriod.SelectedIndex) + ")");
             };
         }
 
         protected override async Task BeforeRebindAsync()
         {
             var now = Now; var from = From(segPeriod.SelectedIndex) ?? now.AddYears(-1);
-            _botSummary = await Commands.GeneratePerformanceSummaryAsync(from, now, PerspectiveMode.BotStandalone);
+            _botSummary = await Commands.GeneratePerformanceSummaryAsync(from, now, PerspectiveMode.Bot);
         }
 
         private void GetBinancePerformance(out BinanceSummary summary, out PerformanceSummary performance)

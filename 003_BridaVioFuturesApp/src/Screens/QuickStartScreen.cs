@@ -97,7 +97,7 @@ namespace BridaVio.Futures.App.Screens
                 var sig = await _signals.GetCountsAsync();
                 var autoExecute = _settings.Current != null && _settings.Current.AutoExecute;
                 Set(badge1, !string.IsNullOrEmpty(p.Email));
-                Set(badge2, lic.Status == LicenseStatus.Valid || lic.Status == LicenseStatus.Activated);
+                Set(badge2, lic.Status == LicenseStatus.Valid || lic.Status == LicenseStatus.Valid);
                 Set(badge3, keys.HasKeys);
                 Set(badge4, _settings.Current != null);
                 Set(badge5, sig.Total > 0);

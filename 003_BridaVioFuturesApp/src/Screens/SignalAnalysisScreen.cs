@@ -145,7 +145,7 @@ namespace BridaVio.Futures.App.Screens
                 {
                     new LedgerCluster { Label = "LONG", Value = src.Count(x => x.Direction == FuturesSide.Long).ToString() },
                     new LedgerCluster { Label = "SHORT", Value = src.Count(x => x.Direction == FuturesSide.Short).ToString() },
-                    new LedgerCluster { Label = "Open", Value = src.Count(x => x.Status == SignalStatus.Open).ToString() },
+                    new LedgerCluster { Label = "Open", Value = src.Count(x => x.Status == SignalStatus.Pending).ToString() },
                     new LedgerCluster { Label = "Expired", Value = src.Count(x => x.Status == SignalStatus.Expired).ToString() },
                     new LedgerCluster { Label = "Execution skips", Value = skipped.ToString(), Secondary = cooldown + " cooldown" },
                     new LedgerCluster

@@ -110,7 +110,7 @@ namespace BridaVio.Futures.App.Screens
                 btnPurge.Enabled = preview.Candidates > 0;
 
                 _log.Emit(
-                    LogChannel.Gui,
+                    LogChannel.Info,
                     "[SignalMaintenance] Preview | Total=" + preview.Total +
                     " | Candidates=" + preview.Candidates +
                     " | RetentionDays=" + options.RetentionDays);
@@ -221,7 +221,7 @@ namespace BridaVio.Futures.App.Screens
                 BindResult(result);
 
                 _log.Emit(
-                    LogChannel.Gui,
+                    LogChannel.Info,
                     "[SignalMaintenance] Purge completed | Before=" +
                     result.Before +
                     " | Removed=" +
@@ -238,7 +238,7 @@ namespace BridaVio.Futures.App.Screens
                 InvalidatePreview();
 
                 _log.Emit(
-                    LogChannel.Warn,
+                    LogChannel.Warning,
                     "[SignalMaintenance] Purge not applied: " + ex.Message);
 
                 MessageBox.Show(

@@ -67,7 +67,7 @@ namespace BridaVio.Futures.App.Screens
                     if (d.ShowDialog(FindForm()) == DialogResult.OK)
                     {
                         await Export.ExportSignalsAsync(d.FileName, _filtered);
-                        Log.Emit(LogChannel.UserAction, "Exported " + _filtered.Count.ToString() + " trades to " + d.FileName);
+                        Log.Emit(LogChannel.Info, "Exported " + _filtered.Count.ToString() + " trades to " + d.FileName);
                     }
                 }
             };
@@ -81,7 +81,7 @@ namespace BridaVio.Futures.App.Screens
                 {
                     if (x == null || x.CreatedAtUtc == DateTime.MinValue) return false;
                     if (x.CreatedAtUtc.Year <= 1) return false;   // corrupt stamp
-                    if (x.Gate != GateResult.Allow || x.Status != SignalStatus.Closed) return false;
+                    if (x.Gate != GateResult.Pass || x.Status != SignalStatus.Closed) return false;
                     if (from.HasValue && (x.ClosedAtUtc ?? x.CreatedAtUtc) < from.Value) return false;
                     return (chipDirection.Value == "All") || (x.Direction.ToString().ToUpperInvariant() == chipDirection.Value);
                 })
@@ -115,11 +115,11 @@ namespace BridaVio.Futures.App.Screens
                 DateTime closed = s.ClosedAtUtc ?? (last != null ? last.TimeUtc : s.CreatedAtUtc);
                 TimeSpan held = closed - s.CreatedAtUtc;
                 if (held < TimeSpan.Zero) held = TimeSpan.Zero;
-                decimal exit = s.Outcome == SignalOutcome.TargetHit ? s.TakeProfit1 : s.SoftStopLoss;
+                decimal exit = s.Outcome == SignalOutcome.Win ? s.TakeProfit1 : s.SoftStopLoss;
                 string exitStr = (last != null && last.Price > 0m) ? Theme.Money(last.Price, false, 2) : Theme.Money(exit, false, 2);
                 object delta = hasReal ? (object)(real - s.Pnl) : "—";
                 string order = (last != null && !string.IsNullOrWhiteSpace(last.OrderId)) ? last.OrderId : (s.OrderId ?? "—");
-                BadgeTone hitTone = s.Outcome == SignalOutcome.TargetHit ? BadgeTone.Pos : s.Outcome == SignalOutcome.StopHit ? BadgeTone.Neg : BadgeTone.Neutral;
+                BadgeTone hitTone = s.Outcome == SignalOutcome.Win ? BadgeTone.Pos : s.Outcome == SignalOutcome.Loss ? BadgeTone.Neg : BadgeTone.Neutral;
                 string hit = string.IsNullOrWhiteSpace(s.HitLevel) ? "—" : s.HitLevel;
                 return new object[]
                 {

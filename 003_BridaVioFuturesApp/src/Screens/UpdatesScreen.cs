@@ -87,7 +87,7 @@ namespace BridaVio.Futures.App.Screens
 
                 var info = await _svc.CheckForUpdatesAsync();
                 SetAvailableUpdate(info);
-                _log.Emit(LogChannel.System, info.UpdateAvailable ? "Update available: " + info.AvailableVersion : "No updates available");
+                _log.Emit(LogChannel.Info, info.UpdateAvailable ? "Update available: " + info.AvailableVersion : "No updates available");
             }
             catch (Exception ex)
             {
@@ -115,7 +115,7 @@ namespace BridaVio.Futures.App.Screens
             try
             {
                 await _svc.DownloadAndInstallAsync(_info, new Progress<int>(p => btnInstall.Text = "Installing… " + p + "%"));
-                _log.Emit(LogChannel.System, "Update installer started for " + _info.AvailableVersion + ". Application will now close.");
+                _log.Emit(LogChannel.Info, "Update installer started for " + _info.AvailableVersion + ". Application will now close.");
                 btnInstall.Text = "Closing for update…";
                 await Task.Delay(250);
                 Application.Exit();

@@ -41,7 +41,7 @@ namespace BridaVio.Futures.App.Screens
             btnTest.Click += async (s, e) =>
             {
                 btnTest.Enabled = false;
-                try { var ok = await _binance.TestConnectionAsync(); csBinance.State = ok ? ConnectionState.Connected : ConnectionState.Error; _log.Emit(LogChannel.Alert, ok ? "Connection test OK" : "Connection test failed"); }
+                try { var ok = await _binance.TestConnectionAsync(); csBinance.State = ok ? ConnectionState.Connected : ConnectionState.Error; _log.Emit(LogChannel.Binance, ok ? "Connection test OK" : "Connection test failed"); }
                 finally { btnTest.Enabled = true; }
             };
             btnCycle.Click += async (s, e) => { var l = await _license.CycleDemoStateAsync(); BindLicense(l); };
@@ -81,7 +81,7 @@ namespace BridaVio.Futures.App.Screens
                 {
                     await BindPackagesAsync();
                     if (_log != null)
-                        _log.Emit(LogChannel.Information, "[MessageChannel] Package pricing UI refreshed.");
+                        _log.Emit(LogChannel.Info, "[MessageChannel] Package pricing UI refreshed.");
                 }
                 catch (Exception ex)
                 {
@@ -103,7 +103,7 @@ namespace BridaVio.Futures.App.Screens
             {
                 _loaded = false;
                 var _b = RenlevexIntegrationBindings.Current;
-                _log.Emit(LogChannel.Information, "[BINDING DEBUG] UserProfile Current=" + (_b == null ? "NULL" : _b.GetHashCode().ToString()) + " Assembly=" + typeof(RenlevexIntegrationBindings).Assembly.FullName + " Location=" + typeof(RenlevexIntegrationBindings).Assembly.Location);
+                _log.Emit(LogChannel.Info, "[BINDING DEBUG] UserProfile Current=" + (_b == null ? "NULL" : _b.GetHashCode().ToString()) + " Assembly=" + typeof(RenlevexIntegrationBindings).Assembly.FullName + " Location=" + typeof(RenlevexIntegrationBindings).Assembly.Location);
                 var p = await _profile.GetProfileAsync();
                 txtEmail.Text = p.Email; txtMachine.Text = p.MachineId;
                 BindLicense(await _license.GetLicenseInfoAsync());
@@ -136,7 +136,7 @@ namespace BridaVio.Futures.App.Screens
             progressLicense.Paint -= ProgressPaint;
             progressLicense.Paint += ProgressPaint;
             progressLicense.Invalidate();
-            btnRequest.Variant = (l.Status == LicenseStatus.Expired || l.Status == LicenseStatus.NotLoaded) ? ButtonVariant.Primary : ButtonVariant.Secondary;
+            btnRequest.Variant = (l.Status == LicenseStatus.Expired || l.Status == LicenseStatus.Invalid) ? ButtonVariant.Primary : ButtonVariant.Secondary;
         }
         private double _progress;
         private Color _progressColor;
@@ -175,7 +175,7 @@ namespace BridaVio.Futures.App.Screens
             {
                 if (d.ShowDialog(FindForm()) != DialogResult.OK) return;
                 var ok = await _profile.ChangePasswordAsync(d.Current, d.NewPassword);
-                _log.Emit(ok ? LogChannel.Information : LogChannel.Warning, ok ? "Password changed" : "Password change rejected: current password incorrect");
+                _log.Emit(ok ? LogChannel.Info : LogChannel.Warning, ok ? "Password changed" : "Password change rejected: current password incorrect");
                 if (!ok) MessageBox.Show(FindForm(), "Current password is incorrect.", "Change password", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
@@ -186,17 +186,15 @@ namespace BridaVio.Futures.App.Screens
                 if (d.ShowDialog(FindForm()) != DialogResult.OK) return;
                 await _profile.UpdateBinanceKeysAsync(d.ApiKey, d.SecretKey);
                 await BindCredentialsAsync();
-                _log.Emit(LogChannel.Information, "Binance keys updated (DPAPI)");
+                _log.Emit(LogChannel.Info, "Binance keys updated (DPAPI)");
             }
         }
 		public string mGetPassword()
 		{
-			var _rt = Get<BridaVio.Futures.Integration.RuntimeHost.RenlevexStandaloneRuntime>();
 			using (var d = new Dialogs.VaultPasswordDialog())
 			{
 				if (d.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 				{
-					_rt.Dispose();
 					return "";
 				}
 				return d.Password;
@@ -207,7 +205,7 @@ namespace BridaVio.Futures.App.Screens
             var folder = System.IO.Directory.GetCurrentDirectory();
             var pwd = mGetPassword();
             if (string.IsNullOrEmpty(pwd)) return;
-            try { var l = await _license.LoadLicenseFileAsync(folder, pwd); BindLicense(l); _log.Emit(LogChannel.Information, "License loaded: " + l.Status); }
+            try { var l = await _license.LoadLicenseFileAsync(folder, pwd); BindLicense(l); _log.Emit(LogChannel.Info, "License loaded: " + l.Status); }
             catch (Exception ex) { MessageBox.Show(FindForm(), ex.Message, "Load license", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
         private async Task RequestLicenseAsync()
@@ -215,7 +213,7 @@ namespace BridaVio.Futures.App.Screens
             if (string.IsNullOrEmpty(_selectedPackage)) { MessageBox.Show(FindForm(), "Select a package first.", "Request license"); return; }
             if (MessageBox.Show(FindForm(), "Request the \"" + _selectedPackage + "\" license for this machine (" + txtMachine.Text + ")?", "Request license", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
             var ok = await _license.RequestLicenseAsync(_selectedPackage);
-            _log.Emit(ok ? LogChannel.Information : LogChannel.Error, ok ? "License requested: " + _selectedPackage : "License request failed");
+            _log.Emit(ok ? LogChannel.Info : LogChannel.Error, ok ? "License requested: " + _selectedPackage : "License request failed");
             BindLicense(await _license.GetLicenseInfoAsync());
         }
         private async Task LoginAsync()
@@ -225,7 +223,7 @@ namespace BridaVio.Futures.App.Screens
                 if (d.ShowDialog(FindForm()) != DialogResult.OK) return;
                 var ok = await _license.LoginAsync(d.Email, d.Password);
                 if (ok) ok = await _profile.VerifyPasswordAsync(d.Password);
-                _log.Emit(ok ? LogChannel.Information : LogChannel.Warning, ok ? "Logged in as " + d.Email : "Login failed");
+                _log.Emit(ok ? LogChannel.Info : LogChannel.Warning, ok ? "Logged in as " + d.Email : "Login failed");
                 if (ok) { txtEmail.Text = d.Email; await _profile.SaveProfileAsync(new UserProfile { Email = d.Email, MachineId = txtMachine.Text }); }
                 else MessageBox.Show(FindForm(), "Login failed.", "Log in", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }

@@ -61,7 +61,7 @@ namespace BridaVio.Futures.App.Shell
             if (entry == null)
                 return;
 
-            if (entry.Channel == LogChannel.Errors) SetErrors(_errors + 1);
+            if (entry.Channel == LogChannel.Error) SetErrors(_errors + 1);
 
             string message = entry.ToString();
             if (mShouldSuppressProductionLog(entry, message))
@@ -87,7 +87,7 @@ namespace BridaVio.Futures.App.Shell
             if (string.IsNullOrWhiteSpace(message))
                 return true;
 
-            if (entry.Channel == LogChannel.Errors)
+            if (entry.Channel == LogChannel.Error)
                 return false;
 
             if (message.IndexOf("failed", StringComparison.OrdinalIgnoreCase) >= 0)

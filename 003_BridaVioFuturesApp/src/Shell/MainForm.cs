@@ -449,7 +449,7 @@ public class MainForm : Form
 			else
 			{
 				_events.RaiseAutoExecute(turningOn);
-				_log.Emit(LogChannel.Trade, "Auto Execute " + (turningOn ? "ON" : "OFF"));
+				_log.Emit(LogChannel.Execution, "Auto Execute " + (turningOn ? "ON" : "OFF"));
 			}
 		});
 	}

@@ -6,7 +6,7 @@ using BridaVio.Futures.UI.Shell;
 namespace BridaVio.Futures.UI.Charts
 {
     /// <summary>The chart shapes the Charts screen needs.</summary>
-    public enum ChartKind { Line, Area, Columns, GroupedColumns }
+    public enum ChartKind { Line, Area, Columns, GroupedColumns, Column = Columns, SignedColumns = Columns, Bar = GroupedColumns, DualLine = Line }
 
     /// <summary>
     /// The thin wrapper around the chart library — the only page-facing surface. Lets the library be
@@ -15,7 +15,7 @@ namespace BridaVio.Futures.UI.Charts
     /// </summary>
     public interface IChartHost
     {
-        void Show(ChartKind kind, IList<ChartSeriesSpec> series, double? yMin, double? yMax, bool showXLabels, bool showYLabels);
+        void Show(ChartKind kind, IList<ChartSeriesSpec> series, double? yMin = null, double? yMax = null, bool showXLabels = true, bool showYLabels = false);
         /// <summary>Re-resolve the library's themed colours from Theme.Current.</summary>
         void ApplyTheme();
         /// <summary>Remove all plotted data (and forget the specs); leaves the empty pane.</summary>

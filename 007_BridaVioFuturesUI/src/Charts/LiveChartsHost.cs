@@ -86,7 +86,7 @@ namespace BridaVio.Futures.UI.Charts
             _specs = null;
         }
 
-        public void Show(ChartKind kind, IList<ChartSeriesSpec> series, double? yMin, double? yMax, bool showXLabels, bool showYLabels)
+        public void Show(ChartKind kind, IList<ChartSeriesSpec> series, double? yMin = null, double? yMax = null, bool showXLabels = true, bool showYLabels = false)
         {
             _kind = kind; _specs = series; _yMin = yMin; _yMax = yMax; _xLabels = showXLabels; _yLabels = showYLabels;
             if (_chart != null) Rebuild();

@@ -7,6 +7,9 @@ namespace BridaVio.Futures.UI.Controls
         Negative,
         Warning,
         Accent,
+        Bull = Positive, Success = Positive, Green = Positive, Pos = Positive,
+        Bear = Negative, Error = Negative, Danger = Negative, Red = Negative, Neg = Negative,
+        Yellow = Warning, Info = Accent, Blue = Accent, Muted = Neutral,
     }
 
     public enum ButtonVariant
@@ -16,6 +19,7 @@ namespace BridaVio.Futures.UI.Controls
         Danger,
         Ghost,
         Positive,
+        Destructive = Danger, Outline = Secondary,
     }
 
     public enum IconTint
@@ -32,5 +36,6 @@ namespace BridaVio.Futures.UI.Controls
         Positive,
         Negative,
         Warning,
+        Profit = Positive, Loss = Negative,
     }
 }

@@ -138,7 +138,7 @@ namespace BridaVio.Futures.UI.Controls
 
             using (GraphicsPath path = Theme.Theme.RoundedRect(new Rectangle(0, 0, Width - 1, Height - 1), 4))
             {
-                using (SolidBrush fill = new SolidBrush(P.BgSurface)) g.FillPath(fill, path);
+                using (SolidBrush surface = new SolidBrush(P.BgSurface)) g.FillPath(surface, path);
                 using (Pen stroke = new Pen(P.BorderSubtle)) g.DrawPath(stroke, path);
             }
 

@@ -13,5 +13,10 @@ namespace BridaVio.Futures.UI.Controls
         Mono,
         Bold,
         SignedText,
+        Numeric = Number, Price = Number, Currency = Number, Confidence = Number,
+        Money = Pnl, Signed = Pnl, Delta = Pnl,
+        Directional = Direction, GateResult = Gate, Badge = Outcome, BadgeValue = Outcome,
+        Date = Mono, DateTime = Mono, Time = Mono, Timestamp = Mono,
+        Emphasis = Bold, ConfidenceBucket = Text,
     }
 }

@@ -16,6 +16,13 @@ namespace BridaVio.Advisory
     // ─────────────────────────────
     public class TCandle
     {
+        public TCandle() { }
+
+        public TCandle(DateTime vtime, decimal vopen, decimal vhigh, decimal vlow, decimal vclose, decimal vvolume)
+        {
+            Time = vtime; Open = vopen; High = vhigh; Low = vlow; Close = vclose; Volume = vvolume;
+        }
+
         public DateTime Time { get; set; }
         public decimal Open { get; set; }
         public decimal High { get; set; }
@@ -149,5 +156,78 @@ namespace BridaVio.Advisory
 
         // Entry gating: EV in PnL terms (positive means model suggests an edge)
         public decimal ExpectedValue { get; set; } = decimal.Zero;
+
+        // Timeframes, trends and last closes of the multi-timeframe analysis
+        public string RegimeTimeframe { get; set; }
+        public string ExecTimeframe { get; set; }
+        public TTrendDirection ExecTrend { get; set; }
+        public TTrendDirection RegimeTrend { get; set; }
+        public decimal RegimeLastClose { get; set; }
+        public decimal ExecLastClose { get; set; }
+        public decimal MidLastClose { get; set; }
+        public decimal MidLastLastClose { get; set; }
+        public decimal MidLastClose24h { get; set; }
+        public List<TCandle> ExecCandlesUsed { get; set; }
+        public List<GallaVia.TFuturesPositionRecord> TradesUsed { get; set; }
+
+        // Market readings and history flags
+        public decimal AtrRegime { get; set; }
+        public bool HighVol { get; set; }
+        public bool VWAPShock { get; set; }
+        public bool IsReEntry { get; set; }
+        public bool PostWinExhaustion { get; set; }
+        public int CalibratedConfidence { get; set; }
+
+        // Futures levels: leverage, liquidation and the stop-loss layers
+        public int Leverage { get; set; }
+        public decimal Liquidation { get; set; }
+        public decimal SL_Atr { get; set; }
+        public decimal StrategyStopLoss { get; set; }
+        public decimal SoftStopLoss { get; set; }
+        public decimal HardStopLoss { get; set; }
+        public bool HardStopLossApplied { get; set; }
+
+        // Net economics (after fees and slippage)
+        public decimal RiskRewardRatio { get; set; }
+        public decimal ExpectedValueNet { get; set; }
+        public decimal RiskRewardRatioNet { get; set; }
+        public decimal AvgWinNet { get; set; }
+        public decimal AvgLossNet { get; set; }
+        public decimal TradeCostEstimate { get; set; }
+        public decimal PUsed { get; set; }
+
+        // Sizing before any later scaling
+        public decimal BaseQty { get; set; }
+        public decimal BaseNominal { get; set; }
+        public decimal BaseMarginUse { get; set; }
+        public decimal BaseTakeProfit1 { get; set; }
+        public decimal BaseTakeProfit1Amount { get; set; }
+        public decimal BaseTP1Pct { get; set; }
+        public decimal BaseTradeCostEstimate { get; set; }
+
+        // Adaptive allocation
+        public decimal AdaptiveAllocationPct { get; set; }
+        public string AdaptiveAllocationTier { get; set; }
+        public int AdaptiveCapitalScore { get; set; }
+
+        // Gates, cooldown and execution
+        public bool GateEvaluated { get; set; }
+        public bool GatePass { get; set; }
+        public string GateReason { get; set; }
+        public string RuleId { get; set; }
+        public TimeSpan? CoolDown { get; set; }
+        public bool ExecutedOnBinance { get; set; }
+        public string ExecutionSkippedReason { get; set; }
+    }
+
+    // Entry, stop and targets computed by TAdvisoryEngine.mComputeExecutionLevels
+    public class TExecutionLevels
+    {
+        public decimal Entry { get; set; }
+        public decimal StopLoss { get; set; }
+        public decimal TakeProfit1 { get; set; }
+        public decimal TakeProfit2 { get; set; }
+        public decimal AtrFloor { get; set; }
+        public decimal LastAtr { get; set; }
     }
 }

@@ -6,13 +6,10 @@
  * StopLoss and Atr from the same result object it writes to. Those fields must therefore be filled
  * before it runs.
  */
-using BridaVio.AI;
-using BridaVio.Trading;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
-using static BridaVio.MetricsStore;
 
 namespace BridaVio.Advisory {
     /// <summary>
@@ -120,8 +117,8 @@ namespace BridaVio.Advisory {
             decimal slippage = 0.00020m * notional;
 
             // Probability
-            decimal p = ComputeEmpiricalPNet(confidence: res.Confidence, highVol, vwapShock, isReEntry,
-                                             postWinExhaustion, atrPct: 0, emaSlopeBps: 0);
+            decimal p = ComputeEmpiricalPNet(decisionScore: res.Confidence, highVol, vwapShock, isReEntry,
+                                             postWinExhaustion, winStreak: 0, lossStreak: 0);
 
             // Costs
             decimal tradeCost = p * trawlingWPerOrder + (1m - p) * trawlingLPerOrder;

@@ -108,12 +108,12 @@ namespace BridaVio.Advisory
             // Use threshold from returned volatility value
             decimal volThreshold = TVolatilityAnalyzer.ComputeVolatilityThreshold(
                 candles: candles,                // OHLCV candles buffer
-                atrLen: 14,                      // ATR(14)
-                emaBase: 50,                     // EMA50 as base
-                kAtr: 0.60m,                     // ATR buffer
-                pctBuf: 0.4m,                    // EMA50 buffer
-                kStd: 0.50m,                     // add 0.5 * vol stddev
-                clampMinPct: 3.0m                // clamp output floor
+                atrPeriod: 14,                   // ATR(14)
+                stdLookback: 50,                 // stddev of returns over 50 candles
+                atrWeight: 0.60m,                // ATR share of the blend
+                stdWeight: 0.4m,                 // stddev share of the blend
+                minPct: 0.50m,                   // clamp output floor
+                maxPct: 3.0m                     // clamp output ceiling
             );
 
             // Apply scaling factor depending on the timeframe text.

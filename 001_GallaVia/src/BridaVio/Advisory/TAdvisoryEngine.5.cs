@@ -92,11 +92,11 @@ namespace BridaVio.Advisory
             decimal highVolThreshold = TVolatilityAnalyzer.ComputeVolatilityThreshold(
                 candles,
                 atrPeriod: 14,
-                lookback: 50,
-                minHigh: 0.60m,
-                minLow: 0.40m,
-                highMult: 0.500m,
-                lowMult: 3.0m
+                stdLookback: 50,
+                atrWeight: 0.60m,
+                stdWeight: 0.40m,
+                minPct: 0.500m,
+                maxPct: 3.0m
             );
             // The threshold is first derived from the candles, then scaled by the timeframe
             // string. It is compared against tm.Vol_Final, not against the ATR ratio.

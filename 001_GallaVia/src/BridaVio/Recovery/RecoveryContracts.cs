@@ -34,4 +34,10 @@ namespace BridaVio.Recovery
         public decimal CurrentDirectionalReturn { get; set; }
         public decimal ReboundFraction { get; set; }
     }
+
+    public enum RecoveryMode
+    {
+        Normal,
+        Recovery
+    }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BridaVio.Advisory;
+using Logger = MeldaNo.Logger;
 
 namespace ElveTro.Integration
 {

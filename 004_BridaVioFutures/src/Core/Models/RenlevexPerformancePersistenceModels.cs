@@ -13,6 +13,12 @@ public sealed class RenlevexPerformanceAccount
     public decimal InitialHighWaterMark { get; set; }
     public decimal PerformanceFeePercent { get; set; }
     public bool PerformanceReportingEnabled { get; set; }
+
+    // The signed HWM agreement the account follows (RenlevexHwmMonthlyRollover).
+    public string HwmAgreementId { get; set; }
+    public string HwmAgreementVersion { get; set; }
+    public string HwmTermsSha256 { get; set; }
+    public DateTime? HwmAgreementEffectiveDateUtc { get; set; }
 }
 
 public sealed class RenlevexMonthlyPerformanceStatement
