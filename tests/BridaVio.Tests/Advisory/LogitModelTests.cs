@@ -28,7 +28,7 @@ namespace BridaVio.Tests.Advisory
             var signals = new List<TAdvisorySignal>();
             for (int i = 0; i < 80; i++)
             {
-                bool win = i % 2 == 0;
+                bool win = i % 4 < 2;
                 signals.Add(mSignal(win ? 70 + rnd.Next(25) : 20 + rnd.Next(25), win, i));
             }
             string path = Path.Combine(Path.GetTempPath(), "bridavio_logit_test_" + Guid.NewGuid().ToString("N") + ".zip");
