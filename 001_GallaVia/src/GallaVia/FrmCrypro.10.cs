@@ -11,9 +11,6 @@ namespace GallaVia
 {
 	#region using
 
-	using BridaVioNetLibrary.Adavisory;
-	using BridaVioNetLibrary.Forecast;
-	using BridaVioNetLibrary.Trade;
 
 	using MeldaNo.Logger;
 

@@ -9,11 +9,8 @@
  * and an optional email.
  */
 using Binance.Net.Objects.Models;
-using BinanceChecker;
 using BridaVio.Advisory;
 using BridaVioNetLibrary;
-using RenlevexLicenseSDK.NetCode;
-using RenlevexLicenseSDK.NetCode.Objects;
 using MeldaNo.Logger;
 using Microsoft.ML;
 using Microsoft.ML.Data;

@@ -26,7 +26,6 @@ using Newtonsoft.Json;
 using BridaVio.Advisory;
 using MeldaNo;
 using static GallaVia.FrmCrypro;
-using static GallaVia.TUtils;
 
 
 namespace GallaVia

@@ -18,7 +18,6 @@ using System.Windows.Forms;
 using BridaVioNetLibrary;
 using MeldaNo.Logger;
 using MeldaNo.UI;
-using static GallaVia.TMartingaleAnalyzer;
 using Logger = MeldaNo.Logger.TLogger;
 using UI = MeldaNo.UI;
 

@@ -26,7 +26,6 @@ using BridaVio;
 using Newtonsoft.Json;
 using static BridaVio.Advisory.TAdvisoryEngine;
 using BridaVio.Advisory;
-using BridaVio.Infra;
 
 using BridaVioNetLibrary;
 

@@ -7,9 +7,6 @@
  * start, load and save actions return early or are skipped while it is absent. Licence callbacks
  * post their UI changes with `BeginInvoke` instead of touching controls directly.
  */
-using RenlevexAutoTurtle.Classes;
-using RenlevexAutoTurtle.Classes.Futures;
-using BridaVioLicenseManager.Classes;
 using MeldaNo;
 using Microsoft.ML.Data;
 using Microsoft.ML.Trainers;

@@ -12,9 +12,6 @@ using Binance.Net.Enums;
 using Binance.Net.Interfaces;
 using Binance.Net.Interfaces.Clients.SpotApi;
 using Binance.Net.Objects.Options;
-using BridaVio.Extensions;
-using MeltaRen;
-using MeltaRen.Advisory;
 using BridaVioNetLibrary;
 using MeldaNo.Logger;
 using LiveCharts;
@@ -32,8 +29,8 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using TBinanceService;
-using TFuturesTradeTracker;
+using static GallaVia.TBinanceService;
+using static GallaVia.TFuturesTradeTracker;
 
 
 namespace GallaVia

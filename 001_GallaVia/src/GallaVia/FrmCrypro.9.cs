@@ -14,7 +14,6 @@ using MeldaNo.Logger;
 
 using BridaVio.Advisory;
 
-using MeldaNo.Patterns.Logging;
 using MeldaNo.UI;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 
@@ -422,7 +421,7 @@ namespace GallaVia
 
 
         //Show the ml compare between actual live trade and predicted parameters
-        public static void  mShowCompareActual(ML.Future.TFuturesLogitScorer vscorer)
+        public static void  mShowCompareActual(TFuturesLogitScorer vscorer)
         {
 
             var frm = new TFrmMlCompareActualVsModel(vscorer);
@@ -431,7 +430,7 @@ namespace GallaVia
         }
 
         //show the replay weight and feature of the ml model for tracking negative and positive performance
-        public static void mShowReplaySummaryForm(ML.Future.TFuturesLogitScorer scorer, ML.Future.TLossRiskEngine lossEngine)
+        public static void mShowReplaySummaryForm(TFuturesLogitScorer scorer, TLossRiskEngine lossEngine)
         {
             var frm = new TFrmMlReplaySummary(scorer, lossEngine);
             frm.MaximizeBox = true;

@@ -8,7 +8,6 @@
  * take-profit and stop-loss amounts, hand orders to _botCtrl and drive a blink timer.
  */
 using BridaVio.Advisory;
-using BridaVio.ML;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using GallaVia.Helpers;
 using System.Linq;
 using System.Windows.Forms;
 using System.ComponentModel;

@@ -9,7 +9,6 @@
  */
 using CryptoExchange.Net.Objects.Sockets;
 using BridaVio;
-using MeltaRen;
 using MeldaNo;
 using MeldaNo.UI;
 using LiveCharts;
@@ -40,7 +39,6 @@ using MessageBox = MeldaNo.UI.MessageBox;
 using WPFColor = System.Windows.Media.Color;
 using WPFPoint = System.Windows.Point;
 using Binance.Net.Enums;
-using GallaVia.FuturesML;
 
 namespace GallaVia
 {

@@ -9,6 +9,7 @@
  */
 using Binance.Net.Enums;
 using Binance.Net.Objects.Models.Futures;
+using BridaVioNetLibrary;
 using System;
 using System.Threading.Tasks;
 

@@ -9,6 +9,7 @@
  */
 using Binance.Net.Enums;
 using Binance.Net.Objects.Models.Futures;
+using BridaVioNetLibrary;
 using System;
 using System.Threading.Tasks;
 
@@ -120,8 +121,9 @@ namespace GallaVia
                     }
                 }
 
-                // Only a positive amount counts as an opened position.
-                if (positionAmt == 0m || positionAmt <= 0m)
+                // Only an amount on the requested side counts as an opened position (a short
+                // reads negative).
+                if (positionAmt == 0m || (positionAmt > 0m) != isLong)
                 {
                     result.Success = false;
                     result.Error = "Open succeeded but position info not available.";
@@ -130,7 +132,7 @@ namespace GallaVia
 
                 // Sizes the closing orders from the position actually held, falling back to the
                 // rounded request if that is below the minimum.
-                decimal closeQty = FloorToStep(positionAmt, stepSize);
+                decimal closeQty = FloorToStep(Math.Abs(positionAmt), stepSize);
                 if (closeQty < minQty)
                 {
                     closeQty = qty;

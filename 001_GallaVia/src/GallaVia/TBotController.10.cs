@@ -28,6 +28,7 @@ using System.IO;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using MeldaNo.Logger;
+using BridaVioNetLibrary;
 using UserControl = System.Windows.Controls.UserControl;
 using GallaVia;
 

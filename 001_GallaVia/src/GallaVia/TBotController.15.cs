@@ -9,6 +9,7 @@
  * types are small result holders, a semaphore lease and a kline implementation.
  */
 using Binance.Net.Enums;
+using BridaVioNetLibrary;
 using MeldaNo.Logger;
 using Microsoft.ML;
 using System;

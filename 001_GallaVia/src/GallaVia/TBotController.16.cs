@@ -20,6 +20,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using BridaVioNetLibrary;
 using MeldaNo.Logger;
 
 namespace GallaVia {

@@ -18,6 +18,7 @@ using Binance.Net.Objects.Models.Futures;
 using Binance.Net.Objects.Models.Spot;
 using CryptoExchange.Net;
 using CryptoExchange.Net.Objects;
+using BridaVioNetLibrary;
 using MeldaNo.Logger;
 using Microsoft.ML.Runtime;
 

@@ -13,7 +13,6 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using GallaVia.ml;
 using BridaVio.Advisory;          // TAdvisorySignal, TAdvisorySignalTracker
 namespace GallaVia
 {

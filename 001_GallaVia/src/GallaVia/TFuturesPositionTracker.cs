@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using Binance.Net.Enums;
 using BridaVio.Advisory;
+using BridaVioNetLibrary;
 using MeldaNo;
 
 namespace GallaVia

@@ -2,16 +2,23 @@
  * One market reading for the spot engine and the advisory engine: a candle VWAP and ATR-percent
  * volatility, the same from the live price tracker, the trend of the regime (and, when given, the
  * execution) candles, and from them the StableUp/StableDown flags, the VWAP shock flag and a score
- * adjustment. The callers reach it as GallaVia.Advisory, BridaVio.Advisory and Advisory; the last
+ * adjustment. The callers reach it as BridaVio.Advisory, GallaVia.Advisory and Advisory; the last
  * two are the same class under those names.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BridaVio.Advisory;
+using GallaVia;
 
-namespace GallaVia.Advisory
+namespace BridaVio.Advisory
 {
+    public enum TTrendDirection
+    {
+        Up,
+        Down,
+        Sideways
+    }
+
     public class TMarketStateEvaluator
     {
         /// <summary>
@@ -144,19 +151,12 @@ namespace GallaVia.Advisory
     }
 }
 
-namespace BridaVio.Advisory
+namespace GallaVia.Advisory
 {
-    public enum TTrendDirection
-    {
-        Up,
-        Down,
-        Sideways
-    }
-
     /// <summary>
-    /// The advisory engine's name for GallaVia.Advisory.TMarketStateEvaluator.
+    /// The spot engine's name for BridaVio.Advisory.TMarketStateEvaluator.
     /// </summary>
-    public class TMarketStateEvaluator : GallaVia.Advisory.TMarketStateEvaluator
+    public class TMarketStateEvaluator : BridaVio.Advisory.TMarketStateEvaluator
     {
     }
 }
@@ -164,9 +164,9 @@ namespace BridaVio.Advisory
 namespace Advisory
 {
     /// <summary>
-    /// The older engines' name for GallaVia.Advisory.TMarketStateEvaluator.
+    /// The older engines' name for BridaVio.Advisory.TMarketStateEvaluator.
     /// </summary>
-    public class TMarketStateEvaluator : GallaVia.Advisory.TMarketStateEvaluator
+    public class TMarketStateEvaluator : BridaVio.Advisory.TMarketStateEvaluator
     {
     }
 }

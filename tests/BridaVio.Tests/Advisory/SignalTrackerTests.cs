@@ -24,8 +24,8 @@ namespace BridaVio.Tests.Advisory
 
             var longSig = TAdvisorySignalTracker.mRegisterSignal(mAdvice("LONG", 95m, 105m, 110m, 70));
             var shortSig = TAdvisorySignalTracker.mRegisterSignal(mAdvice("SHORT", 105m, 95m, 90m, 90));
-            Assert.Equal(70, longSig.PredictWin);
-            Assert.Equal(10, shortSig.PredictWin);
+            Assert.Equal(70m, longSig.PredictWin);
+            Assert.Equal(10m, shortSig.PredictWin);
 
             // 111 is past the long's TP2 and the short's stop.
             TAdvisorySignalTracker.mEvaluateSignals("TSTUSDT", 111m);

@@ -248,6 +248,9 @@ namespace BridaVio.Futures.Core.Scheduling
                     OpeningBalance =
                         calculation.OpeningBalance,
 
+                    ClosingBalance =
+                        calculation.ClosingBalance,
+
                     RealizedProfitLoss =
                         calculation.RealizedProfitLoss,
 

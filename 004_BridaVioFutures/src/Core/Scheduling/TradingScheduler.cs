@@ -122,7 +122,7 @@ namespace BridaVio.Futures.Core.Scheduling
             try
             {
                 var r = await _engine.RunFuturesAnalysisAsync(_cts.Token).ConfigureAwait(false);
-                if (r != null)
+                if (r != null && r.Balance.HasValue)
                     RaiseBalanceUpdated(r.Balance.Value);
                 _status.LastRunUtc = DateTime.UtcNow; _status.LastDuration = sw.Elapsed;
                 if (State == SchedulerState.Running) _status.NextRunUtc = DateTime.UtcNow.AddSeconds(_interval);

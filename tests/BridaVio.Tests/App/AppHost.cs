@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using BridaVio.Futures.Core.Analytics;
+using BridaVio.Futures.Core.Enums;
+using BridaVio.Futures.Core.Events;
+using BridaVio.Futures.Core.Interfaces;
+using BridaVio.Futures.Core.Scheduling;
+using BridaVio.Futures.Data;
+using BridaVio.Futures.Data.Sqlite;
+using BridaVio.Futures.Integration.Binance;
+using BridaVio.Futures.Integration.Engine;
+using BridaVio.Futures.Integration.Licensing;
+using BridaVio.Futures.Integration.MessageChannel;
+using BridaVio.Futures.Integration.Performance;
+using BridaVio.Futures.Integration.RuntimeHost;
+using BridaVio.Futures.Integration.SystemOps;
+using BridaVio.Futures.UI.Theme;
+using BridaVio.Tests.Licence;
+using BridaVioNetLibrary;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace BridaVio.Tests.App
+{
+    // The program's start (003 Program.Main) from behind its gate: the installer's client config and
+    // a BridaVio user in the program folder (as TQuickStartForm leaves them), then the database,
+    // stores, settings, runtime bootstrap, the adapters Program.Main registers and the trading
+    // runtime. Binance is the local exchange (stubs/Binance.Net) in a temporary folder with a BTCUSDT
+    // price and a funded futures wallet. No licence exists, so the licence service reports Invalid.
+    public sealed class AppHost : IDisposable
+    {
+        public const string Password = "vault-pass-1";
+        public readonly string Dir = LicenceTestSetup.NewFolder();
+        public readonly ServiceProvider Provider;
+        public readonly RenlevexStandaloneRuntime Runtime;
+        public readonly Db Db;
+
+        public AppHost()
+        {
+            var exchange = Path.Combine(Dir, "exchange");
+            Directory.CreateDirectory(Path.Combine(exchange, "klines"));
+            File.WriteAllText(Path.Combine(exchange, "symbols.json"),
+                "[ { \"Symbol\": \"BTCUSDT\", \"StepSize\": 0.001, \"MinQuantity\": 0.001, \"TickSize\": 0.1, \"MinNotional\": 5 } ]");
+            File.WriteAllText(Path.Combine(exchange, "state.json"), "{ \"FuturesWalletBalance\": 1000 }");
+            var klines = new StringBuilder("OpenTime,Open,High,Low,Close,Volume\n");
+            var start = DateTime.UtcNow.Date.AddDays(-3);
+            for (int i = 0; i < 6 * 24 * 60; i += 5)
+            {
+                decimal p = 100000m + (i % 240) - 120m;
+                klines.Append(start.AddMinutes(i).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Append(',')
+                      .Append(p).Append(',').Append(p + 20).Append(',').Append(p - 20).Append(',').Append(p + 5).Append(",10\n");
+            }
+            File.WriteAllText(Path.Combine(exchange, "klines", "BTCUSDT_5m.csv"), klines.ToString());
+            Environment.SetEnvironmentVariable("BRIDAVIO_EXCHANGE_DIR", exchange);
+
+            var programDir = AppDomain.CurrentDomain.BaseDirectory;
+            if (!File.Exists(TBridaVioLicenseManager.mGetClientConfigVault()))
+                LicenceTestSetup.InstallClientConfig(programDir);
+            var user = LicenceTestSetup.NewUser(Password);
+            user = new TBridaVioUser(user.UserEmail, user.LicenseInfo, "test-api-key", "test-secret-key", user.Password);
+            TBridaVioUser.mSaveEncryptedVault(user, TBridaVioUser.mGetUserVault());
+            RenlevexStartupGate.RefreshBoundState();
+
+            var services = new ServiceCollection();
+            var appEvents = new AppEvents();
+            services.AddSingleton<IAppEvents>(appEvents);
+            Db = new Db(Path.Combine(Dir, "renlevex.futures.db"));
+            new SchemaMigrator(Db).Migrate();
+            var settingsRepo = new SettingsRepository(Db);
+            var signalRepo = new SignalRepository(Db);
+            var positionRepo = new PositionRepository(Db);
+            var incomeRepo = new IncomeRepository(Db);
+            var backupRepo = new BackupRepository(Db);
+            var fillRepo = new FillRepository(Db);
+            services.AddSingleton(Db);
+            services.AddSingleton(settingsRepo);
+            services.AddSingleton(signalRepo);
+            services.AddSingleton(positionRepo);
+            services.AddSingleton(incomeRepo);
+            services.AddSingleton(backupRepo);
+            services.AddSingleton(fillRepo);
+            services.AddSingleton<IBackupRestoreService>(new BackupRestoreService(Db, backupRepo));
+            var signalStore = new SqliteSignalStore(signalRepo);
+            services.AddSingleton<ISignalStore>(signalStore);
+            services.AddSingleton<IFillStore>(new SqliteFillStore(fillRepo));
+            services.AddSingleton<ILegacyImporter>(new LegacyJsonImporter(signalStore));
+            services.AddSingleton<IExportService>(new CsvExportService());
+            var settingsService = new TradingSettingsService(settingsRepo, appEvents);
+            settingsService.LoadAsync().GetAwaiter().GetResult();
+            services.AddSingleton<ITradingSettingsService>(settingsService);
+            services.AddSingleton<ISecretsStore>(new DpapiSecretsStore());
+            services.AddSingleton(new ThemeManager(appEvents, (k, f) => settingsRepo.Get(k, f), (k, v) => settingsRepo.Set(k, v)));
+            AnalyticsService.Configure(settingsService.Current);
+
+            Runtime = new RenlevexStandaloneRuntime(new RenlevexRuntimeOptions
+            {
+                CurrentVersion = "1.0.0.0",
+                SettingsProvider = () => settingsService.Current,
+                TestBinanceConnectionOnStartup = true,
+                RestoreLegacyBotState = true
+            }, services);
+            Runtime.InitializeBootstrapAsync().GetAwaiter().GetResult();
+            Assert.NotNull(Runtime.LicenseManager.BridaVioUser);
+
+            services.AddSingleton(Runtime);
+            services.AddSingleton<IRenlevexPerformanceManagementService, RenlevexPerformanceManagementService>();
+            services.AddSingleton<IApplicationLogService, LogTailAdapter>();
+            services.AddSingleton<IRenlevexTradingEngine, RenlevexTradingEngineAdapter>();
+            services.AddSingleton<IBinanceTradingService, BinanceTradingServiceAdapter>();
+            services.AddSingleton<ISignalTracker, SignalTrackerAdapter>();
+            services.AddSingleton<IPositionTracker, PositionTrackerAdapter>();
+            services.AddSingleton<IRenlevexCommandService, RenlevexCommandServiceAdapter>();
+            services.AddSingleton<ILicenseService, LicenseServiceAdapter>();
+            services.AddSingleton<IUserProfileService, UserProfileAdapter>();
+            services.AddSingleton<IEmailService, EmailServiceAdapter>();
+            services.AddSingleton<IUpdateService, UpdateServiceAdapter>();
+            services.AddSingleton<ITradingScheduler, TradingScheduler>();
+            services.AddSingleton<IRuntimeStatusService, RuntimeStatusServiceAdapter>();
+            services.AddSingleton<IRenlevexMessageChannelService>(new RenlevexMessageChannelProcessor(new RenlevexMessageChannelStore()));
+            Provider = services.BuildServiceProvider();
+            Runtime.InitializeTradingRuntimeAsync(Provider, CancellationToken.None, Provider.GetRequiredService<IApplicationLogService>())
+                   .GetAwaiter().GetResult();
+        }
+
+        public T Get<T>() { return Provider.GetRequiredService<T>(); }
+
+        public void Dispose()
+        {
+            try { Get<ITradingScheduler>().Stop(); } catch { }
+            Runtime.Dispose();
+            Provider.Dispose();
+        }
+    }
+
+    [CollectionDefinition("App")]
+    public sealed class AppCollection : ICollectionFixture<AppHost> { }
+
+    // Drives a screen as its user does: clicks, waits for its async work, answers its message boxes.
+    internal static class Ui
+    {
+        public static T Find<T>(Control root, string name) where T : Control
+        {
+            var found = root.Controls.Find(name, true);
+            return (T)found.Single();
+        }
+
+        public static void Click(Control c)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        /// <summary>Pumps the message loop until the condition holds (or the time is up).</summary>
+        public static bool Until(Func<bool> condition, int ms = 15000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end) return false;
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        /// <summary>Closes every modal window (message box, dialog) that opens while action runs, with OK or the given result, and returns their texts.</summary>
+        public static List<string> Answering(Action action, DialogResult result = DialogResult.OK)
+        {
+            var texts = new List<string>();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    texts.Add(f.Text + ": " + string.Join(" ", AllTexts(f)));
+                    f.DialogResult = result;
+                    f.Close();
+                }
+            };
+            timer.Start();
+            try { action(); }
+            finally { timer.Stop(); timer.Dispose(); }
+            return texts;
+        }
+
+        private static IEnumerable<string> AllTexts(Control c)
+        {
+            foreach (Control k in c.Controls)
+            {
+                if (!string.IsNullOrWhiteSpace(k.Text)) yield return k.Text;
+                foreach (var t in AllTexts(k)) yield return t;
+            }
+        }
+    }
+}

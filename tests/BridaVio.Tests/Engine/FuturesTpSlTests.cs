@@ -1,0 +1,35 @@
+using System.Linq;
+using System.Threading.Tasks;
+using GallaVia;
+using Xunit;
+
+namespace BridaVio.Tests.Engine
+{
+    [Collection("Engine")]
+    public class FuturesTpSlTests
+    {
+        // A9/A1: a long opened with TP/SL on the exchange is found closed once the price runs
+        // through TP, and the tracker books it as a take-profit with its PnL.
+        [Fact]
+        public async Task LongOpenedWithTpSl_IsRecordedClosedAtTakeProfit()
+        {
+            using (var exchange = new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+
+                var open = await bot.mOpenFuturesTPSL(TestExchange.Symbol, true, 5, 1m, 110m, 90m);
+                Assert.True(open.Success, open.Message);
+                Assert.False(await bot.mCheckFuturesTpSlClosuresAsync());
+
+                exchange.MoveTo(111m);
+                Assert.True(await bot.mCheckFuturesTpSlClosuresAsync());
+
+                var record = bot.FuturesTracker.Positions.Single();
+                Assert.False(record.IsOpen);
+                Assert.Equal(TFuturesExitReason.TakeProfit, record.ExitReason);
+                Assert.InRange(record.ExitPrice.Value, 110m, 110.02m);
+                Assert.InRange(record.RealizedPnl.Value, 10m, 10.02m);
+            }
+        }
+    }
+}
