@@ -470,8 +470,8 @@ namespace GallaVia
                     minConfPct,
                     res.HighVol,
                     res.VWAPShock,
-                    postExitWinRateMinOverride: 0.45m,
-                    postExitEvMinOverride: 0.20m,
+                    rrNetMin: 0.45m,
+                    tp1FloorPct: 0.20m,
                     isReEntry,
                     postWinExhaustion);
 
@@ -1189,7 +1189,7 @@ namespace GallaVia
                 // when allocation succeeded.
                 var emailData = TFutureEmailTemplateHelper.mBuildAdvisoryEmail(
                         symb, tf, appliedMaxRiskUsd, defaultLev, appliedRiskAmountUsd,
-                        slPctForAdvisor, version, res, autoScan: shouldExecute,
+                        slPctForAdvisor, version, res, autoExecuteEnabled: shouldExecute,
                         currentVersion, execRes
                 );
 

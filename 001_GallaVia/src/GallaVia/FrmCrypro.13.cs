@@ -9,11 +9,24 @@
  * reason, and an email is built at the end.
  */
 using Binance.Net.Enums;
+using GallaVia.TLicensing;
+using GallaVia.TMail;
 using BridaVio;
 using BridaVio.Advisory;
+using BridaVio.Candles;
+using BridaVio.LST;
+using BridaVio.TFutures;
+using BridaVio.TSendEMail;
+using BridaVioCommonLibrary;
 using BridaVioNetLibrary;
+using BridaVioNetLibrary.BridaVio;
+using BridaVioNetLibrary.THttp;
+using BridaVioNetLibrary.THttp.RENLEVEXSettings;
+using BridaVioNetLibrary.THttp.RENLEVEXSettings.TG;
+using RenlevexLicensing;
 using MeldaNo.Logger;
 using Microsoft.ML.Data;
+using static BridaVioNetLibrary.SerializationUtils;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -21,6 +34,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using static GallaVia.LivePriceMonitorAPI;
+using static GallaVia.TMail.TMailService;
+using static BridaVioNetLibrary.THttp.RENLEVEXSettings.TG.TGService;
 
 namespace GallaVia
 {

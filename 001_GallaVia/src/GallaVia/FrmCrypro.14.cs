@@ -24,7 +24,7 @@ using System.Windows.Forms.DataVisualization.Charting;
 using Binance.Net.Objects.Models.Futures;
 using Newtonsoft.Json;
 using BridaVio.Advisory;
-using MeldaNo;
+using Logger = MeldaNo.Logger;
 using static GallaVia.FrmCrypro;
 
 
@@ -696,7 +696,7 @@ namespace GallaVia
 
                                     result.Rationale.Add($"LiquidationGuard: SL adjusted to {result.StopLoss:F2}");
 
-                                    var slValid = _botCtrl.FuturesTracker.mIsStrategySlValid(result, out miniBuffeSafety, minAtr: 0.30m, maxAtrPct: 3.50m);
+                                    var slValid = _botCtrl.FuturesTracker.mIsStrategySlValid(result, out miniBuffeSafety, minAtrMult: 0.30m, warnAtrMult: 3.50m);
 
                                     // An invalid adjusted stop turns the result into NO TRADE and
                                     // blocks execution. The signal record itself stays registered.

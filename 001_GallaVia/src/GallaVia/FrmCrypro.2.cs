@@ -363,7 +363,7 @@ namespace GallaVia
                     // fails.
                     if (!licenseManager.BridaVioUser.LicenseInfo.ValidLicense)
                     {
-                        var (isMaxUser, validLic) = await licenseManager.mCheckLocalLicense(_password, licensePath, ct.Token, vAppIsRestarting);
+                        var (isMaxUser, validLic, _) = await licenseManager.mCheckLocalLicense(_password, licensePath, ct.Token, vAppIsRestarting);
                         // These defaults decide the message when the local check succeeds:
                         // validLic true, hasValidLicense true and hasValidEmail false lead to the
                         // third branch, which shows the expiry date.

@@ -1172,6 +1172,7 @@ namespace GallaVia
       }
     }
 
+#if FRMCRYPRO_ADVISOR_OLD // left out of the build: older advisor ticks of another layout (chkAdvisor, lblAdvisorMsg, mCanTrade, AdvisorTickAsyncOlOld113/OlOldB, ... exist nowhere); nothing calls them
     /// <summary>
     /// Runs one advisor tick when the checkbox is on and no run is in progress. It shows a re-entry
     /// note within 6 hours of the last trade and checks balance via mCanTrade. It then runs
@@ -1265,6 +1266,7 @@ namespace GallaVia
         finally { _engineAnalyzeRunning = false; }
       }
     }
+#endif
     #endregion ENTRY
   }
 }

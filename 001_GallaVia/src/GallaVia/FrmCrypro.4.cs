@@ -7,7 +7,7 @@
  * start, load and save actions return early or are skipped while it is absent. Licence callbacks
  * post their UI changes with `BeginInvoke` instead of touching controls directly.
  */
-using MeldaNo;
+using Logger = MeldaNo.Logger;
 using Microsoft.ML.Data;
 using Microsoft.ML.Trainers;
 using Microsoft.ML.Transforms;
@@ -261,7 +261,7 @@ namespace GallaVia
 
         private void btnInitLicense_Click(object sender, EventArgs e)
         {
-            mInitCryptoLicenseManager();
+            mInitCryptoLicenseManager(false);
         }
 
         /// <summary>
@@ -684,7 +684,7 @@ namespace GallaVia
 
                 var holdings = await _botCtrl.mGetHoldingsAsync();
 
-                txtSymbolHolding.Text = hold.Holding.ToString("N10");
+                txtSymbolHolding.Text = hold.quantity.ToString("N10");
                 txtUnrealizedGain.Text = ugain.ToString("N10");
 
                 // The asset list is cleared on the UI thread before the loop, so each refresh
@@ -694,7 +694,7 @@ namespace GallaVia
                 foreach (var holding in holdings)
                 {
                     // Assets with a zero or negative amount are left out of the list.
-                    if (holding.AssetAmount > 0)
+                    if (holding.quantity > 0)
                     {
                         string displayText;
 
@@ -703,28 +703,28 @@ namespace GallaVia
 
                         // USDT is valued at 1 without a price request. Every other asset is priced
                         // through its "<asset>USDT" pair.
-                        if (holding.Asset == "USDT")
+                        if (holding.symbol == "USDT")
                         {
                             priceInUsdt = 1m; // 1 USDT = 1 USDT
                         }
                         else
                         {
-                            var _price = await _botCtrl.mCheckPrice(holding.Asset+"USDT");
+                            var _price = await _botCtrl.mCheckPrice(holding.symbol+"USDT");
                             priceInUsdt = _price.Value;
                         }
 
-                        var costprice = await _botCtrl.mGetCostBasic(holding.Asset + "USDT");
+                        var costprice = await _botCtrl.mGetCostBasic(holding.symbol + "USDT");
 
                         // A price of zero is treated as unknown: the asset is listed with its
                         // amount only, and no value or gain is computed.
                         if (priceInUsdt == 0)
                         {
                             // No price available (e.g., delisted tokens)
-                            displayText = $"{holding.Asset}: {holding.AssetAmount} (Unknown value)";
+                            displayText = $"{holding.symbol}: {holding.quantity} (Unknown value)";
                         }
                         else
                         {
-                            decimal _usd_amount = holding.AssetAmount * priceInUsdt;
+                            decimal _usd_amount = holding.quantity * priceInUsdt;
                             _totalusd = _totalusd + _usd_amount;
 
                             // Gain versus cost basis
@@ -740,7 +740,7 @@ namespace GallaVia
                             }
                             string statgain = statdiff >= 0 ? $"+{statdiff:F2}%" : $"{statdiff:F2}%";
                             
-                            displayText = $"{holding.Asset}: {holding.AssetAmount} (~{_usd_amount:N10}) [{statgain}]";
+                            displayText = $"{holding.symbol}: {holding.quantity} (~{_usd_amount:N10}) [{statgain}]";
                         }
 
                         // Update UI
@@ -755,10 +755,10 @@ namespace GallaVia
                 // Futures unrealized PnL as a percent of balance. A balance of 200 with UPnl −10
                 // gives −5.00%. A zero balance yields 0 instead of dividing. Unlike the spot
                 // lines, an exact zero here has no plus sign, because the test is `> 0`.
-                decimal pct = futbalance.Balance > 0 ? (futbalance.UPnl / futbalance.Balance) * 100 : 0;
+                decimal pct = futbalance.Item1 > 0 ? (futbalance.Item2 / futbalance.Item1) * 100 : 0;
                 string pctText = pct > 0 ? $"+{pct:F2}%" : $"{pct:F2}%";
 
-                string futuredisplayText = $"FUTURE USDT: {futbalance.Balance} UPNL [{futbalance.UPnl} - {pctText}]";
+                string futuredisplayText = $"FUTURE USDT: {futbalance.Item1} UPNL [{futbalance.Item2} - {pctText}]";
 
                 this.Invoke((MethodInvoker)(() =>
                 {
@@ -888,7 +888,7 @@ namespace GallaVia
                 try
                 {
                     var _futbalance = await _botCtrl.mGetFutureUsdtBalance();
-                    nupBtcTrade.Value = (int)_futbalance.Balance;
+                    nupBtcTrade.Value = (int)_futbalance.Item1;
                 }
                 catch (Exception)
                 {

@@ -594,9 +594,9 @@ namespace GallaVia
       double yMax = double.NegativeInfinity;
 
       // Min/Max Y
-      if (hasFeed) foreach (var v in _priceValues) { yMin = Math.Min(yMin, (double)v.P.y); yMax = Math.Max(yMax, (double)v.P.y); }
-      if (hasBuys) foreach (var v in _buyValues) { yMin = Math.Min(yMin, (double)v.P.y); yMax = Math.Max(yMax, (double)v.P.y); }
-      if (hasSells) foreach (var v in _sellValues) { yMin = Math.Min(yMin, (double)v.P.y); yMax = Math.Max(yMax, (double)v.P.y); }
+      if (hasFeed) foreach (var v in _priceValues) { yMin = Math.Min(yMin, v.Y); yMax = Math.Max(yMax, v.Y); }
+      if (hasBuys) foreach (var v in _buyValues) { yMin = Math.Min(yMin, v.Y); yMax = Math.Max(yMax, v.Y); }
+      if (hasSells) foreach (var v in _sellValues) { yMin = Math.Min(yMin, v.Y); yMax = Math.Max(yMax, v.Y); }
 
       // Fallbacks Y
       if (double.IsInfinity(yMin) || double.IsInfinity(yMax))
@@ -622,9 +622,9 @@ namespace GallaVia
       double xMax = double.NegativeInfinity;
 
       // The X range comes from the stored point times, each divided by TimeCompression.
-      if (hasFeed) foreach (var v in _priceValues) { xMin = Math.Min(xMin, (double)(v.P.time / TimeCompression)); xMax = Math.Max(xMax, (double)v.P.time / TimeCompression); }
-      if (hasBuys) foreach (var v in _buyValues) { xMin = Math.Min(xMin, (double)(v.P.time / TimeCompression)); xMax = Math.Max(xMax, (double)v.P.time / TimeCompression); }
-      if (hasSells) foreach (var v in _sellValues) { xMin = Math.Min(xMin, (double)(v.P.time / TimeCompression)); xMax = Math.Max(xMax, (double)v.P.time / TimeCompression); }
+      if (hasFeed) foreach (var v in _priceValues) { xMin = Math.Min(xMin, v.X); xMax = Math.Max(xMax, v.X); }
+      if (hasBuys) foreach (var v in _buyValues) { xMin = Math.Min(xMin, v.X); xMax = Math.Max(xMax, v.X); }
+      if (hasSells) foreach (var v in _sellValues) { xMin = Math.Min(xMin, v.X); xMax = Math.Max(xMax, v.X); }
 
       // Fallbacks X
       if (double.IsInfinity(xMin) || double.IsInfinity(xMax))
@@ -798,9 +798,9 @@ namespace GallaVia
       double yMax = double.NegativeInfinity;
 
       // Min/Max Y
-      if (hasFeed) foreach (var v in _priceValues) { yMin = Math.Min(yMin, (double)v.P.y); yMax = Math.Max(yMax, (double)v.P.y); }
-      if (hasBuys) foreach (var v in _buyValues) { yMin = Math.Min(yMin, (double)v.P.y); yMax = Math.Max(yMax, (double)v.P.y); }
-      if (hasSells) foreach (var v in _sellValues) { yMin = Math.Min(yMin, (double)v.P.y); yMax = Math.Max(yMax, (double)v.P.y); }
+      if (hasFeed) foreach (var v in _priceValues) { yMin = Math.Min(yMin, v.Y); yMax = Math.Max(yMax, v.Y); }
+      if (hasBuys) foreach (var v in _buyValues) { yMin = Math.Min(yMin, v.Y); yMax = Math.Max(yMax, v.Y); }
+      if (hasSells) foreach (var v in _sellValues) { yMin = Math.Min(yMin, v.Y); yMax = Math.Max(yMax, v.Y); }
 
       // Fallbacks Y
       if (double.IsInfinity(yMin) || double.IsInfinity(yMax))
@@ -826,9 +826,9 @@ namespace GallaVia
       double xMax = double.NegativeInfinity;
 
       // The X range uses the same sources and padding as UpdatePriceFeedBuySellChart.
-      if (hasFeed) foreach (var v in _priceValues) { xMin = Math.Min(xMin, (double)(v.P.time / TimeCompression)); xMax = Math.Max(xMax, (double)v.P.time / TimeCompression); }
-      if (hasBuys) foreach (var v in _buyValues) { xMin = Math.Min(xMin, (double)(v.P.time / TimeCompression)); xMax = Math.Max(xMax, (double)v.P.time / TimeCompression); }
-      if (hasSells) foreach (var v in _sellValues) { xMin = Math.Min(xMin, (double)(v.P.time / TimeCompression)); xMax = Math.Max(xMax, (double)v.P.time / TimeCompression); }
+      if (hasFeed) foreach (var v in _priceValues) { xMin = Math.Min(xMin, v.X); xMax = Math.Max(xMax, v.X); }
+      if (hasBuys) foreach (var v in _buyValues) { xMin = Math.Min(xMin, v.X); xMax = Math.Max(xMax, v.X); }
+      if (hasSells) foreach (var v in _sellValues) { xMin = Math.Min(xMin, v.X); xMax = Math.Max(xMax, v.X); }
 
       // Fallbacks X
       if (double.IsInfinity(xMin) || double.IsInfinity(xMax))

@@ -423,7 +423,7 @@ namespace GallaVia
                 await mAddTradeRow(_record);
             }
 
-            await _botCtrl.Trades.mGetTradeStatsExtended(txtCurrentSymbol.Text, _botCtrl, foTradeBotOnly: true);
+            await _botCtrl.Trades.mGetTradeStatsExtended(txtCurrentSymbol.Text, _botCtrl, vBotOnly: true);
         }
 
 
@@ -487,7 +487,7 @@ namespace GallaVia
                 }
             }
 
-            await _botCtrl.Trades.mGetTradeStatsExtended(txtCurrentSymbol.Text, _botCtrl, foTradeBotOnly: chkStatsFromBotOnly.Checked);
+            await _botCtrl.Trades.mGetTradeStatsExtended(txtCurrentSymbol.Text, _botCtrl, vBotOnly: chkStatsFromBotOnly.Checked);
 
         }
 
@@ -520,9 +520,9 @@ namespace GallaVia
             string _keybackup = string.Empty;
             string _email = string.Empty;
 
-            var (autoresume, symbol, positionusd, maxtrades, maxusdbalance, tradingstartdate, buythreshold, rest2) = TBotStateManager.mLoadRunningState();
+            var (autoresume, symbol, positionusd, maxtrades, maxusdbalance, tradingstartdate, buythreshold, sellthreshold, keybackup, email) = TBotStateManager.mLoadRunningState();
 
-            _keybackup = rest2.Item2;
+            _keybackup = keybackup;
             return _keybackup;
         }
 
@@ -541,9 +541,7 @@ namespace GallaVia
             string _keybackup = string.Empty;
             string _email = string.Empty;
 
-            // Layout of the tuple: rest2.Item1 is the sell threshold, Item2 is the key backup and
-            // Item3 is the email.
-            var (autoresume, symbol, positionusd, maxtrades, maxusdbalance, tradingstartdate, buythreshold, rest2) = TBotStateManager.mLoadRunningState();
+            var (autoresume, symbol, positionusd, maxtrades, maxusdbalance, tradingstartdate, buythreshold, sellthreshold, keybackup, email) = TBotStateManager.mLoadRunningState();
 
             _autoresume = autoresume;
             _symbol = symbol;
@@ -552,9 +550,9 @@ namespace GallaVia
             _maxusdbalance = maxusdbalance;
             _tradingstartdate = tradingstartdate;
             _buythreshold = buythreshold;
-            _sellthreshold = rest2.Item1;
-            _keybackup = rest2.Item2;
-            _email = rest2.Item3;
+            _sellthreshold = sellthreshold;
+            _keybackup = keybackup;
+            _email = email;
 
 
             AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);

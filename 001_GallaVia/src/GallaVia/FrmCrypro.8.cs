@@ -197,7 +197,7 @@ namespace GallaVia
 
                 // The window reaches back 24 hours per unit of the period control, so a value of 7
                 // asks for 168 hourly candles.
-                List<IBinanceKline> hlist = await _botCtrl.mGetHistoricalKlinesAsync(txtCurrentSymbol.Text, KlineInterval.OneHour, DateTime.Now.AddHours(-24 * (int)nupROIHistoryDays.Value), DateTime.UtcNow);
+                List<IBinanceKline> hlist = await _botCtrl.mGetHistoricalKlinesAsync(txtCurrentSymbol.Text, KlineInterval.OneHour, DateTime.Now.AddHours(-24 * (int)nupROIHistoryDays.Value), DateTime.UtcNow, 1500);
 
                 // The cumulative helper throws on an empty list, so both figures are computed only
                 // when candles came back.
@@ -681,17 +681,17 @@ namespace GallaVia
             string usersFolder = TBridaVioLicenseManager.mGetCryptoLicenseVault();
 
             var result = licenseManager.mCheckLicenseEmailAndValidate(passwordStr,usersFolder, licenseManager.BridaVioUser.LicenseInfo.MachineId,
-                    licenseManager.BridaVioUser.LicenseInfo.UserEmail, cts.Token).Result;
+                    licenseManager.BridaVioUser.LicenseInfo.UserEmail, cts.Token, false).Result;
             // Three outcomes in priority order: a license was found; otherwise an active license
             // that is reported as invalid; otherwise nothing found. The button is re-enabled in
             // each case.
-            if (result.LicenseFound)
+            if (result.isValid)
             {
                 mUpdateStatus(btnGetLicKey, true, "Loading License Key successfully");
                 MeldaNo.UI.MessageBox.Show("License Manager", "License loaded successfully... close and reopen your application", MessageBoxButtons.OK, MessageBoxIcon.Error);
                
             }
-            else if (result.ActiveLicense)
+            else if (result.found)
             {
                 mUpdateStatus(btnGetLicKey, true, $"Loading License Key failed ~ invalid license");
                 MeldaNo.UI.MessageBox.Show("License Manager", "Invalid License detected...", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -758,7 +758,7 @@ namespace GallaVia
                     bool _isRunning = false;
 
                     DateTime _lastclosingtime = DateTime.UtcNow.Date;
-                    (bool status, string symbol, decimal balanceingusd, int maxtradeperday, decimal investment, DateTime binanceretentiondate, decimal iniprice, (decimal, string, string) internalState) result = TBotStateManager.mLoadRunningState();
+                    (bool status, string symbol, decimal balanceingusd, int maxtradeperday, decimal investment, DateTime binanceretentiondate, decimal iniprice, decimal, string, string) result = TBotStateManager.mLoadRunningState();
                     _isRunning = result.status;
 
                     if (_isRunning)
@@ -856,10 +856,8 @@ namespace GallaVia
                 try
                 {
                     mUpdateStatus(btnInvite, false, "Sending Invite Email to friend");
-                    // The task is discarded, so only exceptions thrown synchronously before its
-                    // first await reach the catch, and the success message appears without waiting
-                    // for the send.
-                    _ = licenseManager.mSendInviteEmail(_info.Email, _info.FirstName, _info.ReferralName, true);
+                    // The send runs synchronously, so a mail failure reaches the catch below.
+                    licenseManager.mSendInviteEmail(_info.Email, _info.FirstName, _info.ReferralName, true);
                     mUpdateStatus(btnInvite, true, "Invitation Sent successfully");
                     MeldaNo.UI.MessageBox.Show("Invitation sent successfully", "License Manager", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }

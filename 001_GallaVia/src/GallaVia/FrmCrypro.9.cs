@@ -29,15 +29,15 @@ namespace GallaVia
             if (mCheckIfLicenseCanRun() == true && saveFileDialog1.ShowDialog() == DialogResult.OK)
             {
                 string backupDir = Path.GetDirectoryName(saveFileDialog1.FileName);
-                bool vault = mCopyifExists("my_user_vault.dat", backupDir, isBackup: true);
-                bool state = mCopyifExists("kpvbotstate.txt", backupDir, isBackup: true);
-                bool dca = mCopyifExists("dca_sell_levels.json", backupDir, isBackup: true);
-                bool trades = mCopyifExists("trades.json", backupDir, isBackup: true);
-                bool stoploss = mCopyifExists("stoploss_levels.json", backupDir, isBackup: true);
-                bool trailstop = mCopyifExists("trailingstop_levels.json", backupDir, isBackup: true);
-                bool appSetting = mCopyifExists("configClient.dat", backupDir, isBackup: true);
-                bool startup = mCopyifExists("RenlevexStartup.log", backupDir, isBackup: true);
-                bool error = mCopyifExists("kpverror.log", backupDir, isBackup: true);
+                bool vault = mCopyifExists("my_user_vault.dat", backupDir, createFolder: true);
+                bool state = mCopyifExists("kpvbotstate.txt", backupDir, createFolder: true);
+                bool dca = mCopyifExists("dca_sell_levels.json", backupDir, createFolder: true);
+                bool trades = mCopyifExists("trades.json", backupDir, createFolder: true);
+                bool stoploss = mCopyifExists("stoploss_levels.json", backupDir, createFolder: true);
+                bool trailstop = mCopyifExists("trailingstop_levels.json", backupDir, createFolder: true);
+                bool appSetting = mCopyifExists("configClient.dat", backupDir, createFolder: true);
+                bool startup = mCopyifExists("RenlevexStartup.log", backupDir, createFolder: true);
+                bool error = mCopyifExists("kpverror.log", backupDir, createFolder: true);
 
                 if (vault && state && dca && trades && stoploss && trailstop && appSetting && startup && error)
                 {
@@ -58,15 +58,15 @@ namespace GallaVia
             {
                 string restoreDir = Path.GetDirectoryName(openFileDialog1.FileName);
                 string destinationDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configClient.dat"); //Get the folder inside the configClient.dat for restoration
-                bool vault = mCopyifExists(Path.Combine(restoreDir, "my_user_vault.dat"), destinationDir, isBackup: false);
-                bool state = mCopyifExists(Path.Combine(restoreDir, "kpvbotstate.txt"), destinationDir, isBackup: false);
-                bool dca = mCopyifExists(Path.Combine(restoreDir, "dca_sell_levels.json"), destinationDir, isBackup: false);
-                bool trades = mCopyifExists(Path.Combine(restoreDir, "trades.json"), destinationDir, isBackup: false);
-                bool stoploss = mCopyifExists(Path.Combine(restoreDir, "stoploss_levels.json"), destinationDir, isBackup: false);
-                bool trailstop = mCopyifExists(Path.Combine(restoreDir, "trailingstop_levels.json"), destinationDir, isBackup: false);
-                bool appSetting = mCopyifExists(Path.Combine(restoreDir, "configClient.dat"), destinationDir, isBackup: false);
-                bool startup = mCopyifExists(Path.Combine(restoreDir, "RenlevexStartup.log"), destinationDir, isBackup: false);
-                bool error = mCopyifExists(Path.Combine(restoreDir, "kpverror.log"), destinationDir, isBackup: false);
+                bool vault = mCopyifExists(Path.Combine(restoreDir, "my_user_vault.dat"), destinationDir, createFolder: false);
+                bool state = mCopyifExists(Path.Combine(restoreDir, "kpvbotstate.txt"), destinationDir, createFolder: false);
+                bool dca = mCopyifExists(Path.Combine(restoreDir, "dca_sell_levels.json"), destinationDir, createFolder: false);
+                bool trades = mCopyifExists(Path.Combine(restoreDir, "trades.json"), destinationDir, createFolder: false);
+                bool stoploss = mCopyifExists(Path.Combine(restoreDir, "stoploss_levels.json"), destinationDir, createFolder: false);
+                bool trailstop = mCopyifExists(Path.Combine(restoreDir, "trailingstop_levels.json"), destinationDir, createFolder: false);
+                bool appSetting = mCopyifExists(Path.Combine(restoreDir, "configClient.dat"), destinationDir, createFolder: false);
+                bool startup = mCopyifExists(Path.Combine(restoreDir, "RenlevexStartup.log"), destinationDir, createFolder: false);
+                bool error = mCopyifExists(Path.Combine(restoreDir, "kpverror.log"), destinationDir, createFolder: false);
 
                 if (vault && state && dca && trades && stoploss && trailstop && appSetting && startup && error)
                 {

@@ -171,6 +171,7 @@ namespace GallaVia
             res.SLPct = -slPercent;
         }
 
+#if FRMCRYPRO_ADVISOR_OLD // left out of the build: two older advisor ticks written against another mGenerateAdvisory (isAutoOpenEnalbled, gateMinExpectedHoldMinutes, gateOnlyOpposite); nothing calls them, the scheduler runs mAnalyseSymb
         /// <summary>
         /// Runs one advisory cycle: fetch, filter duplicates and noise, register the signal, apply
         /// the closed-trade cooldown, evaluate the net gate for actionable signals, maybe
@@ -179,7 +180,7 @@ namespace GallaVia
         /// </summary>
         private async Task AdvisorTickAsyncOldLast()
         {
-            var (symbol, tf, balance, leverage, btcPercent, confthr, modelType, useTP2, _) = ReadAdvisorInputsThreadSafe();
+            var (symbol, tf, balance, leverage, btcPercent, confthr, modelType, (useTP2, _)) = ReadAdvisorInputsThreadSafe();
 
             bool noBalanceMode = false;
 
@@ -486,7 +487,7 @@ namespace GallaVia
         /// </summary>
         private async Task AdvisorTickAsyncOld3()
         {
-            var (symbol, tf, balance, leverage, btcPercent, confthr, modelType, useTP2, _) = ReadAdvisorInputsThreadSafe();
+            var (symbol, tf, balance, leverage, btcPercent, confthr, modelType, (useTP2, _)) = ReadAdvisorInputsThreadSafe();
 
             bool noBalanceMode = false;
 
@@ -741,6 +742,7 @@ namespace GallaVia
 
             }
         }
+#endif
 
         /// <summary>
         /// Opens a position using the form's current leverage and symbol, with the advisory's

@@ -734,7 +734,7 @@ namespace GallaVia {
 					dcaExecuted = executed;
 				}
 
-				var (spotSellExecuted, spotSellRemaining) = await _botCtrl.mFullFillTakeProfitV2(
+				var (spotSellExecuted, spotSellRemaining, _) = await _botCtrl.mFullFillTakeProfitV2(
 					txtCurrentSymbol.Text, false, 0m, 3, 2000);
 				sellExecuted = spotSellExecuted;
 

@@ -12,6 +12,7 @@ using Binance.Net.Enums;
 using Binance.Net.Objects.Models.Futures;
 using CryptoExchange.Net.CommonObjects;
 using BridaVio.Advisory;
+using BridaVio.Futures;
 using MeldaNo.Logger;
 using LiveCharts.Wpf;
 using System;

@@ -9,7 +9,7 @@
  */
 using CryptoExchange.Net.Objects.Sockets;
 using BridaVio;
-using MeldaNo;
+using Logger = MeldaNo.Logger;
 using MeldaNo.UI;
 using LiveCharts;
 using LiveCharts.Defaults;

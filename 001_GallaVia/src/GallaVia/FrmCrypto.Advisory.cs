@@ -86,12 +86,12 @@ namespace GallaVia
                 // The token source is never cancelled in this method, so the fetch runs until it
                 // finishes or fails by itself.
                 var cts = new CancellationTokenSource();
-                // Only closed positions are counted, because open positions are excluded, and the
-                // local time zone is passed for the estimate.
+                // Only realized PnL of closed positions is counted, without fees and funding, and
+                // the local time zone is passed for the estimate.
                 var pnl = await _pnlService.GetPnlDataAsync(
-                    symbol, startUtc, endUtc, includeOpenPositions: false,
-                    estimateLocation: System.TimeZoneInfo.Local,
-                    ct: cts.Token, correlationId: "AdvisorReportTick");
+                    symbol, startUtc, endUtc, includeFeesFunding: false,
+                    tz: System.TimeZoneInfo.Local,
+                    ct: cts.Token, caller: "AdvisorReportTick");
                 // The helper gets empty strings and a zero for three of its arguments; a null body
                 // means there is nothing to mail, and both sends are skipped.
                 var _msg = TFutureEmailTemplateHelper.BuildFuturesPnlEmail(symbol, "", "",  0,  startUtc, endUtc, pnl);

@@ -8,31 +8,23 @@ using System;
 namespace BridaVio.Advisory
 {
     /// <summary>
-    /// Life cycle of a signal. Active, Completed, TradeCompleted and SkippedClean are the names
-    /// the runtime host uses for Pending, Closed and Expired.
+    /// Life cycle of a signal; the names match BridaVio.Futures.Core's SignalStatus, which the
+    /// runtime host fills from them by name.
     /// </summary>
     public enum TAdvisorySignalStatus
     {
         Pending,
         Closed,
         Expired,
-        Cancelled,
-        Active = Pending,
-        Completed = Closed,
-        TradeCompleted = Closed,
-        SkippedClean = Expired
+        Cancelled
     }
 
-    /// <summary>
-    /// Result of a signal; Won is the runtime host's name for Win.
-    /// </summary>
     public enum TAdvisorySignalOutcome
     {
         Unknown,
         Pending,
         Win,
-        Loss,
-        Won = Win
+        Loss
     }
 
     public class TAdvisorySignal

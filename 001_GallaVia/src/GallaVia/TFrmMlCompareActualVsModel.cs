@@ -341,7 +341,7 @@ namespace GallaVia
                 lblTitle.Text = $"ML Evaluation — {datasetSel} (Baseline vs What-If pWin threshold)";
                 // Returns the baseline summary, the what-if summary for the threshold, and the
                 // rows that are bound to the grid further down.
-                var (baseSum, whatifSum, rows) = TMlEvaluator.EvaluateExecutedTradesWhatIf(signals, _scorer, last_days, threshold, require_alignment: true);
+                var (baseSum, whatifSum, rows) = TMlEvaluator.EvaluateExecutedTradesWhatIf(signals, _scorer, last_days, threshold, onlyClosed: true);
 
                 // Metrics
                 SetMetric(lblB_Executed, baseSum.Executed.ToString());

@@ -63,8 +63,8 @@ namespace BridaVio.Advisory
         /// <summary>
         /// Reads candles (the regime timeframe), the tracker's live prices (pt, may be null) and
         /// execCandles (may be null; the execution timeframe's trend, else the regime's). The VWAP
-        /// and volatility prefer the candles and fall back to the tracker; the final volatility is
-        /// the higher of the two readings.
+        /// prefers the candles and falls back to the tracker; the final volatility is the mean of
+        /// the candle and tracker readings, or the one that is available.
         /// </summary>
         public static MarketSnapshot Evaluate(IList<TCandle> candles, TPriceTracker pt, IList<TCandle> execCandles = null)
         {
@@ -82,7 +82,9 @@ namespace BridaVio.Advisory
             }
 
             snap.VWAP_Final = snap.VWAP_Candles > 0m ? snap.VWAP_Candles : snap.VWAP_Tracker;
-            snap.Vol_Final = Math.Max(snap.Vol_Candles, snap.Vol_Tracker);
+            snap.Vol_Final = snap.Vol_Candles > 0m && snap.Vol_Tracker > 0m
+                ? (snap.Vol_Candles + snap.Vol_Tracker) / 2m
+                : Math.Max(snap.Vol_Candles, snap.Vol_Tracker);
 
             decimal lastPrice = pt != null ? pt.GetCurrentPrice() : 0m;
             if (lastPrice <= 0m && bars.Count > 0) lastPrice = bars[bars.Count - 1].Close;

@@ -14,7 +14,8 @@ namespace GallaVia {
 		static List<VCardContact> ParseVCardFile(string filePath) {
 			List<VCardContact> vContacts = new List<VCardContact>();
 			string vAllText = File.ReadAllText(filePath);
-			string[] vCards = vAllText.Split(new[] { "BEGIN:VCARD" }, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray();
+			// Skip(1) drops the text before the first card, which is empty when the file starts with it.
+			string[] vCards = vAllText.Split(new[] { "BEGIN:VCARD" }, StringSplitOptions.None).Skip(1).ToArray();
 			foreach (string vCard in vCards) {
 				VCardContact vContact = new VCardContact();
 				vContact.FullName = MatchLine(vCard, @"FN:(.+)");

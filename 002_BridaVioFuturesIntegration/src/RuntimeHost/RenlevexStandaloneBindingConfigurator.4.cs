@@ -25,7 +25,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 .OrderBy((GallaVia.TFuturesPositionRecord p) => p.CloseTimeUtc!.Value)
                 .ToList();
             List<TAdvisorySignal> list = TAdvisorySignalTracker.mGetAllSignals()
-                .Where((TAdvisorySignal s) => s != null && s.ExecutedOnBinance && s.Status == TAdvisorySignalStatus.TradeCompleted && s.ClosedAt.HasValue)
+                .Where((TAdvisorySignal s) => s != null && s.ExecutedOnBinance && s.Status == TAdvisorySignalStatus.Closed && s.ClosedAt.HasValue)
                 .Where((TAdvisorySignal s) => (utc == DateTime.MinValue || s.ClosedAt!.Value >= utc) && s.ClosedAt!.Value <= targetUtc)
                 .ToList();
             var list2 = allTrackedPositions.Select((GallaVia.TFuturesPositionRecord p) => new { Position = p, Pnl = mGetLegacyPositionPnl(p) }).ToList();

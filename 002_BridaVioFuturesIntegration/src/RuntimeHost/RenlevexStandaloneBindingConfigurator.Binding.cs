@@ -197,7 +197,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
         {
             var signal = TAdvisorySignalTracker.mGetAllSignals()
                 .Where(s => s != null)
-                .Where(s => s.Status == BridaVio.Advisory.TAdvisorySignalStatus.Active)
+                .Where(s => s.Status == BridaVio.Advisory.TAdvisorySignalStatus.Pending)
                 .Where(s => string.Equals(s.Symbol, symbol, StringComparison.OrdinalIgnoreCase))
                 .Where(s => string.IsNullOrWhiteSpace(timeframe) || string.Equals(s.Timeframe, timeframe, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(s => s.CreatedAt)

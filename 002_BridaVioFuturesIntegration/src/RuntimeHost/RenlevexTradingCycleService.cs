@@ -647,7 +647,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                         isReEntry = true;
 
                     // Post-win exhaustion: last one was WON and we’re very close to its level
-                    if (isReEntry && refForReEntry.Outcome == TAdvisorySignalOutcome.Won && sinceClose < TimeSpan.FromMinutes(120))
+                    if (isReEntry && refForReEntry.Outcome == TAdvisorySignalOutcome.Win && sinceClose < TimeSpan.FromMinutes(120))
                         postWinExhaustion = true;
                 }
             }
@@ -1705,7 +1705,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             if (!sameDirection)
                 return false;
 
-            bool lastClosedWon = lastTrackedSignal.Outcome == TAdvisorySignalOutcome.Won;
+            bool lastClosedWon = lastTrackedSignal.Outcome == TAdvisorySignalOutcome.Win;
 
             if (!lastClosedWon)
                 return false;
@@ -2228,7 +2228,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 return false;
 
             // Only WON signal resets dynamic entry
-            if (lastClosed.Outcome != TAdvisorySignalOutcome.Won)
+            if (lastClosed.Outcome != TAdvisorySignalOutcome.Win)
                 return false;
 
             // Basic sanity

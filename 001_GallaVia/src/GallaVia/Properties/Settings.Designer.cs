@@ -97,5 +97,17 @@ namespace GallaVia.Properties {
                 this["ShowQuickStartOnStartup"] = value;
             }
         }
+
+        /// <summary>
+        /// Base address of the update server: TRenlevexUpdateChecker reads latest.json there.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:8095/")]
+        public string UpdateServerUrl {
+            get {
+                return ((string)(this["UpdateServerUrl"]));
+            }
+        }
     }
 }

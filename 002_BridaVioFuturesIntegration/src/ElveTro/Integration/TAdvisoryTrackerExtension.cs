@@ -99,8 +99,8 @@ namespace ElveTro.Integration
 
                 bool isTerminal =
                     signal.Status == TAdvisorySignalStatus.Closed ||
-                    signal.Status == TAdvisorySignalStatus.Completed ||
-                    signal.Status == TAdvisorySignalStatus.SkippedClean;
+                    signal.Status == TAdvisorySignalStatus.Expired ||
+                    signal.Status == TAdvisorySignalStatus.Cancelled;
 
                 if (!isTerminal)
                 {
