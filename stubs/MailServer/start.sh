@@ -27,8 +27,8 @@ if ! running smtp && ! openssl x509 -checkend 86400 -noout -in "$dir/cert.pem" >
   # the certificate is added to this user's Mono trust store (~/.config/.mono/new-certs/Trust).
   openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=localhost \
     -addext subjectAltName=DNS:localhost -keyout "$dir/key.pem" -out "$dir/cert.pem" >/dev/null 2>&1
-  cert-sync --quiet --user "$dir/cert.pem"
 fi
+cert-sync --quiet --user "$dir/cert.pem"
 start smtp "$here/smtp_server.py" "$cfg" "$dir/cert.pem" "$dir/key.pem" "$dir/sent"
 
 # Wait until both answer (at most ~10 s).

@@ -28,7 +28,8 @@ namespace GallaVia
             mUpdateStatus(btnBackup, false, "Backup application data into a specify folder");
             if (mCheckIfLicenseCanRun() == true && saveFileDialog1.ShowDialog() == DialogResult.OK)
             {
-                string backupDir = Path.GetDirectoryName(saveFileDialog1.FileName);
+                // mCopyifExists takes the folder of the path it is given, so the chosen file's path is passed.
+                string backupDir = saveFileDialog1.FileName;
                 bool vault = mCopyifExists("my_user_vault.dat", backupDir, createFolder: true);
                 bool state = mCopyifExists("kpvbotstate.txt", backupDir, createFolder: true);
                 bool dca = mCopyifExists("dca_sell_levels.json", backupDir, createFolder: true);

@@ -109,56 +109,58 @@ namespace GallaVia
 
         private void btnSave_Click(object sender, EventArgs e)
         {
-            if (licenseManager == null) return;
+            string lError = mSaveUser(txtEmail.Text, txtApiKey.Text, txtSecretKey.Text, txtPassword.Text, txtConfirm.Text);
+            if (lError != null)
+            {
+                MessageBox.Show(lError, "BridaVio User", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            mSetLicenseManager(licenseManager);
+            lblStatus.Text = "User saved.";
+            MessageBox.Show("User saved.", "BridaVio User", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        /// <summary>
+        /// Creates the user (no user yet) or changes the Binance keys of the current one, hands it to
+        /// the licence manager and writes the user vault. Returns null when saved, else the reason.
+        /// </summary>
+        public string mSaveUser(string vEmail, string vApiKey, string vSecretKey, string vPassword, string vConfirm)
+        {
+            if (licenseManager == null) return "No license manager.";
             var lOld = licenseManager.BridaVioUser;
-            string lEmail = txtEmail.Text.Trim();
-            string lPassword = txtPassword.Text;
+            string lEmail = (vEmail ?? "").Trim();
 
             if (string.IsNullOrWhiteSpace(lEmail) || !lEmail.Contains("@"))
-            {
-                MessageBox.Show("Enter a valid e-mail address.", "BridaVio User", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
-            if (string.IsNullOrEmpty(lPassword))
-            {
-                MessageBox.Show("Enter the vault password.", "BridaVio User", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
+                return "Enter a valid e-mail address.";
+            if (string.IsNullOrEmpty(vPassword))
+                return "Enter the vault password.";
 
             TBridaVioUser lUser;
             string lStoredPassword;
             if (lOld == null)
             {
-                if (lPassword != txtConfirm.Text)
-                {
-                    MessageBox.Show("The passwords do not match.", "BridaVio User", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-                lStoredPassword = mProtect(lPassword);
+                if (vPassword != vConfirm)
+                    return "The passwords do not match.";
+                lStoredPassword = mProtect(vPassword);
                 var lLicense = new TLicenseInfo(FrmCrypro.GetCurrentVersionFromAssembly(),
                     $"{Environment.MachineName}_{licenseManager.mGetOrCreateLocalGuid()}", DateTime.UtcNow, lEmail,
                     DateTime.UtcNow, false, "", cboSubscription.SelectedItem?.ToString() ?? "Trial", licenseManager.PerformanceFee);
-                lUser = new TBridaVioUser(lEmail, lLicense, mProtect(txtApiKey.Text.Trim()), mProtect(txtSecretKey.Text.Trim()), lStoredPassword);
+                lUser = new TBridaVioUser(lEmail, lLicense, mProtect((vApiKey ?? "").Trim()), mProtect((vSecretKey ?? "").Trim()), lStoredPassword);
             }
             else
             {
                 lStoredPassword = lOld.Password;
-                lUser = new TBridaVioUser(lOld.UserEmail, lOld.LicenseInfo, mProtect(txtApiKey.Text.Trim()), mProtect(txtSecretKey.Text.Trim()), lOld.Password);
+                lUser = new TBridaVioUser(lOld.UserEmail, lOld.LicenseInfo, mProtect((vApiKey ?? "").Trim()), mProtect((vSecretKey ?? "").Trim()), lOld.Password);
             }
 
             // The licence manager takes the user only when the entered password matches the stored one.
-            if (!licenseManager.mChangeUser(lUser, lStoredPassword, lPassword))
-            {
-                MessageBox.Show("The vault password is not correct.", "BridaVio User", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
-            }
+            if (!licenseManager.mChangeUser(lUser, lStoredPassword, vPassword))
+                return "The vault password is not correct.";
 
             TBridaVioUser.mSaveEncryptedVault(lUser, TBridaVioUser.mGetUserVault());
             if (lOld != null) lOld.RequireReload = true;
             MeldaNo.Logger.TLogger.mLog("BridaVio user saved: " + lEmail);
-            mSetLicenseManager(licenseManager);
-            lblStatus.Text = "User saved.";
-            MessageBox.Show("User saved.", "BridaVio User", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return null;
         }
 
         /// <summary>

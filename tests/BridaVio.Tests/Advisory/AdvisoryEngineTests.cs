@@ -41,9 +41,9 @@ namespace BridaVio.Tests.Advisory
                 execTimeframe: "15m", execCandles: mCandles(400, TimeSpan.FromMinutes(15), end, 100000m, 0.001m),
                 midCandles: mCandles(60, TimeSpan.FromHours(4), end, 100000m, 0.003m),
                 recentTrades: new List<TFuturesPositionRecord>(), includeOpenPositions: true, lookbackTrades: 30,
-                btcTradeAmount: 0.01m, btcTradePercent: 100m, modelType: TAdvisoryModelType.Normal, useTP2: true);
+                btcTradeAmount: 1000m, btcTradePercent: 100m, modelType: TAdvisoryModelType.Normal, useTP2: true);
 
-            Assert.Equal("LONG", r.Recommendation);
+            Assert.True(r.Recommendation == "LONG", r.Recommendation + ": " + string.Join(" / ", r.Rationale));
             Assert.True(r.StopLoss < r.Entry, $"SL {r.StopLoss} entry {r.Entry}");
             Assert.True(r.Entry < r.TakeProfit1 && r.TakeProfit1 <= r.TakeProfit2, $"entry {r.Entry} TP1 {r.TakeProfit1} TP2 {r.TakeProfit2}");
             Assert.True(r.Confidence > 50);

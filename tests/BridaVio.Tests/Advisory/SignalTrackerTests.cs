@@ -20,7 +20,7 @@ namespace BridaVio.Tests.Advisory
         [Fact]
         public void SignalsAreEvaluatedSavedLoadedAndSummarised()
         {
-            TAdvisorySignalTracker.mRemoveSignals(TAdvisorySignalTracker.mGetAllSignals().Select(s => s.Id).ToList());
+            TAdvisorySignalTracker.mRemoveSignals(TAdvisorySignalTracker.mGetAllSignals().Where(s => s.Symbol == "TSTUSDT").Select(s => s.Id).ToList());
 
             var longSig = TAdvisorySignalTracker.mRegisterSignal(mAdvice("LONG", 95m, 105m, 110m, 70));
             var shortSig = TAdvisorySignalTracker.mRegisterSignal(mAdvice("SHORT", 105m, 95m, 90m, 90));
@@ -32,7 +32,7 @@ namespace BridaVio.Tests.Advisory
 
             // Forget the in-memory list, then read the file written by the evaluation.
             TAdvisorySignalTracker.mRemoveSignals(new[] { longSig.Id, shortSig.Id });
-            Assert.Empty(TAdvisorySignalTracker.mGetAllSignals());
+            Assert.DoesNotContain(TAdvisorySignalTracker.mGetAllSignals(), s => s.Symbol == "TSTUSDT");
             Assert.True(File.Exists(TAdvisorySignalTracker.SignalPath));
             TAdvisorySignalTracker.mLoadFromDisk(false);
 

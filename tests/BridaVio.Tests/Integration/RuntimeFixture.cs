@@ -55,7 +55,7 @@ namespace BridaVio.Tests.Integration
             foreach (var f in new[] { "performance_account.dat", "performance_statements.dat", "futures_positions.json" })
                 File.Delete(Path.Combine(baseDir, f));
             if (!File.Exists(TBridaVioLicenseManager.mGetClientConfigVault()))
-                LicenceTestSetup.InstallClientConfig(baseDir);
+                File.Copy(LicenceTestSetup.InstallClientConfig(LicenceTestSetup.NewFolder()), TBridaVioLicenseManager.mGetClientConfigVault());
 
             string block = "{\"Version\":1,\"MessageId\":\"" + Guid.NewGuid() + "\",\"Type\":\"TradingControl\",\"CreatedUtc\":\"" +
                            DateTime.UtcNow.ToString("o") + "\",\"Payload\":{\"AllowNewTrades\":false,\"Reason\":\"" + BlockReason + "\"}}";

@@ -204,9 +204,13 @@ namespace BridaVio.Advisory
         public decimal BaseTakeProfit1Amount { get; set; }
         public decimal BaseTP1Pct { get; set; }
         public decimal BaseTradeCostEstimate { get; set; }
+        public decimal FinalExecutionQty { get; set; }
 
         // Adaptive allocation
         public decimal AdaptiveAllocationPct { get; set; }
+        public decimal AdaptiveAllocationCandidatePct { get; set; }
+        public decimal AdaptiveAllocationCapPct { get; set; }
+        public decimal AdaptivePreRiskQty { get; set; }
         public string AdaptiveAllocationTier { get; set; }
         public int AdaptiveCapitalScore { get; set; }
 

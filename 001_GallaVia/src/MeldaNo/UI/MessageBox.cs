@@ -21,6 +21,16 @@ namespace MeldaNo.UI
         {
             return System.Windows.Forms.MessageBox.Show(text, caption, buttons, icon);
         }
+
+        public static DialogResult Show(IWin32Window owner, string text, string caption)
+        {
+            return Show(owner, text, caption, MessageBoxButtons.OK, MessageBoxIcon.None);
+        }
+
+        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
+        {
+            return System.Windows.Forms.MessageBox.Show(owner, text, caption, buttons, icon);
+        }
     }
 
     /// <summary>Severity of a logged event.</summary>
