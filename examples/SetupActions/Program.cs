@@ -18,7 +18,9 @@ static class Program
             return 2;
         }
         var targetDir = Path.GetFullPath(args[0]);
-        var installer = new PostInstall { Context = new InstallContext(null, new[] { "targetdir=" + targetDir }) };
+        var installer = new PostInstall { Context = new InstallContext() };
+        // Set directly: Mono's InstallContext command-line parsing lowercases the value.
+        installer.Context.Parameters["targetdir"] = targetDir;
         var state = new Hashtable();
         installer.Install(state);
         installer.Commit(state);

@@ -1,5 +1,4 @@
 using BridaVioNetLibrary;
-using TradingBot.Common;
 
 namespace BridaVio.Futures.Integration.RuntimeHost
 {

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GallaVia;
 using static GallaVia.TFuturesTradeTracker;
-using TradingBot.Common;
 using BridaVio.Compliance;
 using BridaVio.Futures.Core.Interfaces;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using BridaVio;
-using TradingBot.Common;
 
 namespace BridaVio.Futures.Integration.RuntimeHost
 {

@@ -60,9 +60,10 @@ namespace BridaVio.Tests.App
             File.WriteAllText(Path.Combine(exchange, "klines", "BTCUSDT_5m.csv"), klines.ToString());
             Environment.SetEnvironmentVariable("BRIDAVIO_EXCHANGE_DIR", exchange);
 
-            var programDir = AppDomain.CurrentDomain.BaseDirectory;
+            // The installer's config, installed into a fresh folder and put beside the program (Mono's
+            // InstallContext lowercases the targetdir value, so the test output path can't be named).
             if (!File.Exists(TBridaVioLicenseManager.mGetClientConfigVault()))
-                LicenceTestSetup.InstallClientConfig(programDir);
+                File.Copy(LicenceTestSetup.InstallClientConfig(LicenceTestSetup.NewFolder()), TBridaVioLicenseManager.mGetClientConfigVault());
             var user = LicenceTestSetup.NewUser(Password);
             user = new TBridaVioUser(user.UserEmail, user.LicenseInfo, "test-api-key", "test-secret-key", user.Password);
             TBridaVioUser.mSaveEncryptedVault(user, TBridaVioUser.mGetUserVault());

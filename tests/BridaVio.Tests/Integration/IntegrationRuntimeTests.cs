@@ -76,7 +76,7 @@ namespace BridaVio.Tests.Integration
             }
 
             Assert.False(record.IsOpen);
-            Assert.Equal(GallaVia.TFuturesExitReason.TakeProfit, record.ExitReason);
+            Assert.Equal(global::GallaVia.TFuturesExitReason.TakeProfit, record.ExitReason);
         }
 
         [Fact]
@@ -92,6 +92,25 @@ namespace BridaVio.Tests.Integration
             Assert.Equal(1, result.StatementsGenerated);
             Assert.Equal(1, result.CustomerEmailsSent);
             Assert.True(MailSent(now, "trader@localhost", "[RENLEVEX PERFORMANCE] Monthly Statement"));
+        }
+
+        [Fact]
+        public async Task SignedHwmAgreementTakesOverAnAccountThatHasNone()
+        {
+            var now = DateTime.UtcNow;
+            var lastMonth = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-1);
+            _f.Runtime.PerformanceAccountInitializer.Initialize(_f.Runtime.LicenseManager.BridaVioUser, 1000m, 20m, lastMonth, "Trader");
+
+            await _f.Runtime.HwmRollover.ObserveSignedAgreementAsync(new SignedAgreement
+            {
+                AgreementId = "7", Version = "1", TermsSha256 = "ab12", EffectiveDateUtc = lastMonth,
+                OpeningBaselineUsdt = 1500m, FeePercent = 25m, customer_display_name = "Trader"
+            }, CancellationToken.None);
+
+            var account = _f.Runtime.PerformanceAccountStore.Load();
+            Assert.Equal("7", account.HwmAgreementId);
+            Assert.Equal(1500m, account.InitialHighWaterMark);
+            Assert.Equal(25m, account.PerformanceFeePercent);
         }
 
         [Fact]
