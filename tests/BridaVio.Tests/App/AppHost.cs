@@ -21,6 +21,8 @@ using BridaVio.Futures.Integration.MessageChannel;
 using BridaVio.Futures.Integration.Performance;
 using BridaVio.Futures.Integration.RuntimeHost;
 using BridaVio.Futures.Integration.SystemOps;
+using BridaVio.Futures.UI.Controls;
+using BridaVio.Futures.UI.Shell;
 using BridaVio.Futures.UI.Theme;
 using BridaVio.Tests.Licence;
 using BridaVioNetLibrary;
@@ -29,8 +31,8 @@ using Xunit;
 
 namespace BridaVio.Tests.App
 {
-    // The program's start (003 Program.Main) from behind its gate: the installer's client config and
-    // a BridaVio user in the program folder (as TQuickStartForm leaves them), then the database,
+    // The program's start (003 Program.Main) from behind its gate: the installer's client config in
+    // the program folder, a BridaVio user saved as Quick Start's New User saves it, then the database,
     // stores, settings, runtime bootstrap, the adapters Program.Main registers and the trading
     // runtime. Binance is the local exchange (stubs/Binance.Net) in a temporary folder with a BTCUSDT
     // price and a funded futures wallet. No licence exists, so the licence service reports Invalid.
@@ -64,9 +66,10 @@ namespace BridaVio.Tests.App
             // InstallContext lowercases the targetdir value, so the test output path can't be named).
             if (!File.Exists(TBridaVioLicenseManager.mGetClientConfigVault()))
                 File.Copy(LicenceTestSetup.InstallClientConfig(LicenceTestSetup.NewFolder()), TBridaVioLicenseManager.mGetClientConfigVault());
-            var user = LicenceTestSetup.NewUser(Password);
-            user = new TBridaVioUser(user.UserEmail, user.LicenseInfo, "test-api-key", "test-secret-key", user.Password);
-            TBridaVioUser.mSaveEncryptedVault(user, TBridaVioUser.mGetUserVault());
+            // A fresh machine: no user and no engine state from an earlier run beside the program.
+            foreach (var state in new[] { TBridaVioUser.mGetUserVault(), "futures_positions.json", "futures_positions.json.bak", "kpvbotstate.txt",
+                                             "advisory_signals.json", "performance_account.dat", "performance_account.dat.bak", "performance_statements.dat", "performance_statements.dat.bak" })
+                File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, state));
             RenlevexStartupGate.RefreshBoundState();
 
             var services = new ServiceCollection();
@@ -108,7 +111,15 @@ namespace BridaVio.Tests.App
                 RestoreLegacyBotState = true
             }, services);
             Runtime.InitializeBootstrapAsync().GetAwaiter().GetResult();
-            Assert.NotNull(Runtime.LicenseManager.BridaVioUser);
+            // The mandatory user, as Quick Start's New User saves it.
+            using (var userDialog = new global::GallaVia.FrmUserInfoMgn())
+            {
+                userDialog.mSetLicenseManager(Runtime.LicenseManager);
+                Assert.Null(userDialog.mSaveUser("trader@localhost", "test-api-key", "test-secret-key", Password, Password));
+            }
+            // No compliance server answers here, so pairing is left (as when the user cancels it).
+            Runtime.InitializeComplianceAsync(Runtime.LicenseManager.BridaVioUser.LicenseInfo.MachineId).GetAwaiter().GetResult();
+            Runtime.ActivateLicenseMonitoringAsync(Password, false, CancellationToken.None).GetAwaiter().GetResult();
 
             services.AddSingleton(Runtime);
             services.AddSingleton<IRenlevexPerformanceManagementService, RenlevexPerformanceManagementService>();
@@ -132,6 +143,18 @@ namespace BridaVio.Tests.App
 
         public T Get<T>() { return Provider.GetRequiredService<T>(); }
 
+        /// <summary>A window with a ScreenHost on the program's services, navigated to the screen (as the NavRail does).</summary>
+        public T Open<T>(out Form window) where T : ScreenBase
+        {
+            Ui.ThisThread();
+            window = new Form { Width = 1440, Height = 900 };
+            var host = new ScreenHost { Dock = DockStyle.Fill, Services = Provider };
+            window.Controls.Add(host);
+            window.Show();
+            host.Navigate(typeof(T));
+            return (T)host.Current;
+        }
+
         public void Dispose()
         {
             try { Get<ITradingScheduler>().Stop(); } catch { }
@@ -152,9 +175,42 @@ namespace BridaVio.Tests.App
             return (T)found.Single();
         }
 
+        /// <summary>Awaits in screen code resume on this thread's message loop, which Until pumps
+        /// (xunit may run each test on another thread than the one an earlier control was made on).</summary>
+        public static void ThisThread()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        }
+
         public static void Click(Control c)
         {
+            ThisThread();
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        /// <summary>A screen's or form's own control that has no Name.</summary>
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        /// <summary>Raises a control's event as the control itself does.</summary>
+        public static void Raise(object control, string eventName, object args)
+        {
+            ThisThread();
+            var t = control.GetType();
+            FieldInfo field = null;
+            for (; field == null && t != null; t = t.BaseType)
+                field = t.GetField(eventName, BindingFlags.Instance | BindingFlags.NonPublic);
+            var handler = (Delegate)field.GetValue(control);
+            if (handler.Method.GetParameters().Length == 1) handler.DynamicInvoke(args);
+            else handler.DynamicInvoke(control, args);
+        }
+
+        /// <summary>The rows a grid shows.</summary>
+        public static List<object[]> Rows(DataGridPanel grid)
+        {
+            return (List<object[]>)typeof(DataGridPanel).GetField("_rows", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid);
         }
 
         /// <summary>Pumps the message loop until the condition holds (or the time is up).</summary>
@@ -171,23 +227,50 @@ namespace BridaVio.Tests.App
         }
 
         /// <summary>Closes every modal window (message box, dialog) that opens while action runs, with OK or the given result, and returns their texts.</summary>
-        public static List<string> Answering(Action action, DialogResult result = DialogResult.OK)
+        public static List<string> Answering(Action action, DialogResult result = DialogResult.OK, Action<Form> fill = null)
         {
             var texts = new List<string>();
+            var handled = new HashSet<Form>();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && handled.Add(f)).ToList())
                 {
-                    texts.Add(f.Text + ": " + string.Join(" ", AllTexts(f)));
-                    f.DialogResult = result;
-                    f.Close();
+                    // Mono's message box draws its text itself and keeps it in msgbox_text.
+                    var boxText = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(f);
+                    texts.Add(f.Text + ": " + boxText + " " + string.Join(" ", AllTexts(f)));
+                    var form = f;
+                    // Answered after this tick returns, so a window the answer opens is seen too.
+                    f.BeginInvoke(new Action(() =>
+                    {
+                        if (fill != null) { fill(form); return; }
+                        // A file dialog saves under the name it proposes, in the current folder.
+                        var save = result == DialogResult.OK ? AllControls(form).OfType<Button>().FirstOrDefault(b => b.Text == "Save") : null;
+                        if (save != null)
+                        {
+                            var name = AllControls(form).OfType<ComboBox>().First(c => c.Text.Contains("renlevex"));
+                            name.Text = Path.Combine(Environment.CurrentDirectory, name.Text);
+                            save.PerformClick();
+                            return;
+                        }
+                        form.DialogResult = result;
+                        form.Close();
+                    }));
                 }
             };
             timer.Start();
             try { action(); }
             finally { timer.Stop(); timer.Dispose(); }
             return texts;
+        }
+
+        public static IEnumerable<Control> AllControls(Control c)
+        {
+            foreach (Control k in c.Controls)
+            {
+                yield return k;
+                foreach (var x in AllControls(k)) yield return x;
+            }
         }
 
         private static IEnumerable<string> AllTexts(Control c)
