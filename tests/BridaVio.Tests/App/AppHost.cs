@@ -33,9 +33,10 @@ namespace BridaVio.Tests.App
 {
     // The program's start (003 Program.Main) from behind its gate: the installer's client config in
     // the program folder, a BridaVio user saved as Quick Start's New User saves it, then the database,
-    // stores, settings, runtime bootstrap, the adapters Program.Main registers and the trading
+    // stores, settings, runtime bootstrap, compliance (refused: left unpaired), licence monitoring
+    // (the mail stand-ins of stubs/MailServer), the adapters Program.Main registers and the trading
     // runtime. Binance is the local exchange (stubs/Binance.Net) in a temporary folder with a BTCUSDT
-    // price and a funded futures wallet. No licence exists, so the licence service reports Invalid.
+    // price and a funded futures wallet. No licence exists, so no screen sees a valid one.
     public sealed class AppHost : IDisposable
     {
         public const string Password = "vault-pass-1";
@@ -146,11 +147,11 @@ namespace BridaVio.Tests.App
         /// <summary>A window with a ScreenHost on the program's services, navigated to the screen (as the NavRail does).</summary>
         public T Open<T>(out Form window) where T : ScreenBase
         {
-            Ui.ThisThread();
             window = new Form { Width = 1440, Height = 900 };
             var host = new ScreenHost { Dock = DockStyle.Fill, Services = Provider };
             window.Controls.Add(host);
             window.Show();
+            Ui.ThisThread();
             host.Navigate(typeof(T));
             return (T)host.Current;
         }
@@ -175,11 +176,17 @@ namespace BridaVio.Tests.App
             return (T)found.Single();
         }
 
-        /// <summary>Awaits in screen code resume on this thread's message loop, which Until pumps
-        /// (xunit may run each test on another thread than the one an earlier control was made on).</summary>
+        /// <summary>Awaits in screen code resume on the test's thread when Until pumps it: Mono's
+        /// WindowsFormsSynchronizationContext posts through one control made on the first thread that
+        /// used it, and xunit may run each test on another thread.</summary>
         public static void ThisThread()
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+            var current = field == null ? null : (Control)field.GetValue(null);
+            if (current == null || !current.InvokeRequired) return;
+            var here = new Control();
+            here.CreateControl();
+            field.SetValue(null, here);
         }
 
         public static void Click(Control c)
@@ -220,6 +227,7 @@ namespace BridaVio.Tests.App
             while (!condition())
             {
                 if (DateTime.UtcNow > end) return false;
+                ThisThread();
                 Application.DoEvents();
                 Thread.Sleep(20);
             }

@@ -35,13 +35,13 @@ namespace BridaVio.Tests.App
             var folder = LicenceTestSetup.NewFolder();
             var previous = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder;
-            Ui.ThisThread();
             var window = new Form { Width = 1440, Height = 900 };
             try
             {
                 var host = new ScreenHost { Dock = DockStyle.Fill, Services = _app.Provider };
                 window.Controls.Add(host);
                 window.Show();
+                Ui.ThisThread();
                 host.Navigate(screenType);
                 var screen = host.Current;
                 var period = Ui.Find<SegmentedControl>(screen, "segPeriod");

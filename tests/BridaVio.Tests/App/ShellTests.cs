@@ -24,8 +24,8 @@ namespace BridaVio.Tests.App
 
         private MainForm OpenMain(out ScreenHost host)
         {
-            Ui.ThisThread();
             var form = new MainForm(_app.Provider, _app.Runtime.MessageChannelProcessor, _app.Runtime.UpdateScheduler);
+            Ui.ThisThread();
             form.Show();
             var h = host = form.Controls.OfType<ScreenHost>().Single();
             Assert.True(Ui.Until(() => h.Current is DashboardScreen, 60000));
