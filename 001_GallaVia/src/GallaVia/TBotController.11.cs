@@ -327,7 +327,7 @@ namespace GallaVia
 
                 var tfile = filePath;
                 string tDir = Path.GetDirectoryName(tfile);
-                if (!Directory.Exists(tDir))
+                if (tDir != "" && !Directory.Exists(tDir))
                 {
                     Directory.CreateDirectory(tDir); // create missing folders
                 }

@@ -154,9 +154,8 @@ namespace GallaVia
        
        /// <summary>
        /// Requires a license manager with a logged-in user and throws a plain Exception otherwise.
-       /// The constructor leaves dca, sellService, stopLossService and traiStopService unset. Call
-       /// mInitDefaultTriggers or mLoadTriggers before using DCA, SellService, StopLossService or
-       /// TrailingStopService.
+       /// The constructor loads dca, sellService, stopLossService and traiStopService from the
+       /// saved level files (mLoadTriggers); mInitDefaultTriggers replaces them with defaults.
        /// </summary>
        public TBotController(TBridaVioLicenseManager vcryptoLicenseManager)
         {
@@ -174,6 +173,7 @@ namespace GallaVia
             monteCarloSetting = new TMonteCarloSetting();
             monteCarloSimulator = new TMonteCarloTrade(monteCarloSetting);
             MeldaNo.Logger.TLogger.mLog("Loading Level Storage");
+            mLoadTriggers();
             // The trade-flow manager shares the same priceTracker instance. It loads its saved
             // state here, so that state is in place before any trading call.
             tradeFlows = new  TTradeFlowManager(priceTracker);

@@ -1,7 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
+using Binance.Net.Enums;
 using GallaVia;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -45,6 +50,57 @@ namespace BridaVio.Tests.Engine
                 Assert.True(sell.success);
                 Assert.True(bot.SellService.Levels.Single().Executed);
                 Assert.True(SpotBalance(exchange, "BTC") < btcBought);
+            }
+        }
+
+        // A0: the form's start builds the controller and then loads its levels (Form1_Shown →
+        // mLoadAllLevels); FrmCrypro cannot be built under Mono, so both run on an uninitialized form.
+        // The first start has no level files and saves the defaults; the next one loads the saved levels.
+        [Fact]
+        public void FormStart_LoadsTheSavedLevels()
+        {
+            using (new TestExchange(100m))
+            {
+                var form = (FrmCrypro)FormatterServices.GetUninitializedObject(typeof(FrmCrypro));
+                GC.SuppressFinalize(form);
+                TBotController Start()
+                {
+                    var bot = EngineTestSetup.NewBot();
+                    typeof(FrmCrypro).GetField("_botCtrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, bot);
+                    typeof(FrmCrypro).GetMethod("mLoadAllLevels", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                    return bot;
+                }
+
+                Start();
+                var saved = LevelStorage.mLoadDcaSell();
+                Assert.Equal(1.5m, saved.DcaLevels.Single().TriggerPercent);
+                saved.LastHigh = 120m;
+                saved.DcaLevels[0].TriggerPercent = 4m;
+                LevelStorage.mSaveDcaSell(saved);
+
+                var next = Start();
+                var binding = (BindingList<TDcaLevel>)typeof(FrmCrypro).GetField("dcaBinding", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                Assert.Equal((120m, 4m, 4m), (next.DCA.LastHigh, next.DCA.Levels.Single().TriggerPercent, binding.Single().TriggerPercent));
+            }
+        }
+
+        // A5: the back-test saves its hourly klines under the bare name binanceklines_months{N}.csv,
+        // so in the working folder (the program's, like the level files), and a later run without
+        // the exchange reads the same candles back.
+        [Fact]
+        public async Task BackTestKlines_ExportThenImport()
+        {
+            using (var exchange = new TestExchange(100m, 300))
+            {
+                var bot = EngineTestSetup.NewBot();
+                var klines = await bot.mGetHistoricalKlinesAsync(TestExchange.Symbol, KlineInterval.OneHour, DateTime.UtcNow.AddHours(-3), DateTime.UtcNow, 1500);
+
+                bot.mExportKlinesToCsv(klines, "binanceklines_months3.csv");
+                var read = await bot.mImportKlinesFromCsv("binanceklines_months3.csv");
+
+                Assert.True(File.Exists(Path.Combine(exchange.Folder, "binanceklines_months3.csv")));
+                Assert.NotEmpty(klines);
+                Assert.Equal(klines.Select(k => (k.OpenTime, k.ClosePrice)), read.Select(k => (k.OpenTime, k.ClosePrice)));
             }
         }
 
