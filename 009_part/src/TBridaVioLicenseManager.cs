@@ -236,7 +236,16 @@ public class TBridaVioLicenseManager
     private System.Threading.Timer periodicTimerLocalLicense;
     private bool _NewLicenseShown;
 
-    public TBridaVioUser BridaVioUser { get => bridaviouser; }
+    public TBridaVioUser BridaVioUser
+    {
+        get
+        {
+            // A user marked RequireReload was written anew to the user vault: the saved copy becomes the current user.
+            if (bridaviouser != null && bridaviouser.RequireReload)
+                bridaviouser = TBridaVioUser.mLoadEncryptedVault(TBridaVioUser.mGetUserVault());
+            return bridaviouser;
+        }
+    }
 
     public readonly string[] subscription_price_tag = { "Trial", "Basic", "3Month", "12Month" };
 

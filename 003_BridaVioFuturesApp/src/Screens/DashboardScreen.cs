@@ -65,6 +65,7 @@ namespace BridaVio.Futures.App.Screens
             segPeriod.SelectedIndex = 2;                                    // 30D
             segPeriod.SelectionChanged += async (s, e) => await RefreshPeriodDataAsync(); // Requeries for the new window and binds once.
             segPnlEquity.SelectionChanged += (s, e) => BindCumulative();    // Nothing to fetch, no perspective to reset.
+            segPerspective.SelectionChanged += (s, e) => Rebind();
             chipDirection.ValueChanged += (s, e) => Rebind();
 
             chartCumulative.PointClicked += (s, e) =>

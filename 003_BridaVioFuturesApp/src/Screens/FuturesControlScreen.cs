@@ -274,7 +274,7 @@ namespace BridaVio.Futures.App.Screens
 
         private TradingSettings Collect()
         {
-            TradingSettings s = _saved.Clone();
+            TradingSettings s = _settings.Current.Clone();
             s.Model = ddModel.Value;
             s.Timeframe = ddTimeframe.Value;
             s.ConfidenceThreshold = numConfidence.Value;

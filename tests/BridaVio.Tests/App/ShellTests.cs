@@ -82,6 +82,34 @@ namespace BridaVio.Tests.App
             }
         }
 
+        // Issue 16.4: saving Futures Control keeps the Auto Execute the StatusRail switched on meanwhile.
+        [Fact]
+        public void FuturesControlSaveKeepsAutoExecuteSwitchedOnFromTheStatusRail()
+        {
+            var settings = _app.Get<ITradingSettingsService>();
+            using (var form = OpenMain(out var host))
+            {
+                host.Navigate(typeof(FuturesControlScreen));
+                var screen = host.Current;
+                try
+                {
+                    Ui.Answering(() => { Ui.Raise(Ui.Field<AutoExecuteSwitch>(Ui.Field<StatusRail>(form, "statusRail"), "autoExecuteSwitch"), "ToggleRequested", EventArgs.Empty); Assert.True(Ui.Until(() => settings.Current.AutoExecute)); },
+                        DialogResult.OK, dialog => { Ui.Find<CheckBox>(dialog, "chkUnderstand").Checked = true; Ui.Click(Ui.Find<Control>(dialog, "btnTurnOn")); });
+                    int leverage = settings.Current.Leverage + 1;
+                    Ui.Find<NumericField>(screen, "numLeverage").Value = leverage;
+                    Ui.Answering(() => { Ui.Click(Ui.Find<Control>(screen, "btnSave")); Assert.True(Ui.Until(() => settings.Current.Leverage == leverage)); });
+                    Assert.True(settings.Current.AutoExecute);
+                }
+                finally
+                {
+                    var off = settings.Current.Clone();
+                    off.AutoExecute = false;
+                    settings.SaveAsync(off).Wait();
+                }
+                form.Close();
+            }
+        }
+
         [Fact]
         public void LogStripPausesAndClears()
         {

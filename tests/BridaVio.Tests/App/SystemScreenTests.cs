@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using BridaVio.Futures.App.Screens;
 using BridaVio.Futures.Core.Enums;
 using BridaVio.Futures.Core.Interfaces;
+using BridaVio.Futures.Integration.RuntimeHost;
 using BridaVio.Futures.UI.Controls;
 using BridaVio.Futures.UI.Shell;
 using BridaVio.Tests.Licence;
@@ -40,13 +41,47 @@ namespace BridaVio.Tests.App
                     Ui.Click(Ui.Find<Control>(dialog, "btnOk"));
                 });
 
-                // The new password goes to the user vault; the running licence manager keeps its user until restart.
+                // The new password goes to the user vault.
                 Func<string> vaultPassword = () => TDpapiHelper.mUnprotect(BridaVioNetLibrary.TBridaVioUser.mLoadEncryptedVault(BridaVioNetLibrary.TBridaVioUser.mGetUserVault()).Password);
                 Assert.Contains(change("wrong-password"), t => t.Contains("Current password is incorrect."));
                 Assert.Equal(AppHost.Password, vaultPassword());
                 Assert.DoesNotContain(change(AppHost.Password), t => t.Contains("incorrect"));
                 Assert.Equal("new-vault-pass-2", vaultPassword());
-                Assert.True(profile.ChangePasswordAsync(AppHost.Password, AppHost.Password).Result);
+                Assert.True(profile.ChangePasswordAsync("new-vault-pass-2", AppHost.Password).Result);
+            }
+        }
+
+        // Issue 16.5: the password and Binance key saved from User Profile are the ones in use, at once and after a restart.
+        [Fact]
+        public void UserProfileUsesTheChangedPasswordAndKeyAtOnceAndAfterRestart()
+        {
+            var profile = _app.Get<IUserProfileService>();
+            var screen = _app.Open<UserProfileScreen>(out var window);
+            using (window)
+            {
+                Assert.True(Ui.Until(() => Ui.Field<bool>(screen, "_loaded")));
+                Func<string, Action<Form>, System.Collections.Generic.List<string>> use = (button, fill) =>
+                    Ui.Answering(() => { Ui.Click(Ui.Find<Control>(screen, button)); Ui.Until(() => false, 1500); }, DialogResult.OK,
+                        dialog => { if (dialog.Controls.Find("btnOk", true).Length == 0) { dialog.Close(); return; } fill(dialog); Ui.Click(Ui.Find<Control>(dialog, "btnOk")); });
+                Func<string, bool> login = password => !use("btnLogin", d => Ui.Find<TextField>(d, "txtPassword").Text = password).Any(t => t.Contains("Login failed."));
+                try
+                {
+                    Assert.True(profile.ChangePasswordAsync(AppHost.Password, "new-vault-pass-3").Result);
+                    Assert.True(login("new-vault-pass-3"));
+                    Assert.False(login(AppHost.Password));
+
+                    use("btnUpdateKeys", d => { Ui.Find<TextField>(d, "txtApiKey").Text = "new-api-key-9876"; Ui.Find<TextField>(d, "txtSecretKey").Text = "new-secret"; });
+                    Assert.EndsWith("9876", Ui.Find<TextField>(screen, "txtApiKey").Text);
+
+                    var restarted = RenlevexLegacyLicenseFactory.Create().BridaVioUser;
+                    Assert.Equal("new-vault-pass-3", TDpapiHelper.mUnprotect(restarted.Password));
+                    Assert.Equal("new-api-key-9876", TDpapiHelper.mUnprotect(restarted.BAKey));
+                }
+                finally
+                {
+                    profile.ChangePasswordAsync("new-vault-pass-3", AppHost.Password).Wait();
+                    profile.UpdateBinanceKeysAsync("test-api-key", "test-secret-key").Wait();
+                }
             }
         }
 

@@ -58,6 +58,21 @@ namespace BridaVio.Tests.App
             }
         }
 
+        // Issue 16.3: choosing "Binance (actual)" rebinds the KPIs to the exchange view at once.
+        [Fact]
+        public void DashboardPerspectiveSwitchRebindsToTheExchangeView()
+        {
+            var screen = _app.Open<DashboardScreen>(out var window);
+            using (window)
+            {
+                Assert.True(Ui.Until(() => screen.EnsureInitialLoadAsync().IsCompleted, 60000));
+                System.Func<string> hero = () => Ui.Field<List<LedgerCluster>>(Ui.Find<LedgerPanel>(screen, "ledger"), "_top")[0].Secondary;
+                Assert.StartsWith("Binance actual", hero());
+                Ui.Find<SegmentedControl>(screen, "segPerspective").SelectedIndex = 1;
+                Assert.StartsWith("Bot tracked", hero());
+            }
+        }
+
         [Fact]
         public void FuturesControlSavesSettingsAndAsksBeforeRaisingRiskUnderAutoExecute()
         {
