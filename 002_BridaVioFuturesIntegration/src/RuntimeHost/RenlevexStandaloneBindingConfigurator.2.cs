@@ -356,6 +356,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             {
                 var signal = mFindSignalForPosition(p, signalsByOrderId);
                 var signalId = signal == null ? (Guid?)null : signal.Id;
+                var side = p.Side == GallaVia.TFuturesSide.Short ? Core.Enums.FuturesSide.Short : Core.Enums.FuturesSide.Long;
 
                 if (p.OpenTimeUtc >= from && p.OpenTimeUtc <= to)
                 {
@@ -363,6 +364,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     {
                         TimeUtc = p.OpenTimeUtc,
                         OrderId = p.OpenOrderId.HasValue ? p.OpenOrderId.Value.ToString(CultureInfo.InvariantCulture) : null,
+                        Side = side,
                         Action = "Open",
                         Type = "Futures",
                         Price = p.EntryPrice,
@@ -383,6 +385,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     {
                         TimeUtc = p.CloseTimeUtc.Value,
                         OrderId = p.OpenOrderId.HasValue ? p.OpenOrderId.Value.ToString(CultureInfo.InvariantCulture) : null,
+                        Side = side,
                         Action = "Close",
                         Type = "Futures",
                         Price = p.ExitPrice ?? p.EntryPrice,

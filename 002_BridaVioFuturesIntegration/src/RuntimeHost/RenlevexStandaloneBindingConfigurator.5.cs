@@ -145,6 +145,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
             mSetMember(target, "Outcome", source.Outcome.ToString());
 
+            target.Gate = source.GateEvaluated && source.GatePass ? Core.Enums.GateResult.Pass : Core.Enums.GateResult.Fail;
+
 
 
             if (source.Advisory != null && source.Advisory.Rationale != null)

@@ -495,6 +495,10 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 new RenlevexFuturesPositionMonitor(
                     BotController,
                     () => "BTCUSDT");
+            // The Dashboard and Open Positions reload on PositionChanged after a closure or exchange sync.
+            var appEvents = services.GetService<BridaVio.Futures.Core.Events.IAppEvents>() as BridaVio.Futures.Core.Events.AppEvents;
+            FuturesPositionMonitor.PositionClosed += (s, e) => appEvents?.RaisePosition(null);
+            FuturesPositionMonitor.TrackerChanged += (s, e) => appEvents?.RaisePosition(null);
 
             var scheduler = services.GetService<ITradingScheduler>();
 

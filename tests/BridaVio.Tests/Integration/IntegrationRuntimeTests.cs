@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BridaVio.Advisory;
 using BridaVio.Futures.Core.Enums;
+using BridaVio.Futures.Core.Events;
 using BridaVio.Futures.Core.Interfaces;
 using BridaVio.Futures.Core.Models;
 using BridaVio.Futures.Data.Sqlite;
@@ -77,6 +78,53 @@ namespace BridaVio.Tests.Integration
 
             Assert.False(record.IsOpen);
             Assert.Equal(global::GallaVia.TFuturesExitReason.TakeProfit, record.ExitReason);
+        }
+
+        [Fact]
+        public async Task PositionMonitorTellsTheScreensWhenAClosedPositionIsRecorded()
+        {
+            // A tracked position the exchange no longer holds, as after a TP/SL fill there.
+            var record = _f.Runtime.BotController.FuturesTracker.mRecordEntry("BTCUSDT", true, RuntimeFixture.Price, 0.01m, 10, null, null, 4343, null, null);
+            bool toldClosed = false;
+            _f.Provider.GetRequiredService<IAppEvents>().PositionChanged += (s, p) => toldClosed |= !record.IsOpen;
+
+            for (int i = 0; i < 40 && !toldClosed; i++)
+            {
+                await _f.Runtime.FuturesPositionMonitor.RunOnceAsync(CancellationToken.None);
+                if (!toldClosed) await Task.Delay(500);
+            }
+
+            Assert.True(toldClosed);
+        }
+
+        [Fact]
+        public async Task ExecutedTradesOfAShortPositionAreShort()
+        {
+            var tracker = _f.Runtime.BotController.FuturesTracker;
+            var record = tracker.mRecordEntry("BTCUSDT", false, RuntimeFixture.Price, 0.01m, 10, null, null, 4242, null, null);
+            tracker.mRecordExit(record.Id, RuntimeFixture.Price * 0.99m, global::GallaVia.TFuturesExitReason.TakeProfit, 10m);
+
+            var trades = await _f.Provider.GetRequiredService<IPositionTracker>().GetExecutedTradesAsync(DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddMinutes(1));
+
+            var rows = trades.Where(t => t.OrderId == "4242").ToList();
+            Assert.Equal(new[] { "Open", "Close" }, rows.Select(t => t.Action));
+            Assert.All(rows, t => Assert.Equal(FuturesSide.Short, t.Side));
+        }
+
+        [Fact]
+        public async Task SignalWhoseGateFailedShowsAsFailedWithItsReason()
+        {
+            var signal = new TAdvisorySignal
+            {
+                Symbol = "BTCUSDT", Timeframe = "1h", Direction = "LONG", CreatedAt = DateTime.UtcNow, Entry = RuntimeFixture.Price,
+                GateEvaluated = true, GatePass = false, GateReason = "EVNet below minimum"
+            };
+            TAdvisorySignalTracker.mAddSignalIfNotExists(signal);
+
+            var shown = (await _f.Provider.GetRequiredService<ISignalTracker>().GetAllSignalsAsync()).Single(s => s.Id == signal.Id);
+
+            Assert.Equal(GateResult.Fail, shown.Gate);
+            Assert.Equal("EVNet below minimum", shown.GateReason);
         }
 
         [Fact]
