@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Advisory;
 using GallaVia;
 using BridaVio.Advisory;
 namespace BridaVio.Advisory;

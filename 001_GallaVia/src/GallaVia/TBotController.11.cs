@@ -543,7 +543,7 @@ namespace GallaVia
             }
 
             // 1) Compute market state using snapshot
-            var state = Advisory.TMarketStateEvaluator.Evaluate(candles, priceTracker, null);
+            var state = BridaVio.Advisory.TMarketStateEvaluator.Evaluate(candles, priceTracker, null);
             bool stableUp = state.StableUp;
             bool stableDown = state.StableDown;
             decimal vwap = state.VWAP_Final;

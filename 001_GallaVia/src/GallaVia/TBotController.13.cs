@@ -15,6 +15,7 @@ using Binance.Net.Objects.Options;
 using CryptoExchange.Net.Authentication;
 using BridaVio;
 using BridaVio.Advisory;
+using Advisory = BridaVio.Advisory;
 using MeldaNo.Logger;
 using Microsoft.ML.Data;
 using Newtonsoft.Json;

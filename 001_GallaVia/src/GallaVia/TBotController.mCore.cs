@@ -17,6 +17,7 @@ using Logger = MeldaNo.Logger;
 using MeldaNo.Logger;
 using static GallaVia.TBinanceService;
 using static BridaVio.Advisory.TMarketStateEvaluator;
+using Advisory = BridaVio.Advisory;
 
 namespace GallaVia
 {

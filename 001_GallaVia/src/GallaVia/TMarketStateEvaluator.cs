@@ -2,8 +2,7 @@
  * One market reading for the spot engine and the advisory engine: a candle VWAP and ATR-percent
  * volatility, the same from the live price tracker, the trend of the regime (and, when given, the
  * execution) candles, and from them the StableUp/StableDown flags, the VWAP shock flag and a score
- * adjustment. The callers reach it as BridaVio.Advisory, GallaVia.Advisory and Advisory; the last
- * two are the same class under those names.
+ * adjustment.
  */
 using System;
 using System.Collections.Generic;
@@ -150,25 +149,5 @@ namespace BridaVio.Advisory
                 ema = values[i] * k + ema * (1m - k);
             return ema;
         }
-    }
-}
-
-namespace GallaVia.Advisory
-{
-    /// <summary>
-    /// The spot engine's name for BridaVio.Advisory.TMarketStateEvaluator.
-    /// </summary>
-    public class TMarketStateEvaluator : BridaVio.Advisory.TMarketStateEvaluator
-    {
-    }
-}
-
-namespace Advisory
-{
-    /// <summary>
-    /// The older engines' name for BridaVio.Advisory.TMarketStateEvaluator.
-    /// </summary>
-    public class TMarketStateEvaluator : BridaVio.Advisory.TMarketStateEvaluator
-    {
     }
 }

@@ -9,7 +9,7 @@
  * next decision sees the new exposure. Volatility and variation histories are filled separately by
  * ComputeVolatilityVariation and read by the average and deviation getters.
  */
-using GallaVia.Advisory;
+using BridaVio.Advisory;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldaNo.Logger;
-using GallaVia.Advisory;
+using BridaVio.Advisory;
 
 namespace GallaVia
 {

@@ -12,7 +12,7 @@ namespace BridaVio.Tests.Advisory
     public class AdvisoryEngineTests
     {
         // A climb of two up bars and one smaller down bar (RSI near 60), ending at vend on vlast.
-        private static List<TCandle> mCandles(int vcount, TimeSpan vtf, DateTime vend, decimal vlast, decimal vdrift)
+        internal static List<TCandle> mCandles(int vcount, TimeSpan vtf, DateTime vend, decimal vlast, decimal vdrift)
         {
             var closes = new decimal[vcount + 1];
             closes[0] = 1m;

@@ -77,6 +77,8 @@ namespace BridaVio.Tests.App
                 var mode = Theme.Mode;
                 Ui.Click(Ui.Field<IconButton>(rail, "btnTheme"));
                 Assert.NotEqual(mode, Theme.Mode);
+                Theme.Mode = mode; _app.Get<ThemeManager>().LoadSaved(); // the next start applies the saved mode
+                Assert.NotEqual(mode, Theme.Mode);
                 Ui.Click(Ui.Field<IconButton>(rail, "btnTheme"));
                 form.Close();
             }

@@ -1,7 +1,16 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using BridaVio.Advisory;
+using BridaVio.Tests.Advisory;
+using BridaVio.Tests.Licence;
+using BridaVioNetLibrary;
+using GallaVia;
 using Xunit;
 
 namespace BridaVio.Tests.GallaVia
@@ -10,6 +19,58 @@ namespace BridaVio.Tests.GallaVia
     [Collection("AdvisorySignals")]
     public class SignalsExportTests
     {
+        // A12: the advisor scheduler's two timer callbacks, run on a pool thread as its timers run
+        // them, over a rising BTCUSDT on the local exchange: the tick (AdvisorTickSafeAsync →
+        // mAnalyseSymb) takes the engine's LONG, tracks, gates and saves it and mails it; the report
+        // tick mails the PnL report and the signal summary. FrmCrypro can't be built under Mono (see
+        // FormDataFilesTests), so its fields get what its designer code and Form1_Shown give them.
+        [Fact]
+        public void AdvisorTicks_TrackAndMailTheSignal_ThenMailTheReports()
+        {
+            string lExchange = LicenceTestSetup.NewFolder();
+            Directory.CreateDirectory(Path.Combine(lExchange, "klines"));
+            File.WriteAllText(Path.Combine(lExchange, "symbols.json"), "[{\"Symbol\":\"BTCUSDT\",\"StepSize\":0.001,\"MinQuantity\":0.001,\"TickSize\":0.1,\"MinNotional\":5}]");
+            File.WriteAllText(Path.Combine(lExchange, "state.json"), "{\"FuturesWalletBalance\":1000}");
+            var lEnd = new DateTime(DateTime.UtcNow.Ticks - DateTime.UtcNow.Ticks % TimeSpan.FromMinutes(15).Ticks, DateTimeKind.Utc);
+            foreach (var (lTf, lSpan, lCount, lDrift) in new[] { ("4h", TimeSpan.FromHours(4), 120, 0.003m), ("15m", TimeSpan.FromMinutes(15), 400, 0.001m) })
+                File.WriteAllLines(Path.Combine(lExchange, "klines", "BTCUSDT_" + lTf + ".csv"), AdvisoryEngineTests.mCandles(lCount, lSpan, lEnd, 100000m, lDrift)
+                    .Select(c => string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-ddTHH:mm:ssZ},{1},{2},{3},{4},{5}", c.Time, c.Open, c.High, c.Low, c.Close, c.Volume)));
+            Environment.SetEnvironmentVariable("BRIDAVIO_EXCHANGE_DIR", lExchange);
+
+            var lForm = (FrmCrypro)FormatterServices.GetUninitializedObject(typeof(FrmCrypro));
+            GC.SuppressFinalize(lForm);
+            void Set(string vName, object vValue) => typeof(FrmCrypro).GetField(vName, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(lForm, vValue);
+            void Tick(string vName) => Task.Run(() => (Task)typeof(FrmCrypro).GetMethod(vName, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(lForm, null)).Wait();
+            NumericUpDown Nup(decimal v) => new NumericUpDown { Maximum = 100000m, Value = v };
+            Set("_advisorLock", new object());
+            Set("txtCurrentSymbol", new TextBox { Text = "BTCUSDT" });
+            Set("cboFutureTF", new ComboBox { Items = { "4h" }, SelectedIndex = 0 });
+            Set("cboFutureModelType", new ComboBox { Items = { "Normal" }, SelectedIndex = 0 });
+            Set("nupLeverage", Nup(10)); Set("nupBtcPercent", Nup(2)); Set("nupConfTh", Nup(70)); Set("nupBtcTrade", Nup(0)); Set("nupReportTime", Nup(3600));
+            Set("chkUseTP2", new CheckBox()); Set("chkAdaptiveAllocation", new CheckBox()); Set("chkFutAutoExec", new CheckBox()); Set("chkSendReject", new CheckBox { Checked = true });
+            string Protect(string v) => Convert.ToBase64String(TDpapiHelper.mProtect(v));
+            var lLicence = new TLicenseInfo("1.0", Environment.MachineName, DateTime.UtcNow, "trader@localhost", DateTime.UtcNow, false, "", "Trial", 0);
+            var lManager = LicenceTestSetup.NewManager(new TBridaVioUser("trader@localhost", lLicence, Protect("test-key"), Protect("test-secret"), Protect("pw")));
+            var lBot = new TBotController(lManager);
+            Set("licenseManager", lManager);
+            Set("_botCtrl", lBot);
+            Set("_advisorService", new TAdvisoryService(lBot));
+            Set("_pnlService", new TFuturesTradeTracker.TFuturesLivePnlService(lBot));
+
+            var lStart = DateTime.UtcNow.AddSeconds(-1);
+            TAdvisorySignalTracker.mRemoveSignals(TAdvisorySignalTracker.mGetAllSignals().Select(s => s.Id).ToList());
+            Tick("AdvisorTickSafeAsync");
+            Tick("AdvisorReportTickSafeAsync");
+
+            var lSignal = TAdvisorySignalTracker.mGetAllSignals().Single();
+            TAdvisorySignalTracker.mRemoveSignals(new[] { lSignal.Id });
+            Assert.Equal(("BTCUSDT", "4h", "LONG", true), (lSignal.Symbol, lSignal.Timeframe, lSignal.Direction, lSignal.GateEvaluated));
+            Assert.Contains(lSignal.Id.ToString(), File.ReadAllText(TAdvisorySignalTracker.SignalPath));
+            var lMails = Directory.GetFiles(LicenceTestSetup.MailSinkFolder(), "*.eml").Where(f => File.GetLastWriteTimeUtc(f) >= lStart).Select(File.ReadAllText).ToList();
+            foreach (var lSubject in new[] { "Subject: [SIGNAL] BTCUSDT 4h LONG", "Subject: [PNL SUMMARY] BTCUSDT", "Subject: Advisory Future Summary Report" })
+                Assert.Contains(lMails, m => m.Contains(lSubject));
+        }
+
         // A14: btnFutureExport writes the signals of the chosen window, one row each, with values
         // holding a comma quoted.
         [Fact]
