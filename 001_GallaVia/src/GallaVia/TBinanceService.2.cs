@@ -755,13 +755,13 @@ namespace GallaVia
 
             // Collect both take-profit and stop orders so neither is left dangling.
             var orphanConditionals = condRes.Data.Where(o =>
-                o.Symbol == symbol &&
+                o.Symbol == symbol && o.Status == AlgoOrderStatus.New &&
                 o.ReduceOnly == true &&
                 (o.Type == FuturesOrderType.TakeProfitMarket || o.Type == FuturesOrderType.TakeProfit ||
                  o.Type == FuturesOrderType.StopMarket || o.Type == FuturesOrderType.Stop)).ToList();
 
-            // The filter above has no status check and compares the symbol exactly, including
-            // case, so every listed reduce-only TP/SL order for that exact symbol is cancelled.
+            // The filter above takes only active (New) orders and compares the symbol exactly,
+            // including case, so every active reduce-only TP/SL order for that symbol is cancelled.
             foreach (var conditional in orphanConditionals)
             {
                 var cancelRes = await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(conditional.Id);
@@ -822,12 +822,12 @@ namespace GallaVia
                     $"[Futures] Cannot verify orphan cleanup for {symbol}.");
             }
 
-            // Same filter as the cancel step with no status check, so any remaining listed
-            // reduce-only TP/SL order, whatever its status, makes the method throw.
+            // Same filter as the cancel step, so any reduce-only TP/SL order that is still
+            // active (New) makes the method throw.
             List<BinanceFuturesConditionalOrder> remainingPhysical =
                 verifyRes.Data
                     .Where(o =>
-                        o.Symbol == symbol &&
+                        o.Symbol == symbol && o.Status == AlgoOrderStatus.New &&
                         o.ReduceOnly == true &&
                         (
                             o.Type == FuturesOrderType.TakeProfit ||

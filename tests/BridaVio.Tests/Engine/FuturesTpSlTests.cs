@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
+using Binance.Net.Enums;
 using GallaVia;
 using Xunit;
 
@@ -11,7 +12,7 @@ namespace BridaVio.Tests.Engine
         // A9/A1: a long opened with TP/SL on the exchange is found closed once the price runs
         // through TP, and the tracker books it as a take-profit with its PnL.
         [Fact]
-        public async Task LongOpenedWithTpSl_IsRecordedClosedAtTakeProfit()
+        public async Task LongOpenedWithTpSl_IsRecordedClosedAtTakeProfit_ThenTheSymbolOpensAndClosesAgain()
         {
             using (var exchange = new TestExchange(100m))
             {
@@ -29,6 +30,14 @@ namespace BridaVio.Tests.Engine
                 Assert.Equal(TFuturesExitReason.TakeProfit, record.ExitReason);
                 Assert.InRange(record.ExitPrice.Value, 110m, 110.02m);
                 Assert.InRange(record.RealizedPnl.Value, 10m, 10.02m);
+
+                // The finished TP/SL stay in the exchange's history; the next open and its close
+                // still go through and leave no active conditional order behind.
+                var again = await bot.mOpenFuturesTPSL(TestExchange.Symbol, true, 5, 1m, 120m, 100m);
+                Assert.True(again.Success, again.Message);
+                Assert.True(await bot.ClosePositionAndCleanupAsync(TestExchange.Symbol, true));
+                var left = await new TBinanceService("test-key", "test-secret", false).GetFutureConditionalOrdersAsync(TestExchange.Symbol);
+                Assert.DoesNotContain(left.Data, o => o.Status == AlgoOrderStatus.New);
             }
         }
     }
