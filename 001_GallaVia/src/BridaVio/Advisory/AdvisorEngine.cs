@@ -140,6 +140,9 @@ namespace BridaVio.Advisory
                 pctChanges.Add(pct);
             }
 
+            if (pctChanges.Count < 2)
+                return 0m;
+
             // Standard deviation of percentage changes
             decimal mean = pctChanges.Average();
             // Divides by count − 1 (sample form). Example: closes 100, 102 and 101 give changes of
@@ -193,9 +196,9 @@ namespace BridaVio.Advisory
         /// Matches sells against buy lots oldest first and returns the share of matched slices that
         /// made money, as a fraction from 0 to 1. Buys with zero or negative quantity or price
         /// never become lots. A sell that spans two lots produces two entries: after buying 1 at
-        /// 100 and 1 at 110, a sell of 1.5 at 120 records 20 and 5. The loops stop as soon as
-        /// lookbackClosedLots entries exist, so the entries kept are the earliest ones in time
-        /// order. With a lookback of zero or less, the outer loop stops after the first trade,
+        /// 100 and 1 at 110, a sell of 1.5 at 120 records 20 and 5. Every trade is matched, and
+        /// only the last lookbackClosedLots entries in time order are kept. With a lookback of
+        /// zero or less, the outer loop stops after the first trade,
         /// before anything can close, and 0 is returned.
         /// </summary>
         private static decimal ComputeWinRateFIFO(IList<TBotTrade> trades, int lookbackClosedLots)
@@ -243,19 +246,19 @@ namespace BridaVio.Advisory
 
                         // This inner break only leaves the matching loop; the check after it also
                         // ends the outer loop over trades.
-                        if (closedPositionsPnL.Count >= lookbackClosedLots)
+                        if (lookbackClosedLots <= 0)
                             break;
                     }
                 }
 
-                if (closedPositionsPnL.Count >= lookbackClosedLots)
+                if (lookbackClosedLots <= 0)
                     break;
             }
 
             if (closedPositionsPnL.Count == 0)
                 return 0m;
 
-            // The list can never exceed lookbackClosedLots here, so Skip keeps every entry.
+            // Skip keeps only the most recent lookbackClosedLots entries.
             var recent = closedPositionsPnL
                 .Skip(Math.Max(0, closedPositionsPnL.Count - lookbackClosedLots))
                 .ToList();
@@ -626,6 +629,8 @@ namespace BridaVio.Advisory
                     {
                         var avgGain = gain / period;
                         var avgLoss = loss / period;
+                        gain = avgGain;
+                        loss = avgLoss;
                         // With no losses, rs is set to 100, which gives 100 − 100/101, about
                         // 99.01, rather than exactly 100.
                         var rs = avgLoss == 0 ? 100m : avgGain / avgLoss;
