@@ -829,6 +829,7 @@ namespace BridaVio.Advisory
                         // have moved them after the result was built.
                         result.TakeProfit1 = tp1;
                         result.TakeProfit1Amount = takeProfit1Amount;
+                        result.TP1Pct = PctMoveAt(tp1) ?? 0m;
                         result.Rationale.Add(
                             $"MODEL (Gross) EV/RR OK: EV={ev:F2}, p≈{p:P0}, R:R={rr:F2} (min {minRR:F2}), DecisionScore={confidence}."
                         );
