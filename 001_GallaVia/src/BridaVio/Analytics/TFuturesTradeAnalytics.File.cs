@@ -1811,7 +1811,7 @@ namespace BridaVio.Analytics
 				Values = values,
 				DataLabels = true,
 				LabelPoint = point =>
-					point.Y.ToString("+0.0%;-0.0%;0.0%")
+					point.Y.ToString("+0.0;-0.0;0.0") + "%"
 			};
 
 			chart.Series = new SeriesCollection
