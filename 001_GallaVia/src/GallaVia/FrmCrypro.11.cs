@@ -524,6 +524,7 @@ namespace GallaVia
                     // No-balance mode from the zero-debit fallback never reaches an order.
                     res.Rationale.Add("Skipped execution: btcUsd auto-filled (no balance mode).");
                     signal.ExecutionSkippedReason = "NoBalanceMode";
+                    signal.AutoOpenExecuted = false;
                 }
                 else 
                 {
@@ -579,6 +580,7 @@ namespace GallaVia
                     {
                         res.Rationale.Add("Execution blocked: gate not computed.");
                         signal.ExecutionSkippedReason = "GateMissing";
+                        signal.AutoOpenExecuted = false;
                         // skip
                     }
                     else
@@ -589,6 +591,7 @@ namespace GallaVia
 
                             res.Rationale.Add("Execution blocked: gate failed.");
                             signal.ExecutionSkippedReason = "GateFailed";
+                            signal.AutoOpenExecuted = false;
                             // skip
                         }
                         else
@@ -1160,9 +1163,10 @@ namespace GallaVia
                                     res.Rationale.Add($"Execution failed: {execRes?.Message ?? "null result"}");
 
                                     // The failure message, or ExecuteReturnedNull, becomes the
-                                    // skip reason, and the execution flags are left as they were.
+                                    // skip reason, and the signal is marked as not auto-opened.
                                     signal.ExecutionSkippedReason = execRes?.Message ?? "ExecuteReturnedNull";
                                     // keep AutoOpenExecuted = false
+                                    signal.AutoOpenExecuted = false;
                                 }
                             }
                         }
