@@ -98,10 +98,10 @@ namespace GallaVia
                     bool flipPosIsLong = false;
                     {
                         // In one-way mode (Both) the side is not reported, so it is inferred: a
-                        // liquidation price below entry means a long.
+                        // positive position amount means a long.
                         if (lvFlipPosition.PositionSide == PositionSide.Both)
                         {
-                            if (lvFlipPosition.LiquidationPrice < lvFlipPosition.EntryPrice) flipPosIsLong = true;
+                            if (lvFlipPosition.PositionAmt > 0m) flipPosIsLong = true;
                             else flipPosIsLong = false;
                         }
                         else
@@ -707,6 +707,7 @@ namespace GallaVia
                                         lvResult.Rationale.Add($"LiquidationGuard: BLOCKED — SL/Liq={liqCheck.SlToLiqRatio:0.00}");
                                         decimal safeSl = _botCtrl.FuturesTracker.mComputeSafeStopLoss(lvResult.Entry, lvResult.Liquidation, direction: lvResult.Recommendation);
                                         lvResult.HardStopLoss = safeSl;
+                                        if (sig != null) sig.HardStopLoss = lvResult.HardStopLoss;
                                         checkSl = lvResult.HardStopLoss;
                                         lvResult.Rationale.Add($"LiquidationGuard: HardSL adjusted to {lvResult.HardStopLoss:F2}");
 
