@@ -227,9 +227,9 @@ namespace GallaVia
             pTr.Timeframe = timeframe;
             pTr.Direction = direction;
             pTr.Confidence = (int)Math.Round(confidence);
-            // AutoOpenExecuted starts as the checkbox state. It is cleared when ML or liquidation
+            // AutoOpenExecuted starts false. It is cleared again when ML or liquidation
             // blocks execution and set true only when an order result comes back.
-            pTr.AutoOpenExecuted = autoExec;
+            pTr.AutoOpenExecuted = false;
             pTr.ExecutedOnBinance = false;
             pTr.ExecutionSkippedReason = null;
 
