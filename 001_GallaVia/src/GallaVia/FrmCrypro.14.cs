@@ -457,7 +457,7 @@ namespace GallaVia
 
                                     // Any recommendation other than LONG is treated as SHORT for
                                     // the override computation.
-                                    var lossDir = result.Recommendation == "LONG" ? TDirection.LONG : TDirection.SHORT;
+                                    var lossDir = direction == "LONG" ? TDirection.LONG : TDirection.SHORT;
                                     var lossOverrides = _botCtrl.FuturesTracker.lossEngine.mComputeOverrides(
                                         result.Entry,
                                         result.TakeProfit1,
