@@ -94,10 +94,10 @@ namespace GallaVia
                 string side = "";
                 bool isLong = false;
                 // In one-way (Both) mode the side is not reported, so it is inferred: a
-                // liquidation price below entry means a long, anything else is treated as short.
+                // positive position amount means a long, anything else is treated as short.
                 if (pos.PositionSide == Binance.Net.Enums.PositionSide.Both)
                 {
-                    if (pos.LiquidationPrice < pos.EntryPrice) { isLong = true; }
+                    if (pos.PositionAmt > 0m) { isLong = true; }
                     else { isLong = false; }
                 }
                 else
@@ -863,6 +863,7 @@ namespace GallaVia
                         // The e-mail template reads these from the result.
                         result.ExecutionSkippedReason = tracked.ExecutionSkippedReason;
                         result.ExecutedOnBinance = tracked.ExecutedOnBinance;
+                        TAdvisorySignalTracker.mSaveToDisk();
                     }
 
                     // An e-mail is built when the gate passed and an order was placed, or when the
