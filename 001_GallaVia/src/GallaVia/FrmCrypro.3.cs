@@ -685,7 +685,7 @@ namespace GallaVia
       if(!pnlInLossBeyondMicroThreshold) return false;
 
       vreason =
-          $"MICRO_FLIP: {(positionIsLong ? "LONG" : "SHORT")} in loss ({pnlPct:+F2}%), " +
+          $"MICRO_FLIP: {(positionIsLong ? "LONG" : "SHORT")} in loss ({pnlPct:+0.00;-0.00}%), " +
           $"opposite {opposite} signal Conf={res.Confidence}, EV={res.ExpectedValue:F2}";
 
       return true;
@@ -1194,13 +1194,17 @@ namespace GallaVia
         this.BeginInvoke((Action)(() => lblAdvisorMsg.Text = "Re-entry path (standard < 6h, retest 2–3h, hard block < 1h)."));
       }
 
-      bool canTrade = await mCanTrade();
+      _engineAnalyzeRunning = true;
+      bool canTrade;
+      try { canTrade = await mCanTrade(); }
+      catch { _engineAnalyzeRunning = false; throw; }
       if(!canTrade)
       {
         // The message box shows only while LowBalMsg is false, and setting it keeps later ticks
         // silent.
         if(!LowBalMsg) MessageBox.Show($"chkAdvisor.Checked : {chkAdvisor.Checked}, Balance not enough!");
         LowBalMsg = true;
+        _engineAnalyzeRunning = false;
         return;
 
       }
@@ -1234,7 +1238,10 @@ namespace GallaVia
         return;
       }
 
-      bool bcanTrade = await mCanTrade();
+      _engineAnalyzeRunning = true;
+      bool bcanTrade;
+      try { bcanTrade = await mCanTrade(); }
+      catch { _engineAnalyzeRunning = false; throw; }
       if(bcanTrade)
       {
         try
