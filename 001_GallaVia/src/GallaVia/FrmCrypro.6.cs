@@ -156,10 +156,11 @@ namespace GallaVia
             var xAxis = PriceBuySellChart.AxisX[0];
             var yAxis = PriceBuySellChart.AxisY[0];
 
-            // The X range gets 5% added on the left and 2% on the right, scaled from the index
-            // values: indices 100 to 200 give an axis from 95 to 204.
-            xAxis.MinValue = xMin * 0.95;
-            xAxis.MaxValue = xMax * 1.02;
+            // The X range gets 5% of the index span added on the left and 2% on the right:
+            // indices 100 to 200 give an axis from 95 to 202.
+            double xSpan = Math.Max(1, xMax - xMin);
+            xAxis.MinValue = xMin - xSpan * 0.05;
+            xAxis.MaxValue = xMax + xSpan * 0.02;
             // The separator is created only when missing, so an existing one keeps its other
             // settings and only its Step changes.
             if (xAxis.Separator == null) xAxis.Separator = new LiveCharts.Wpf.Separator();
@@ -369,11 +370,12 @@ namespace GallaVia
             PriceBuySellChart.AxisX.Clear();
             // The X bounds use the same 5% and 2% padding and the same 20-step rule as the update
             // method, so both paths frame the same data alike.
+            double xSpan = Math.Max(1, xMax - xMin);
             PriceBuySellChart.AxisX.Add(new Axis
             {
                 Title = "Time (Index)",
-                MinValue = xMin * 0.95,
-                MaxValue = xMax * 1.02,
+                MinValue = xMin - xSpan * 0.05,
+                MaxValue = xMax + xSpan * 0.02,
                 Separator = new Separator { Step = Math.Max(1, (xMax - xMin) / 20.0) },
                 FontSize = 12,
             });
