@@ -775,11 +775,11 @@ namespace GallaVia
 
 
         /// <summary>
-        /// Returns true only when the main window title of the current process contains "devenv".
+        /// Returns true only when a debugger is attached to the current process.
         /// </summary>
         bool mIsDebugging()
         {
-            return System.Diagnostics.Process.GetCurrentProcess().MainWindowTitle.Contains("devenv"); // rough heuristic
+            return System.Diagnostics.Debugger.IsAttached;
         }
      
     
@@ -814,6 +814,8 @@ namespace GallaVia
 
             // Buy thresholds go from 75 down to 24 and sell thresholds from 25 up to 99, which is
             // 52 × 75 = 3900 pairs in all.
+            var _buyThresholdOld = _botCtrl.BuyThreshold;
+            var _sellThresholdOld = _botCtrl.SellThreshold;
             for (int _buythreshold = 75; _buythreshold > 23; _buythreshold--)
             {
 
@@ -949,6 +951,9 @@ namespace GallaVia
 
 
 
+            _botCtrl.BuyThreshold = _buyThresholdOld;
+            _botCtrl.SellThreshold = _sellThresholdOld;
+
             // Shown once, after every pair has run.
             MeldaNo.UI.MessageBox.Show("To visualize the Back-Testing Results. Go to the Trade Flow History Tab and click the Load Back-Testing");
 
@@ -978,7 +983,7 @@ namespace GallaVia
                 allKlines.AddRange(batch);
 
                 // Ensure no overlap or gap: next start time is after last kline
-                startTime = batch.Last().CloseTime.AddHours(1);
+                startTime = batch.Last().CloseTime.AddMilliseconds(1);
 
                 // Optional: delay to avoid throttling
                 await Task.Delay(200);
