@@ -425,17 +425,21 @@ namespace GallaVia
         public static void  mShowCompareActual(TFuturesLogitScorer vscorer)
         {
 
-            var frm = new TFrmMlCompareActualVsModel(vscorer);
-            frm.MaximizeBox = true;
-            frm.ShowDialog();
+            using (var frm = new TFrmMlCompareActualVsModel(vscorer))
+            {
+                frm.MaximizeBox = true;
+                frm.ShowDialog();
+            }
         }
 
         //show the replay weight and feature of the ml model for tracking negative and positive performance
         public static void mShowReplaySummaryForm(TFuturesLogitScorer scorer, TLossRiskEngine lossEngine)
         {
-            var frm = new TFrmMlReplaySummary(scorer, lossEngine);
-            frm.MaximizeBox = true;
-            frm.ShowDialog();
+            using (var frm = new TFrmMlReplaySummary(scorer, lossEngine))
+            {
+                frm.MaximizeBox = true;
+                frm.ShowDialog();
+            }
         }
 
 
