@@ -90,12 +90,12 @@ namespace GallaVia
             {
                 string microExitReason = "";
                 bool currentIsLong = false;
-                // In one-way mode the side is not reported, so it is inferred from where
-                // liquidation sits: below entry for a long, above entry for a short.
+                // In one-way mode the side is not reported, so it is inferred from the sign of
+                // the position amount: positive for a long, negative for a short.
                 if (openPos.PositionSide == PositionSide.Both)
                 {
-                    // Check liquidation price vs entry
-                    currentIsLong = openPos.LiquidationPrice < openPos.EntryPrice;
+                    // Check position amount sign
+                    currentIsLong = openPos.PositionAmt > 0;
                 }
                 else
                 {
