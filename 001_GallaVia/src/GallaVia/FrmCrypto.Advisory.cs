@@ -153,7 +153,6 @@ namespace GallaVia
             // Consensus is computed first, because a strong long consensus replaces the engine's
             // evaluation below.
             var consensus = TIntelligenceBroker.EvaluateConsensus(symbol, candles);
-            var PredictSignal = engine.mPredict(candles);
 
             // Prediction-first with fallback:
             // PredictOutput model gate is non-blocking for execution; it must have run and produced a probability.
@@ -163,8 +162,8 @@ namespace GallaVia
             // predProbAvailable is true only when the debug info carries a probability.
             try
             {
-                var pred = engine.mPredict(candles);
-                PredictSignal = pred;
+                var PredictSignal = engine.mPredict(candles);
+                var pred = PredictSignal;
                 predProbAvailable = pred?.DebugInfo?.PredProb != null;
             }
             catch
@@ -407,11 +406,11 @@ namespace GallaVia
                     }
                     // This path sends only for LONG, with confidence at or above
                     // TriggerConfThreshold, volatility above its low threshold, alerts on, TP1
-                    // above entry and TP1Pct times entry at least TP1USDMin. Example: TP1Pct 0.8
-                    // at entry 50 gives 40, which clears a minimum of 30.
+                    // above entry and TP1Pct percent of entry at least TP1USDMin. Example: TP1Pct 0.8
+                    // at entry 5000 gives 40, which clears a minimum of 30.
                     if (res.Recommendation is "LONG" && res.Confidence >= AdvisorEmailOption.TriggerConfThreshold &&
                         res.Vol > res.VolThresholdLow && AdvisorEmailOption.EmailAlertOn &&
-                        ((res.TP1Pct * res.Entry >= AdvisorEmailOption.TP1USDMin) && (res.TakeProfit1 > res.Entry)))
+                        ((res.TP1Pct * res.Entry / 100m >= AdvisorEmailOption.TP1USDMin) && (res.TakeProfit1 > res.Entry)))
                     {               
                      
                         // Fire-and-forget -> ""                        
