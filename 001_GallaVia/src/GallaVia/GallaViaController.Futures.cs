@@ -57,9 +57,12 @@ namespace GallaVia {
                 return;
             }
 
-            // If the order query fails, the list is empty: positions are still recorded, but with
-            // null take-profit and stop-loss prices and order ids.
+            // If the order query fails, the error is logged and the list is empty: new positions
+            // are still recorded with null take-profit and stop-loss prices and order ids, while
+            // tracked positions keep their stored values.
             var allOrdersResult = await binance.GetFutureOrdersAsync(symbol);
+            if (!allOrdersResult.Success)
+                TLogger.mLog("[Futures Sync] Order query error: " + allOrdersResult.Error);
             var allOrders = allOrdersResult.Success
                 ? allOrdersResult.Data.ToList()
                 : new List<BinanceUsdFuturesOrder>();
@@ -135,15 +138,18 @@ namespace GallaVia {
                 }
                 else
                 {
-                    // All fields are overwritten, including setting TP/SL and their ids to null
-                    // when no working order was found, so an order gone from the exchange also
-                    // clears the tracked value.
+                    // When the order query succeeded, all fields are overwritten, including setting
+                    // TP/SL and their ids to null when no working order was found, so an order gone
+                    // from the exchange also clears the tracked value.
                     existing.EntryPrice = entryPrice;
                     existing.Quantity = posAmt;
-                    existing.TakeProfitPrice = tpPrice;
-                    existing.StopLossPrice = slPrice;
-                    existing.TpOrderId = tpOrderId;
-                    existing.SlOrderId = slOrderId;
+                    if (allOrdersResult.Success)
+                    {
+                        existing.TakeProfitPrice = tpPrice;
+                        existing.StopLossPrice = slPrice;
+                        existing.TpOrderId = tpOrderId;
+                        existing.SlOrderId = slOrderId;
+                    }
                 }
             }
 
