@@ -39,13 +39,18 @@ namespace GallaVia
                 // generation is kept.
                 Writer.Close();
 
-                string lBakPath = _filePath + ".bak";
-                if (File.Exists(lBakPath))
-                    File.Delete(lBakPath);
+                try
+                {
+                    string lBakPath = _filePath + ".bak";
+                    if (File.Exists(lBakPath))
+                        File.Delete(lBakPath);
 
-                File.Move(_filePath, lBakPath);
-
-                Writer = new StreamWriter(_filePath, false);
+                    File.Move(_filePath, lBakPath);
+                }
+                finally
+                {
+                    Writer = new StreamWriter(_filePath, true);
+                }
             }
             catch
             {
