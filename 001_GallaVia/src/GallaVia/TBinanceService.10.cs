@@ -45,6 +45,7 @@ namespace GallaVia
             // were already accepted.
             BinanceFuturesConditionalOrder? tpOrder = null;
             BinanceFuturesConditionalOrder? slOrder = null;
+            bool openOrderPlaced = false;
 
             try
             {
@@ -121,6 +122,7 @@ namespace GallaVia
                 }
                 else
                 {
+                    openOrderPlaced = true;
                     // If Data is null, OpenOrderId keeps its default, and the later best-effort
                     // cancel gets that value.
                     if (limitResp.Data != null)
@@ -148,14 +150,19 @@ namespace GallaVia
                 }
 
                 // ---------------- OPEN FALLBACK (guaranteed fill) ----------------------
-                // Cancel remaining limit first (best-effort), then MARKET fill.
-                if (!filled)
+                // Cancel remaining limit first (best-effort), then MARKET fill if still no position.
                 {
                     // best effort cancel
                     try { await client.UsdFuturesApi.Trading.CancelOrderAsync(symbol, result.OpenOrderId); } catch { /* ignore cancel errors */ }
 
+                    netPos = await GetNetPositionAsync(symbol);
+                    filled = netPos.net != 0m && Math.Sign(netPos.net) == (isLong ? 1 : -1);
+                }
+
+                if (!filled)
+                {
                     // The market order reuses the snapped qty. It runs after a cancel whose errors
-                    // are ignored, so a failed cancel does not block the fallback.
+                    // are ignored, and only when the position read after that cancel shows no fill.
                     var mktOpen = await client.UsdFuturesApi.Trading.PlaceOrderAsync(
                         symbol: symbol,
                         side: openSide,
@@ -326,6 +333,11 @@ namespace GallaVia
                 // Emergency cleanup: try cancel any remaining protective orders and close position
                 try
                 {
+                    if (openOrderPlaced)
+                    {
+                        try { await client.UsdFuturesApi.Trading.CancelOrderAsync(symbol, result.OpenOrderId); } catch { }
+                    }
+
                     // The Id > 0 guard skips orders that came back without a usable id.
                     if (tpOrder != null && tpOrder.Id > 0)
                         await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(tpOrder.Id);
@@ -333,8 +345,9 @@ namespace GallaVia
                     if (slOrder != null && slOrder.Id > 0)
                         await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slOrder.Id);
 
-                    // The position is closed even if no exit order was placed.
-                    await ClosePositionMarketAsync(symbol, isLong);
+                    // The position is closed even if no exit order was placed, once an open order was sent.
+                    if (openOrderPlaced)
+                        await ClosePositionMarketAsync(symbol, isLong);
                 }
                 catch { }
 
