@@ -67,14 +67,25 @@ namespace GallaVia
                 if (takeProfitPrice > 0) normalizedTpPrice = isLong ? CeilToStep(takeProfitPrice, priceTickSize) : FloorToStep(takeProfitPrice, priceTickSize);
                 if (stopLossPrice > 0) normalizedSlPrice = isLong ? FloorToStep(stopLossPrice, priceTickSize) : CeilToStep(stopLossPrice, priceTickSize);
 
+                // Apply the requested leverage for the symbol before opening
+                var levRes = await client.UsdFuturesApi.Account.ChangeInitialLeverageAsync(symbol, leverage);
+                if (!levRes.Success)
+                {
+                    outOpenResult.Success = false;
+                    outOpenResult.Error = levRes.Error != null ? levRes.Error.Message : "Leverage change failed";
+                    return outOpenResult;
+                }
+
                 // 1) Market open
                 OrderSide smSide = isLong ? OrderSide.Buy : OrderSide.Sell;
+                PositionSide? smOpenPosSide = await mIsHedgeModePosition() ? (isLong ? PositionSide.Long : PositionSide.Short) : (PositionSide?)null;
 
                 // No price is passed because this is a market order.
                 WebCallResult<Binance.Net.Objects.Models.Futures.BinanceUsdFuturesOrder> openRes = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol: symbol,
                                                                                                                                                              side: smSide,
                                                                                                                                                              type: FuturesOrderType.Market,
-                                                                                                                                                             quantity: normalizedQty);
+                                                                                                                                                             quantity: normalizedQty,
+                                                                                                                                                             positionSide: smOpenPosSide);
 
                 // On failure nothing has been placed and no later order is attempted.
                 if (!openRes.Success)
@@ -88,7 +99,7 @@ namespace GallaVia
                 // Falls back to the normalized quantity when the response reports zero, so the
                 // closing orders still get a size.
                 decimal executedQty = openData.Quantity > 0 ? openData.Quantity : normalizedQty;
-                decimal avgPrice = openData.Price;
+                decimal avgPrice = openData.AveragePrice;
 
                 outOpenResult.OpenOrderId = openData.Id;
                 outOpenResult.EntryPrice = avgPrice;
