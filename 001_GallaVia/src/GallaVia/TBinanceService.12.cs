@@ -36,6 +36,7 @@ namespace GallaVia
             // and must be cancelled.
             BinanceFuturesConditionalOrder tpOrder = null;
             BinanceFuturesConditionalOrder slOrder = null;
+            bool openPlaced = false;
 
             try
             {
@@ -83,6 +84,7 @@ namespace GallaVia
                     return result;
                 }
 
+                openPlaced = true;
                 // Gives the limit order 800 ms to fill before the position is read.
                 await Task.Delay(800);
 
@@ -92,33 +94,50 @@ namespace GallaVia
                     result.OpenOrderId = openResult.Data.Id;
                 }
 
-                // A zero amount means nothing filled; a partial fill skips the fallback and
-                // continues with the filled amount.
+                // A zero amount means nothing filled; a partial fill cancels the rest of the
+                // order and continues with the filled amount.
                 if (positionAmt == 0m)
                 {
+                    bool limitCancelled = false;
                     try
                     {
-                        // Cancel errors are ignored, since the order may already be filled or
-                        // gone.
-                        await client.UsdFuturesApi.Trading.CancelOrderAsync(symbol, openResult.Data.Id);
+                        // Cancel exceptions are ignored; the position is read again after the
+                        // cancel, and only a confirmed cancel with nothing filled goes to market.
+                        var cancelResult = await client.UsdFuturesApi.Trading.CancelOrderAsync(symbol, openResult.Data.Id);
+                        limitCancelled = cancelResult.Success;
                     }
                     catch
                     {
                     }
 
-                    var marketResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, openSide, FuturesOrderType.Market, qty);
-                    if (!marketResult.Success)
-                    {
-                        result.Success = false;
-                        result.Error = marketResult.Error?.Message ?? "Open order failed";
-                        return result;
-                    }
-
                     (positionAmt, entryPrice, _) = await GetCurrentPositionAsync(symbol);
-                    if (marketResult.Data != null)
+                    if (limitCancelled && positionAmt == 0m)
                     {
-                        result.OpenOrderId = marketResult.Data.Id;
+                        var marketResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, openSide, FuturesOrderType.Market, qty);
+                        if (!marketResult.Success)
+                        {
+                            result.Success = false;
+                            result.Error = marketResult.Error?.Message ?? "Open order failed";
+                            return result;
+                        }
+
+                        (positionAmt, entryPrice, _) = await GetCurrentPositionAsync(symbol);
+                        if (marketResult.Data != null)
+                        {
+                            result.OpenOrderId = marketResult.Data.Id;
+                        }
                     }
+                }
+                else
+                {
+                    try
+                    {
+                        await client.UsdFuturesApi.Trading.CancelOrderAsync(symbol, openResult.Data.Id);
+                    }
+                    catch
+                    {
+                    }
+                    (positionAmt, entryPrice, _) = await GetCurrentPositionAsync(symbol);
                 }
 
                 // Only an amount on the requested side counts as an opened position (a short
@@ -234,8 +253,12 @@ namespace GallaVia
                     {
                         await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slOrder.Id);
                     }
-                    // Closes the position even when no conditional order was placed.
-                    await ClosePositionMarketAsync(symbol, isLong);
+                    // Closes the position once an open order was placed, even when no
+                    // conditional order was.
+                    if (openPlaced)
+                    {
+                        await ClosePositionMarketAsync(symbol, isLong);
+                    }
                 }
                 catch
                 {
