@@ -222,7 +222,7 @@ bool isLong)
                 o.Quantity == actualQty && o.TriggerPrice == tpTrigger && o.WorkingType == originalTp.WorkingType);
             bool hasSl = replacements.Any(o => o.Id == result.NewSlOrderId &&
                 o.Symbol == symbol && o.Side == side && o.PositionSide == PositionSide.Both &&
-                o.Type == FuturesOrderType.StopMarket && o.ClosePosition &&
+                o.Type == FuturesOrderType.StopMarket && !o.ClosePosition &&
                 o.TriggerPrice == slTrigger && o.WorkingType == originalSl.WorkingType);
 
             if (!hasTp || !hasSl)
