@@ -3,9 +3,9 @@
  * take-profit and stop-loss orders for the new size. Quantity and prices are first rounded to the
  * symbol's step and tick sizes. The request is rejected when no position exists or its direction
  * differs from the signal. A limit order slightly better than the market is tried, and the
- * position is polled up to three times; if it has not grown enough, the limit is cancelled and a
- * market order is sent. Old conditional TP/SL orders are then replaced, and any exception from
- * there on closes the whole position at market.
+ * position is polled up to three times; then the limit is cancelled and a market order is sent
+ * for the part it did not fill. Old conditional TP/SL orders are then replaced, and any exception
+ * after the limit order is sent closes the whole position at market.
  */
 using System;
 using System.Threading.Tasks;
@@ -29,7 +29,7 @@ namespace GallaVia
         /// <summary>
         /// Adds quantity to an existing futures position in the same direction (scale-in).
         /// A limit order slightly away from the current price is tried first; if it does not fill,
-        /// it is cancelled and a market order with the same quantity is sent. Afterwards the old
+        /// it is cancelled and a market order for the unfilled quantity is sent. Afterwards the old
         /// TP/SL orders are cancelled and recreated for the updated position size.
         /// </summary>
         public async Task<TFuturesOpenResult> ProcessOpenFuturesPositionAsync(
@@ -56,6 +56,7 @@ namespace GallaVia
             // placed before the failure.
             BinanceFuturesConditionalOrder tpConditionalOrder = null;
             BinanceFuturesConditionalOrder slConditionalOrder = null;
+            bool orderSent = false;
 
             try
             {
@@ -134,6 +135,7 @@ namespace GallaVia
                 // with tick 0.1.
                 decimal limitPrice = limitOrderSide == OrderSide.Buy ? FloorToStep(currentPrice * (1 - limitOffsetRatio), tickSize) : CeilToStep(currentPrice * (1 + limitOffsetRatio), tickSize);
 
+                orderSent = true;
                 var limitResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync( symbol, limitOrderSide, FuturesOrderType.Limit, quantity: entry, price: limitPrice, positionSide: positionSide, timeInForce: TimeInForce.GoodTillCanceled);
 
                 // A rejected limit order has not changed the position, so the method returns
@@ -180,33 +182,48 @@ namespace GallaVia
                     }
                 }
 
-                // If not filled, cancel limit and use market with same quantity.
-                if (!limitFilled)
+                // Cancel limit and use market for the unfilled quantity. A fill within the
+                // tolerance may leave part of the limit open, so it is cancelled as well.
                 {
-                    // Cancels the limit by the id stored from its result. Any exception is ignored
-                    // and the market order is still sent.
+                    // Cancels the limit by the id stored from its result. If the cancel does not
+                    // succeed and the position has not grown enough, no market order is sent.
+                    bool cancelOk = false;
+                    decimal marketQty = limitFilled ? 0m : entry;
                     try
                     {
-                        await client.UsdFuturesApi.Trading.CancelOrderAsync(symbol, orderId: openResult.OpenOrderId );
+                        var cancelResult = await client.UsdFuturesApi.Trading.CancelOrderAsync(symbol, orderId: openResult.OpenOrderId );
+                        cancelOk = cancelResult.Success;
+                        if (cancelOk && cancelResult.Data != null)
+                        {
+                            marketQty = FloorToStep(entry - cancelResult.Data.QuantityFilled, instStepSize);
+                        }
                     }
                     catch
                     {
                     }
 
-                    // Sends the same rounded entry quantity as the limit order, with no price, on
-                    // the same side and position side.
-                    var marketResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync( symbol, limitOrderSide, FuturesOrderType.Market, quantity: entry, positionSide: positionSide );
-
-                    if (!marketResult.Success)
+                    if (!cancelOk && !limitFilled)
                     {
-                        openResult.Success = false;
-                        openResult.Error = marketResult.Error?.Message ?? "Scale-in market order failed.";
-                        return openResult;
+                        throw new Exception("Scale-in limit order could not be cancelled.");
                     }
 
-                    if (marketResult.Data != null)
+                    // Sends the unfilled part of the rounded entry quantity, with no price, on
+                    // the same side and position side.
+                    if (marketQty >= instMinQty)
                     {
-                        openResult.OpenOrderId = marketResult.Data.Id;
+                        var marketResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync( symbol, limitOrderSide, FuturesOrderType.Market, quantity: marketQty, positionSide: positionSide );
+
+                        if (!marketResult.Success)
+                        {
+                            openResult.Success = false;
+                            openResult.Error = marketResult.Error?.Message ?? "Scale-in market order failed.";
+                            return openResult;
+                        }
+
+                        if (marketResult.Data != null)
+                        {
+                            openResult.OpenOrderId = marketResult.Data.Id;
+                        }
                     }
 
                     // Gives the fill a short time to appear before the position is read. Only its
@@ -355,9 +372,11 @@ namespace GallaVia
                         await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slConditionalOrder.Id);
                     }
 
-                    // Every exception from the outer try reaches this close, including ones raised
-                    // before any order was sent.
-                    await ClosePositionMarketAsync(symbol, isLong);
+                    // The position is closed only once an order has been sent.
+                    if (orderSent)
+                    {
+                        await ClosePositionMarketAsync(symbol, isLong);
+                    }
                 }
                 catch
                 {
