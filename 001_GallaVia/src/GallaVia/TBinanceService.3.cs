@@ -24,15 +24,15 @@ namespace GallaVia
     public partial class TBinanceService
     {
         /// <summary>
-        /// Returns true when the client call completes without throwing and false on any exception;
-        /// the call's own success flag is not inspected.
+        /// Returns true when the client call completes without throwing and reports success, and
+        /// false when it reports failure or on any exception.
         /// </summary>
         public async Task<bool> ChangeLeverage(string symbol, int leverage)
         {
             try
             {
-                await client.UsdFuturesApi.Account.ChangeInitialLeverageAsync(symbol, leverage);
-                return true;
+                var res = await client.UsdFuturesApi.Account.ChangeInitialLeverageAsync(symbol, leverage);
+                return res.Success;
             }
             catch (Exception)
             {
@@ -41,15 +41,15 @@ namespace GallaVia
             }
         }
         /// <summary>
-        /// Follows the same pattern as the leverage method: true when the call does not throw,
-        /// false when it does, and the returned result is not examined.
+        /// Follows the same pattern as the leverage method: true when the call does not throw and
+        /// reports success, false when it reports failure or throws.
         /// </summary>
         public async Task<bool> ChangeMarginTypeAsync(string symbol, FuturesMarginType marginType)
         {
             try
             {
-                await client.UsdFuturesApi.Account.ChangeMarginTypeAsync(symbol, marginType);
-                return true;
+                var res = await client.UsdFuturesApi.Account.ChangeMarginTypeAsync(symbol, marginType);
+                return res.Success;
             }
             catch (Exception)
             {
@@ -154,7 +154,7 @@ namespace GallaVia
                 side: side,
                 type: FuturesOrderType.Market,
                 quantity: quantity,
-                reduceOnly: true);
+                reduceOnly: null);
 
             if (!orderResult.Success)
             {
