@@ -43,8 +43,11 @@ namespace GallaVia
                 // and whether the order carries a position side or a reduce-only flag.
                 bool hedge = await mIsHedgeModePosition().ConfigureAwait(false);
                 (decimal qty, _, _) = await GetCurrentPositionAsync(symbol);
-                // GetCurrentPositionAsync returns a signed net quantity, so its absolute value is
-                // the amount to close; a flat position counts as success and no order is sent.
+                if (hedge)
+                    qty = (await GetCurrentPositionAsyncOld(symbol, isLong).ConfigureAwait(false)).quantity;
+                // GetCurrentPositionAsync returns a signed net quantity (in hedge mode the requested
+                // leg's size replaces it), so its absolute value is the amount to close; a flat
+                // position counts as success and no order is sent.
                 var qtyRaw = Math.Abs(qty);
                 if (qtyRaw == 0)
                     return true;
@@ -154,7 +157,7 @@ namespace GallaVia
 
             var (signedQty, entryPrice, positionIsLong) = await GetCurrentPositionAsync(symbol);
 
-            decimal qty = signedQty;
+            decimal qty = Math.Abs(signedQty);
 
             if (qty <= 0)
             {
@@ -195,7 +198,7 @@ namespace GallaVia
                 side,
                 FuturesOrderType.Market,
                 quantity: qtyClose,
-                reduceOnly: true,          // ONEWAY close guarantee
+                reduceOnly: hedge ? (bool?)null : true,          // ONEWAY close guarantee
                 positionSide: posSide      // HEDGE ONLY
             );
 
@@ -413,7 +416,7 @@ namespace GallaVia
 
         /// <summary>
         /// Read-only by default: it validates the position, the half-size quantity and the
-        /// protective orders, and logs them. Only with enableRealOrder does it send one reduce-only
+        /// protective orders, and logs them. Only with enableRealOrder does it send one closing
         /// market order, at most once per process and only while the lock file does not yet exist.
         /// Any exception, including a failed guard, is logged and returns false.
         /// </summary>
@@ -578,6 +581,8 @@ namespace GallaVia
                 // ACQUIRE ONE-SHOT LIVE LOCK
                 // --------------------------------------------------
 
+                bool hedge = await mIsHedgeModePosition();
+
                 lock (_partialTestLock)
                 {
                     // The flag is set under the lock before anything else. A second call in the
@@ -614,8 +619,8 @@ namespace GallaVia
                         closeQty);
                 }
 
-                // The order side opposes the sign of the net position. No position side is set,
-                // and reduceOnly keeps the order from opening new exposure.
+                // The order side opposes the sign of the net position. In hedge mode the position
+                // side names the leg; otherwise reduceOnly keeps the order from opening new exposure.
                 var side =
                     posSignedQty > 0
                         ? OrderSide.Sell
@@ -629,7 +634,8 @@ namespace GallaVia
                             side,
                             FuturesOrderType.Market,
                             quantity: closeQty,
-                            reduceOnly: true);
+                            reduceOnly: hedge ? (bool?)null : true,
+                            positionSide: hedge ? (posSignedQty > 0 ? PositionSide.Long : PositionSide.Short) : (PositionSide?)null);
 
                 TLogger.mLog(
                     "[PARTIAL TEST] CLOSE RESPONSE " +
@@ -748,14 +754,15 @@ namespace GallaVia
 
                 try
                 {
-                    // Execution continues to the next order once this call returns, whatever
-                    // result it carries. The algo cancel below runs only when the call throws.
-                    await client.UsdFuturesApi.Trading
+                    // Execution continues to the next order once this call succeeds. The algo
+                    // cancel below runs when the call throws or reports failure.
+                    var cancelRes = await client.UsdFuturesApi.Trading
                         .CancelOrderAsync(
                             symbol,
                             orderId: o.Id);
 
-                    continue;
+                    if (cancelRes.Success)
+                        continue;
                 }
                 catch
                 {
