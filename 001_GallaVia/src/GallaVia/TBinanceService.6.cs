@@ -164,9 +164,9 @@ namespace GallaVia
                     var nearLiveEdge = mIsNearUserTradesLiveEdge(requestedTo);
                     var liveEdgeStale = (DateTime.UtcNow - cacheLoadedAt) > effectiveLifetime;
                     // This uses the entry read before any extension, so the refresh runs only when
-                    // the range was already covered; a range just extended was loaded in this
-                    // call.
-                    var cachedRangeCovered = cached != null && mUserTradesCacheContainsRange(cached, requestedFrom, requestedTo, effectiveEndTolerance);
+                    // the right end was already covered; a right side just extended was loaded in
+                    // this call.
+                    var cachedRangeCovered = cached != null && mUserTradesCacheContainsRange(cached, cached.FromUtc, requestedTo, effectiveEndTolerance);
 
                     if (nearLiveEdge && liveEdgeStale && cachedRangeCovered)
                     {
@@ -182,7 +182,7 @@ namespace GallaVia
                         var loaded = await mLoadAllUserTradesFromBinanceAsync(symbol, refreshFrom, requestedTo, ct);
 
                         // Nur das Live-Rand-Fenster aus dem Alt-Cache entfernen und ersetzen
-                        existingRows = existingRows.Where(x => x.Timestamp < refreshFrom).ToList();
+                        existingRows = existingRows.Where(x => x.Timestamp < refreshFrom || x.Timestamp > requestedTo).ToList();
                         newlyLoaded.AddRange(loaded);
 
                         if (requestedTo > cacheTo)
