@@ -230,7 +230,7 @@ namespace GallaVia
 
                         if (requestedLiveEdge &&
                             !cacheLiveEdgeFresh &&
-                            mIncomeCacheContainsRange(cached, requestedFrom, requestedTo))
+                            mIncomeCacheContainsRange(cached, cached.FromUtc, requestedTo))
                         {
                             // The reload window reaches IncomeLiveEdgeWindow back from
                             // requestedTo. It is clamped so that it never starts before the
@@ -246,7 +246,7 @@ namespace GallaVia
                             // exchange therefore replace their stale copies instead of sitting
                             // beside them, which the exact-match dedupe would not do.
                             List<BinanceFuturesIncomeHistory> liveEdge =
-                                await mLoadAllIncomeFromBinanceAsync(type, refreshFrom, requestedTo, ct);
+                                await mLoadAllIncomeFromBinanceAsync(type, refreshFrom, cacheTo > requestedTo ? cacheTo : requestedTo, ct);
 
                             // Replace only the live-edge window in working rows
                             existingRows = existingRows
@@ -402,8 +402,9 @@ namespace GallaVia
 
                     // ----------------------------------
                     // Move cursor to:
-                    // newest returned timestamp + 1ms
-                    // so the same row is not fetched twice
+                    // newest returned timestamp
+                    // so rows sharing it are not skipped;
+                    // repeats are removed by mDistinctIncome
                     // ----------------------------------
                     DateTime lastTimestamp = page.Max(x => x.Timestamp);
 
@@ -416,8 +417,8 @@ namespace GallaVia
                     }
 
                     // For example, a full page whose newest row is at 12:00:00.500 moves the
-                    // cursor to 12:00:00.501 for the next request.
-                    cursor = lastTimestamp.AddMilliseconds(1);
+                    // cursor to 12:00:00.500 for the next request.
+                    cursor = lastTimestamp;
                 }
 
                 chunkStart = chunkEnd;
