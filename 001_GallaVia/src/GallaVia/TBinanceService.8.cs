@@ -1,7 +1,8 @@
 /*
  * Wraps a single Binance client for USD futures and spot trading. Futures income history is
- * fetched page by page: a cursor moves past the newest timestamp of each page until the range is
- * used up, and one variant also splits the range into seven-day windows and removes duplicates.
+ * fetched page by page: a cursor moves past the newest timestamp of each page (a full page restarts
+ * at it) until the range is used up, and one variant also splits the range into seven-day windows
+ * and removes duplicates.
  * Futures entry methods set leverage, send a market order, then add take-profit and stop-loss
  * triggers on the opposite side, and stop at the first failure. Spot market buys and sells look up
  * a price, turn a USDT amount into a valid quantity, send the order and record every attempt
@@ -113,8 +114,9 @@ namespace GallaVia
                     if (maxTs <= cursor)
                         break;
 
-                    // Move cursor past last record to avoid duplicates
-                    cursor = maxTs.AddMilliseconds(1);
+                    // Move cursor past last record. A full page restarts at its last timestamp so
+                    // further records sharing it are fetched; the deduplication below drops repeats.
+                    cursor = page.Count >= limit ? maxTs : maxTs.AddMilliseconds(1);
                 }
 
                 // Move to next 7-day window
@@ -186,8 +188,15 @@ namespace GallaVia
                     break;
 
                 // Adding 1 ms skips records already received. For example, if the newest timestamp
-                // is t, the next request starts at t+1ms.
-                cursor = maxTs.AddMilliseconds(1);
+                // is t, the next request starts at t+1ms. A full page instead drops its records at t
+                // and restarts at t, so further records sharing t are fetched.
+                if (page.Count >= limit)
+                {
+                    all.RemoveAll(x => x.Timestamp == maxTs);
+                    cursor = maxTs;
+                }
+                else
+                    cursor = maxTs.AddMilliseconds(1);
             }
 
             return all;
@@ -286,9 +295,8 @@ namespace GallaVia
         }
 
         /// <summary>
-        /// Follows the same flow as mOpenFuturesTPSLAsyncOldnew. The difference is that the
-        /// leverage task is not awaited, so it may still be running when the market order goes out,
-        /// and its outcome is never observed here.
+        /// Follows the same flow as mOpenFuturesTPSLAsyncOldnew. The difference is that a failed
+        /// leverage change stops the method before the market order is sent.
         /// </summary>
         public async Task<TFuturesOpenResult> mOpenFuturesTPSLAsyncOld(
             string symbol,
@@ -299,13 +307,23 @@ namespace GallaVia
             decimal stopLossPrice)
 
         {
-            // 1. Set leverage (fire-and-forget, don't await the whole method failing)
-            _ = client.UsdFuturesApi.Account.ChangeInitialLeverageAsync(
+            // 1. Set leverage and wait for it, so the market order uses the requested leverage
+            var levResult = await client.UsdFuturesApi.Account.ChangeInitialLeverageAsync(
                 symbol: symbol,
                 leverage: Convert.ToInt32(leverage)
                 ,
                 ct: default
             );
+
+            if (!levResult.Success)
+            {
+                Logger.TLogger.mLog($"[Futures] Leverage change failed: {levResult.Error}");
+                return new TFuturesOpenResult
+                {
+                    Success = false,
+                    Error = levResult.Error.ToString()
+                };
+            }
 
             // Buy opens a long and Sell opens a short. The triggers later use the opposite side.
             var side = isLong ? OrderSide.Buy : OrderSide.Sell;
@@ -646,9 +664,9 @@ namespace GallaVia
         // ---------- MARKET SELL ----------
         public async Task<long> mPlaceSellOrder(string symbol,  decimal amountIn)
         {
-            // Rounds the amount to six decimals with default to-even rounding. For example,
-            // 0.1234565 becomes 0.123456.
-            var testAmountIn = Math.Round(amountIn, 6);
+            // Cuts the amount to six decimals toward zero. For example, 0.1234569 becomes
+            // 0.123456.
+            var testAmountIn = Math.Truncate(amountIn * 1000000m) / 1000000m;
             var result = await client.SpotApi.Trading.PlaceOrderAsync(
                 symbol: symbol,
                 side: OrderSide.Sell,
