@@ -380,17 +380,13 @@ namespace GallaVia
 						cacheTo = requestedTo;
 					}
 
-					// If the cache already covers the range, but is near live edge and stale,
+					// If the cache already reaches the requested end, but is near live edge and stale,
 					// refresh a short live-edge window and merge.
 					bool cacheContainsRangeForRefresh =
 						cached != null &&
-						mUserTradesCacheContainsRange(
-							cached,
-							requestedFrom,
-							requestedTo,
-							effectiveEndTolerance);
+						cached.ToUtc.Add(effectiveEndTolerance) >= requestedTo;
 
-					// The refresh below runs only when the old entry already covered the request.
+					// The refresh below runs only when the old entry already reached the requested end.
 					// After an extension in this call it is skipped, because the fresh fetch
 					// already reaches requestedTo.
 					bool nearLiveEdge = mIsNearUserTradesLiveEdge(requestedTo);
@@ -420,7 +416,7 @@ namespace GallaVia
 						// fetched rows replace them rather than losing to the keep-first rule in
 						// mDistinctUserTrades.
 						existingRows = existingRows
-							.Where(x => x.Timestamp < refreshFrom)
+							.Where(x => x.Timestamp < refreshFrom || x.Timestamp > requestedTo)
 							.ToList();
 
 						newlyLoaded.AddRange(refreshed);
