@@ -706,7 +706,7 @@ namespace GallaVia {
             decimal costBasis =
                 await mCalculateCostBasisAsync( symbol );
 
-            if ( quantity == 0 ) {
+            if ( quantity == 0 || currentPrice <= 0 ) {
 
                 return 0;
 
