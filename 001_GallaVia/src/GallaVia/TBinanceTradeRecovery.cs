@@ -94,6 +94,8 @@ namespace GallaVia
 
                     bool lIsEntryTrade = false;
                     bool lIsExitTrade = false;
+                    decimal lReverseQty = 0m;
+                    decimal lReverseNotional = 0m;
 
                     // Fills in the trade's direction add to the position and fills against it
                     // reduce it.
@@ -130,12 +132,17 @@ namespace GallaVia
                     // Uzatvorenie pozície
                     else if (lIsExitTrade)
                     {
-                        lCloseQty += lFillQty;
-                        lCloseNotional += (lQuoteQty > 0m ? lQuoteQty : (lFillQty * lFill.Price));
+                        decimal lFillNotional = (lQuoteQty > 0m ? lQuoteQty : (lFillQty * lFill.Price));
+                        // A fill larger than the open position closes it and the remainder opens
+                        // a new position in the opposite direction.
+                        lReverseQty = Math.Max(0m, lFillQty - Math.Abs(lNetQty));
+                        lReverseNotional = lReverseQty > 0m ? lFillNotional * lReverseQty / lFillQty : 0m;
+                        lCloseQty += lFillQty - lReverseQty;
+                        lCloseNotional += lFillNotional - lReverseNotional;
                         // Realized PnL is taken only from closing fills, as the exchange reports
                         // it, and is not computed from prices.
                         lRealizedPnl += lFill.RealizedPnl;
-                        lNetQty += lSignedQty;
+                        lNetQty += lSignedQty > 0m ? (lFillQty - lReverseQty) : -(lFillQty - lReverseQty);
 
                         lCloseTime = lFill.Timestamp;
                         lExitOrderId = lFill.OrderId;
@@ -182,6 +189,17 @@ namespace GallaVia
                         lEntryOrderId = null;
                         lExitOrderId = null;
                         lDirectionIsLong = null;
+                    }
+
+                    // The part of a fill beyond the closed position opens a new one in the fill's direction.
+                    if (lReverseQty > 0m)
+                    {
+                        lOpenTime = lFill.Timestamp;
+                        lOpenQty = lReverseQty;
+                        lOpenNotional = lReverseNotional;
+                        lNetQty = lSignedQty > 0m ? lReverseQty : -lReverseQty;
+                        lEntryOrderId = lFill.OrderId;
+                        lDirectionIsLong = lSignedQty > 0m;
                     }
                 }
             }
