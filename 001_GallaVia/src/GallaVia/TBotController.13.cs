@@ -731,7 +731,7 @@ namespace GallaVia
             PriceTracker.IsAboveMovingAverage(14);
             // Distance from the last high in percent, negative below the high. Example: price 99,
             // high 100 gives -1.
-            decimal percFromHigh = (price - lastHigh) / lastHigh * 100;
+            decimal percFromHigh = lastHigh > 0 ? (price - lastHigh) / lastHigh * 100 : 0m;
 
             // Only the two averages are kept. The deviation calls below are made but their results
             // are not stored.
@@ -832,7 +832,7 @@ namespace GallaVia
                         .OrderByDescending(l => l.ExecutedPrice)
                         .FirstOrDefault();
                 }
-                parentId = buyLevel.LevelId;
+                parentId = buyLevel != null ? buyLevel.LevelId : 0;
 
                 // Close to the high, keep part of the position
                 decimal keepFraction;
@@ -894,7 +894,7 @@ namespace GallaVia
                             TriggerPercent = profit,
                             EntryPrice = currentprice,
                             Portion = 100,
-                            LevelId = dca.Levels.Count + 1,
+                            LevelId = sellService.Levels.Count + 1,
                             ExecutionTime = DateTime.MinValue,
                             ParentId = parentId
                         };
