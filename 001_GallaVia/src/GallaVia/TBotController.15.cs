@@ -422,7 +422,7 @@ namespace GallaVia
 					trigger.ExecutedQuantity = filledQty;
 					trigger.ExecutionTime = DateTime.UtcNow;
 
-					PriceTracker.mAddSellEvent(price, amountUsdToSell);
+					PriceTracker.mAddSellEvent(price, filledQty);
 					// The whole filled quantity is credited to one parent level, identified by
 					// trigger.ParentId.
 					SellService.RegisterSaleAllocation(trigger.ParentId, filledQty);
@@ -437,7 +437,7 @@ namespace GallaVia
 					TDcaLevel parent = dcaV2.Levels.Find(l => l.LevelId == trigger.ParentId);
 					if (parent != null)
 					{
-						parent.SoldQuantity = filledQty;
+						parent.SoldQuantity = (parent.SoldQuantity ?? 0m) + filledQty;
 					}
 
 					// Add to sellLevels only after execution is confirmed
