@@ -541,9 +541,13 @@ namespace GallaVia
                                 x.Timestamp <= toUtc)
                     .Sum(x => x.Income);
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
-                // Any failure is logged and treated as zero funding, so a close is still booked.
+                // Any other failure is logged and treated as zero funding, so a close is still booked.
                 TLogger.mLog(
                     "[Futures Funding] Failed to recover funding. " +
                     $"Symbol={symbol}, " +
