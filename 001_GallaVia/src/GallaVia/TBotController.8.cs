@@ -201,6 +201,8 @@ namespace GallaVia
                     }
                 }
             }        
+
+            SafeSaveFuturesTracker(futureFile);
         }
 
         /// <summary>
