@@ -136,9 +136,9 @@ namespace GallaVia
 
                // Futures TP/SL exit price = exact trigger of the firing condition
                if(exitReason == TFuturesExitReason.TakeProfit && tpCond != null)
-                  exitPrice = (tpCond.TpPrice ?? 0m) > 0m ? tpCond.TpPrice.Value : tpCond.Price;
+                  exitPrice = (tpCond.TpPrice ?? 0m) > 0m ? tpCond.TpPrice.Value : tpCond.Price > 0m ? tpCond.Price : (tpCond?.TpTriggerPrice ?? 0m);
                else if(exitReason == TFuturesExitReason.StopLoss && slCond != null)
-                  exitPrice = (slCond.SlPrice ?? 0m) > 0m ? slCond.SlPrice.Value : slCond.Price;
+                  exitPrice = (slCond.SlPrice ?? 0m) > 0m ? slCond.SlPrice.Value : slCond.Price > 0m ? slCond.Price : (slCond?.SlTriggerPrice ?? 0m);
 
                // The exit is recorded before any cancellation or e-mail, so failures in those
                // later steps do not undo it.
