@@ -324,9 +324,9 @@ namespace GallaVia
             if (response == null || !response.Success || response.Data == null)
                 throw new Exception($"GetPositionInformationAsync failed: {response?.Error?.ToString() ?? "null"}");
 
-            // Only the first entry whose symbol matches, ignoring case, is examined.
+            // Only the first entry whose symbol matches, ignoring case, and whose amount is nonzero is examined.
             var pos = response.Data.FirstOrDefault(x =>
-                x.Symbol.Equals(symbol, StringComparison.OrdinalIgnoreCase));
+                x.Symbol.Equals(symbol, StringComparison.OrdinalIgnoreCase) && x.PositionAmt != 0m);
 
             if (pos == null)
                 return (false, 0m);
