@@ -401,7 +401,8 @@ namespace GallaVia
                         Logger.TLogger.mLog($"Attempt {attempt}: Trigger has non-positive AmountUSD ({trigger.AmountUSD}). Skipping.");
                         return (false, 0m);
                     }
-                    // Both non-failing branches below size the buy at 95% of CurrentBalance.
+                    // Both non-failing branches below size the buy at 95% of CurrentBalance,
+                    // never above the requested amount.
                     // Example: need 100 and have 95 gives a ratio of 0.95, so the buy is 90.25.
                     // Need 100 and have 50, with exchange cash above $10, gives a buy of 47.50.
                     // Exchange cash of $10 or less returns (false, 0).
@@ -421,7 +422,7 @@ namespace GallaVia
                         if (PriceTracker.CurrentBalance / trigger.AmountUSD >= 0.95m)
                         {
                             // Try full balance first
-                            trigger.AmountUSD = PriceTracker.CurrentBalance * 0.95m; //need to pad for fees ;o)
+                            trigger.AmountUSD = Math.Min(trigger.AmountUSD, PriceTracker.CurrentBalance * 0.95m); //need to pad for fees ;o)
                         }
                         else if (exchBalance > 10m) // only if we still have meaningful cash
                         {
@@ -640,7 +641,7 @@ namespace GallaVia
                         if (PriceTracker.CurrentBalance / trigger.AmountUSD >= 0.95m)
                         {
                             // Try full balance first
-                            trigger.AmountUSD = PriceTracker.CurrentBalance * 0.95m; //need to pad for fees ;o)
+                            trigger.AmountUSD = Math.Min(trigger.AmountUSD, PriceTracker.CurrentBalance * 0.95m); //need to pad for fees ;o)
                         }
                         else if (exchBalance > 10m) // only if we still have meaningful cash
                         {
