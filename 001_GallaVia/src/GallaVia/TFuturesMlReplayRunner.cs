@@ -120,6 +120,7 @@ namespace GallaVia
             decimal lMaxDdAdj = 0m;
 
             decimal lMultSum = 0m;
+            int lMultCount = 0;
             decimal lMultMin = 1.00m;
             // Min starts at the clamp ceiling and max at the clamp floor. Every clamped multiplier
             // lies between them, so the first one either moves both bounds or equals them.
@@ -203,6 +204,7 @@ namespace GallaVia
                 lMlMult = Math.Min(1.00m, Math.Max(0.10m, lMlMult));
 
                 lMultSum += lMlMult;
+                lMultCount++;
                 if (lMlMult < lMultMin) lMultMin = lMlMult;
                 if (lMlMult > lMultMax) lMultMax = lMlMult;
                 if (lMlMult < 1.00m) lCutCount++;
@@ -248,10 +250,10 @@ namespace GallaVia
             lSummary.MaxDrawdownBase = lMaxDdBase;
             lSummary.MaxDrawdownAdj = lMaxDdAdj;
 
-            // With no signals, the multiplier statistics report 1.00.
-            lSummary.AvgFinalMult = lTotal > 0 ? (lMultSum / lTotal) : 1.00m;
-            lSummary.MinFinalMult = lTotal > 0 ? lMultMin : 1.00m;
-            lSummary.MaxFinalMult = lTotal > 0 ? lMultMax : 1.00m;
+            // With no scored signals, the multiplier statistics report 1.00.
+            lSummary.AvgFinalMult = lMultCount > 0 ? (lMultSum / lMultCount) : 1.00m;
+            lSummary.MinFinalMult = lMultCount > 0 ? lMultMin : 1.00m;
+            lSummary.MaxFinalMult = lMultCount > 0 ? lMultMax : 1.00m;
             lSummary.CutCount = lCutCount;
             lSummary.HeavyCutCount = lHeavyCut;
 
