@@ -61,11 +61,11 @@ namespace GallaVia
         public decimal? FundingPnl { get; set; }
 
         /// <summary>
-        /// Missing parts count as zero, and FundingPnl is added with its stored sign. Example:
-        /// entry 0.4, exit 0.4 and funding -0.1 give 0.7.
+        /// Missing parts count as zero, and FundingPnl is subtracted, so funding paid raises the
+        /// cost. Example: entry 0.4, exit 0.4 and funding -0.1 give 0.9.
         /// </summary>
         public decimal TotalTradingCosts =>
-          (EntryCommission ?? 0m) + (ExitCommission ?? 0m) + (FundingPnl ?? 0m);
+          (EntryCommission ?? 0m) + (ExitCommission ?? 0m) - (FundingPnl ?? 0m);
 
         public TFuturesExitReason ExitReason { get; set; }
 
