@@ -917,7 +917,7 @@ namespace GallaVia
 					TimeUtc = p.CloseTimeUtc.Value,
 					PnL = TFuturesTradeTracker.mComputePnl(
 						p.UnRealizedPnl.GetValueOrDefault(),
-						p.RealizedPnl.GetValueOrDefault(),
+						p.RealizedPnl,
 						p.ExitPrice.GetValueOrDefault(),
 						p.StopLossPrice.GetValueOrDefault(),
 						p.EntryPrice,
@@ -937,7 +937,8 @@ namespace GallaVia
 			string symbol,
 			int lookback)
 		{
-			return MapFuturesClosedOutcomes(_positions, symbol, lookback);
+			lock (_lock)
+				return MapFuturesClosedOutcomes(_positions, symbol, lookback);
 		}
 
 		// ============================================================
@@ -994,9 +995,8 @@ namespace GallaVia
 			summary.WinRatePct = r > 0 ? (((double)positiveWins) / (r)) * 100 : 0;
 			try
 			{
-				// If any record has no unrealized value, .Value throws, and the empty catch leaves
-				// UnrealizedPnl at its default.
-				summary.UnrealizedPnl = Positions.Sum(p => p.UnRealizedPnl.Value);
+				// Records with no unrealized value count as 0.
+				summary.UnrealizedPnl = Positions.Sum(p => p.UnRealizedPnl ?? 0m);
 			}
 			catch
 			{
@@ -1030,7 +1030,7 @@ namespace GallaVia
 			   .OrderByDescending(p => p.OpenTimeUtc)
 			   .Skip(1)
 			   .FirstOrDefault();
-			summary.NextLongPrice = nextShort?.EntryPrice ?? 0m;
+			summary.NextShortPrice = nextShort?.EntryPrice ?? 0m;
 			return summary;
 		}
 
@@ -1093,19 +1093,22 @@ namespace GallaVia
 					continue;
 				}
 
-				// Idempotent guard.
-				// Ensures the same local position is never written twice.
-				if (c.CloseTimeUtc != null)
+				lock (_lock)
 				{
-					// A record that already has a close time is skipped, so running the sync again
-					// changes nothing and logs nothing.
-					continue;
-				}
+					// Idempotent guard.
+					// Ensures the same local position is never written twice.
+					if (c.CloseTimeUtc != null)
+					{
+						// A record that already has a close time is skipped, so running the sync again
+						// changes nothing and logs nothing.
+						continue;
+					}
 
-				// Only the close time and exit reason are set. Exit price and PnL stay empty,
-				// which is why the PnL helpers give sync closes 0.
-				c.CloseTimeUtc = now;
-				c.ExitReason = TFuturesExitReason.CloseBySync;
+					// Only the close time and exit reason are set. Exit price and PnL stay empty,
+					// which is why the PnL helpers give sync closes 0.
+					c.CloseTimeUtc = now;
+					c.ExitReason = TFuturesExitReason.CloseBySync;
+				}
 
 				localOpenPositionClosed = true;
 
@@ -1265,7 +1268,7 @@ namespace GallaVia
 						// current culture's number formatting.
 						sb.AppendLine(
 							string.Join(
-								"\t",
+								",",
 								pos.Symbol,
 								pos.Side,
 								pos.EntryPrice,
@@ -2788,9 +2791,10 @@ namespace GallaVia
 		}
 		public bool mRemovePosition(TFuturesPositionRecord vPosition)
 		{
-			// Removes without taking the lock. Matching uses the record's Equals, and the result
+			// Removes under the lock. Matching uses the record's Equals, and the result
 			// says whether anything was removed.
-			return _positions.Remove(vPosition);
+			lock (_lock)
+				return _positions.Remove(vPosition);
 		}
 		// ----------------------------------------------------
 		// Record FUTURES EXIT
