@@ -306,7 +306,7 @@ public class TLossRiskEngine
 
         // TP1 distance in points (direction-dependent)
         decimal tp1Dist = (dir == TDirection.Long) ? (tp1 - entry) : (entry - tp1);
-        tp1Dist = Math.Abs(tp1Dist);
+        tp1Dist = Math.Max(tp1Dist, 0m);
 
         // If TP1 is non-sensical, don’t modify
         if (tp1Dist <= 0m)
