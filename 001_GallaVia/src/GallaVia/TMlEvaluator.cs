@@ -155,7 +155,7 @@ namespace GallaVia
                     ExecutedOnBinance = lSignal.ExecutedOnBinance,
                     Closed = lSignal.ClosedAt.HasValue,
                     Entry = lSignal.Entry,
-                    Close = lSignal.ClosePrice.Value,
+                    Close = lSignal.ClosePrice ?? 0m,
                     RealizedPnl = mComputeDirectionalPnl(lSignal),
                     ActualWin = lTargetBool,
                     PWin = lRes.Item1,
