@@ -483,7 +483,7 @@ namespace GallaVia
 
         /// <summary>
         /// Persists across calls and is shared by all UpdateNew variants; only their Math.Max lines
-        /// assign it.
+        /// assign it, apart from the five-argument UpdateNew clearing it while no position is held.
         /// </summary>
         private decimal TrailingStop = 0m;
 
@@ -615,10 +615,12 @@ namespace GallaVia
             if (PositionSize > 0 && positionValue >= CurrentBalance * (sellThreshold / 100m) && !macdUpTrend && !priceAboveLongEMA)
                 shouldSell = true;
 
-            // The stop distance here is ATRScalingFactor times the snapshot's ATR_Pct, and the
-            // stop arms only when a last buy price exists.
+            // The stop distance here is ATRScalingFactor times the snapshot's ATR_Pct taken as a
+            // percent of price, and the stop arms only when a last buy price exists.
+            if (PositionSize <= 0)
+                TrailingStop = 0m;
             if (PositionSize > 0 && LastBuyPrice > 0 && currentPrice > LastBuyPrice * ProfitTargetMultiplier)
-                TrailingStop = Math.Max(TrailingStop, currentPrice - (ATRScalingFactor * vol));
+                TrailingStop = Math.Max(TrailingStop, currentPrice - (ATRScalingFactor * vol * currentPrice / 100m));
 
             // TrailingStop > 0 keeps a stop that was never armed from firing.
             if (PositionSize > 0 && TrailingStop > 0 && currentPrice <= TrailingStop)
@@ -937,9 +939,9 @@ UpdateNewOld(
 
 
         /// <summary>
-        /// Clears the high/low and last trade markers, the tick counter and TotalProfit. The price
-        /// window, indicators, events, PositionSize, OriginalInvestment and the VWAP tracker are
-        /// kept, and later ticks reuse indices from 1.
+        /// Clears the high/low and last trade markers and TotalProfit. The price window,
+        /// indicators, events, PositionSize, OriginalInvestment, the VWAP tracker and the tick
+        /// counter are kept, so later ticks continue the index numbering.
         /// </summary>
         public void Reset()
         {
@@ -947,7 +949,6 @@ UpdateNewOld(
             LastLow = (decimal)0;
             LastSellPrice = 0m;
             LastBuyPrice = 0m;
-            indexseq = 0;
             TotalProfit = (decimal)0;
         }
         /// <summary>
@@ -970,8 +971,7 @@ UpdateNewOld(
 
             // Increment index
             indexseq++;
-            // Indexer assignment overwrites an existing key, so the reused numbering after Reset
-            // does not throw.
+            // Indexer assignment overwrites an existing key instead of throwing.
             timeIndex[indexseq] = DateTime.UtcNow;
 
             // Add significant price points
@@ -990,13 +990,15 @@ UpdateNewOld(
             if (priceAll.Count > MAX_POINTS)
             {
                 // At most one point is added per call, so removing one keeps the list at
-                // MAX_POINTS. Its timestamp goes too, and Math.Max stops _baseIndex from moving
-                // back when numbering restarts.
+                // MAX_POINTS. Its timestamp goes too, with those of earlier uncharted ticks, and
+                // Math.Max stops _baseIndex from moving back.
                 int removedIndex = priceAll[0].index;
                 priceAll.RemoveAt(0);
                 timeIndex.Remove(removedIndex);
 
                 // Advance the window start
+                for (int i = _baseIndex; i < removedIndex; i++)
+                    timeIndex.Remove(i);
                 _baseIndex = Math.Max(_baseIndex, removedIndex);
 
                 // Trim buy/sell events that fall before the window start
@@ -1027,8 +1029,8 @@ UpdateNewOld(
 
             if (priceAll.Count > MAX_POINTS)
             {
+                timeIndex.Remove(priceAll[0].index);
                 priceAll.RemoveAt(0);
-                timeIndex.Remove(0);
             }
 
 
