@@ -416,9 +416,9 @@ namespace GallaVia
                     {
                         // order not in the stored trades, load from Binance
                         decimal cumulativeInvested = mGetCummulativeInvested(trade.TargetSymbol, vBotOnly);
-                        // Adds this trade's price times quantity plus fee, whichever side it is
-                        // on. For example, 0.5 units at 200 with fee 0.1 add 100.1.
-                        cumulativeInvested += trade.Price * trade.Quantity + trade.Fee;
+                        // A buy adds price times quantity plus fee and a sell subtracts its
+                        // proceeds. For example, buying 0.5 units at 200 with fee 0.1 adds 100.1.
+                        cumulativeInvested += trade.IsBuyer ? trade.Price * trade.Quantity + trade.Fee : -(trade.Price * trade.Quantity);
 
                         // CostBasis 0 makes the stored Profit equal TotalValue minus the fee. The
                         // balances come from the price tracker at import time, not at trade time.
@@ -532,13 +532,13 @@ namespace GallaVia
             if (byBotOnly)
             {
                 return tradeFlows
-                .Where(t => t.Action == "Sell" && t.TargetAsset == "USDT" && t.TradeByBot)
+                .Where(t => t.Action == "Sell" && t.TargetAsset == "USDT" && t.TradeByBot && !t.Status.Contains("Failed"))
                 .Sum(t => t.TotalValue - t.Fee);
             }
             else
             {
                 return tradeFlows
-                    .Where(t => t.Action == "Sell" && t.TargetAsset == "USDT")
+                    .Where(t => t.Action == "Sell" && t.TargetAsset == "USDT" && !t.Status.Contains("Failed"))
                     .Sum(t => t.TotalValue - t.Fee);
             }
         }
@@ -587,8 +587,8 @@ namespace GallaVia
             if (currentSell != null && currentSell.EntryPrice > 0)
                 baseHigh = currentSell.EntryPrice;
 
-            // Stays zero when there are no buys, so FinalPnL then counts only sale value, realised
-            // profit and holding value.
+            // Stays zero when there are no buys, so FinalPnL then counts only sale value and
+            // holding value.
             decimal buyTotalCost = 0;
             // BUY-related stats
             if (buyTrades.Any())
@@ -679,16 +679,16 @@ namespace GallaVia
 
             // Holding value uses the awaited current price. Worked through with the FinalPnL line:
             // buying 2 for 200 and selling 1 for 110 with no stored basis gives profit 10. The 1
-            // unit still held at 105 is worth 105, so FinalPnL = 110 - 200 + 10 + 105 = 25.
+            // unit still held at 105 is worth 105, so FinalPnL = 110 - 200 + 105 = 15.
             stats.CurrentHoldingValue = stats.Holdings * stats.CurrentPrice;
 
             //GallaVia 2.6b simplify the formula
             //  1-buyTotalCost = Value 
-            //  2- adding back all realised profit above 
+            //  2- realised profit is already inside the sale value, so it is not added again
             // 3- add back holding value 
             // 4- adding back close at current pricing. as effectively 1,3 will be removed upon close all.
             // effectively just count the total value of all trades
-            stats.FinalPnL = soldValue - buyTotalCost + stats.RealizedPnL + stats.CurrentHoldingValue;
+            stats.FinalPnL = soldValue - buyTotalCost + stats.CurrentHoldingValue;
             // Takes the first item of the running-state tuple as the active flag.
             stats.BotActive = TBotStateManager.mLoadRunningState().Item1;
 
