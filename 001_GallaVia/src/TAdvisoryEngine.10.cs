@@ -324,10 +324,13 @@ public partial class TAdvisoryEngine
         {
             // The confidence becomes a probability clamped to 0–1. Example: 70 gives 0.7, and with
             // a gain of 10 and a loss of 12, EV = 7 − 3.6 = 3.4, so the trade stands.
+            // A calibrated value is already a win rate; the raw score is bullish, so a short wins
+            // with 1 minus it.
             decimal pUp = Math.Min(Math.Max((decimal)effective / 100m, 0m), 1m);
+            decimal pWin = (isLong || _calibrator != null) ? pUp : 1m - pUp;
             decimal gainAtTP1 = Math.Abs(tp1Amt ?? 0m);
             decimal lossAtSL = Math.Abs(slAmt ?? 0m);
-            decimal ev = (pUp * gainAtTP1) - ((1m - pUp) * lossAtSL);
+            decimal ev = (pWin * gainAtTP1) - ((1m - pWin) * lossAtSL);
 
             result.ExpectedValue = ev;
 
