@@ -143,7 +143,7 @@ public partial class TAdvisoryEngine {
 		bool highVol = ms.Vol_Final > volThreshold;
 		// Sideways needs no stable trend, volatility at or below the threshold, and a price within
 		// 0.08% of VWAP. It overrides both directions.
-		bool sideways = !ms.StableUp && !ms.StableDown && !highVol && Math.Abs(distFromVwapPct) < 0.08m;
+		bool sideways = !ms.StableUp && !ms.StableDown && !highVol && vwapLast > 0 && Math.Abs(distFromVwapPct) < 0.08m;
 		if (sideways) {
 			longPass = false;
 			shortPass = false;
