@@ -1028,6 +1028,7 @@ public partial class TAdvisoryEngine
                 decimal sizedQty = mApplySizeMultiplier(qty, guardrail.SizeMultiplier);
                 if (sizedQty <= 0m)
                 {
+                    mClearTrade(result);
                     result.Recommendation = "NO TRADE";
                     result.Rationale.Add("NO TRADE: sizeMultiplier reduced qty below minimum.");
                     return result;
