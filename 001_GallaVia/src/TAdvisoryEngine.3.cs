@@ -1033,6 +1033,7 @@ public partial class TAdvisoryEngine
                 decimal adjustedQty = mApplySizeMultiplier(btcToTrade, guardrail.SizeMultiplier);
                 if (adjustedQty <= 0)
                 {
+                    mClearTrade(result);
                     result.Recommendation = "NO TRADE";
                     result.Rationale.Add("NO TRADE: sizeMultiplier reduced qty below minimum.");
                     return result;
@@ -1041,7 +1042,7 @@ public partial class TAdvisoryEngine
                 btcToTrade = adjustedQty;
 
                 // The amounts are recomputed for the scaled quantity so that EV and R:R reflect
-                // the real position. Only the TP1 and stop amounts and the quantity are written
+                // the real position. The TP1, TP2 and stop amounts and the quantity are written
                 // back to the result here.
                 tp1Amount = isLong ? (tp1 - entry) * btcToTrade : (entry - tp1) * btcToTrade;
                 tp2Amount = isLong ? (tp2 - entry) * btcToTrade : (entry - tp2) * btcToTrade;
@@ -1051,6 +1052,7 @@ public partial class TAdvisoryEngine
                 slAbs = Math.Abs(slAmount);
 
                 result.TakeProfit1Amount = tp1Amount;
+                result.TakeProfit2Amount = tp2Amount;
                 result.StopLossAmount = slAmount;
                 result.BTCToTrade = btcToTrade;
 
