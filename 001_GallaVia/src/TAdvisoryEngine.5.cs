@@ -1062,6 +1062,7 @@ public partial class TAdvisoryEngine
                 decimal sizedBtc = mApplySizeMultiplier(btcToTrade, guard.SizeMultiplier);
                 if (sizedBtc <= 0m)
                 {
+                    mClearTrade(result);
                     result.Recommendation = "NO TRADE";
                     result.Rationale.Add("NO TRADE: sizeMultiplier reduced qty below minimum.");
                     return result;
