@@ -521,7 +521,7 @@ public partial class TAdvisoryEngine
                 }
 
                 // slightly reduce overall confidence
-                decisionScore = Math.Max(decisionScore - 5, 0);
+                decisionScore = isLong ? Math.Max(decisionScore - 5, 0) : Math.Min(decisionScore + 5, 100);
             }
         }
 
