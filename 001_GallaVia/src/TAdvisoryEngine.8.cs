@@ -174,10 +174,10 @@ public partial class TAdvisoryEngine
         int longScoreStableUp = 60;
         int shortScoreStableDown = 50;
 
-        // A long needs a score of 65 or more with price, EMA50 and EMA200 stacked upward. A short
+        // A long needs a score of 65 or more (60 in a stable uptrend) with price, EMA50 and EMA200 stacked upward. A short
         // needs a score of 50 or less with the stack reversed. Either side also needs its MACD
         // signal or an acceptable RSI.
-        bool condLong = score >= 65 && price >= ema50 && ema50 >= ema200 && (baseBull || rsiBullOk);
+        bool condLong = score >= (stableUp ? longScoreStableUp : 65) && price >= ema50 && ema50 >= ema200 && (baseBull || rsiBullOk);
         bool condShort = score <= 50 && price <= ema50 && ema50 <= ema200 && (baseBear || rsiBearOk);
 
         bool longOk = false;
