@@ -310,14 +310,8 @@ public partial class TAdvisoryEngine
                     lot.Qty -= used;
                     sellQty -= used;
                     if (lot.Qty <= 0) q.Dequeue();
-                    // Matching stops once lookbackClosedLots entries exist, both inside the lot
-                    // loop and after each fill. The window therefore holds the earliest closed
-                    // slices in time order.
-                    if (closed.Count >= lookbackClosedLots) break;
                 }
             }
-
-            if (closed.Count >= lookbackClosedLots) break;
         }
 
         if (closed.Count == 0) return 0m;
@@ -496,7 +490,7 @@ ref decimal regimeTP2)
     int percentile)
     {
         var vals = atr.Skip(Math.Max(0, idx - lookback))
-                      .Take(lookback)
+                      .Take(Math.Min(lookback, idx))
                       .Where(x => x.HasValue)
                       .Select(x => x.Value)
                       .OrderBy(x => x)
