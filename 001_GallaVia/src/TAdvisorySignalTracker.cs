@@ -50,7 +50,7 @@ public static class TAdvisorySignalTracker
     private static readonly string _filePathML = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "futures_win_model.zip");
     private static readonly string _filePathMLV2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "futures_win_model_v2.zip");
     private static readonly string _filePathMLLongV2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "futures_win_long_model_v2.zip");
-    private static readonly string _filePathMLShortV2= Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "futures_win_short_model_v2. zip");
+    private static readonly string _filePathMLShortV2= Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "futures_win_short_model_v2.zip");
     /// <summary>
     /// Shared by load, save, purge and mSerializeSignals, so all JSON read or written has the same
     /// shape: UTC dates, invariant culture, and unknown properties in the file skipped instead of
