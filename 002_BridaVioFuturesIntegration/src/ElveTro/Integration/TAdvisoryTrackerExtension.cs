@@ -59,6 +59,19 @@ namespace ElveTro.Integration
                 }
             }
 
+            bool clusterGrew = true;
+            while (clusterGrew)
+            {
+                clusterGrew = false;
+                foreach (TAdvisorySignal linked in signals)
+                {
+                    if (linked == null || linked.ParentSignalId == Guid.Empty)
+                        continue;
+                    if (linkedProtected.Contains(linked.Id) || linkedProtected.Contains(linked.ParentSignalId))
+                        clusterGrew |= linkedProtected.Add(linked.Id) | linkedProtected.Add(linked.ParentSignalId);
+                }
+            }
+
             foreach (TAdvisorySignal signal in signals)
             {
                 if (signal == null)
