@@ -155,7 +155,7 @@ namespace BridaVio.Futures.Integration.MessageChannel
 						break;
 				}
 			}
-			catch (Exception exc)
+			catch (Exception exc) when (!(exc is OperationCanceledException && ct.IsCancellationRequested))
 			{
 				TLogger.mLog("[MessageChannel] Processing failed. MessageId=" + envelope.MessageId + ", Type=" + envelope.Type + ", Error=" + exc.Message);
 				return false;
