@@ -76,6 +76,8 @@ public sealed class RenlevexHwmMonthlyRollover : IRenlevexHwmMonthlyRollover
             // must be activated through a separate initializer.
             var current = _accounts.Load();
             if (current == null) throw new InvalidOperationException("Activate the first HWM agreement using the existing account initializer.");
+            currentAccount = current;
+            isLegacyAccount = string.IsNullOrWhiteSpace(current.HwmAgreementId);
             // These terms are already active, so nothing is scheduled, and a pending copy of the
             // same terms is dropped.
             if (SameIdentity(current, signed))
