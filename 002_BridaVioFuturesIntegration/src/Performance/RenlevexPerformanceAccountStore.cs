@@ -41,7 +41,7 @@ namespace BridaVio.Futures.Integration.Performance
                 catch (Exception ex)
                 {
                     TLogger.mLog($"[Performance] Failed to load performance account configuration. Error={ex.Message}");
-                    return null;
+                    throw;
                 }
             }
         }
