@@ -172,25 +172,32 @@ namespace BridaVio.Futures.Integration.Performance
         {
             ct.ThrowIfCancellationRequested();
 
-            if (_CurrentAccount == null)
-            {
-                _CurrentAccount = _accountStore.Load();
-            }
-            else
-            {
-                _CurrentAccount = _accountStore.Load();
-            }
+            RenlevexPerformanceAccount account;
 
-            if (_CurrentAccount == null || !_CurrentAccount.PerformanceReportingEnabled)
+            lock (_lockObject)
             {
                 if (_CurrentAccount == null)
+                {
+                    _CurrentAccount = _accountStore.Load();
+                }
+                else
+                {
+                    _CurrentAccount = _accountStore.Load();
+                }
+
+                account = _CurrentAccount;
+            }
+
+            if (account == null || !account.PerformanceReportingEnabled)
+            {
+                if (account == null)
                     return Task.FromResult<RenlevexPerformanceAccount>(null);
             }
 
-            if (_CurrentAccount.AccountId != accountId)
+            if (account.AccountId != accountId)
                 return Task.FromResult<RenlevexPerformanceAccount>(null);
 
-            return Task.FromResult(_CurrentAccount);
+            return Task.FromResult(account);
         }
 
         public Task<bool> StatementExistsAsync(Guid accountId, DateTime monthUtc, CancellationToken ct)
