@@ -42,6 +42,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             if (_running)
                 return;
 
+            if (_cts != null)
+                _cts.Dispose();
             _cts = new CancellationTokenSource();
             _running = true;
             _worker = Task.Run(() => RunLoopAsync(_cts.Token));
@@ -87,7 +89,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 }
             }
 
-            _running = false;
+            if (!cancellationToken.IsCancellationRequested)
+                _running = false;
         }
 
         // ── Main cycle ───────────────────────────────────────────────────────
@@ -197,7 +200,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 _cts = null;
             }
 
-            _operationLock.Dispose();
+            if (_worker == null || _worker.IsCompleted)
+                _operationLock.Dispose();
         }
     }
 }
