@@ -114,8 +114,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
         private static double mCalculateMaxDrawdownPct(IEnumerable<decimal> pnl)
         {
-            decimal acc = 0m;
-            decimal peak = 0m;
+            decimal acc = Math.Max(0m, (decimal)BridaVio.Futures.Core.Analytics.AnalyticsService.StartingBalance);
+            decimal peak = acc;
             double maxDd = 0d;
             foreach (var x in pnl)
             {
