@@ -815,7 +815,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     "Use the two-stage startup sequence with RenlevexStartupGate.");
             }
 
-            await InitializeTradingRuntimeAsync().ConfigureAwait(false);
+            IServiceProvider provider = _services.BuildServiceProvider();
+            await InitializeTradingRuntimeAsync(provider, CancellationToken.None, provider.GetService<IApplicationLogService>()).ConfigureAwait(false);
         }
 
         public async Task ActivateLicenseMonitoringAsync(
@@ -958,6 +959,26 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 PerformanceScheduler = null;
                 PerformanceCycle = null;
             }
+
+            try
+            {
+                var reportSchedulerDisposable = (object)TradingActivityReportScheduler as IDisposable;
+                if (reportSchedulerDisposable != null)
+                {
+                    reportSchedulerDisposable.Dispose();
+                }
+            }
+            catch { }
+
+            try
+            {
+                var updateSchedulerDisposable = (object)UpdateScheduler as IDisposable;
+                if (updateSchedulerDisposable != null)
+                {
+                    updateSchedulerDisposable.Dispose();
+                }
+            }
+            catch { }
 
 
             try
