@@ -2879,7 +2879,10 @@ private bool mExitMicroFlip(
             string tf
        )
         {
-            var r = await _botCtrl.mScaleInFuturesTPSL(
+            var r = new TFuturesExecResult();
+
+            if (!_botCtrl.BlockByRemoteAdmin)
+                r = await _botCtrl.mScaleInFuturesTPSL(
                         positionRecordId,
                         symbol,
                         isLong,
