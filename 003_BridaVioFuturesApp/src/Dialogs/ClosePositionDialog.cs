@@ -25,9 +25,9 @@ public partial class ClosePositionDialog : Form
         lblTitle.Text = $"Close {pos.Symbol} {pos.Side.ToString().ToUpperInvariant()} at market?";
         lblBody.Text = "A market order closes the whole position on Binance Futures. Estimates only.";
 
-        // Quantity is always labelled BTC with three decimals, whatever pos.Symbol holds.
+        // Quantity is labelled with the base asset of pos.Symbol, at full precision.
         lblLines.Text =
-            $"Quantity    {pos.Quantity:0.000} BTC\r\n" +
+            $"Quantity    {pos.Quantity:0.############} {BaseAsset(pos.Symbol)}\r\n" +
             $"Entry       {Theme.Money(pos.EntryPrice, false, 2)}\r\n" +
             $"Mark        {Theme.Money(mark, false, 2)}\r\n" +
             $"Margin      {Theme.Money(pos.Margin, false, 2)} USDT\r\n" +
@@ -43,4 +43,9 @@ public partial class ClosePositionDialog : Form
         // The theme is applied last, after every text and tag above has been set.
         ThemeCascade.Apply(this);
     }
+
+    private static string BaseAsset(string symbol) =>
+        symbol?.EndsWith("USDT", System.StringComparison.Ordinal) == true && symbol.Length > 4
+            ? symbol.Substring(0, symbol.Length - 4)
+            : symbol;
 }
