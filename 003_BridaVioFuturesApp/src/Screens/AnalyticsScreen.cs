@@ -42,7 +42,7 @@ namespace BridaVio.Futures.App.Screens
             segPeriod.SelectedIndex = 2;
             segPeriod.SelectionChanged += async (s, e) =>
             {
-                _overviewPeriod = null;
+                _overviewBot = null;
                 await RefreshSelectedPeriodAsync();
             };
             segTabs.SelectionChanged += (s, e) => ShowTab(segTabs.SelectedIndex);
