@@ -19,6 +19,7 @@ namespace BridaVio.Futures.App.Screens
     {
         private PerformanceSummary _botSummary;
         private bool _refreshing;
+        private bool _refreshPending;
 
         public override string Title { get { return "Bot Performance"; } }
 
@@ -94,6 +95,7 @@ namespace BridaVio.Futures.App.Screens
         {
             if (_refreshing)
             {
+                _refreshPending = true;
                 return;
             }
 
@@ -126,6 +128,12 @@ namespace BridaVio.Futures.App.Screens
             {
                 _refreshing = false;
                 HideLoading();
+            }
+
+            if (_refreshPending)
+            {
+                _refreshPending = false;
+                await RefreshPerformanceAsync();
             }
         }
 
