@@ -208,7 +208,12 @@ namespace BridaVio.Futures.App.Screens
             };
             _events.SettingsChanged += delegate(object s, TradingSettings st)
             {
-                Ui(delegate { if (!IsDirty()) Bind(st); });
+                Ui(delegate
+                {
+                    if (IsDirty()) return;
+                    _saved = st.Clone();
+                    Bind(_saved);
+                });
             };
             _events.PriceTick += delegate(object s, decimal p)
             {
@@ -289,8 +294,16 @@ namespace BridaVio.Futures.App.Screens
             s.SignalExpirationHours = numExpiration.Value;
             s.SendRejectionAlerts = tglAlerts.Checked;
             s.ReportIntervalSeconds = numReport.Value;
-            s.InitialBalance = (decimal)numInitialBalance.Value;
+            s.InitialBalance = _initialBalanceEditedByUser
+                || (decimal)numInitialBalance.Value != BoundInitialBalance(_saved.InitialBalance)
+                ? (decimal)numInitialBalance.Value : _saved.InitialBalance;
             return s;
+        }
+
+        private decimal BoundInitialBalance(decimal value)
+        {
+            return (int)Math.Min(numInitialBalance.Maximum,
+                Math.Max((decimal)numInitialBalance.Minimum, value));
         }
 
         private bool IsDirty()
@@ -384,7 +397,7 @@ namespace BridaVio.Futures.App.Screens
                 lblMax.Text = Theme.Money(p.OpenNotional);
                 if (_saved != null && _saved.InitialBalance <= 0m
                     && !_initialBalanceEditedByUser
-                    && numInitialBalance.Value == 0m
+                    && (decimal)numInitialBalance.Value == BoundInitialBalance(_saved.InitialBalance)
                     && p.WalletBalance > 0m)
                 {
                     _binding = true;
