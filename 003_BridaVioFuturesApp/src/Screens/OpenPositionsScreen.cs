@@ -28,9 +28,11 @@ namespace BridaVio.Futures.App.Screens
         private IRuntimeStatusService _runtime;
         private IBinanceTradingService _binance;
         private readonly List<PositionCard> _cards = new List<PositionCard>();
+        private readonly List<string> _cardSymbols = new List<string>();
         private readonly List<FuturesPosition> _openPositions = new List<FuturesPosition>();
         private decimal _mark;
         private bool _loading;
+        private bool _reloadPending;
 
         public override string Title => "Open Positions";
 
@@ -58,7 +60,12 @@ namespace BridaVio.Futures.App.Screens
                 BeginInvoke(new Action(() =>
                 {
                     _mark = p;
-                    foreach (var card in _cards) { card.SetMark(p); }
+                    if (_openPositions.Count == 0) { return; }
+                    string tickSymbol = _openPositions[0].Symbol;
+                    for (int i = 0; i < _cards.Count && i < _cardSymbols.Count; i++)
+                    {
+                        if (string.Equals(_cardSymbols[i], tickSymbol, StringComparison.OrdinalIgnoreCase)) { _cards[i].SetMark(p); }
+                    }
                 }));
             };
 
@@ -76,7 +83,7 @@ namespace BridaVio.Futures.App.Screens
 
         private async Task LoadAsync()
         {
-            if (_loading) { return; }
+            if (_loading) { _reloadPending = true; return; }
             _loading = true;
             try
             {
@@ -103,8 +110,11 @@ namespace BridaVio.Futures.App.Screens
                 flowCards.SuspendLayout();
                 try
                 {
+                    var oldControls = flowCards.Controls.Cast<Control>().ToList();
                     flowCards.Controls.Clear();
+                    foreach (var oldControl in oldControls) { oldControl.Dispose(); }
                     _cards.Clear();
+                    _cardSymbols.Clear();
                     DateTime now = DateTime.UtcNow;
 
                     foreach (var p in _openPositions)
@@ -174,6 +184,7 @@ namespace BridaVio.Futures.App.Screens
 
                         flowCards.Controls.Add(card);
                         _cards.Add(card);
+                        _cardSymbols.Add(p.Symbol);
                     }
 
                     if (_openPositions.Count == 0)
@@ -224,11 +235,16 @@ namespace BridaVio.Futures.App.Screens
                 _loading = false;
                 HideLoading();
             }
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
 
         private async Task ClosePositionAsync(FuturesPosition p)
         {
-            decimal mark = _mark > 0m ? _mark : p.MarkPrice;
+            decimal mark = _mark > 0m && _openPositions.Count > 0 && string.Equals(p.Symbol, _openPositions[0].Symbol, StringComparison.OrdinalIgnoreCase) ? _mark : p.MarkPrice;
             if (mark <= 0m)
             {
                 try { mark = await _binance.GetPriceAsync(p.Symbol); } catch { }
