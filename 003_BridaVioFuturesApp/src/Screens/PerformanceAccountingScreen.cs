@@ -382,7 +382,7 @@ namespace BridaVio.Futures.App.Screens
             {
                 _activating = false;
                 btnRefresh.Enabled = true;
-                if (_account == null) Recalc();
+                if (_account == null) { string error = lblError.Text; Recalc(); if (string.IsNullOrEmpty(lblError.Text)) lblError.Text = error; }
                 ApplyScreenTheme();
             }
         }
