@@ -19,6 +19,7 @@ namespace BridaVio.Futures.App.Screens
         private IApplicationLogService _log;
         private SignalPurgePreview _approved;
         private SignalPurgeOptions _approvedOptions;
+        private int _optionsVersion;
 
         public SignalMaintenanceScreen()
         {
@@ -82,6 +83,7 @@ namespace BridaVio.Futures.App.Screens
 
         private void InvalidatePreview()
         {
+            _optionsVersion++;
             _approved = null;
             _approvedOptions = null;
 
@@ -96,11 +98,15 @@ namespace BridaVio.Futures.App.Screens
 
             try
             {
+                var version = _optionsVersion;
                 var options = GetOptions();
 
                 lblStatus.Text = "Calculating purge eligibility...";
 
                 var preview = await _signals.PreviewPurgeAsync(options);
+
+                if (version != _optionsVersion)
+                    return;
 
                 _approved = preview;
                 _approvedOptions = options;
