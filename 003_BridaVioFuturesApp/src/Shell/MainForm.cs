@@ -320,6 +320,10 @@ public class MainForm : Form
 		catch
 		{
 		}
+		if (_scheduler != null)
+		{
+			_scheduler.BalanceUpdated -= _scheduler_BalanceUpdated;
+		}
 		DetachUpdateScheduler();
 		base.OnFormClosed(e);
 	}
