@@ -98,6 +98,7 @@ namespace BridaVio.Futures.Core.Scheduling
             if (State == SchedulerState.Stopped) return;
             Disarm();
             _cts.Cancel();
+            _cts = new CancellationTokenSource();
             Set(SchedulerState.Stopped);
         }
 
@@ -190,6 +191,6 @@ namespace BridaVio.Futures.Core.Scheduling
 		    }
 		}
         
-        public void Dispose() { _timer.Dispose(); _cts.Cancel(); }
+        public void Dispose() { Stop(); _timer.Dispose(); _cts.Cancel(); }
     }
 }
