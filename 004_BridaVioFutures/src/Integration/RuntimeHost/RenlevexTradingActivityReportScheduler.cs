@@ -53,6 +53,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 if (_schedulerTask != null && !_schedulerTask.IsCompleted)
                     return;
 
+                _cts?.Dispose();
                 _cts = new CancellationTokenSource();
                 ct = _cts.Token;
                 _started = true;
@@ -140,7 +141,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             catch (Exception ex)
             {
                 Log(
-                    "[TradingActivityReport] Report generation failed. Error=" +
+                    "[TradingActivityReport] Report generation failed.",
                     ex);
             }
         }
