@@ -70,7 +70,7 @@ namespace BridaVio.Futures.UI.Controls
             Rectangle rect = new Rectangle((Width - r) / 2, 50 + (Height - 90 - r) / 2, r, r);
             if (total <= 0)
             {
-                using (Pen empty = new Pen(P.BorderSubtle, r * 0.3f)) g.DrawEllipse(empty, rect);
+                using (Pen empty = new Pen(P.BorderSubtle, r * 0.3f)) g.DrawEllipse(empty, Rectangle.Inflate(rect, -(int)(r * 0.15), -(int)(r * 0.15)));
             }
             else
             {
