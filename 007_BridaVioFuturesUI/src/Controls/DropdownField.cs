@@ -74,6 +74,7 @@ namespace BridaVio.Futures.UI.Controls
                 item.Click += delegate { Value = captured; };
                 menu.Items.Add(item);
             }
+            menu.Closed += delegate { BeginInvoke((MethodInvoker)delegate { menu.Dispose(); }); };
             menu.Width = Width;
             menu.Show(this, new Point(0, Height));
         }
