@@ -24,7 +24,7 @@ namespace BridaVio.Futures.UI.Controls
         [Category("Appearance")]
         public string Help { get { return _help; } set { _help = value; Invalidate(); } }
         [Category("Appearance"), Description("Rendered as 'Default: value' under the editor.")]
-        public string DefaultText { get { return _default; } set { _default = value; Invalidate(); } }
+        public string DefaultText { get { return _default; } set { _default = value; foreach (Control c in Controls) PlaceEditor(c); Invalidate(); } }
         [Category("Appearance"), Description("Amber warning line under the help text (e.g. leverage above 20x).")]
         public string Warning { get { return _warning; } set { _warning = value; Invalidate(); } }
         [Category("Appearance"), DefaultValue(false),
