@@ -90,8 +90,8 @@ namespace BridaVio.Futures.UI.Controls
                                         System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        [Category("Data")] public decimal Minimum { get { return _min; } set { _min = value; } }
-        [Category("Data")] public decimal Maximum { get { return _max; } set { _max = value; } }
+        [Category("Data")] public decimal Minimum { get { return _min; } set { _min = value; Value = _value; } }
+        [Category("Data")] public decimal Maximum { get { return _max; } set { _max = value; Value = _value; } }
         [Category("Data")] public decimal Step    { get { return _step; } set { _step = value; } }
         [Category("Data"), DefaultValue(3)]
         public int Decimals
@@ -219,11 +219,11 @@ namespace BridaVio.Futures.UI.Controls
         [Category("Appearance"), DefaultValue(BadgeTone.Neutral)]
         public BadgeTone Tone { get { return _tone; } set { _tone = value; Invalidate(); } }
         [Category("Appearance"), DefaultValue(false)]
-        public bool Dot { get { return _dot; } set { _dot = value; Invalidate(); } }
+        public bool Dot { get { return _dot; } set { _dot = value; AutoSizeToText(); Invalidate(); } }
         [Category("Appearance"), DefaultValue(false), Description("Amber outline + icon = caution/pending.")]
         public bool Outline { get { return _outline; } set { _outline = value; Invalidate(); } }
         [Category("Appearance")]
-        public string Glyph { get { return _glyph; } set { _glyph = value; Invalidate(); } }
+        public string Glyph { get { return _glyph; } set { _glyph = value; AutoSizeToText(); Invalidate(); } }
         [Category("Appearance")]
         public override string Text { get { return base.Text; } set { base.Text = value; AutoSizeToText(); Invalidate(); } }
 
