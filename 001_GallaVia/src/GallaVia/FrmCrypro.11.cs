@@ -89,22 +89,21 @@ namespace GallaVia
             var openPosition = await _botCtrl.mGetFirstOpenPosition(symb);
 
             // The micro-flip exit runs only when the exchange reports a non-zero position amount.
-            // The sign of the amount is ignored; the side comes from PositionSide.
+            // In one-way mode its sign gives the side; otherwise the side comes from PositionSide.
             if (openPosition != null && Math.Abs(openPosition.PositionAmt) > 0)
             {
                 string microExitReason = "";
                 bool isLongSide = false;
 
-                // In one-way (Both) mode no side is reported, so it is inferred from where
-                // liquidation sits: below entry means long, otherwise short, including when both
-                // are equal.
+                // In one-way (Both) mode no side is reported, so it is inferred from the sign of
+                // the position amount: positive means long, otherwise short.
                 if (openPosition.PositionSide == Binance.Net.Enums.PositionSide.Both)
                 {
                     //'*==============================*
-                    //' One-way position: liquidation below entry == Long
-                    //' liquidation above entry == Short
+                    //' One-way position: amount above zero == Long
+                    //' amount below zero == Short
                     //'*==============================*
-                    if (openPosition.LiquidationPrice < openPosition.EntryPrice) isLongSide = true;
+                    if (openPosition.PositionAmt > 0m) isLongSide = true;
                     else isLongSide = false;
                 }
                 else
@@ -443,7 +442,7 @@ namespace GallaVia
             // ==========================================================
             PrepareStopLossLayers(res, rec);
             // PrepareStopLossLayers writes the three stop levels onto res, and they are copied to
-            // the tracker here. The liquidation guard may later move HardStopLoss on res only.
+            // the tracker here. The liquidation guard may later move HardStopLoss, on both.
             signal.StrategyStopLoss = res.StrategyStopLoss;
             signal.SoftStopLoss = res.SoftStopLoss;
             signal.HardStopLoss = res.HardStopLoss;
@@ -640,7 +639,7 @@ namespace GallaVia
                                     loss_LL = loss.LossLikelihood;
                                     loss_Thr = loss.ThresholdUsed;
 
-                                    TDirection dir = (res.Recommendation == "LONG") ? TDirection.Long : TDirection.Short;
+                                    TDirection dir = (rec == "LONG") ? TDirection.Long : TDirection.Short;
 
                                     TRiskOverrides riskCfg = _botCtrl.FuturesTracker.lossEngine
                                                                    .mComputeOverrides(res.Entry, res.TakeProfit1, dir, loss.LossLikelihood, res.Confidence);
@@ -858,6 +857,7 @@ namespace GallaVia
                                             res.Recommendation);
 
                                     res.HardStopLoss = safeStopLoss;
+                                    signal.HardStopLoss = res.HardStopLoss;
                                     liqSlForCheck = res.HardStopLoss;
 
                                     res.Rationale.Add(
@@ -1178,9 +1178,10 @@ namespace GallaVia
             if (signal != null)
             {
                 // The skip reason and execution flag are copied onto res, so the UI and the email
-                // see the tracker's final state.
+                // see the tracker's final state, which is then saved.
                 res.ExecutionSkippedReason = signal.ExecutionSkippedReason;
                 res.ExecutedOnBinance = signal.ExecutedOnBinance;
+                TAdvisorySignalTracker.mSaveToDisk();
             }
 
 
