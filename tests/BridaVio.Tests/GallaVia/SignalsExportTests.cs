@@ -71,6 +71,59 @@ namespace BridaVio.Tests.GallaVia
                 Assert.Contains(lMails, m => m.Contains(lSubject));
         }
 
+        // A12 with auto-execution on, over the same rising BTCUSDT: with a futures balance the
+        // tick places the LONG on the local exchange and the saved signal keeps its order; with none
+        // (no-balance mode) the order is skipped and the signal is not recorded as auto-opened.
+        [Fact]
+        public void AdvisorTick_WithAutoExec_SavesTheOrder_AndASkipIsNotAutoOpened()
+        {
+            (BridaVio.Advisory.TAdvisorySignal, string) Tick(decimal vBalance)
+            {
+                string lExchange = LicenceTestSetup.NewFolder();
+                Directory.CreateDirectory(Path.Combine(lExchange, "klines"));
+                File.WriteAllText(Path.Combine(lExchange, "symbols.json"), "[{\"Symbol\":\"BTCUSDT\",\"StepSize\":0.001,\"MinQuantity\":0.001,\"TickSize\":0.1,\"MinNotional\":5}]");
+                File.WriteAllText(Path.Combine(lExchange, "state.json"), "{\"FuturesWalletBalance\":" + vBalance.ToString(CultureInfo.InvariantCulture) + "}");
+                var lEnd = new DateTime(DateTime.UtcNow.Ticks - DateTime.UtcNow.Ticks % TimeSpan.FromMinutes(15).Ticks, DateTimeKind.Utc);
+                foreach (var (lTf, lSpan, lCount, lDrift) in new[] { ("4h", TimeSpan.FromHours(4), 120, 0.003m), ("15m", TimeSpan.FromMinutes(15), 400, 0.001m) })
+                    File.WriteAllLines(Path.Combine(lExchange, "klines", "BTCUSDT_" + lTf + ".csv"), AdvisoryEngineTests.mCandles(lCount, lSpan, lEnd, 100000m, lDrift)
+                        .Select(c => string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-ddTHH:mm:ssZ},{1},{2},{3},{4},{5}", c.Time, c.Open, c.High, c.Low, c.Close, c.Volume)));
+                Environment.SetEnvironmentVariable("BRIDAVIO_EXCHANGE_DIR", lExchange);
+
+                var lForm = (FrmCrypro)FormatterServices.GetUninitializedObject(typeof(FrmCrypro));
+                GC.SuppressFinalize(lForm);
+                void Set(string vName, object vValue) => typeof(FrmCrypro).GetField(vName, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(lForm, vValue);
+                NumericUpDown Nup(decimal v) => new NumericUpDown { Maximum = 100000m, Value = v };
+                Set("_advisorLock", new object());
+                Set("txtCurrentSymbol", new TextBox { Text = "BTCUSDT" });
+                Set("cboFutureTF", new ComboBox { Items = { "4h" }, SelectedIndex = 0 });
+                Set("cboFutureModelType", new ComboBox { Items = { "Normal" }, SelectedIndex = 0 });
+                Set("nupLeverage", Nup(10)); Set("nupBtcPercent", Nup(2)); Set("nupConfTh", Nup(70)); Set("nupBtcTrade", Nup(0)); Set("nupConfML", Nup(0));
+                Set("chkUseTP2", new CheckBox()); Set("chkAdaptiveAllocation", new CheckBox()); Set("chkFutAutoExec", new CheckBox { Checked = true }); Set("chkSendReject", new CheckBox()); Set("chkUseML", new CheckBox());
+                string Protect(string v) => Convert.ToBase64String(TDpapiHelper.mProtect(v));
+                var lLicence = new TLicenseInfo("1.0", Environment.MachineName, DateTime.UtcNow, "trader@localhost", DateTime.UtcNow, false, "", "Trial", 0);
+                var lManager = LicenceTestSetup.NewManager(new TBridaVioUser("trader@localhost", lLicence, Protect("test-key"), Protect("test-secret"), Protect("pw")));
+                var lBot = new TBotController(lManager);
+                Set("licenseManager", lManager);
+                Set("_botCtrl", lBot);
+                Set("_advisorService", new TAdvisoryService(lBot));
+
+                TAdvisorySignalTracker.mRemoveSignals(TAdvisorySignalTracker.mGetAllSignals().Select(s => s.Id).ToList());
+                Task.Run(() => (Task)typeof(FrmCrypro).GetMethod("AdvisorTickSafeAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(lForm, null)).Wait();
+                var lSignal = TAdvisorySignalTracker.mGetAllSignals().Single();
+                string lSaved = File.ReadAllText(TAdvisorySignalTracker.SignalPath);
+                TAdvisorySignalTracker.mRemoveSignals(new[] { lSignal.Id });
+                return (lSignal, lSaved);
+            }
+
+            var (lPlaced, lSaved) = Tick(1000m);
+            Assert.Equal(("LONG", true, true), (lPlaced.Direction, lPlaced.ExecutedOnBinance, lPlaced.AutoOpenExecuted));
+            Assert.False(string.IsNullOrEmpty(lPlaced.OrderId));
+            Assert.Contains("\"OrderId\": \"" + lPlaced.OrderId + "\"", lSaved);
+
+            var (lSkipped, _) = Tick(0m);
+            Assert.Equal(("NoBalanceMode", false, false), (lSkipped.ExecutionSkippedReason, lSkipped.ExecutedOnBinance, lSkipped.AutoOpenExecuted));
+        }
+
         // A14: btnFutureExport writes the signals of the chosen window, one row each, with values
         // holding a comma quoted.
         [Fact]
