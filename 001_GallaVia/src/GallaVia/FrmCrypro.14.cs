@@ -89,7 +89,7 @@ namespace GallaVia
                     bool isLong;
                     if (pos.PositionSide == Binance.Net.Enums.PositionSide.Both)
                     {
-                        if (pos.LiquidationPrice < pos.EntryPrice) isLong = true;
+                        if (pos.PositionAmt > 0m) isLong = true;
                         else isLong = false;
                     }
                     else
@@ -392,11 +392,13 @@ namespace GallaVia
                     {
                         result.Rationale.Add("Skipped execution: btcUsd auto-filled (no balance mode).");
                         signalRec.ExecutionSkippedReason = "NoBalanceMode";
+                        signalRec.AutoOpenExecuted = false;
                     }
                     else if (await _botCtrl.mHasOpenPositions(lSymbol))
                     {
                         result.Rationale.Add("Skipped execution: position already open on exchange (no replacement policy).");
                         signalRec.ExecutionSkippedReason = "OpenPositionExists";
+                        signalRec.AutoOpenExecuted = false;
                     }
                     else
                     {
@@ -404,11 +406,13 @@ namespace GallaVia
                         {
                             result.Rationale.Add("Execution blocked: gate not computed.");
                             signalRec.ExecutionSkippedReason = "GateMissing";
+                            signalRec.AutoOpenExecuted = false;
                         }
                         else if (!gate.Ok)
                         {
                             result.Rationale.Add("Execution blocked: gate failed.");
                             signalRec.ExecutionSkippedReason = "GateFailed";
+                            signalRec.AutoOpenExecuted = false;
                         }
                         else
                         {
@@ -788,6 +792,7 @@ namespace GallaVia
                                 {
                                     result.Rationale.Add("Execution failed: mExecuteFutureSafe returned null.");
                                     signalRec.ExecutionSkippedReason = "ExecuteReturnedNull";
+                                    signalRec.AutoOpenExecuted = false;
                                 }
 
                                 // The execution outcome is saved on both success and null return.
@@ -806,6 +811,7 @@ namespace GallaVia
                     // the email and UI show the same outcome as the record.
                     result.ExecutionSkippedReason = signalRec.ExecutionSkippedReason;
                     result.ExecutedOnBinance = signalRec.ExecutedOnBinance;
+                    TAdvisorySignalTracker.mSaveToDisk();
                 }
                 
                 // An email is built when the gate passed and an order was placed, or when rejected
