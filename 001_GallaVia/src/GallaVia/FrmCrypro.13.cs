@@ -94,9 +94,9 @@ namespace GallaVia
                 string exitReason = "";
                 bool isLongPosition;
                 // In one-way mode (PositionSide.Both) the side is not reported, so it is inferred:
-                // a long position has its liquidation price below its entry price.
+                // a long position has a positive position amount.
                 if (openPosition.PositionSide == PositionSide.Both)
-                    isLongPosition = openPosition.LiquidationPrice < openPosition.EntryPrice;
+                    isLongPosition = openPosition.PositionAmt > 0m;
                 else
                     isLongPosition = openPosition.PositionSide == PositionSide.Long;
 
@@ -432,7 +432,7 @@ namespace GallaVia
 
                                     lossLikelihood = loss.LossLikelihood;
 
-                                    var dir = result.Recommendation == "LONG" ? TDirection.Buy : TDirection.Sell;
+                                    var dir = direction == "LONG" ? TDirection.Buy : TDirection.Sell;
 
                                     // The overrides use the advisory confidence as the win
                                     // estimate together with the computed loss likelihood.
@@ -854,6 +854,7 @@ namespace GallaVia
                 // reports it.
                 result.ExecutionSkippedReason = pTr.ExecutionSkippedReason;
                 result.ExecutedOnBinance = pTr.ExecutedOnBinance;
+                TAdvisorySignalTracker.mSaveToDisk();
             }
 
             // An email is built when the gate passed and an order result exists, or whenever
