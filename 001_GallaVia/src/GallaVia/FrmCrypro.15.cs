@@ -425,6 +425,7 @@ namespace GallaVia
                             // An order is never placed on the fallback notional.
                             result.Rationale.Add("Skipped execution: btcUsd auto-filled (no balance mode).");
                             tracked.ExecutionSkippedReason = "NoBalanceMode";
+                            tracked.AutoOpenExecuted = false;
                             goto FinishTracking;
                         }
 
@@ -434,6 +435,7 @@ namespace GallaVia
                         {
                             result.Rationale.Add("Skipped execution: position already open on exchange (no replacement policy).");
                             tracked.ExecutionSkippedReason = "OpenPositionExists";
+                            tracked.AutoOpenExecuted = false;
                             goto FinishTracking;
                         }
 
@@ -442,6 +444,7 @@ namespace GallaVia
                         {
                             result.Rationale.Add("Execution blocked: gate not computed.");
                             tracked.ExecutionSkippedReason = "GateMissing";
+                            tracked.AutoOpenExecuted = false;
                             goto FinishTracking;
                         }
 
@@ -450,6 +453,7 @@ namespace GallaVia
                         {
                             result.Rationale.Add("Execution blocked: gate failed.");
                             tracked.ExecutionSkippedReason = "GateFailed";
+                            tracked.AutoOpenExecuted = false;
                             goto FinishTracking;
                         }
 
@@ -506,7 +510,7 @@ namespace GallaVia
                                 // ✅ Apply Loss Engine (ONE block)
                                 // -------------------------
                                 // result.Recommendation  == string "LONG"/"SHORT"
-                                TDirection direction1 = result.Recommendation == "LONG" ? TDirection.Long : TDirection.Short;
+                                TDirection direction1 = direction == "LONG" ? TDirection.Long : TDirection.Short;
 
                                 // The engine may return a new TP1, a quantity multiplier and
                                 // runtime-cut settings based on entry, TP1, direction, loss
@@ -850,6 +854,7 @@ namespace GallaVia
                             // A null from the execution call is recorded as a failure rather than
                             // a skip.
                             tracked.ExecutionSkippedReason = "ExecuteReturnedNull";
+                            tracked.AutoOpenExecuted = false;
                         }
 
                         TAdvisorySignalTracker.mSaveToDisk();
