@@ -407,6 +407,7 @@ namespace GallaVia
                         {
                             lvResult.Rationale.Add("Skipped execution: btcUsd auto-filled (no balance mode).");
                             sig.ExecutionSkippedReason = "NoBalanceMode";
+                            sig.AutoOpenExecuted = false;
                         }
                         else
                         {
@@ -452,11 +453,13 @@ namespace GallaVia
                             {
                                 lvResult.Rationale.Add("Execution blocked: gate not computed.");
                                 sig.ExecutionSkippedReason = "GateMissing";
+                                sig.AutoOpenExecuted = false;
                             }
                             else if (!lvNetGate.Ok)
                             {
                                 lvResult.Rationale.Add("Execution blocked: gate failed.");
                                 sig.ExecutionSkippedReason = "GateFailed";
+                                sig.AutoOpenExecuted = false;
                             }
                             else
                             {
@@ -508,7 +511,7 @@ namespace GallaVia
 
                                             // Any recommendation other than LONG maps to SHORT for
                                             // the overrides.
-                                            var lvDir = (lvResult.Recommendation == "LONG") ? TDirection.LONG : TDirection.SHORT;
+                                            var lvDir = (dirText == "LONG") ? TDirection.LONG : TDirection.SHORT;
                                             var bot = _botCtrl.FuturesTracker.lossEngine.mComputeOverrides(
                                                 entryPrice: lvResult.Entry,
                                                 tp1: lvResult.TakeProfit1,
@@ -811,6 +814,7 @@ namespace GallaVia
                                         // ExecuteReturnedNull as the reason.
                                         lvResult.Rationale.Add($"Execution failed: {fut_order?.Message ?? "null result"}");
                                         sig.ExecutionSkippedReason = fut_order?.Message ?? "ExecuteReturnedNull";
+                                        sig.AutoOpenExecuted = false;
                                     }
                                 }
                             }
@@ -823,6 +827,7 @@ namespace GallaVia
                         // template shows it.
                         lvResult.ExecutionSkippedReason = sig.ExecutionSkippedReason;
                         lvResult.ExecutedOnBinance = sig.ExecutedOnBinance;
+                        TAdvisorySignalTracker.mSaveToDisk();
                     }
 
                     // ---------------------------
