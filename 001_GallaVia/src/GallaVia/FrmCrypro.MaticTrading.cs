@@ -454,6 +454,7 @@ namespace GallaVia
                 {
                     advice.Rationale.Add("Skipped execution: btcUsd auto-filled (no balance mode).");
                     sig.ExecutionSkippedReason = "NoBalanceMode";
+                    sig.AutoOpenExecuted = false;
                 }
                 else if (await _botCtrl.mHasOpenPositions(symbol))
                 {
@@ -498,11 +499,13 @@ namespace GallaVia
                     {
                         advice.Rationale.Add("Execution blocked: gate not computed.");
                         sig.ExecutionSkippedReason = "GateMissing";
+                        sig.AutoOpenExecuted = false;
                     }
                     else if (!gateRes.Ok)
                     {
                         advice.Rationale.Add("Execution blocked: gate failed.");
                         sig.ExecutionSkippedReason = "GateFailed";
+                        sig.AutoOpenExecuted = false;
                     }
                     else
                     {
@@ -538,7 +541,7 @@ namespace GallaVia
                                     TLossRiskResult lossResult = _botCtrl.FuturesTracker.lossEngine.mComputeLossLikelihood(expectedValueNet, tradeCostEstimate, slDistAtr);
                                     lossLikelihood = lossResult.LossLikelihood;
 
-                                    TDirection lossDir = (advice.Recommendation == "LONG") ? TDirection.Long : TDirection.Short;
+                                    TDirection lossDir = (direction == "LONG") ? TDirection.Long : TDirection.Short;
 
                                     TRiskOverrides overrides = _botCtrl.FuturesTracker.lossEngine.mComputeOverrides(advice.Entry, advice.TakeProfit1, lossDir, lossResult.LossLikelihood, advice.Confidence);
 
@@ -725,6 +728,7 @@ namespace GallaVia
                                 // The hard stop is replaced by the recomputed one, and that new
                                 // stop is what the validity check and the recheck below use.
                                 advice.HardStopLoss = safeSl;
+                                sig.HardStopLoss = advice.HardStopLoss;
                                 slForLiqCheck = advice.HardStopLoss;
                                 advice.Rationale.Add($"LiquidationGuard: HardSL adjusted to {advice.HardStopLoss:F2}");
 
@@ -838,6 +842,7 @@ namespace GallaVia
                                 // A null result is recorded as ExecuteReturnedNull so the journal
                                 // never shows an empty reason after an attempt.
                                 sig.ExecutionSkippedReason = futExec?.Message ?? "ExecuteReturnedNull";
+                                sig.AutoOpenExecuted = false;
                             }
                         }
                     }
@@ -849,6 +854,7 @@ namespace GallaVia
                 // Email/GUI sync depuis la persistance
                 advice.ExecutionSkippedReason = sig.ExecutionSkippedReason;
                 advice.ExecutedOnBinance = sig.ExecutedOnBinance;
+                TAdvisorySignalTracker.mSaveToDisk();
             }
 
 
