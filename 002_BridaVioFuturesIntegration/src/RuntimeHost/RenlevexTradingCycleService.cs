@@ -383,13 +383,12 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 string posSide = "";
                 bool isLong = false;
 
-                // In one-way mode the side is not reported, so it is inferred from where
-                // liquidation sits: below entry means long. Example: entry 60000 with liquidation
-                // 55000 is long, and with liquidation 65000 it is short.
+                // In one-way mode the side is not reported, so it is inferred from the sign of
+                // the position amount: 0.01 is long, and -0.01 is short.
                 if (pos.PositionSide == PositionSide.Both)
                 {
                     // Fallback if hedge mode disabled
-                    if (pos.LiquidationPrice < pos.EntryPrice)
+                    if (pos.PositionAmt > 0m)
                         isLong = true;
                     else
                         isLong = false;
@@ -849,6 +848,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             {
                 res.Rationale.Add("Execution blocked: compliance failed : no consent for automation execution.");
                 signal.ExecutionSkippedReason = "compliance";
+                signal.AutoOpenExecuted = false;
                 tmpAutoExecutionEnabled = false;
             }
 
@@ -862,6 +862,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 {
                     res.Rationale.Add("Skipped execution: btcUsd auto-filled (no balance mode).");
                     signal.ExecutionSkippedReason = "NoBalanceMode";
+                    signal.AutoOpenExecuted = false;
                 }
                 else if (await _botCtrl.mHasOpenPositions(symbol))
                 {
@@ -869,16 +870,19 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     // in or replaces.
                     res.Rationale.Add("Skipped execution: position already open on exchange (no replacement policy).");
                     signal.ExecutionSkippedReason = "OpenPositionExists";
+                    signal.AutoOpenExecuted = false;
                 }
                 else if (netGate == null)
                 {
                     res.Rationale.Add("Execution blocked: gate not computed.");
                     signal.ExecutionSkippedReason = "GateMissing";
+                    signal.AutoOpenExecuted = false;
                 }
                 else if (!netGate.Ok)
                 {
                     res.Rationale.Add("Execution blocked: gate failed.");
                     signal.ExecutionSkippedReason = "GateFailed";
+                    signal.AutoOpenExecuted = false;
                 }
                 else
                 {
@@ -924,7 +928,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                                 lossLikelihood = llRes.LossLikelihood;
                                 lossThreshold = llRes.ThresholdUsed;
 
-                                bool isLong2 = (res.Recommendation == "LONG");
+                                bool isLong2 = (upperRec == "LONG");
                                 var llDir = isLong2 ? TDirection.Long : TDirection.Short;
 
                                 // Overrides apply only when EnableSizeCut is set. TP1 may be
@@ -1149,6 +1153,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                             );
 
                             res.HardStopLoss = liqnew_SL;
+                            signal.HardStopLoss = res.HardStopLoss;
                             hardSlForLiq = res.HardStopLoss;
 
                             res.Rationale.Add($"LiquidationGuard: HardSL adjusted to {res.HardStopLoss:F2}");
@@ -1448,6 +1453,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                         {
                             res.Rationale.Add("Execution failed: " + (futuExec?.Message ?? "null result"));
                             signal.ExecutionSkippedReason = futuExec?.Message ?? "ExecuteReturnedNull";
+                            signal.AutoOpenExecuted = false;
                         }
                     }
                 }
@@ -1459,6 +1465,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 // email shows it.
                 res.ExecutionSkippedReason = signal.ExecutionSkippedReason;
                 res.ExecutedOnBinance = signal.ExecutedOnBinance;
+                TAdvisorySignalTracker.mSaveToDisk();
             }
 
             // ---------------------------------------------
@@ -1934,7 +1941,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             }
             if (currentPnlPct >= 0m) return false;
 
-            vreason = $"MICRO_FLIP: {(positionIsLong ? "LONG" : "SHORT")} in loss ({currentPnlPct:+F2}%), " +
+            vreason = $"MICRO_FLIP: {(positionIsLong ? "LONG" : "SHORT")} in loss ({currentPnlPct:+0.00;-0.00}%), " +
                  $"opposite {opposite} signal Conf={res.Confidence}, EV={res.ExpectedValue:F2}";
 
             return true;
