@@ -76,7 +76,9 @@ namespace GallaVia
                     ? FloorToStep(currentPrice * (1m - slippage), tickSize)
                     : CeilToStep(currentPrice * (1m + slippage), tickSize);
 
-                var openResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, openSide, FuturesOrderType.Limit, qty, limitPrice);
+                // Hedge mode needs the position side named on the open orders.
+                PositionSide? openPositionSide = await mIsHedgeModePosition() ? (isLong ? PositionSide.Long : PositionSide.Short) : (PositionSide?)null;
+                var openResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, openSide, FuturesOrderType.Limit, qty, limitPrice, openPositionSide);
                 if (!openResult.Success)
                 {
                     result.Success = false;
@@ -113,7 +115,7 @@ namespace GallaVia
                     (positionAmt, entryPrice, _) = await GetCurrentPositionAsync(symbol);
                     if (limitCancelled && positionAmt == 0m)
                     {
-                        var marketResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, openSide, FuturesOrderType.Market, qty);
+                        var marketResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, openSide, FuturesOrderType.Market, qty, positionSide: openPositionSide);
                         if (!marketResult.Success)
                         {
                             result.Success = false;
