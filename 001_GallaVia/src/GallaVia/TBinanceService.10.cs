@@ -102,6 +102,9 @@ namespace GallaVia
                     ? FloorToStep(curPx * (1m - priceOffset), tickSize) // BUY: below current price
                     : CeilToStep(curPx * (1m + priceOffset), tickSize);  // SELL: above current price
 
+                // Hedge mode needs the position side named on the open orders.
+                PositionSide? openPosSide = await mIsHedgeModePosition() ? (isLong ? PositionSide.Long : PositionSide.Short) : (PositionSide?)null;
+
                 // Place LIMIT
                 var limitResp = await client.UsdFuturesApi.Trading.PlaceOrderAsync(
                     symbol: symbol,
@@ -109,6 +112,7 @@ namespace GallaVia
                     type: FuturesOrderType.Limit,
                     quantity: qty,
                     price: limitPx,
+                    positionSide: openPosSide,
                     timeInForce: TimeInForce.GoodTillCanceled
                 );
 
@@ -167,7 +171,8 @@ namespace GallaVia
                         symbol: symbol,
                         side: openSide,
                         type: FuturesOrderType.Market,
-                        quantity: qty
+                        quantity: qty,
+                        positionSide: openPosSide
                     );
 
                     // A rejected market order also returns early, reporting the error message.
