@@ -85,6 +85,15 @@ namespace GallaVia
                     slRounded = sl;
                 }
 
+                // Apply the requested leverage for the symbol before opening
+                var levResp = await client.UsdFuturesApi.Account.ChangeInitialLeverageAsync(symbol, leverage);
+                if (!levResp.Success)
+                {
+                    result.Success = false;
+                    result.Error = levResp.Error?.Message ?? "Leverage change failed";
+                    return result;
+                }
+
                 // 2) PLACE OPEN FIRST
                 // LIMIT slightly away from the current price, check a few times for a fill.
                 // If not filled -> cancel the limit and open at MARKET.
