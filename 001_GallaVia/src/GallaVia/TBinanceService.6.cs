@@ -227,7 +227,8 @@ namespace GallaVia
 
         /// <summary>
         /// Splits startUtc to endUtc into windows of at most seven days and pages each with
-        /// 1000-row requests, advancing the cursor past the newest returned timestamp. It throws
+        /// 1000-row requests, advancing the cursor past the newest returned timestamp (to it after a
+        /// full page, so further trades sharing it are fetched). It throws
         /// InvalidOperationException on a failed response and OperationCanceledException when ct is
         /// cancelled between requests.
         /// </summary>
@@ -284,7 +285,8 @@ namespace GallaVia
                         break;
 
                     // Vorwärts weiter bis exakt zum Ende des Fensters
-                    cursor = maxReturned.AddMilliseconds(1);
+                    // A full page restarts at its newest timestamp; the Id dedupe below drops repeats.
+                    cursor = rows.Count >= 1000 ? maxReturned : maxReturned.AddMilliseconds(1);
                 }
 
                 // The next window starts 1 ms later because trades at rangeEnd itself were already
@@ -332,7 +334,11 @@ namespace GallaVia
                 if (maxReturned <= cursor)
                     break;
 
-                cursor = maxReturned.AddMilliseconds(1);
+                // A full page restarts at its newest timestamp, so further trades sharing it are
+                // fetched; its rows at that timestamp are dropped here and come again.
+                if (rows.Count >= 1000)
+                    all.RemoveAll(x => x.Timestamp == maxReturned);
+                cursor = rows.Count >= 1000 ? maxReturned : maxReturned.AddMilliseconds(1);
             }
 
             return all;
