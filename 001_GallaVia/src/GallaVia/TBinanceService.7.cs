@@ -567,8 +567,9 @@ namespace GallaVia
 
                     // ----------------------------------
                     // Move cursor to:
-                    // newest returned timestamp + 1ms
-                    // so the same row is not fetched twice
+                    // newest returned timestamp
+                    // so rows sharing it are not skipped;
+                    // repeats are removed below
                     // ----------------------------------
                     DateTime lastTimestamp =
                         page.Max(x => x.Timestamp);
@@ -580,7 +581,7 @@ namespace GallaVia
                         break;
                     }
 
-                    cursor = lastTimestamp.AddMilliseconds(1);
+                    cursor = lastTimestamp;
                 }
 
                 // The next window begins at this window's end, and the loop stops once that
