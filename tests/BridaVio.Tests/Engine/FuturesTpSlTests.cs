@@ -40,5 +40,33 @@ namespace BridaVio.Tests.Engine
                 Assert.DoesNotContain(left.Data, o => o.Status == AlgoOrderStatus.New);
             }
         }
+
+        // A scale-in of no more than two steps already meets the fill tolerance: the position grows
+        // by the requested quantity, no part of the limit order stays open to fill later, and the
+        // stop-loss covers the whole position.
+        [Fact]
+        public async Task SmallScaleIn_AddsItsQuantityOnce_AndTheStopLossCoversThePosition()
+        {
+            using (var exchange = new TestExchange(100000m))
+            {
+                var bot = EngineTestSetup.NewBot();
+
+                var open = await bot.mOpenFuturesTPSL(TestExchange.Symbol, true, 5, 0.01m, 110000m, 90000m);
+                Assert.True(open.Success, open.Message);
+
+                var record = bot.FuturesTracker.Positions.Single();
+                var add = await bot.mScaleInFuturesTPSL(record.Id, TestExchange.Symbol, true, 5, 0.0002m, 110000m, 90000m);
+                Assert.True(add.Success, add.Message);
+
+                exchange.MoveTo(99900m);
+                var service = new TBinanceService("test-key", "test-secret", false);
+                var position = await service.GetCurrentPositionAsync(TestExchange.Symbol);
+                Assert.Equal(0.0102m, position.quantity);
+
+                var orders = await service.GetFutureConditionalOrdersAsync(TestExchange.Symbol);
+                Assert.Contains(orders.Data, o => o.Status == AlgoOrderStatus.New
+                    && o.Type == FuturesOrderType.StopMarket && o.Quantity == position.quantity);
+            }
+        }
     }
 }
