@@ -216,16 +216,21 @@ namespace GallaVia
            decimal stopLossPrice)
         {
             // 1) Set leverage (minimal work is OK)
-            await client.UsdFuturesApi.Account.ChangeInitialLeverageAsync(
+            var levResult = await client.UsdFuturesApi.Account.ChangeInitialLeverageAsync(
                 symbol,
                 Convert.ToInt32(leverage),
                 default);
 
+            // A failed leverage change stops here, so no market order is sent at the old leverage.
+            if (!levResult.Success)
+            {
+                Logger.TLogger.mLog($"[Futures] Leverage change failed: {levResult.Error}");
+                return new TFuturesOpenResult { Success = false, Error = levResult.Error.ToString() };
+            }
+
             // 2) Open market position
             var side = isLong ? OrderSide.Buy : OrderSide.Sell;
 
-            // The leverage call's result is not inspected, so the market order is sent whatever
-            // that call returned.
             var openResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync(
                 symbol: symbol,
                 side: side,
@@ -295,8 +300,8 @@ namespace GallaVia
         }
 
         /// <summary>
-        /// Follows the same flow as mOpenFuturesTPSLAsyncOldnew. The difference is that a failed
-        /// leverage change stops the method before the market order is sent.
+        /// Follows the same flow as mOpenFuturesTPSLAsyncOldnew: a failed leverage change stops the
+        /// method before the market order is sent.
         /// </summary>
         public async Task<TFuturesOpenResult> mOpenFuturesTPSLAsyncOld(
             string symbol,
