@@ -149,16 +149,16 @@ namespace GallaVia
                     {
                         exitReason = TFuturesExitReason.TakeProfit;
                         // The larger of TpPrice and Price is used. When TpPrice is null, the
-                        // lifted comparison is false and Price is taken. For example, TpPrice 105
-                        // with Price 0 gives 105.
-                        exitPrice = tpOrder.TpPrice > tpOrder.Price ? tpOrder.TpPrice.Value : tpOrder.Price;
+                        // lifted comparison is false and Price is taken, or the trigger price when
+                        // Price is 0. For example, TpPrice 105 with Price 0 gives 105.
+                        exitPrice = tpOrder.TpPrice > tpOrder.Price ? tpOrder.TpPrice.Value : tpOrder.Price > 0m ? tpOrder.Price : (tpOrder.TpTriggerPrice ?? 0m);
                     }
                     else if (slOrderRemoved && !tpOrderRemoved)
                     {
                         exitReason = TFuturesExitReason.StopLoss;
                         // This mirrors the TP rule: the larger of SlPrice and Price, falling back
-                        // to Price when SlPrice is null.
-                        exitPrice = slOrder.SlPrice > slOrder.Price ? slOrder.SlPrice.Value : slOrder.Price;
+                        // to Price when SlPrice is null, then to the trigger price.
+                        exitPrice = slOrder.SlPrice > slOrder.Price ? slOrder.SlPrice.Value : slOrder.Price > 0m ? slOrder.Price : (slOrder.SlTriggerPrice ?? 0m);
                     }
                     else if (tpOrderRemoved && slOrderRemoved)
                     {
@@ -169,12 +169,12 @@ namespace GallaVia
                         if (tpUpdate >= slUpdate)
                         {
                             exitReason = TFuturesExitReason.TakeProfit;
-                            exitPrice = tpOrder.TpPrice > tpOrder.Price ? tpOrder.TpPrice.Value : tpOrder.Price;
+                            exitPrice = tpOrder.TpPrice > tpOrder.Price ? tpOrder.TpPrice.Value : tpOrder.Price > 0m ? tpOrder.Price : (tpOrder.TpTriggerPrice ?? 0m);
                         }
                         else
                         {
                             exitReason = TFuturesExitReason.StopLoss;
-                            exitPrice = slOrder.SlPrice > slOrder.Price ? slOrder.SlPrice.Value : slOrder.Price;
+                            exitPrice = slOrder.SlPrice > slOrder.Price ? slOrder.SlPrice.Value : slOrder.Price > 0m ? slOrder.Price : (slOrder.SlTriggerPrice ?? 0m);
                         }
                     }
                     else
