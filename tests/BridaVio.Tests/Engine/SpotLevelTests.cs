@@ -53,6 +53,31 @@ namespace BridaVio.Tests.Engine
             }
         }
 
+        // A1: a DCA level that asks for more than the tracked cash buys no more than its amount,
+        // even when the exchange holds far more USDT than the level asks for.
+        [Fact]
+        public async Task DcaLevelBuy_WithTrackedCashShort_BuysNoMoreThanTheLevelAmount()
+        {
+            using (var exchange = new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.mInitDefaultTriggers();
+                bot.DCA.Levels = new List<TDcaLevel> { new TDcaLevel { TriggerPercent = 3m, AmountUSD = 100m } };
+                bot.SellService.Levels = new List<TSellLevel>();
+                bot.MaxCashInvestment = 10000m;
+                bot.PriceTracker.CurrentBalance = 50m;
+                foreach (var p in Enumerable.Repeat(100m, 30).Concat(new[] { 98m, 95m, 92m, 90m, 90m, 91m, 93m, 95m }))
+                    bot.PriceTracker.UpdateNew(p, bot.BuyThreshold, bot.SellThreshold, bot.CryptoPlatformCost);
+
+                exchange.MoveTo(96m);
+                var buy = await bot.mFullFillDCAV2(TestExchange.Symbol, false, 0m, 0, 1, 10);
+
+                Assert.True(buy.Success);
+                decimal spentUsdt = 10000m - SpotBalance(exchange, "USDT");
+                Assert.InRange(spentUsdt, 90m, 101m);
+            }
+        }
+
         // A0: the form's start builds the controller and then loads its levels (Form1_Shown →
         // mLoadAllLevels); FrmCrypro cannot be built under Mono, so both run on an uninitialized form.
         // The first start has no level files and saves the defaults; the next one loads the saved levels.
