@@ -278,6 +278,8 @@ public partial class TAdvisoryEngine {
 		if (recommendation != "NO TRADE" && NetProfit > 0 && TpAmount1 != 0 && StopLossAmount != 0) {
 			// Convert calibrated confidence into probability [0–1]
 			decimal p = Math.Min(Math.Max((decimal)calibrated / 100m, 0m), 1.0m);
+			// An uncalibrated score is bullish, so a short wins with 1 minus it.
+			if (!isLong && _calibrator == null) p = 1m - p;
 
 			// Example: p = 0.7, win 0.036 and loss 0.024 give EV = 0.0252 − 0.0072 = 0.018. With
 			// unadjusted multipliers, EV ≤ 0 whenever p ≤ 1.2 / 3.0 = 0.4.
