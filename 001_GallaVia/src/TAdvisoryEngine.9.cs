@@ -375,6 +375,8 @@ public partial class TAdvisoryEngine
             {
                 // win prob from calibrated/chosen confidence
                 decimal p = Math.Min(Math.Max(dirConf / 100m, 0m), 1m);
+                // An uncalibrated confidence is bullish, so a short wins with 1 minus it.
+                if (!isLong && _calibrator is null) p = 1m - p;
                 // Both legs use TP1 and the stop, never TP2. The bounds on p only matter if the
                 // calibrator returns a value outside 0..100.
                 decimal profit = Math.Abs(tp1Amt);
