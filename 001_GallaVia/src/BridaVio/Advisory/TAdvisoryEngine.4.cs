@@ -614,9 +614,9 @@ namespace BridaVio.Advisory
                         tp2 = entry - riskDistance * tp2RR;
                     }
 
-                    // Floored at 0. It comes after rawScore was taken, so only the confidence
-                    // computed later reflects it.
-                    score = Math.Max(score - 5, 0);
+                    // Floored at 0 (a short's raises the score, capped at 100). It comes after
+                    // rawScore was taken, so only the confidence computed later reflects it.
+                    score = isLongDir ? Math.Max(score - 5, 0) : Math.Min(score + 5, 100);
                 }
             }
 
