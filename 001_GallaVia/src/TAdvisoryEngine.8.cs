@@ -413,7 +413,7 @@ public partial class TAdvisoryEngine
                 }
 
                 // 3) Slightly reduce confidence because the level has been “poked” recently
-                score = Math.Max(score - 5, 0);
+                score = isLongSide ? Math.Max(score - 5, 0) : Math.Min(score + 5, 100);
             }
         }
 
