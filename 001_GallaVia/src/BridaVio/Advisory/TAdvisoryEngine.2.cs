@@ -516,8 +516,9 @@ namespace BridaVio.Advisory
           if (isLongCfg) sl -= widenAmt;
           else sl += widenAmt;
 
-          // The 5-point penalty lowers Confidence but not RawScore, and is floored at 0.
-          score = Math.Max(score - 5, 0);
+          // The 5-point penalty lowers Confidence but not RawScore, and is floored at 0 (a
+          // short's raises the score, capped at 100).
+          score = isLongCfg ? Math.Max(score - 5, 0) : Math.Min(score + 5, 100);
         }
       }
 
