@@ -482,7 +482,7 @@ namespace BridaVio.Advisory
                     }
 
                     // Reduce confidence slightly because stop is riskier (-5 points)
-                    score = Math.Max(score - 5, 0);
+                    score = isLongLevel ? Math.Max(score - 5, 0) : Math.Min(score + 5, 100);
                 }
             }
 
