@@ -1135,7 +1135,7 @@ namespace GallaVia
 				exchangeOpen.Select(x => x.Symbol + "|" + (x.IsLong ? "L" : "S")),
 				StringComparer.OrdinalIgnoreCase);
 			var now = DateTime.UtcNow;
-			// There is no close-time guard here, so the result depends on IsOpen alone.
+			// As in the V2 form, IsOpen is checked again under the lock before the write.
 			foreach (var vposition in Positions.Where(p => p.IsOpen))
 			{
 				if (!string.IsNullOrEmpty(symbolFilter)
@@ -1145,8 +1145,13 @@ namespace GallaVia
 					(vposition.Side == TFuturesSide.Long ? "L" : "S");
 				if (keys.Contains(vKey))
 					continue;
-				vposition.CloseTimeUtc = now;
-				vposition.ExitReason = TFuturesExitReason.CloseBySync;
+				lock (_lock)
+				{
+					if (!vposition.IsOpen)
+						continue;
+					vposition.CloseTimeUtc = now;
+					vposition.ExitReason = TFuturesExitReason.CloseBySync;
+				}
 			}
 		}
 
