@@ -67,7 +67,7 @@ namespace GallaVia
             if (!s.ClosedAt.HasValue)
                 return 0m;
 
-            if (s.Entry <= 0 || s.ClosePrice <= 0 || s.Advisory.BTCToTrade <= 0)
+            if (s.Entry <= 0 || (s.ClosePrice ?? 0m) <= 0 || s.Advisory.BTCToTrade <= 0)
                 return 0m;
 
             decimal lPricePnl =
@@ -92,7 +92,7 @@ namespace GallaVia
                 return null;
 
             decimal lEntry = s.Entry;
-            decimal lClose = s.ClosePrice.Value;
+            decimal lClose = s.ClosePrice ?? 0m;
 
             if (lEntry <= 0 || lClose <= 0)
                 return null;
