@@ -467,6 +467,8 @@ namespace GallaVia
                         shouldSell = true;
 
                 // --- Trailing stop based on ATR ---
+                if (PositionSize <= 0)
+                    TrailingStop = 0m;
                 if (PositionSize > 0 && currentPrice > LastBuyPrice * ProfitTargetMultiplier)
                     TrailingStop = Math.Max(TrailingStop, currentPrice - (ATRScalingFactor * atr));
 
@@ -483,7 +485,8 @@ namespace GallaVia
 
         /// <summary>
         /// Persists across calls and is shared by all UpdateNew variants; only their Math.Max lines
-        /// assign it, apart from the five-argument UpdateNew clearing it while no position is held.
+        /// assign it, apart from the three- and five-argument UpdateNew clearing it while no
+        /// position is held.
         /// </summary>
         private decimal TrailingStop = 0m;
 
