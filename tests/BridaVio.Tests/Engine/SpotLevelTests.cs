@@ -129,6 +129,51 @@ namespace BridaVio.Tests.Engine
             }
         }
 
+        // The price tracker's trailing stop, armed past the profit target, sits the snapshot's
+        // ATR percent (times 2.4) below the price, and a position bought after the stop's position
+        // was sold starts without it.
+        [Fact]
+        public void TrailingStop_IsAtrPercentBelowThePrice_AndDoesNotCarryToTheNextPosition()
+        {
+            var tracker = new TPriceTracker { CurrentBalance = 1000000000m };
+            var market = new BridaVio.Advisory.TMarketStateEvaluator.MarketSnapshot { ATR_Pct = 1m };
+            foreach (var p in Enumerable.Repeat(40000m, 30))
+                tracker.UpdateNew(p, 50m, 50m, 0.1m, market);
+
+            tracker.PositionSize = 1m;
+            tracker.LastBuyPrice = 40000m;
+            // 44,000 arms the stop at 44,000 - 2.4 % = 42,944; a dip of 10 does not reach it.
+            tracker.UpdateNew(44000m, 50m, 50m, 0.1m, market);
+            Assert.False(tracker.UpdateNew(43990m, 50m, 50m, 0.1m, market).sell);
+            Assert.True(tracker.UpdateNew(42900m, 50m, 50m, 0.1m, market).sell);
+
+            // Sold; the next position is bought at 40,000, below the old stop.
+            tracker.PositionSize = 0m;
+            tracker.UpdateNew(42900m, 50m, 50m, 0.1m, market);
+            tracker.PositionSize = 1m;
+            tracker.LastBuyPrice = 40000m;
+            Assert.False(tracker.UpdateNew(40000m, 50m, 50m, 0.1m, market).sell);
+        }
+
+        // The spot statistics: buying 2 for 200 and selling 1 for 110 with 1 still held at 105
+        // gives a final PnL of 110 - 200 + 105 = 15; the sale's profit is inside its value.
+        [Fact]
+        public async Task TradeStats_FinalPnlCountsTheRealisedProfitOnce()
+        {
+            using (new TestExchange(105m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.mInitDefaultTriggers();
+                bot.Trades.mAddTrade(1, true, DateTime.UtcNow.AddMinutes(-2), "Buy", "USDT", TestExchange.Symbol, 2m, 100m, 200m, 0m, "USDT", "FILLED", 200m, 0m, 800m, 1000m);
+                bot.Trades.mAddTrade(2, true, DateTime.UtcNow.AddMinutes(-1), "Sell", TestExchange.Symbol, "USDT", 1m, 110m, 110m, 0m, "USDT", "FILLED", 90m, 0m, 910m, 1000m);
+
+                var stats = await bot.Trades.mGetTradeStatsExtended(TestExchange.Symbol, bot, false);
+
+                Assert.Equal(10m, stats.RealizedPnL);
+                Assert.Equal(15m, stats.FinalPnL);
+            }
+        }
+
         private static decimal SpotBalance(TestExchange exchange, string asset)
         {
             var state = JObject.Parse(File.ReadAllText(Path.Combine(exchange.Folder, "state.json")));
