@@ -548,8 +548,8 @@ namespace BridaVio.Advisory
                         tp2 = entry - newSlDist * ratioTp2;
                     }
 
-                    // Reduce overall score
-                    rawScore = Math.Max(rawScore - 5, 0);
+                    // Reduce overall score (a short's is raised, capped at 100)
+                    rawScore = isLongCalc ? Math.Max(rawScore - 5, 0) : Math.Min(rawScore + 5, 100);
                 }
             }
 
