@@ -547,6 +547,10 @@ namespace GallaVia
 							x.Timestamp <= toUtc)
 						.Sum(x => x.Income);
 				}
+				catch (OperationCanceledException) when (ct.IsCancellationRequested)
+				{
+					throw;
+				}
 				catch (Exception ex)
 				{
 					// Errors are logged with the symbol and ISO-8601 window and then absorbed, so
