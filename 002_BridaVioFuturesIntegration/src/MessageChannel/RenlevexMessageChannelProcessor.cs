@@ -83,7 +83,7 @@ namespace BridaVio.Futures.Integration.MessageChannel
         /// <summary>
         /// The work runs synchronously and a completed task is returned. Blank input and JSON that
         /// fails to parse are ignored or logged rather than thrown; only a cancellation request
-        /// seen before dispatch throws.
+        /// throws, also one seen between the children of a batch.
         /// </summary>
         public Task ProcessAsync(string messageChannel, CancellationToken ct)
         {
@@ -158,8 +158,8 @@ namespace BridaVio.Futures.Integration.MessageChannel
 
             // Any exception from payload parsing, validation, the store or a handler is caught
             // below and yields false. By then the store may already hold the new value, but the ID
-            // stays unrecorded. Inside a batch, a cancellation raised between children is also
-            // caught there and reported as a failure rather than thrown.
+            // stays unrecorded. Inside a batch, a cancellation raised between children is not
+            // caught there; it is thrown to the caller.
             try
             {
                 switch (envelope.Type)
@@ -190,7 +190,7 @@ namespace BridaVio.Futures.Integration.MessageChannel
                         break;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
             {
                 TLogger.mLog("[MessageChannel] Processing failed. MessageId=" + envelope.MessageId + ", Type=" + envelope.Type + ", Error=" + ex.Message);
                 return false;
