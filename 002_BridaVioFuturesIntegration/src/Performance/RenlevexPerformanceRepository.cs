@@ -155,12 +155,14 @@ namespace BridaVio.Futures.Integration.Performance
                 _CurrentAccount = _accountStore.Load();
             }
 
-            if (_CurrentAccount == null || !_CurrentAccount.PerformanceReportingEnabled)
+            RenlevexPerformanceAccount account = _CurrentAccount;
+
+            if (account == null || !account.PerformanceReportingEnabled)
             {
                 return Task.FromResult<IReadOnlyList<RenlevexPerformanceAccount>>(new List<RenlevexPerformanceAccount>());
             }
 
-            return Task.FromResult<IReadOnlyList<RenlevexPerformanceAccount>>(new List<RenlevexPerformanceAccount> { _CurrentAccount });
+            return Task.FromResult<IReadOnlyList<RenlevexPerformanceAccount>>(new List<RenlevexPerformanceAccount> { account });
         }
 
         /// <summary>
