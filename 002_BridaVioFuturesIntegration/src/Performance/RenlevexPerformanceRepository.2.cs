@@ -58,13 +58,14 @@ namespace BridaVio.Futures.Integration.Performance
 				_CurrentAccount = _accountStore.Load();
 			else 
 				_CurrentAccount = _accountStore.Load();
+			RenlevexPerformanceAccount current = _CurrentAccount;
 			
-			if(_CurrentAccount==null || !_CurrentAccount.PerformanceReportingEnabled)
+			if(current==null || !current.PerformanceReportingEnabled)
 				return Task.FromResult((IReadOnlyList<RenlevexPerformanceAccount>)new List<RenlevexPerformanceAccount>());
 
 			var accounts = new List<RenlevexPerformanceAccount>
 			{
-				_CurrentAccount
+				current
 			};
 
 			return Task.FromResult((IReadOnlyList<RenlevexPerformanceAccount>)accounts);
@@ -77,15 +78,16 @@ namespace BridaVio.Futures.Integration.Performance
 				_CurrentAccount = _accountStore.Load();
 			else
 				_CurrentAccount = _accountStore.Load();
+			RenlevexPerformanceAccount current = _CurrentAccount;
 
-			if (_CurrentAccount == null || !_CurrentAccount.PerformanceReportingEnabled)
-				if(_CurrentAccount==null)
+			if (current == null || !current.PerformanceReportingEnabled)
+				if(current==null)
 				return Task.FromResult<RenlevexPerformanceAccount>(null);
 
-			if (_CurrentAccount.AccountId != accountId)
+			if (current.AccountId != accountId)
 				return Task.FromResult<RenlevexPerformanceAccount>(null);
 
-			return Task.FromResult(_CurrentAccount);
+			return Task.FromResult(current);
 		}
 
 		// ------------------------------------------------------------
