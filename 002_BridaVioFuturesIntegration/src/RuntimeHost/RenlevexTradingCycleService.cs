@@ -1525,8 +1525,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             // Checks run in order and the first failure sets a ScaleInBlocked_* reason and returns
             // null. The order is: gate, an exchange position, same direction, an active executed
             // signal with an Id, a materially better signal, enough unrealised profit, fewer than
-            // 2 scale-ins, and at least 0.5 ATR spacing. Only a failed order returns a non-null
-            // unsuccessful result.
+            // 2 scale-ins, and at least 0.5 ATR spacing. Only a failed order, or one held back by
+            // the remote-admin block, returns a non-null unsuccessful result.
             if (gate == null || !gate.Ok)
             {
                 signal.ExecutionSkippedReason = "ScaleInBlocked_GateFailed";
@@ -2207,7 +2207,10 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                                                     string symbol, string tf)
         {
             // Sends the caller's BTCToTrade as the add size with TP1 and res.StopLoss, without the
-            // checks mExecuteFutureSafe applies.
+            // checks mExecuteFutureSafe applies, except the remote-admin block: while it is set, no
+            // order is sent and an empty unsuccessful result is returned.
+            if (_botCtrl.BlockByRemoteAdmin)
+                return new TFuturesExecResult();
             return  await _botCtrl.mScaleInFuturesTPSL(positionRecordId, symbol, isLong, leverage, res.BTCToTrade, res.TakeProfit1, res.StopLoss);
         }
         /// <summary>
