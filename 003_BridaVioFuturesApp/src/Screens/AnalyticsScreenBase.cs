@@ -38,6 +38,7 @@ namespace BridaVio.Futures.App.Screens
         protected bool Loaded;
         private bool _rebindStale;
         private bool _loading;
+        private bool _periodRefreshPending;
 
         protected abstract void Rebind();
 
@@ -260,6 +261,12 @@ namespace BridaVio.Futures.App.Screens
                 _loading = false;
                 HideLoading();
             }
+
+            if (_periodRefreshPending)
+            {
+                _periodRefreshPending = false;
+                await RefreshSelectedPeriodAsync();
+            }
         }
 
         protected async Task ReloadAsync()
@@ -271,6 +278,7 @@ namespace BridaVio.Futures.App.Screens
         {
             if (_loading)
             {
+                _periodRefreshPending = true;
                 return;
             }
 
@@ -332,6 +340,12 @@ namespace BridaVio.Futures.App.Screens
             {
                 _loading = false;
                 HideLoading();
+            }
+
+            if (_periodRefreshPending)
+            {
+                _periodRefreshPending = false;
+                await RefreshSelectedPeriodAsync();
             }
         }
 
