@@ -20,8 +20,9 @@ namespace BridaVio.Tests.Core
         sealed class Engine : IRenlevexTradingEngine
         {
             public int Calls;
+            public CancellationToken Token;
             public Func<Task<TradingCycleResult>> Next = () => Task.FromResult(new TradingCycleResult { Success = true, Balance = 0m });
-            public Task<TradingCycleResult> RunFuturesAnalysisAsync(CancellationToken ct) { Interlocked.Increment(ref Calls); return Next(); }
+            public Task<TradingCycleResult> RunFuturesAnalysisAsync(CancellationToken ct) { Interlocked.Increment(ref Calls); Token = ct; return Next(); }
         }
 
         sealed class Log : IApplicationLogService
@@ -69,6 +70,21 @@ namespace BridaVio.Tests.Core
             // Saving settings (FuturesControl) re-times the scheduler.
             await settings.SaveAsync(new TradingSettings { ExecutionIntervalSeconds = 45 });
             Assert.Equal(45, scheduler.IntervalSeconds);
+        }
+
+        [Fact]
+        public async Task RunNowAfterStopRunsACycleThatIsNotCancelled()
+        {
+            var events = new AppEvents();
+            var engine = new Engine();
+            using var scheduler = new TradingScheduler(engine, events, new Log(), Settings(events));
+
+            scheduler.Start();
+            scheduler.Stop();
+            await scheduler.RunOnceAsync();
+
+            Assert.Equal(1, engine.Calls);
+            Assert.False(engine.Token.IsCancellationRequested);
         }
 
         [Fact]
