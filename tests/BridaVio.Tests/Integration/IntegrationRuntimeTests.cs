@@ -128,6 +128,33 @@ namespace BridaVio.Tests.Integration
         }
 
         [Fact]
+        public async Task SignalPurgePreviewKeepsTheGrandchildOfAGatePassedSignal()
+        {
+            var old = DateTime.UtcNow.AddDays(-400);
+            Func<Guid, int, TAdvisorySignal> closed = (parent, minutes) => new TAdvisorySignal
+            {
+                Symbol = "BTCUSDT", Timeframe = "1h", Direction = "LONG", CreatedAt = old, ClosedAt = old.AddMinutes(minutes),
+                Status = TAdvisorySignalStatus.Closed, ParentSignalId = parent
+            };
+            var parentSignal = closed(Guid.Empty, 10);
+            parentSignal.GatePass = true;
+            var child = closed(parentSignal.Id, 20);
+            var grandchild = closed(child.Id, 30);
+            foreach (var s in new[] { parentSignal, child, grandchild }) Assert.True(TAdvisorySignalTracker.mAddSignalIfNotExists(s));
+            try
+            {
+                var preview = await _f.Provider.GetRequiredService<ISignalTracker>().PreviewPurgeAsync(new SignalPurgeOptions { RetentionDays = 30 });
+
+                Assert.DoesNotContain(grandchild.Id, preview.CandidateIds);
+                Assert.DoesNotContain(child.Id, preview.CandidateIds);
+            }
+            finally
+            {
+                TAdvisorySignalTracker.mRemoveSignalsAndSave(new[] { parentSignal.Id, child.Id, grandchild.Id });
+            }
+        }
+
+        [Fact]
         public async Task MonthlyStatementIsGeneratedAndEmailed()
         {
             var now = DateTime.UtcNow;
