@@ -520,6 +520,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     {
                         res.Rationale.Add("Skipped execution: btcUsd auto-filled (no balance mode).");
                         sig.ExecutionSkippedReason = "NoBalanceMode";
+                        sig.AutoOpenExecuted = false;
                     }
                     else if (await _botCtrl.mHasOpenPositions(symbol))
                     {
@@ -557,11 +558,13 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     {
                         res.Rationale.Add("Execution blocked: gate not computed.");
                         sig.ExecutionSkippedReason = "GateMissing";
+                        sig.AutoOpenExecuted = false;
                     }
                     else if (!gate.Ok)
                     {
                         res.Rationale.Add("Execution blocked: gate failed.");
                         sig.ExecutionSkippedReason = "GateFailed";
+                        sig.AutoOpenExecuted = false;
                     }
                     else
                     {
@@ -598,7 +601,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                                 lossLikelihood = ll_m.LossLikelihood;
                                 lossThresholdUsed = ll_m.ThresholdUsed;
 
-                                var dir_m = (res.Recommendation == "LONG") ? TDirection.LONG : TDirection.SHORT;
+                                var dir_m = (recNorm == "LONG") ? TDirection.LONG : TDirection.SHORT;
 
                                 GallaVia.TRiskOverrides ov = _botCtrl.FuturesTracker.lossEngine.mComputeOverrides(
                                     entry: res.Entry,
@@ -807,6 +810,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                                     isLong: res.Recommendation
                                 );
 
+                                if (sig != null) sig.HardStopLoss = res.HardStopLoss;
                                 slForLiq = res.HardStopLoss;
 
                                 res.Rationale.Add(
@@ -1045,6 +1049,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                             {
                                 res.Rationale.Add($"Execution failed: {execRes?.Message ?? "null result"}");
                                 sig.ExecutionSkippedReason = execRes?.Message ?? "ExecuteReturnedNull";
+                                sig.AutoOpenExecuted = false;
                             }
                         }
                     }
@@ -1054,6 +1059,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 {
                     res.ExecutionSkippedReason = sig.ExecutionSkippedReason;
                     res.ExecutedOnBinance = sig.ExecutedOnBinance;
+                    TAdvisorySignalTracker.mSaveToDisk();
                 }
 
 				// Email: send only when gate passed and an execution result exists, or when rejection alerts are enabled.
@@ -2423,7 +2429,7 @@ private bool mExitMicroFlip(
             if (pnlPct >= 0m)
                 return false;
 
-            vreason = $"MICRO_FLIP: {(positionIsLong ? "LONG" : "SHORT")} in loss ({pnlPct:+F2}%), " +
+            vreason = $"MICRO_FLIP: {(positionIsLong ? "LONG" : "SHORT")} in loss ({pnlPct:+0.00;-0.00}%), " +
                       $"opposite {opposite} signal Conf={res.Confidence}, EV={res.ExpectedValue:F2}";
 
             return true;
