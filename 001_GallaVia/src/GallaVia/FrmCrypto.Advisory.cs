@@ -125,7 +125,7 @@ namespace GallaVia
                 }
         }
 
-#if FRMCRYPTO_ADVISOR_PANEL // left out of the build: the advisor timer (AdvisorTickSafeAsync, FrmCrypro.2.cs) called this pass in the first commit and now calls mAnalyseSymb (FrmCrypro.11.cs), because it reads about 35 members of another form (lblAdvisoryOutput, nudConfidenceThr, AdvisorOptions, AdvisorEmailOption, FrmHidden, TIntelligenceBroker, Alert, ... exist nowhere here)
+#if FRMCRYPTO_ADVISOR_PANEL // left out of the build: the advisor timer (AdvisorTickSafeAsync, FrmCrypro.LicenseAndTimers.cs) called this pass in the first commit and now calls mAnalyseSymb (FrmCrypro.AnalyseSymbol.cs), because it reads about 35 members of another form (lblAdvisoryOutput, nudConfidenceThr, AdvisorOptions, AdvisorEmailOption, FrmHidden, TIntelligenceBroker, Alert, ... exist nowhere here)
         /// <summary>
         /// One advisory pass, with steps in a fixed order: choose the result, show it, read the
         /// gate thresholds, evaluate the net gate, store and record the result, then mail and
