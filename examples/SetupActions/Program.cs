@@ -1,4 +1,4 @@
-// Plays the installer's part for 008: runs PostInstall's Install and Commit with the target
+// Plays the installer's part for BridaVio.SetupActions: runs PostInstall's Install and Commit with the target
 // folder as "targetdir", as an installer does after copying the program files there. Commit then
 // writes configClient.dat into that folder (errors go to RenlevexSetup.log in the temp folder).
 // usage: mono SetupActions.Example.exe <target folder>

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the RENLEVEX compliance/HWM server, for local runs and tests only.
 
-BridaVio Futures' compliance manager (002 RenlevexComplianceManager) asks it for this machine's
+BridaVio Futures' compliance manager (RenlevexComplianceManager) asks it for this machine's
 compliance status (GET /status?machine_id=...) and pairs the machine with a portal code
 (POST /pair). This stand-in confirms nothing: every request is refused with 403 and a JSON error,
 so pairing fails, no compliance status exists and no automated position is allowed.

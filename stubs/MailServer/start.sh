@@ -1,13 +1,13 @@
 #!/usr/bin/env bash
 # Starts the local mail stand-ins in the background, on the ports and with the logins of the
-# client config (default: the shipped 008 configClient.plain.dat):
+# client config (default: the shipped BridaVio.SetupActions configClient.plain.dat):
 #   IMAP licence mailbox (always empty)  -> imap_server.py
 #   SMTP with STARTTLS + AUTH, mail kept as .eml in $BRIDAVIO_MAIL_DIR/sent -> smtp_server.py
 # State (certificate, pid files, logs, received mail) lives in $BRIDAVIO_MAIL_DIR (default
 # /tmp/bridavio-mail). A server that is already running is left as it is. Stop: stop.sh
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-cfg=${1:-$here/../../008_BridaVioSetupActions/src/configClient.plain.dat}
+cfg=${1:-$here/../../BridaVio.SetupActions/src/configClient.plain.dat}
 dir=${BRIDAVIO_MAIL_DIR:-/tmp/bridavio-mail}
 py=/usr/bin/python3; [ -x "$py" ] || py=python3
 mkdir -p "$dir/sent"
