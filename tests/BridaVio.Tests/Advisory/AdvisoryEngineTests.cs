@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Advisory
 {
-    // One-shot futures analysis (A8): TAdvisoryService.mGenerateAdvisory hands 4h regime, 15m
+    // One-shot futures analysis: TAdvisoryService.mGenerateAdvisory hands 4h regime, 15m
     // execution and 4h mid candles to TAdvisoryEngine.AnalyzeMultiTf.
     [Collection("AdvisorySignals")]
     public class AdvisoryEngineTests

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace BridaVio.Tests.App
 {
-    // B5-B13: the performance, report and portfolio screens.
+    // The performance, report and portfolio screens.
     [Collection("App")]
     public class ReportScreenTests
     {

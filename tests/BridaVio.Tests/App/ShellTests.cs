@@ -15,7 +15,7 @@ using Xunit;
 
 namespace BridaVio.Tests.App
 {
-    // B0/B21-B23: the main window the start opens, its NavRail, StatusRail and notices.
+    // The main window the start opens, its NavRail, StatusRail and notices.
     [Collection("App")]
     public class ShellTests
     {
@@ -84,7 +84,7 @@ namespace BridaVio.Tests.App
             }
         }
 
-        // Issue 16.4: saving Futures Control keeps the Auto Execute the StatusRail switched on meanwhile.
+        // Saving Futures Control keeps the Auto Execute the StatusRail switched on meanwhile.
         [Fact]
         public void FuturesControlSaveKeepsAutoExecuteSwitchedOnFromTheStatusRail()
         {

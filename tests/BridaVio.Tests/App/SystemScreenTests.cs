@@ -17,7 +17,7 @@ using Xunit;
 
 namespace BridaVio.Tests.App
 {
-    // B14-B20: profile, backup, logs, updates, quick start, signal maintenance, invitations.
+    // Profile, backup, logs, updates, quick start, signal maintenance, invitations.
     [Collection("App")]
     public class SystemScreenTests
     {
@@ -51,7 +51,7 @@ namespace BridaVio.Tests.App
             }
         }
 
-        // Issue 16.5: the password and Binance key saved from User Profile are the ones in use, at once and after a restart.
+        // The password and Binance key saved from User Profile are the ones in use, at once and after a restart.
         [Fact]
         public void UserProfileUsesTheChangedPasswordAndKeyAtOnceAndAfterRestart()
         {

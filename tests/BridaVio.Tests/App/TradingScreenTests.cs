@@ -15,7 +15,7 @@ using Xunit;
 
 namespace BridaVio.Tests.App
 {
-    // B1-B4: the trading screens against the local exchange.
+    // The trading screens against the local exchange.
     [Collection("App")]
     public class TradingScreenTests
     {
@@ -58,7 +58,7 @@ namespace BridaVio.Tests.App
             }
         }
 
-        // Issue 16.3: choosing "Binance (actual)" rebinds the KPIs to the exchange view at once.
+        // Choosing "Binance (actual)" rebinds the KPIs to the exchange view at once.
         [Fact]
         public void DashboardPerspectiveSwitchRebindsToTheExchangeView()
         {
@@ -145,7 +145,7 @@ namespace BridaVio.Tests.App
             }
         }
 
-        // B21: the executed trades screen lists the exchange's fills.
+        // The executed trades screen lists the exchange's fills.
         [Fact]
         public void ExecutedTradesListsTheFills()
         {

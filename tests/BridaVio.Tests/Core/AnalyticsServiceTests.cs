@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Core
 {
-    // B1/B5–B8: the figures the Dashboard and the performance screens show.
+    // The figures the Dashboard and the performance screens show.
     public class AnalyticsServiceTests
     {
         static readonly DateTime T0 = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Core
 {
-    // B32: monthly performance statements — catch-up of missing months and e-mail retries.
+    // Monthly performance statements — catch-up of missing months and e-mail retries.
     public class MonthlyPerformanceServiceTests
     {
         sealed class Repo : IRenlevexPerformanceRepository

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Core
 {
-    // B3: the manual-trade order preview.
+    // The manual-trade order preview.
     public class RiskCalculatorTests
     {
         [Fact]

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Core
 {
-    // B22/B30: the scheduler the StatusRail drives and the runtime's trading cycle runs on.
+    // The scheduler the StatusRail drives and the runtime's trading cycle runs on.
     public class TradingSchedulerTests
     {
         sealed class Engine : IRenlevexTradingEngine

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Core
 {
-    // B36/B23: the update check scheduler and the update-available dialog it raises.
+    // The update check scheduler and the update-available dialog it raises.
     public class UpdateCheckSchedulerTests
     {
         sealed class Updates : IUpdateService

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Data
 {
-    // C1: a reinstall over a bound installation keeps the client configuration it finds.
+    // A reinstall over a bound installation keeps the client configuration it finds.
     public class PostInstallReinstallTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Data
 {
-    // B0/B2: the database path of the BridaVio Futures start — Db, SchemaMigrator, then the trading
+    // The database path of the BridaVio Futures start — Db, SchemaMigrator, then the trading
     // settings saved and loaded back through TradingSettingsService.
     public class SettingsStoreTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Data
 {
-    // B9/B10/B1: the signal log and trade history the screens page and filter through the SQLite stores.
+    // The signal log and trade history the screens page and filter through the SQLite stores.
     public class SignalFillStoreTests
     {
         static readonly DateTime T0 = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc);

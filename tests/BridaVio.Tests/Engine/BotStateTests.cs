@@ -7,7 +7,7 @@ namespace BridaVio.Tests.Engine
     [Collection("Engine")]
     public class BotStateTests
     {
-        // A3: the trading configuration saved by the controller comes back on the next start.
+        // The trading configuration saved by the controller comes back on the next start.
         [Fact]
         public void RunningStateSavedByController_LoadsBack()
         {

@@ -9,7 +9,7 @@ namespace BridaVio.Tests.Engine
     [Collection("Engine")]
     public class FuturesTpSlTests
     {
-        // A9/A1: a long opened with TP/SL on the exchange is found closed once the price runs
+        // A long opened with TP/SL on the exchange is found closed once the price runs
         // through TP, and the tracker books it as a take-profit with its PnL.
         [Fact]
         public async Task LongOpenedWithTpSl_IsRecordedClosedAtTakeProfit_ThenTheSymbolOpensAndClosesAgain()

@@ -7,7 +7,7 @@ namespace BridaVio.Tests.Engine
 {
     public class MonteCarloAndVCardTests
     {
-        // A7: with a certain win or a certain loss the simulation's days, total and drawdown
+        // With a certain win or a certain loss the simulation's days, total and drawdown
         // follow from the setting alone.
         [Fact]
         public async Task MonteCarlo_TotalsAndDrawdownFollowTheSetting()
@@ -21,7 +21,7 @@ namespace BridaVio.Tests.Engine
             Assert.Equal((0, 3, -30.0, 30.0), (losses.ProfitableDays, losses.LossDays, losses.TotalProfit, losses.MaxDrawDown));
         }
 
-        // A27: each card becomes one quoted row; a missing field stays empty.
+        // Each card becomes one quoted row; a missing field stays empty.
         [Fact]
         public void VCardConvert_WritesOneRowPerCard()
         {

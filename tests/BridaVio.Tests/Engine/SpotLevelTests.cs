@@ -16,7 +16,7 @@ namespace BridaVio.Tests.Engine
     [Collection("Engine")]
     public class SpotLevelTests
     {
-        // A1: the service tick buys a DCA level once the price has dropped its trigger percent
+        // The service tick buys a DCA level once the price has dropped its trigger percent
         // below the high and is turning up again, and sells against it after a rise.
         [Fact]
         public async Task DcaLevelBuysOnDrop_AndSellLevelSellsOnRise()
@@ -53,7 +53,7 @@ namespace BridaVio.Tests.Engine
             }
         }
 
-        // A1: a DCA level that asks for more than the tracked cash buys no more than its amount,
+        // A DCA level that asks for more than the tracked cash buys no more than its amount,
         // even when the exchange holds far more USDT than the level asks for.
         [Fact]
         public async Task DcaLevelBuy_WithTrackedCashShort_BuysNoMoreThanTheLevelAmount()
@@ -78,7 +78,7 @@ namespace BridaVio.Tests.Engine
             }
         }
 
-        // A0: the form's start builds the controller and then loads its levels (Form1_Shown →
+        // The form's start builds the controller and then loads its levels (Form1_Shown →
         // mLoadAllLevels); FrmCrypro cannot be built under Mono, so both run on an uninitialized form.
         // The first start has no level files and saves the defaults; the next one loads the saved levels.
         [Fact]
@@ -109,7 +109,7 @@ namespace BridaVio.Tests.Engine
             }
         }
 
-        // A5: the back-test saves its hourly klines under the bare name binanceklines_months{N}.csv,
+        // The back-test saves its hourly klines under the bare name binanceklines_months{N}.csv,
         // so in the working folder (the program's, like the level files), and a later run without
         // the exchange reads the same candles back.
         [Fact]

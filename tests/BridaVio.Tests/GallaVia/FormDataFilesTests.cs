@@ -19,7 +19,7 @@ namespace BridaVio.Tests.GallaVia
             return (bool)lMethod.Invoke(lForm, new object[] { vFile, vDestination, vCreateFolder });
         }
 
-        // A26: a backup goes into a dated folder beside the chosen file; a restore from there puts
+        // A backup goes into a dated folder beside the chosen file; a restore from there puts
         // the files back into the application folder; a missing file is skipped.
         [Fact]
         public void BackupThenRestore_BringsTheDataFilesBack()

@@ -19,7 +19,7 @@ namespace BridaVio.Tests.GallaVia
     [Collection("AdvisorySignals")]
     public class SignalsExportTests
     {
-        // A12: the advisor scheduler's two timer callbacks, run on a pool thread as its timers run
+        // The advisor scheduler's two timer callbacks, run on a pool thread as its timers run
         // them, over a rising BTCUSDT on the local exchange: the tick (AdvisorTickSafeAsync →
         // mAnalyseSymb) takes the engine's LONG, tracks, gates and saves it and mails it; the report
         // tick mails the PnL report and the signal summary. FrmCrypro can't be built under Mono (see
@@ -124,7 +124,7 @@ namespace BridaVio.Tests.GallaVia
             Assert.Equal(("NoBalanceMode", false, false), (lSkipped.ExecutionSkippedReason, lSkipped.ExecutedOnBinance, lSkipped.AutoOpenExecuted));
         }
 
-        // A14: btnFutureExport writes the signals of the chosen window, one row each, with values
+        // btnFutureExport writes the signals of the chosen window, one row each, with values
         // holding a comma quoted.
         [Fact]
         public void ExportSignalsToCsv_WritesTheSignalsOfTheWindow()

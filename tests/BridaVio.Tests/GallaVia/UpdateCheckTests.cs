@@ -9,7 +9,7 @@ namespace BridaVio.Tests.GallaVia
 {
     public class UpdateCheckTests
     {
-        // A25: the update server (the UpdateServerUrl setting, this machine) names the latest
+        // The update server (the UpdateServerUrl setting, this machine) names the latest
         // release; only a newer version counts as an update, and its package address comes back whole.
         [Fact]
         public async Task CheckAsync_ReportsOnlyANewerRelease()

@@ -14,7 +14,7 @@ namespace BridaVio.Tests.GallaVia
     [Collection("GallaVia user vault")]
     public class UserManagementTests
     {
-        // A20: on an install with no user (the first-run flow), FrmUserInfoMgn creates the user
+        // On an install with no user (the first-run flow), FrmUserInfoMgn creates the user
         // through the licence manager and the user vault; its licence is not valid yet, and a later
         // change needs the vault password.
         [Fact]

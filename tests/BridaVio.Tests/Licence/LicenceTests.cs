@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BridaVio.Tests.Licence
 {
-    // C1 and the licence path of both programs (A0, A20-A22, B0, B14, B37).
+    // The licence path of both programs.
     public class LicenceTests
     {
         [Fact]
