@@ -486,7 +486,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             #region ANTI SPAM
 
             // ---------------------------------------------
-            // H0.1) Cooldown: skip same-direction re-tracking if last signal is recent
+            // Cooldown: skip same-direction re-tracking if last signal is recent
             // ---------------------------------------------
             // Cooldown (time-based) + move-based (ATR-based)
             TimeSpan cooldown = TimeSpan.FromMinutes(5);
@@ -588,7 +588,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             bool tmpAutoExecutionEnabled = _settingsProvider().AutoExecute;
 
             // ---------------------------------------------
-            // 5) Track signal
+            // Track signal
             // ---------------------------------------------
 
             var signal = TAdvisorySignalTracker.mRegisterSignal(res);
@@ -901,7 +901,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     TAdaptiveAllocationResult adaptiveAllocResult = null;
 
                     // ---------------------------------------------
-                    // E.4) LOSS ENGINE INTEGRATION (sizing + TP override)
+                    // LOSS ENGINE INTEGRATION (sizing + TP override)
                     // ---------------------------------------------
                     try
                     {
@@ -1012,7 +1012,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
 
                     // ---------------------------------------------
-                    // F.5) ML CONFIDENCE (optional, read-only at entry)
+                    // ML CONFIDENCE (optional, read-only at entry)
                     // ---------------------------------------------
                     try
                     {
@@ -1295,7 +1295,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     liqMult = Math.Max(0.10m, Math.Min(1.00m, liqMult));
 
                     // ---------------------------------------------
-                    // G2.0 FINAL EXECUTION QTY (NO TP OVERRIDE)
+                    // FINAL EXECUTION QTY (NO TP OVERRIDE)
                     // ---------------------------------------------
                     decimal finalSizeMult = 1.0m;
                     // finalSizeMult is fixed at 1, so the executed quantity equals the adaptive
@@ -1374,7 +1374,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     }
 
                     // ---------------------------------------------
-                    // G2.2 EXECUTION GATE
+                    // EXECUTION GATE
                     // ---------------------------------------------
                     if (!proceedExecution || !allowExecutionByLiqGuard)
                     {
@@ -1403,7 +1403,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                         res.Rationale.Add($"Execution blocked: {signal?.ExecutionSkippedReason}");
                     }
                     // ---------------------------------------------
-                    // G.2.3 Post-win dynamic-reset gate for fresh entries
+                    // Post-win dynamic-reset gate for fresh entries
                     // ---------------------------------------------
                     else if (IsFreshEntryBlockedByDynamicReset(symbol, tf, upperRec, res))
                     {
@@ -1433,7 +1433,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                     else
                     {
                         // ---------------------------------------------
-                        // G2.6 EXECUTE (LATE)
+                        // EXECUTE (LATE)
                         // ---------------------------------------------
                         futuExec = await mExecuteFutureSafe(res, isLong, leverage, fixedNominal, baseAllocationPct, confThreshold, symbol, tf, signal.Id.ToString());
 
