@@ -63,8 +63,8 @@ namespace BridaVio.Futures.App.Screens
 			});
 			gridIncome.HeaderLinkClicked += new EventHandler(async (s, e) =>
 			{
-				int num = await Binance.RebuildClosedTradesFromFillsAsync();
-				Log.Emit(LogChannel.Binance, "Rebuild closed trades from fills: " + num.ToString() + " recovered");
+				int recoveredCount = await Binance.RebuildClosedTradesFromFillsAsync();
+				Log.Emit(LogChannel.Binance, "Rebuild closed trades from fills: " + recoveredCount.ToString() + " recovered");
 			}
 			);
 			btnExport.Click += new EventHandler(async (s, e) =>
@@ -81,12 +81,12 @@ namespace BridaVio.Futures.App.Screens
 
 		protected DateTime GetLoadFromUtc(DateTime toUtc)
 		{
-			DateTime? flag = From(segPeriod.SelectedIndex);
-			if (!flag.HasValue)
+			DateTime? fromUtc = From(segPeriod.SelectedIndex);
+			if (!fromUtc.HasValue)
 			{
 				return toUtc.AddYears(-1);
 			}
-			return flag.Value;
+			return fromUtc.Value;
 		}
 
 		protected override void Rebind()

@@ -75,10 +75,10 @@ public class MainForm : Form
 	public MainForm(IServiceProvider services, IRenlevexMessageChannelService vMsgProcessor, RenlevexUpdateCheckScheduler updatecheckerscheduler)
 		: this()
 	{
-		string text = "1.0.0";
+		string version = "1.0.0";
 		try
 		{
-			text = typeof(Program).Assembly.GetName().Version.ToString();
+			version = typeof(Program).Assembly.GetName().Version.ToString();
 		}
 		catch
 		{
@@ -98,7 +98,7 @@ public class MainForm : Form
 		_events = (IAppEvents)services.GetService(typeof(IAppEvents));
 		_scheduler = (ITradingScheduler)services.GetService(typeof(ITradingScheduler));
 		_settings = (ITradingSettingsService)services.GetService(typeof(ITradingSettingsService));
-		_settings.Current.CurrentVersion = text;
+		_settings.Current.CurrentVersion = version;
 		_positions = (IPositionTracker)services.GetService(typeof(IPositionTracker));
 		_runtime = (IRuntimeStatusService)services.GetService(typeof(IRuntimeStatusService));
 		_license = (ILicenseService)services.GetService(typeof(ILicenseService));

@@ -24,61 +24,61 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 .Where((GallaVia.TFuturesPositionRecord p) => (utc == DateTime.MinValue || p.CloseTimeUtc!.Value >= utc) && p.CloseTimeUtc!.Value <= targetUtc)
                 .OrderBy((GallaVia.TFuturesPositionRecord p) => p.CloseTimeUtc!.Value)
                 .ToList();
-            List<TAdvisorySignal> list = TAdvisorySignalTracker.mGetAllSignals()
+            List<TAdvisorySignal> closedSignals = TAdvisorySignalTracker.mGetAllSignals()
                 .Where((TAdvisorySignal s) => s != null && s.ExecutedOnBinance && s.Status == TAdvisorySignalStatus.Closed && s.ClosedAt.HasValue)
                 .Where((TAdvisorySignal s) => (utc == DateTime.MinValue || s.ClosedAt!.Value >= utc) && s.ClosedAt!.Value <= targetUtc)
                 .ToList();
-            var list2 = allTrackedPositions.Select((GallaVia.TFuturesPositionRecord p) => new { Position = p, Pnl = mGetLegacyPositionPnl(p) }).ToList();
-            var list3 = list2.Where((x) => x.Pnl > 0m).ToList();
-            var list4 = list2.Where((x) => x.Pnl < 0m).ToList();
-            decimal d = list3.Sum((x) => x.Pnl);
-            decimal num = Math.Abs(list4.Sum((x) => x.Pnl));
-            decimal num2 = list2.Sum((x) => x.Pnl);
+            var positionPnls = allTrackedPositions.Select((GallaVia.TFuturesPositionRecord p) => new { Position = p, Pnl = mGetLegacyPositionPnl(p) }).ToList();
+            var winners = positionPnls.Where((x) => x.Pnl > 0m).ToList();
+            var losers = positionPnls.Where((x) => x.Pnl < 0m).ToList();
+            decimal grossProfit = winners.Sum((x) => x.Pnl);
+            decimal grossLoss = Math.Abs(losers.Sum((x) => x.Pnl));
+            decimal netPnl = positionPnls.Sum((x) => x.Pnl);
             PerformanceSummary performanceSummary = new PerformanceSummary
             {
                 Perspective = PerspectiveMode.Bot,
                 FromUtc = utc,
                 ToUtc = targetUtc,
                 TotalTrades = allTrackedPositions.Count,
-                Wins = list3.Count,
-                Losses = list4.Count,
-                WinRatePct = ((allTrackedPositions.Count > 0) ? ((double)list3.Count * 100.0 / (double)allTrackedPositions.Count) : 0.0),
-                ProfitFactor = ((num > 0) ? ((double)(d / num)) : ((double)((d > 0) ? double.PositiveInfinity : 0.0))),
-                NetRealizedPnl = num2,
-                RoiPct = ((AnalyticsService.StartingBalance > 0.0) ? ((double)num2 / AnalyticsService.StartingBalance * 100.0) : 0.0),
-                MaxDrawdownPct = mCalculateMaxDrawdownPct(list2.Select((x) => x.Pnl)),
-                Expectancy = ((allTrackedPositions.Count > 0) ? (num2 / (decimal)allTrackedPositions.Count) : 0m),
-                AverageWin = ((list3.Count > 0) ? list3.Average((x) => x.Pnl) : 0m),
-                AverageLoss = ((list4.Count > 0) ? list4.Average((x) => x.Pnl) : 0m),
-                LargestWin = ((list3.Count > 0) ? list3.Max((x) => x.Pnl) : 0m),
-                LargestLoss = ((list4.Count > 0) ? list4.Min((x) => x.Pnl) : 0m),
+                Wins = winners.Count,
+                Losses = losers.Count,
+                WinRatePct = ((allTrackedPositions.Count > 0) ? ((double)winners.Count * 100.0 / (double)allTrackedPositions.Count) : 0.0),
+                ProfitFactor = ((grossLoss > 0) ? ((double)(grossProfit / grossLoss)) : ((double)((grossProfit > 0) ? double.PositiveInfinity : 0.0))),
+                NetRealizedPnl = netPnl,
+                RoiPct = ((AnalyticsService.StartingBalance > 0.0) ? ((double)netPnl / AnalyticsService.StartingBalance * 100.0) : 0.0),
+                MaxDrawdownPct = mCalculateMaxDrawdownPct(positionPnls.Select((x) => x.Pnl)),
+                Expectancy = ((allTrackedPositions.Count > 0) ? (netPnl / (decimal)allTrackedPositions.Count) : 0m),
+                AverageWin = ((winners.Count > 0) ? winners.Average((x) => x.Pnl) : 0m),
+                AverageLoss = ((losers.Count > 0) ? losers.Average((x) => x.Pnl) : 0m),
+                LargestWin = ((winners.Count > 0) ? winners.Max((x) => x.Pnl) : 0m),
+                LargestLoss = ((losers.Count > 0) ? losers.Min((x) => x.Pnl) : 0m),
                 AverageDuration = ((allTrackedPositions.Count > 0) ? TimeSpan.FromTicks((long)allTrackedPositions.Average((GallaVia.TFuturesPositionRecord p) => (p.CloseTimeUtc!.Value - p.OpenTimeUtc).Ticks)) : TimeSpan.Zero),
-                MaxConsecutiveWins = mMaxConsecutive(list2.Select((x) => x.Pnl), wins: true),
-                MaxConsecutiveLosses = mMaxConsecutive(list2.Select((x) => x.Pnl), wins: false)
+                MaxConsecutiveWins = mMaxConsecutive(positionPnls.Select((x) => x.Pnl), wins: true),
+                MaxConsecutiveLosses = mMaxConsecutive(positionPnls.Select((x) => x.Pnl), wins: false)
             };
             PerformanceSummary performanceSummary2 = performanceSummary;
             performanceSummary2.TodayPnl = mPnlSince(DateTime.UtcNow.Date);
             performanceSummary2.SevenDayPnl = mPnlSince(DateTime.UtcNow.AddDays(-7.0));
             performanceSummary2.ThirtyDayPnl = mPnlSince(DateTime.UtcNow.AddDays(-30.0));
-            foreach (var item2 in list2.GroupBy((x) => x.Position.Side))
+            foreach (var directionGroup in positionPnls.GroupBy((x) => x.Position.Side))
             {
                 DirectionSummary directionSummary = new DirectionSummary
                 {
-                    Trades = item2.Count(),
-                    Wins = item2.Count((x) => x.Pnl > 0m),
-                    Losses = item2.Count((x) => x.Pnl < 0m),
-                    Pnl = item2.Sum((x) => x.Pnl)
+                    Trades = directionGroup.Count(),
+                    Wins = directionGroup.Count((x) => x.Pnl > 0m),
+                    Losses = directionGroup.Count((x) => x.Pnl < 0m),
+                    Pnl = directionGroup.Sum((x) => x.Pnl)
                 };
                 directionSummary.WinRatePct = ((directionSummary.Trades > 0) ? ((double)directionSummary.Wins * 100.0 / (double)directionSummary.Trades) : 0.0);
-                mSetMember(directionSummary, "Direction", item2.Key.ToString());
+                mSetMember(directionSummary, "Direction", directionGroup.Key.ToString());
                 performanceSummary2.ByDirection.Add(directionSummary);
             }
-            var signalsByOrderId = list
+            var signalsByOrderId = closedSignals
                 .Select((s) => new { Signal = s, Valid = long.TryParse(s.OrderId, out long orderIdValue), OrderId = orderIdValue })
                 .Where((x) => x.Valid)
                 .GroupBy((x) => x.OrderId)
                 .ToDictionary((g) => g.Key, (g) => g.OrderByDescending((x) => x.Signal.CreatedAt).First().Signal);
-            var dataLookup = list2
+            var dataLookup = positionPnls
                 .Where((x) => x.Position.OpenOrderId.HasValue && signalsByOrderId.ContainsKey(x.Position.OpenOrderId.Value))
                 .Select((x) =>
                 {
@@ -110,17 +110,17 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 performanceSummary2.ByConfidence.Add(summary);
             }
             decimal cumulativePnl = 0m;
-            foreach (var item4 in list2.OrderBy((x) => x.Position.CloseTimeUtc!.Value))
+            foreach (var positionPnl in positionPnls.OrderBy((x) => x.Position.CloseTimeUtc!.Value))
             {
-                cumulativePnl += item4.Pnl;
+                cumulativePnl += positionPnl.Pnl;
                 performanceSummary2.RoiOverTime.Add(new SeriesPoint
                 {
-                    TimeUtc = item4.Position.CloseTimeUtc!.Value,
+                    TimeUtc = positionPnl.Position.CloseTimeUtc!.Value,
                     Value = (AnalyticsService.StartingBalance > 0.0) ? ((double)cumulativePnl / AnalyticsService.StartingBalance * 100.0) : 0.0,
-                    Label = item4.Position.CloseTimeUtc!.Value.ToString("MM-dd")
+                    Label = positionPnl.Position.CloseTimeUtc!.Value.ToString("MM-dd")
                 });
             }
-            var rollingWindow = list2.OrderBy((x) => x.Position.CloseTimeUtc!.Value).ToList();
+            var rollingWindow = positionPnls.OrderBy((x) => x.Position.CloseTimeUtc!.Value).ToList();
             for (int j = 19; j < rollingWindow.Count; j++)
             {
                 int wins = rollingWindow.Skip(j - 20 + 1).Take(20).Count((x) => x.Pnl > 0m);
@@ -137,20 +137,20 @@ namespace BridaVio.Futures.Integration.RuntimeHost
             {
                 DateTime start = utcDate.AddDays(-7 * i - (int)targetUtc.DayOfWeek);
                 DateTime end = start.AddDays(7);
-                decimal num3 = list2.Where((x) => x.Position.CloseTimeUtc.HasValue && x.Position.CloseTimeUtc.Value >= start && x.Position.CloseTimeUtc.Value < end).Sum((x) => x.Pnl);
-                performanceSummary2.WeeklyPnl.Add(new SeriesPoint { TimeUtc = start, Value = (double)num3, Label = start.ToString("MM-dd") });
+                decimal weekPnl = positionPnls.Where((x) => x.Position.CloseTimeUtc.HasValue && x.Position.CloseTimeUtc.Value >= start && x.Position.CloseTimeUtc.Value < end).Sum((x) => x.Pnl);
+                performanceSummary2.WeeklyPnl.Add(new SeriesPoint { TimeUtc = start, Value = (double)weekPnl, Label = start.ToString("MM-dd") });
             }
-            if (list2.Count > 0)
+            if (positionPnls.Count > 0)
             {
-                double xMin = (double)list2.Min((x) => x.Pnl);
-                double xMax = (double)list2.Max((x) => x.Pnl);
+                double xMin = (double)positionPnls.Min((x) => x.Pnl);
+                double xMax = (double)positionPnls.Max((x) => x.Pnl);
                 if (xMax <= xMin) xMax = xMin + 1;
                 double step = (xMax - xMin) / 12.0;
                 for (int i = 0; i < 12; i++)
                 {
                     double lower = xMin + (i * step);
                     double upper = lower + step;
-                    int count = list2.Count(x => (double)x.Pnl >= lower && ((double)x.Pnl < upper || i == 11));
+                    int count = positionPnls.Count(x => (double)x.Pnl >= lower && ((double)x.Pnl < upper || i == 11));
                     performanceSummary2.PnlDistribution.Add(new SeriesPoint { Value = count, Label = lower.ToString("0") });
                 }
             }
