@@ -60,18 +60,18 @@ namespace GallaVia
 
             try
             {
-                var ResultOwner = await GetFuturesSymbolConstraintsAsync(symbol);
-                decimal instMinQty = ResultOwner.minQty;
-                decimal instStepSize = ResultOwner.stepSize;
-                decimal tickSize = ResultOwner.tickSize;
+                var constraints = await GetFuturesSymbolConstraintsAsync(symbol);
+                decimal instMinQty = constraints.minQty;
+                decimal instStepSize = constraints.stepSize;
+                decimal tickSize = constraints.tickSize;
                 // Floors the requested size so it never exceeds what was asked. For example,
                 // 0.0157 with step 0.001 becomes 0.015, which is then checked against minQty.
-                decimal entry = FloorToStep(addQuantity, instStepSize);
+                decimal entryQty = FloorToStep(addQuantity, instStepSize);
 
-                if (entry < instMinQty)
+                if (entryQty < instMinQty)
                 {
                     openResult.Success = false;
-                    openResult.Error = $"Scale-in: Quantity {entry} < minQty {instMinQty} for {symbol}";
+                    openResult.Error = $"Scale-in: Quantity {entryQty} < minQty {instMinQty} for {symbol}";
                     return openResult;
                 }
 
@@ -136,7 +136,7 @@ namespace GallaVia
                 decimal limitPrice = limitOrderSide == OrderSide.Buy ? FloorToStep(currentPrice * (1 - limitOffsetRatio), tickSize) : CeilToStep(currentPrice * (1 + limitOffsetRatio), tickSize);
 
                 orderSent = true;
-                var limitResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync( symbol, limitOrderSide, FuturesOrderType.Limit, quantity: entry, price: limitPrice, positionSide: positionSide, timeInForce: TimeInForce.GoodTillCanceled);
+                var limitResult = await client.UsdFuturesApi.Trading.PlaceOrderAsync( symbol, limitOrderSide, FuturesOrderType.Limit, quantity: entryQty, price: limitPrice, positionSide: positionSide, timeInForce: TimeInForce.GoodTillCanceled);
 
                 // A rejected limit order has not changed the position, so the method returns
                 // without closing anything.
@@ -155,10 +155,10 @@ namespace GallaVia
                 bool limitFilled = false;
 
                 var netPosNow = ResultNetPos;
-                // The position must reach the old size plus entry, less two steps. For example,
-                // old 0.050, entry 0.015 and step 0.001 give expected 0.065, so any size of 0.063
+                // The position must reach the old size plus entryQty, less two steps. For example,
+                // old 0.050, entryQty 0.015 and step 0.001 give expected 0.065, so any size of 0.063
                 // or more counts as filled.
-                decimal expectedPosQty = Math.Abs(netPositionContracts) + entry;
+                decimal expectedPosQty = Math.Abs(netPositionContracts) + entryQty;
                 decimal minNewQtyTolerance = instStepSize * 2m;
 
                 // Polls three times, 350 ms apart (about 1.05 s in total), before the fill is
@@ -188,14 +188,14 @@ namespace GallaVia
                     // Cancels the limit by the id stored from its result. If the cancel does not
                     // succeed and the position has not grown enough, no market order is sent.
                     bool cancelOk = false;
-                    decimal marketQty = limitFilled ? 0m : entry;
+                    decimal marketQty = limitFilled ? 0m : entryQty;
                     try
                     {
                         var cancelResult = await client.UsdFuturesApi.Trading.CancelOrderAsync(symbol, orderId: openResult.OpenOrderId );
                         cancelOk = cancelResult.Success;
                         if (cancelOk && cancelResult.Data != null)
                         {
-                            marketQty = FloorToStep(entry - cancelResult.Data.QuantityFilled, instStepSize);
+                            marketQty = FloorToStep(entryQty - cancelResult.Data.QuantityFilled, instStepSize);
                         }
                     }
                     catch

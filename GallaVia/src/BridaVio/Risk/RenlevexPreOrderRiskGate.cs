@@ -152,8 +152,8 @@ namespace BridaVio.Risk
                 // The provider result must match the expected contiguous grid exactly; any gap
                 // throws and becomes an Error result.
                 var candles = ValidateAndNormalize(await _provider.Get15MinuteCandlesAsync(request.Symbol, fromInclusive, endExclusive, cancellationToken).ConfigureAwait(false), fromInclusive, endExclusive, totalCount);
-                DateTime lastClose = candles[candles.Count - 1].OpenTimeUtc.AddMinutes(15);
-                if ((decisionUtc - lastClose).TotalMinutes > _s.MaxCandleLagMinutes)
+                DateTime lastCloseUtc = candles[candles.Count - 1].OpenTimeUtc.AddMinutes(15);
+                if ((decisionUtc - lastCloseUtc).TotalMinutes > _s.MaxCandleLagMinutes)
                 {
                     throw new InvalidOperationException("Market candles are stale.");
                 }
