@@ -412,7 +412,7 @@ namespace BridaVio.Futures.App.Screens
                 }
                 var open = await _positions.GetOpenPositionsAsync();
                 lblUsed.Text = open.Sum(position =>
-                    (decimal)position.Quantity).ToString("0.000");
+                    position.Quantity).ToString("0.000");
                 lblNext.Text = st.NextCycleUtc.HasValue
                     && st.Scheduler == SchedulerState.Running
                         ? st.NextCycleUtc.Value.ToLocalTime().ToString("HH:mm:ss") : "—";

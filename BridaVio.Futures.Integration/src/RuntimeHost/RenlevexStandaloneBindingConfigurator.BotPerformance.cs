@@ -43,7 +43,7 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                 Wins = winners.Count,
                 Losses = losers.Count,
                 WinRatePct = ((allTrackedPositions.Count > 0) ? ((double)winners.Count * 100.0 / (double)allTrackedPositions.Count) : 0.0),
-                ProfitFactor = ((grossLoss > 0) ? ((double)(grossProfit / grossLoss)) : ((double)((grossProfit > 0) ? double.PositiveInfinity : 0.0))),
+                ProfitFactor = ((grossLoss > 0) ? ((double)(grossProfit / grossLoss)) : ((grossProfit > 0) ? double.PositiveInfinity : 0.0)),
                 NetRealizedPnl = netPnl,
                 RoiPct = ((AnalyticsService.StartingBalance > 0.0) ? ((double)netPnl / AnalyticsService.StartingBalance * 100.0) : 0.0),
                 MaxDrawdownPct = mCalculateMaxDrawdownPct(positionPnls.Select((x) => x.Pnl)),

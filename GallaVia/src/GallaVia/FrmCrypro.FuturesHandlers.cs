@@ -131,7 +131,7 @@ namespace GallaVia
 
                 try
                 {
-                    var leverage = nupBtcTrade.Value * (decimal)(nupLeverage.Value);
+                    var leverage = nupBtcTrade.Value * nupLeverage.Value;
                     var btcpcnt = nupBtcPercent.Value;
 
                     
@@ -218,7 +218,7 @@ namespace GallaVia
                 return;
             }
 
-            var leverage = nupBtcTrade.Value * (decimal)(nupLeverage.Value);
+            var leverage = nupBtcTrade.Value * nupLeverage.Value;
             var btcpcnt = nupBtcPercent.Value;
             var conf = nupConfML.Value;
             string _symbol = txtCurrentSymbol.Text;

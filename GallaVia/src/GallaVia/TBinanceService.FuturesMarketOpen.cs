@@ -116,7 +116,7 @@ namespace GallaVia
                 PositionSide? smPosSide = null;
                 if (bHedgeMode)
                 {
-                    smPosSide = (isLong ? (PositionSide)Binance.Net.Enums.PositionSide.Long : (PositionSide)Binance.Net.Enums.PositionSide.Short);
+                    smPosSide = (isLong ? Binance.Net.Enums.PositionSide.Long : Binance.Net.Enums.PositionSide.Short);
                 }
 
                 // TAKE PROFIT (only one of Quantity / ClosePosition may be set)

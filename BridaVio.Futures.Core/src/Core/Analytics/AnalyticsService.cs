@@ -232,8 +232,8 @@ namespace BridaVio.Futures.Core.Analytics
                 AverageWin = b.Wins == 0 ? 0 : Math.Round(grossProfit / b.Wins, 2),
                 AverageLoss = b.Losses == 0 ? 0 : -Math.Round(grossLossAbs / b.Losses, 2),
                 Expectancy = b.ClosedTrades == 0 ? 0 : Math.Round(b.RealizedPnl / b.ClosedTrades, 2),
-                LargestWin = pnlIncome.Count > 0 ? (pnlIncome.Where(i => i.Amount > 0).Select(i => i.Amount).DefaultIfEmpty(0m).Max()) : (closing.Where(t => t.RealizedPnl > 0).Select(t => (decimal?)t.RealizedPnl).DefaultIfEmpty(0m).Max() ?? 0m),
-                LargestLoss = pnlIncome.Count > 0 ? (pnlIncome.Where(i => i.Amount < 0).Select(i => i.Amount).DefaultIfEmpty(0m).Min()) : (closing.Where(t => t.RealizedPnl < 0).Select(t => (decimal?)t.RealizedPnl).DefaultIfEmpty(0m).Min() ?? 0m)
+                LargestWin = pnlIncome.Count > 0 ? (pnlIncome.Where(i => i.Amount > 0).Select(i => i.Amount).DefaultIfEmpty(0m).Max()) : (closing.Where(t => t.RealizedPnl > 0).Select(t => t.RealizedPnl).DefaultIfEmpty(0m).Max() ?? 0m),
+                LargestLoss = pnlIncome.Count > 0 ? (pnlIncome.Where(i => i.Amount < 0).Select(i => i.Amount).DefaultIfEmpty(0m).Min()) : (closing.Where(t => t.RealizedPnl < 0).Select(t => t.RealizedPnl).DefaultIfEmpty(0m).Min() ?? 0m)
             };
 
             var equity = SeriesBuilder.Equity(SeriesBuilder.BinanceCumulative(incomeList), StartingBalance);
