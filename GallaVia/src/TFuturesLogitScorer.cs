@@ -83,8 +83,7 @@ public sealed class TFuturesLogitScorer : IDisposable
         if (_engine == null) return baseRiskUsdt;
 
         var res = mScore(signal);
-        var prob = res.Item1;
-        pWin = prob;
+        pWin = res.Item1;
         // Uses its own, coarser thresholds than mGetMlQtyMultiplier: pWin 0.62 keeps 60% of
         // baseRiskUsdt here but 75% of quantity there.
         decimal mult = (pWin >= 0.75f) ? 1.0m :

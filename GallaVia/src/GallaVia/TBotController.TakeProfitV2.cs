@@ -347,8 +347,7 @@ namespace GallaVia
                     decimal holdingsQty;
                     if (vSimMode)
                     {
-                        decimal totalQuantity = Trades.LastTradeStats.TotalQuantity;
-                        holdingsQty = totalQuantity;
+                        holdingsQty = Trades.LastTradeStats.TotalQuantity;
                     }
                     else
                     {

@@ -98,8 +98,7 @@ namespace GallaVia
         /// </summary>
         public async Task<decimal?> mCheckPrice(string symbol)
         {
-            var priceResult = await binance.mGetCurrentBtcPriceAsync(symbol);
-            return priceResult;
+            return await binance.mGetCurrentBtcPriceAsync(symbol);
         }
 
         /// <summary>
