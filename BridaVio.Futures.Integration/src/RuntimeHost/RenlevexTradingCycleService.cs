@@ -796,8 +796,8 @@ namespace BridaVio.Futures.Integration.RuntimeHost
                        confidenceAlert,
                        highVol: res.HighVol,
                        vwapShock: res.VWAPShock,
-                       rrNetMin: 0.45m,
-                       tp1FloorPct: 0.20m,
+                       rrNetMin: RRNET_MIN_DEFAULT,
+                       tp1FloorPct: TP1_FLOOR_PCT,
                        isReEntry: isReEntry,
                        postWinExhaustion: postWinExhaustion,
                        fastDrop);
