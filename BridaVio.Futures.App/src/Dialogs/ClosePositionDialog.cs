@@ -44,7 +44,7 @@ public partial class ClosePositionDialog : Form
         ThemeCascade.Apply(this);
     }
 
-    private static string BaseAsset(string symbol) =>
+    internal static string BaseAsset(string symbol) =>
         symbol?.EndsWith("USDT", System.StringComparison.Ordinal) == true && symbol.Length > 4
             ? symbol.Substring(0, symbol.Length - 4)
             : symbol;

@@ -38,8 +38,7 @@ namespace BridaVio.Futures.App.Dialogs
 
             // The quantity is printed at full precision and labelled with the base asset of r.Symbol,
             // so 0.5 on ETHUSDT shows as 0.5 ETH.
-            string baseAsset = r.Symbol != null && r.Symbol.EndsWith("USDT", System.StringComparison.Ordinal) && r.Symbol.Length > 4 ? r.Symbol.Substring(0, r.Symbol.Length - 4) : r.Symbol;
-            lblTitle.Text = "Open " + r.Side.ToString().ToUpperInvariant() + " " + r.Quantity.ToString("0.############") + " " + baseAsset + "?";
+            lblTitle.Text = "Open " + r.Side.ToString().ToUpperInvariant() + " " + r.Quantity.ToString("0.############") + " " + ClosePositionDialog.BaseAsset(r.Symbol) + "?";
             // The take-profit and stop-loss lines are appended only when set, so the block has six
             // to eight lines. A market order shows no price at all.
             lblLines.Text =

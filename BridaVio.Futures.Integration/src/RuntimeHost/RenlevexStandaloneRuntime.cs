@@ -962,20 +962,18 @@ namespace BridaVio.Futures.Integration.RuntimeHost
 
             try
             {
-                var reportSchedulerDisposable = (object)TradingActivityReportScheduler as IDisposable;
-                if (reportSchedulerDisposable != null)
+                if (TradingActivityReportScheduler != null)
                 {
-                    reportSchedulerDisposable.Dispose();
+                    TradingActivityReportScheduler.Dispose();
                 }
             }
             catch { }
 
             try
             {
-                var updateSchedulerDisposable = (object)UpdateScheduler as IDisposable;
-                if (updateSchedulerDisposable != null)
+                if (UpdateScheduler != null)
                 {
-                    updateSchedulerDisposable.Dispose();
+                    UpdateScheduler.Dispose();
                 }
             }
             catch { }
