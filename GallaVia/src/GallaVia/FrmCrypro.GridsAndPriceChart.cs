@@ -725,7 +725,7 @@ namespace GallaVia
       {
         int rawIndex = (int)Math.Round(value * TimeCompression);
         return ti.TryGetValue(rawIndex, out var dt)
-            ? $"{dt.Date} {dt.Hour:00}:{dt.Minute:00}"
+            ? $"{dt:yyyy-MM-dd} {dt.Hour:00}:{dt.Minute:00}"
             : "";
       };
     }
@@ -898,7 +898,7 @@ namespace GallaVia
       {
         int rawIndex = (int)Math.Round(value * TimeCompression);
         return _botCtrl.PriceTracker.TimeIndex.TryGetValue(rawIndex, out var dt)
-            ? $"{dt.Date} {dt.Hour:00}:{dt.Minute:00}"
+            ? $"{dt:yyyy-MM-dd} {dt.Hour:00}:{dt.Minute:00}"
             : "";
       };
     }
