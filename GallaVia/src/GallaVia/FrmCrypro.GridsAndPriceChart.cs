@@ -868,15 +868,16 @@ namespace GallaVia
       var span = TimeSpan.FromMinutes(5);
 
       // Find first with an available time index between minIndex and maxID
+      int maxRawIndex = _botCtrl.PriceTracker.TimeIndex.Keys.DefaultIfEmpty().Max();
       int startRawIndex = (int)Math.Round(ax.MinValue);
-      while (!_botCtrl.PriceTracker.TimeIndex.ContainsKey(startRawIndex))
+      while (startRawIndex <= maxRawIndex && !_botCtrl.PriceTracker.TimeIndex.ContainsKey(startRawIndex))
       {
         startRawIndex++;
       }
 
 
       startRawIndex = (int)Math.Round(ax.MinValue * TimeCompression);
-      while (!_botCtrl.PriceTracker.TimeIndex.ContainsKey(startRawIndex))
+      while (startRawIndex <= maxRawIndex && !_botCtrl.PriceTracker.TimeIndex.ContainsKey(startRawIndex))
       {
         startRawIndex++;
       }
