@@ -271,7 +271,7 @@ namespace GallaVia
             bool isReEntry = TAdvisorySignalTracker.mGetReEntryFlagPublic();
             bool postWinExhaustion = TAdvisorySignalTracker.mGetPostWinExhaustionFlagPublic();
 
-            // Only gate.Detail is read afterwards, for the optional deep log.
+            // A rejected gate ends the pass after the optional deep log of gate.Detail.
             var gate = EvaluateNetGate(
                 res,
                 confThreshold,
@@ -288,6 +288,8 @@ namespace GallaVia
             {
                 MeldaNo.Logger.TLogger.mLog("   FrmCrypro.Analyze GATE :: " + gate.Detail);
             }
+            if (!gate.Ok)
+                return;
             // ---
 
             // STORE to UI STORAGE 
