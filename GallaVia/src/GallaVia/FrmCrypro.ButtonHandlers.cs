@@ -28,7 +28,7 @@ namespace GallaVia
         /// Gets candles, applies the form's sizing values, backs up the DCA/sell levels and the
         /// live trade file, clears trades, runs the simulation, and saves its results to a separate
         /// file. It then restores position size, max cash and the levels, and copies the trade file
-        /// back. Because it is async void, callers cannot await it, and its exceptions are not seen
+        /// back and reloads it. Because it is async void, callers cannot await it, and its exceptions are not seen
         /// by them.
         /// </summary>
         private async void btnRunBackTesting()
@@ -147,6 +147,9 @@ namespace GallaVia
                 // the pre-test history stays on disk.
                 mRenameFile(_backupfile, _botCtrl.Trades.DefaultTradeFile, true);
             }
+            // The simulation left its trades in the live list; the restored file brings the real
+            // history back.
+            _botCtrl.Trades.mLoad();
 
             // Persists the restored levels so the saved file matches the in-memory state after the
             // run.

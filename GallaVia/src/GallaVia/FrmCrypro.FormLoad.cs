@@ -793,8 +793,9 @@ namespace GallaVia
         {
 
 
-            // In silent mode, the steps that rename trade files, export klines as CSV, save the
-            // results and restore the position size and maximum cash are all skipped.
+            // In silent mode, the steps that export klines as CSV, save the results and restore
+            // the position size and maximum cash are skipped; the trade file is set aside and put
+            // back in both modes.
             bool _runsilence_mode = !mIsDebugging();
 
             if (mIsDebugging())
@@ -866,11 +867,8 @@ namespace GallaVia
                         _back_seq++;
                         string _backupfile = "tradesbackup-" + _back_seq.ToString();
 
-                        if (!_runsilence_mode)
-                        {
-                            mRenameFile(_botCtrl.Trades.DefaultTradeFile, _backupfile, false);
-                            _botCtrl.Trades.mChangeToDefault();
-                        }
+                        mRenameFile(_botCtrl.Trades.DefaultTradeFile, _backupfile, false);
+                        _botCtrl.Trades.mChangeToDefault();
                         // Runs in both modes, so every simulation starts from an empty trade list.
                         _botCtrl.Trades.mClearTrades();
 
@@ -927,11 +925,8 @@ namespace GallaVia
                         _botCtrl.SellService.Levels = _backup.SellLevels;
 
 
-                        if (!_runsilence_mode)
-                        {
-                            //restore file
-                            mRenameFile(_backupfile, _botCtrl.Trades.DefaultTradeFile, true);
-                        }
+                        //restore file (silent mode keeps no backup copy)
+                        mRenameFile(_backupfile, _botCtrl.Trades.DefaultTradeFile, !_runsilence_mode);
 
 
                         // Writes the restored levels to storage, so the stored copy matches the
@@ -953,6 +948,9 @@ namespace GallaVia
 
             _botCtrl.BuyThreshold = _buyThresholdOld;
             _botCtrl.SellThreshold = _sellThresholdOld;
+            // The simulations left their trades in the live list; the restored file brings the
+            // real history back.
+            _botCtrl.Trades.mLoad();
 
             // Shown once, after every pair has run.
             MeldaNo.UI.MessageBox.Show("To visualize the Back-Testing Results. Go to the Trade Flow History Tab and click the Load Back-Testing");
