@@ -226,6 +226,7 @@ namespace BridaVio.Futures.App.Screens
             }
             catch (Exception ex)
             {
+                _loaded = false;                                            // Loads again on the next visit.
                 _log.Emit(LogChannel.Error, "Dashboard load: " + ex.Message);
             }
             finally

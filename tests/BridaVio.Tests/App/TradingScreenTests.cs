@@ -10,7 +10,9 @@ using BridaVio.Futures.Core.Interfaces;
 using BridaVio.Futures.Core.Models;
 using BridaVio.Futures.Data;
 using BridaVio.Futures.Data.Sqlite;
+using BridaVio.Futures.Integration;
 using BridaVio.Futures.UI.Controls;
+using BridaVio.Futures.UI.Shell;
 using Xunit;
 
 namespace BridaVio.Tests.App
@@ -70,6 +72,28 @@ namespace BridaVio.Tests.App
                 Assert.StartsWith("Binance actual", hero());
                 Ui.Find<SegmentedControl>(screen, "segPerspective").SelectedIndex = 1;
                 Assert.StartsWith("Bot tracked", hero());
+            }
+        }
+
+        // A first load that fails (the exchange does not answer) loads again when the dashboard is shown again.
+        [Fact]
+        public void DashboardLoadsOnTheNextVisitAfterAFailedFirstLoad()
+        {
+            var bindings = RenlevexIntegrationBindings.Current;
+            var portfolio = bindings.GetPortfolioSummaryAsync;
+            bindings.GetPortfolioSummaryAsync = () => { throw new System.Net.WebException("The exchange did not answer."); };
+            var screen = _app.Open<DashboardScreen>(out var window);
+            using (window)
+            {
+                try { var load = screen.EnsureInitialLoadAsync(); Assert.True(Ui.Until(() => load.IsCompleted, 60000)); }
+                finally { bindings.GetPortfolioSummaryAsync = portfolio; }
+                System.Func<List<LedgerCluster>> top = () => Ui.Field<List<LedgerCluster>>(Ui.Find<LedgerPanel>(screen, "ledger"), "_top");
+                Assert.Empty(top());
+
+                var host = (ScreenHost)screen.Parent;
+                host.Navigate(typeof(SignalsScreen));
+                host.Navigate(typeof(DashboardScreen));
+                Assert.True(Ui.Until(() => top().Count > 0, 60000));
             }
         }
 
