@@ -443,8 +443,9 @@ namespace BridaVio.Futures.App.Screens
         {
             gridPositions.SetRows(_open.Select(p =>
             {
-                decimal m = mark ?? p.MarkPrice;
-                decimal pnl = mark != null ? ((p.Side == FuturesSide.Long ? m - p.EntryPrice : p.EntryPrice - m) * p.Quantity) : p.UnrealizedPnl;
+                bool ticked = mark != null && p.Symbol == "BTCUSDT";         // The price tick is BTCUSDT's price, as the status rail shows it.
+                decimal m = ticked ? mark.Value : p.MarkPrice;
+                decimal pnl = ticked ? ((p.Side == FuturesSide.Long ? m - p.EntryPrice : p.EntryPrice - m) * p.Quantity) : p.UnrealizedPnl;
                 var age = Now - p.OpenTimeUtc;
                 return new object[]
                 {
