@@ -254,6 +254,7 @@ namespace BridaVio.Futures.App.Screens
             }
             catch (Exception ex)
             {
+                Loaded = false;                                              // Loads again on the next visit.
                 Log.Emit(LogChannel.Info, Title + " load: " + ex);
             }
             finally

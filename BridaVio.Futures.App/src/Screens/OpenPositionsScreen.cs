@@ -61,7 +61,7 @@ namespace BridaVio.Futures.App.Screens
                 {
                     _mark = p;
                     if (_openPositions.Count == 0) { return; }
-                    string tickSymbol = _openPositions[0].Symbol;
+                    string tickSymbol = "BTCUSDT";                           // The price tick is BTCUSDT's price, as the status rail shows it.
                     for (int i = 0; i < _cards.Count && i < _cardSymbols.Count; i++)
                     {
                         if (string.Equals(_cardSymbols[i], tickSymbol, StringComparison.OrdinalIgnoreCase)) { _cards[i].SetMark(p); }
@@ -244,7 +244,7 @@ namespace BridaVio.Futures.App.Screens
 
         private async Task ClosePositionAsync(FuturesPosition p)
         {
-            decimal mark = _mark > 0m && _openPositions.Count > 0 && string.Equals(p.Symbol, _openPositions[0].Symbol, StringComparison.OrdinalIgnoreCase) ? _mark : p.MarkPrice;
+            decimal mark = _mark > 0m && string.Equals(p.Symbol, "BTCUSDT", StringComparison.OrdinalIgnoreCase) ? _mark : p.MarkPrice;
             if (mark <= 0m)
             {
                 try { mark = await _binance.GetPriceAsync(p.Symbol); } catch { }
