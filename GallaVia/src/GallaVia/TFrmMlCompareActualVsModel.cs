@@ -272,9 +272,9 @@ namespace GallaVia
 
             // ---------------- Compose ----------------
             Controls.Add(gridHost);
-            Controls.Add(topBar);
-            Controls.Add(pnlControls);
             Controls.Add(cards);
+            Controls.Add(pnlControls);
+            Controls.Add(topBar);
 
             Shown += (_, __) => LoadAndRender();
             Resize += (_, __) =>
