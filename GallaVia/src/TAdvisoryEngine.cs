@@ -111,9 +111,9 @@ public partial class TAdvisoryEngine
 
     /// <summary>
     /// Starts from the sum of the PnL recorded on each fill. It then replays the fills oldest
-    /// first, keeping one position at a weighted-average cost. Each sell adds (price minus average
-    /// cost) times the matched quantity. Any quantity still open is marked at currentPrice and
-    /// added as unrealized PnL.
+    /// first, keeping one position at a weighted-average cost. Each sell with no recorded PnL adds
+    /// (price minus average cost) times the matched quantity. Any quantity still open is marked at
+    /// currentPrice and added as unrealized PnL.
     /// </summary>
     private static (decimal pnl, decimal winRate) mComputePnLLookback(IEnumerable<TBotTrade> trades, decimal currentPrice)
     {
@@ -136,10 +136,11 @@ public partial class TAdvisoryEngine
             else if (t.Side == TradeSide.Sell && openQty > 0)
             {
                 // A sell larger than the open quantity only closes what is held, and the surplus
-                // is ignored. Selling 1 at 120 against 1 held at 105 adds 15.
+                // is ignored. Selling 1 at 120 against 1 held at 105 adds 15, unless the sell's
+                // recorded PnL, already in the sum, counts it.
                 decimal closeQty = Math.Min(openQty, t.Quantity);
                 decimal tradePnL = (t.Price - openAvgCost) * closeQty;
-                realizedPnl += tradePnL;
+                if (t.PnL == null) realizedPnl += tradePnL;
 
                 openQty -= closeQty;
                 // Once the position is flat, the average cost is reset so that the next buy starts

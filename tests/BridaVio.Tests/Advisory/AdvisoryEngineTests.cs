@@ -48,5 +48,25 @@ namespace BridaVio.Tests.Advisory
             Assert.True(r.Entry < r.TakeProfit1 && r.TakeProfit1 <= r.TakeProfit2, $"entry {r.Entry} TP1 {r.TakeProfit1} TP2 {r.TakeProfit2}");
             Assert.True(r.Confidence > 50);
         }
+
+        // A bought unit sold again with its profit recorded (as TradeMapper hands the sells over)
+        // reports that profit once.
+        [Fact]
+        public void RecordedSellProfitCountsOnceInThePnl()
+        {
+            var end = new DateTime(2026, 1, 10, 12, 0, 0, DateTimeKind.Utc);
+            var engine = new TAdvisoryEngine(TAdvisoryEngine.TBucketAdvisoryCalibrator.CreateDefault());
+            var trades = new List<TBotTrade>
+            {
+                new TBotTrade { Time = end.AddHours(-2), Side = TradeSide.Buy, Price = 100m, Quantity = 1m },
+                new TBotTrade { Time = end.AddHours(-1), Side = TradeSide.Sell, Price = 120m, Quantity = 1m, PnL = 20m },
+            };
+
+            TAdvisoryResult r = engine.Analyze("ADVTESTUSDT", "1h", mCandles(250, TimeSpan.FromHours(1), end, 100m, 0.003m),
+                trades, includeOpenPositions: true, lookbackTrades: 30, btcTradeAmount: 1000m, btcTradePercent: 100m,
+                modelType: TAdvisoryModelType.Normal);
+
+            Assert.Equal(20m, r.Pnl);
+        }
     }
 }

@@ -24,9 +24,9 @@ namespace BridaVio.Advisory
         /// <summary>
         /// Replays trades in time order against one averaged long position. The result starts from
         /// the sum of the trades' recorded PnL values and adds the realized PnL from that replay
-        /// plus unrealized PnL on whatever is still open. Example: buy 1 at 100 and buy 1 at 110
-        /// give a cost of 105 on 2 units; selling 1 at 120 adds 15; with the current price at 100,
-        /// the remaining unit adds −5.
+        /// for sells with no recorded PnL, plus unrealized PnL on whatever is still open. Example:
+        /// buy 1 at 100 and buy 1 at 110 give a cost of 105 on 2 units; selling 1 at 120 adds 15;
+        /// with the current price at 100, the remaining unit adds −5.
         /// </summary>
         private static (decimal totalPnL, decimal winRate) mComputePnLLookback(IEnumerable<TBotTrade> trades, decimal currentPrice)
         {
@@ -57,7 +57,7 @@ namespace BridaVio.Advisory
                     // tracked.
                     var qtySold = Math.Min(openQty, t.Quantity);
                     var pnl = (t.Price - costBasis) * qtySold;
-                    realizedPnl += pnl;
+                    if (t.PnL == null) realizedPnl += pnl;
                     openQty -= qtySold;
 
                     // Once the position is flat, the cost basis is reset so that the next buy
