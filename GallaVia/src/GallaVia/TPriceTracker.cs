@@ -408,7 +408,7 @@ namespace GallaVia
                 // Exposure scaling factor for position sizing
                 riskFactor = 1m + (TotalProfit / Math.Max(1, priceHistory.Count)) * 0.5m;
 
-                decimal positionTarget = (0.002m * CurrentBalance) * riskFactor / (ATRScalingFactor * atr);
+                decimal positionTarget = atr > 0 ? (0.002m * CurrentBalance) * riskFactor / (ATRScalingFactor * atr) : 0m;
 
                 // --- Dynamic trade amount / threshold ---
                 decimal minTradeSize = Math.Max(15, CurrentBalance * 0.001m); // $15 floor

@@ -155,6 +155,19 @@ namespace BridaVio.Tests.Engine
             Assert.False(tracker.UpdateNew(40000m, 50m, 50m, 0.1m, market).sell);
         }
 
+        // A flat market (the last 14 moves all zero, so no ATR) gives the three-argument update
+        // no buy and no sell.
+        [Fact]
+        public void ThreeArgumentUpdate_OnAFlatMarket_GivesNoSignal()
+        {
+            var tracker = new TPriceTracker { CurrentBalance = 1000m };
+            foreach (var p in Enumerable.Repeat(40000m, 29))
+                tracker.UpdateNew(p, 50m, 50m);
+
+            var r = tracker.UpdateNew(40000m, 50m, 50m);
+            Assert.Equal((false, false, 0m), (r.buy, r.sell, r.volatility));
+        }
+
         // The spot statistics: buying 2 for 200 and selling 1 for 110 with 1 still held at 105
         // gives a final PnL of 110 - 200 + 105 = 15; the sale's profit is inside its value.
         [Fact]
