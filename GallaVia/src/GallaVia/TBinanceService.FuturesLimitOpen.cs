@@ -345,6 +345,7 @@ namespace GallaVia
             catch (Exception ex)
             {
                 // Emergency cleanup: try cancel any remaining protective orders and close position
+                string cleanupError = "";
                 try
                 {
                     if (openOrderPlaced)
@@ -353,22 +354,22 @@ namespace GallaVia
                     }
 
                     // The Id > 0 guard skips orders that came back without a usable id.
-                    if (tpOrder != null && tpOrder.Id > 0)
-                        await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(tpOrder.Id);
+                    if (tpOrder != null && tpOrder.Id > 0 && !(await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(tpOrder.Id)).Success)
+                        cleanupError += " TP order not cancelled.";
 
-                    if (slOrder != null && slOrder.Id > 0)
-                        await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slOrder.Id);
+                    if (slOrder != null && slOrder.Id > 0 && !(await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slOrder.Id)).Success)
+                        cleanupError += " SL order not cancelled.";
 
                     // The position is closed even if no exit order was placed, once an open order was sent.
-                    if (openOrderPlaced)
-                        await ClosePositionMarketAsync(symbol, isLong);
+                    if (openOrderPlaced && !await ClosePositionMarketAsync(symbol, isLong))
+                        cleanupError += " Emergency close failed: the position may still be open.";
                 }
-                catch { }
+                catch (Exception cleanupEx) { cleanupError += " Cleanup failed (" + cleanupEx.Message + "): the position may still be open."; }
 
-                // Any cleanup failure was swallowed, so Error carries the message of the exception
-                // that started the cleanup.
+                // Error carries the message of the exception that started the cleanup, followed by
+                // any cleanup failure.
                 result.Success = false;
-                result.Error = ex.Message;
+                result.Error = ex.Message + cleanupError;
                 return result;
             }
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Binance.Net.Enums;
@@ -66,6 +67,24 @@ namespace BridaVio.Tests.Engine
                 var orders = await service.GetFutureConditionalOrdersAsync(TestExchange.Symbol);
                 Assert.Contains(orders.Data, o => o.Status == AlgoOrderStatus.New
                     && o.Type == FuturesOrderType.StopMarket && o.Quantity == position.quantity);
+            }
+        }
+
+        // In hedge mode a stop-loss above a long's entry is refused, and the emergency close that
+        // follows refuses hedge mode too: the result says the position may still be open.
+        [Fact]
+        public async Task OpenWhoseStopLossAndEmergencyCloseFail_ReportsThePositionMayStillBeOpen()
+        {
+            using (var exchange = new TestExchange(100m))
+            {
+                File.WriteAllText(Path.Combine(exchange.Folder, "state.json"), "{\"FuturesWalletBalance\":10000,\"HedgeMode\":true}");
+                var service = new TBinanceService("test-key", "test-secret", false);
+
+                var open = await service.mOpenMarketAsync(TestExchange.Symbol, true, 1m, 5, 110m, 105m);
+
+                Assert.False(open.Success);
+                Assert.NotEqual(0m, (await service.GetCurrentPositionAsync(TestExchange.Symbol)).quantity);
+                Assert.Contains("may still be open", open.Error);
             }
         }
     }
