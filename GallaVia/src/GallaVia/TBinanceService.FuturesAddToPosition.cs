@@ -358,32 +358,34 @@ namespace GallaVia
             }
             catch (Exception ex)
             {
-                // Every cleanup error is swallowed, so the returned Error always carries the
-                // original exception's message.
+                // The returned Error carries the original exception's message, followed by any
+                // cleanup failure.
+                string cleanupError = "";
                 try
                 {
-                    if (tpConditionalOrder != null && tpConditionalOrder.Id > 0L)
+                    if (tpConditionalOrder != null && tpConditionalOrder.Id > 0L && !(await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(tpConditionalOrder.Id)).Success)
                     {
-                        await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(tpConditionalOrder.Id);
+                        cleanupError += " TP order not cancelled.";
                     }
 
-                    if (slConditionalOrder != null && slConditionalOrder.Id > 0L)
+                    if (slConditionalOrder != null && slConditionalOrder.Id > 0L && !(await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slConditionalOrder.Id)).Success)
                     {
-                        await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slConditionalOrder.Id);
+                        cleanupError += " SL order not cancelled.";
                     }
 
                     // The position is closed only once an order has been sent.
-                    if (orderSent)
+                    if (orderSent && !await ClosePositionMarketAsync(symbol, isLong))
                     {
-                        await ClosePositionMarketAsync(symbol, isLong);
+                        cleanupError += " Emergency close failed: the position may still be open.";
                     }
                 }
-                catch
+                catch (Exception cleanupEx)
                 {
+                    cleanupError += " Cleanup failed (" + cleanupEx.Message + "): the position may still be open.";
                 }
 
                 openResult.Success = false;
-                openResult.Error = ex.Message;
+                openResult.Error = ex.Message + cleanupError;
                 return openResult;
             }
         }

@@ -242,32 +242,33 @@ namespace GallaVia
             }
             catch (Exception ex)
             {
-                // Cleanup errors are swallowed so the original failure message is the one
-                // reported.
+                // The original failure message is reported first, followed by any cleanup failure.
+                string cleanupError = "";
                 try
                 {
                     // Only ids above zero are cancelled.
-                    if (tpOrder != null && tpOrder.Id > 0)
+                    if (tpOrder != null && tpOrder.Id > 0 && !(await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(tpOrder.Id)).Success)
                     {
-                        await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(tpOrder.Id);
+                        cleanupError += " TP order not cancelled.";
                     }
-                    if (slOrder != null && slOrder.Id > 0)
+                    if (slOrder != null && slOrder.Id > 0 && !(await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slOrder.Id)).Success)
                     {
-                        await client.UsdFuturesApi.Trading.CancelAlgoOrderAsync(slOrder.Id);
+                        cleanupError += " SL order not cancelled.";
                     }
                     // Closes the position once an open order was placed, even when no
                     // conditional order was.
-                    if (openPlaced)
+                    if (openPlaced && !await ClosePositionMarketAsync(symbol, isLong))
                     {
-                        await ClosePositionMarketAsync(symbol, isLong);
+                        cleanupError += " Emergency close failed: the position may still be open.";
                     }
                 }
-                catch
+                catch (Exception cleanupEx)
                 {
+                    cleanupError += " Cleanup failed (" + cleanupEx.Message + "): the position may still be open.";
                 }
 
                 result.Success = false;
-                result.Error = ex.Message;
+                result.Error = ex.Message + cleanupError;
                 return result;
             }
         }
