@@ -208,8 +208,9 @@ namespace GallaVia
 
 
         /// <summary>
-        /// Loads the saved tracker first, then replaces it with the exchange's open positions,
-        /// optionally narrowed to symbol. Nothing is written back to the file here.
+        /// Loads the saved tracker first, then replaces its records with the exchange's open
+        /// positions, optionally narrowed to symbol (then only that symbol's records are
+        /// replaced). Nothing is written back to the file here.
         /// </summary>
         public async Task SyncFuturesPositionsFromExchangeAsyncOldNew(string symbol = null)
         {
@@ -232,12 +233,13 @@ namespace GallaVia
             if (!string.IsNullOrEmpty(symbol))
                 openPositions = openPositions.Where(p => p.Symbol == symbol).ToList();
 
-            // With no open positions the tracker is cleared in memory only. SafeSaveFuturesTracker
-            // would later refuse to write this empty list over an existing file.
+            // With no open positions the tracker (only symbol's records when it is given) is
+            // cleared in memory only. SafeSaveFuturesTracker would later refuse to write an empty
+            // list over an existing file.
             if (openPositions.Count == 0)
             {
                 TLogger.mLog("[Futures Sync] No open positions on Binance.");
-                FuturesTracker.mClearPosition();
+                foreach (var r in FuturesTracker.Positions.Where(r => string.IsNullOrEmpty(symbol) || r.Symbol == symbol)) FuturesTracker.mRemovePosition(r);
                 return;
             }
 
@@ -249,8 +251,8 @@ namespace GallaVia
                 : new List<BinanceUsdFuturesOrder>();
 
             // Clearing comes after both reads, so a failed position request never leaves the
-            // tracker empty.
-            FuturesTracker.mClearPosition();
+            // tracker empty. With a symbol only that symbol's records are cleared and rebuilt.
+            foreach (var r in FuturesTracker.Positions.Where(r => string.IsNullOrEmpty(symbol) || r.Symbol == symbol)) FuturesTracker.mRemovePosition(r);
 
             foreach (var pos in openPositions)
             {

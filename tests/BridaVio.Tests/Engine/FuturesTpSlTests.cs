@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Binance.Net.Enums;
@@ -38,6 +40,24 @@ namespace BridaVio.Tests.Engine
                 Assert.True(await bot.ClosePositionAndCleanupAsync(TestExchange.Symbol, true));
                 var left = await new TBinanceService("test-key", "test-secret", false).GetFutureConditionalOrdersAsync(TestExchange.Symbol);
                 Assert.DoesNotContain(left.Data, o => o.Status == AlgoOrderStatus.New);
+            }
+        }
+
+        // A sync narrowed to one symbol rebuilds that symbol's record from the exchange and keeps
+        // the records of the other symbols.
+        [Fact]
+        public async Task SyncForOneSymbol_KeepsTheOtherSymbolsRecords()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                File.Delete(Path.Combine(AppContext.BaseDirectory, "futures_positions.json"));
+                Assert.True((await bot.mOpenFuturesTPSL(TestExchange.Symbol, true, 5, 1m, 110m, 90m)).Success);
+                bot.FuturesTracker.mRecordEntry("ETHUSDT", false, 2000m, 1m, 5, null, null, null, null, null);
+
+                await bot.SyncFuturesPositionsFromExchangeAsyncOldNew(TestExchange.Symbol);
+
+                Assert.Equal(new[] { "BTCUSDT", "ETHUSDT" }, bot.FuturesTracker.Positions.Select(p => p.Symbol).OrderBy(s => s));
             }
         }
 
