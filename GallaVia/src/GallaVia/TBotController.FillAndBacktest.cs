@@ -781,7 +781,7 @@ namespace GallaVia
                         {
                             availableQty = trigger.AmountUSD / price;
                         }
-                        costBasis = trigger.AmountUSD / Trades.LastTradeStats.AvgBuyPrice;
+                        costBasis = availableQty * Trades.LastTradeStats.AvgBuyPrice;
                     }
                     else if (trigger.Portion > 0)
                     {

@@ -78,6 +78,25 @@ namespace BridaVio.Tests.Engine
             }
         }
 
+        // A fixed-USD take-profit of 110 at 110 sells 1 unit bought at an average of 100: its cost
+        // basis is 100 dollars, so the profit is 10.
+        [Fact]
+        public async Task FixedUsdTakeProfit_CostBasisIsTheSoldQuantityAtTheAverageBuyPrice()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.SellService.Levels = new List<TSellLevel> { new TSellLevel { EntryPrice = 100m, TriggerPercent = 5m, AmountUSD = 110m } };
+                bot.Trades.LastTradeStats.AvgBuyPrice = 100m;
+                bot.Trades.LastTradeStats.TotalQuantity = 2m;
+                bot.PriceTracker.PositionSize = 2m;
+
+                var sell = await bot.mFullFillTakeProfit(TestExchange.Symbol, true, 110m, 1, 0);
+
+                Assert.Equal((true, 1m, 100m), (sell.Success, sell.Quantity, sell.CostBasis));
+            }
+        }
+
         // The form's start builds the controller and then loads its levels (Form1_Shown →
         // mLoadAllLevels); FrmCrypro cannot be built under Mono, so both run on an uninitialized form.
         // The first start has no level files and saves the defaults; the next one loads the saved levels.
