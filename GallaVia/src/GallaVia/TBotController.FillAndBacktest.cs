@@ -491,18 +491,18 @@ namespace GallaVia
                     triggerok = true;
 
                     cuminvested += trigger.AmountUSD;
-                    // Both the recorded quantity and the position update below use
-                    // trigger.AmountUSD, while cashBalance gets amountUsdToSell. When AmountUSD is
-                    // positive and the checks above pass, the two are equal.
-                    decimal soldQty = trigger.AmountUSD / currentPrice;
+                    // The recorded quantity, the position update below and cashBalance all use
+                    // amountUsdToSell, so a portion-only level (AmountUSD of zero) also reduces
+                    // the holdings it is paid for.
+                    decimal soldQty = amountUsdToSell / currentPrice;
                     int tradecounter = simtrades.mGetAllTrades().Count() + 1;
                     // Cash is credited before the trade is recorded and the totals are updated.
                     cashBalance += amountUsdToSell;
                     simtrades.mAddTrade(tradecounter
-                        , true, DateTime.UtcNow, "Sell", "BTCUSDT", symbol, soldQty, currentPrice, trigger.AmountUSD
+                        , true, DateTime.UtcNow, "Sell", "BTCUSDT", symbol, soldQty, currentPrice, amountUsdToSell
                         , 0, null, "fullfilled", cuminvested, costBasis, simtrades.PriceTracker.CurrentBalance, simtrades.PriceTracker.OriginalInvestment);
 
-                    mUpdatePositionBackTesting(trigger.AmountUSD, isBuy: false, currentPrice, ref totalInvested, ref totalQuantity, ref averageBuyPrice, ref realizedProfit);
+                    mUpdatePositionBackTesting(amountUsdToSell, isBuy: false, currentPrice, ref totalInvested, ref totalQuantity, ref averageBuyPrice, ref realizedProfit);
                     // Local function that marks the sold level executed, adds it to
                     // sellService.Levels if nothing matches its percent and amount, then saves
                     // both level lists.

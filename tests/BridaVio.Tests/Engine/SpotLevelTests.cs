@@ -97,6 +97,24 @@ namespace BridaVio.Tests.Engine
             }
         }
 
+        // A back-test sell on a portion-only level: half of 2 units at 110 pays 110 and leaves
+        // 1 unit with 100 invested.
+        [Fact]
+        public void BackTestPortionSell_ReducesTheHoldingsItIsPaidFor()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.SellService.Levels = new List<TSellLevel> { new TSellLevel { EntryPrice = 100m, TriggerPercent = 5m, Portion = 50m } };
+                decimal cash = 0m, cumInvested = 200m, invested = 200m, quantity = 2m, average = 100m, profit = 0m;
+
+                Assert.True(bot.mFullFillTakeProfitBackTesting(bot.Trades, ref cash, ref cumInvested, TestExchange.Symbol, 110m,
+                    ref invested, ref quantity, ref average, ref profit));
+
+                Assert.Equal((110m, 1m, 100m, 10m), (cash, quantity, invested, profit));
+            }
+        }
+
         // The form's start builds the controller and then loads its levels (Form1_Shown →
         // mLoadAllLevels); FrmCrypro cannot be built under Mono, so both run on an uninitialized form.
         // The first start has no level files and saves the defaults; the next one loads the saved levels.
