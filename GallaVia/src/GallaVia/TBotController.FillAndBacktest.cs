@@ -134,11 +134,10 @@ namespace GallaVia
                         return (false, 0);
                     }
 
-                    // Because a negative position already returned above, this spending cap only
-                    // applies when the position is exactly zero; while a position is open, further
-                    // levels can still buy. The cap is MaxCashInvestment plus the current static
-                    // balance, counted from TradingStartDate.
-                    if (Trades.mHasReachedExpendTradeLimit(TradingStartDate, MaxCashInvestment + PriceTracker.CurrentBalance) == true && priceTracker.PositionSize <= 0)
+                    // The spending cap applies whether or not a position is open, so further
+                    // levels cannot buy past it. The cap is MaxCashInvestment plus the current
+                    // static balance, counted from TradingStartDate.
+                    if (Trades.mHasReachedExpendTradeLimit(TradingStartDate, MaxCashInvestment + PriceTracker.CurrentBalance) == true)
                     {
 
                         TLogger.mLog($"Attempt {attempt}: Reach limit maximum invest cash ${Trades.LastTradeStats.TotalInvested:F2} of {_maxcashInvestment:F2} of {symbol} at ${price:F2}");

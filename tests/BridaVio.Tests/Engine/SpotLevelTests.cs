@@ -78,6 +78,26 @@ namespace BridaVio.Tests.Engine
             }
         }
 
+        // With a position open and 1000 already spent against a 500 cap, a further DCA level
+        // does not buy.
+        [Fact]
+        public async Task DcaLevel_WithPositionOpenAndSpendingPastTheCap_DoesNotBuy()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.DCA.Levels = new List<TDcaLevel> { new TDcaLevel { EntryPrice = 100m, TriggerPercent = 3m, AmountUSD = 100m } };
+                bot.MaxCashInvestment = 500m;
+                bot.PriceTracker.CurrentBalance = 0m;
+                bot.PriceTracker.PositionSize = 10m;
+                bot.Trades.mAddTrade(1, true, DateTime.UtcNow.AddMinutes(-1), "Buy", "USDT", TestExchange.Symbol, 10m, 100m, 1000m, 0m, "USDT", "FILLED", 1000m, 0m, 0m, 1000m);
+
+                var buy = await bot.mFullFillDCA(TestExchange.Symbol, true, 96m, DateTime.UtcNow.Ticks, 1, 0);
+
+                Assert.False(buy.Success);
+            }
+        }
+
         // A fixed-USD take-profit of 110 at 110 sells 1 unit bought at an average of 100: its cost
         // basis is 100 dollars, so the profit is 10.
         [Fact]
