@@ -378,7 +378,7 @@ namespace GallaVia
 
             try
             {
-                var reader = new StreamReader(filePath);
+                using var reader = new StreamReader(filePath);
                 string? line = reader.ReadLine(); // Skip header
                 while ((line = reader.ReadLine()) != null)
                 {

@@ -168,7 +168,7 @@ namespace BridaVio.Tests.Engine
 
         // The back-test saves its hourly klines under the bare name binanceklines_months{N}.csv,
         // so in the working folder (the program's, like the level files), and a later run without
-        // the exchange reads the same candles back.
+        // the exchange reads the same candles back; a later save under that name replaces the file.
         [Fact]
         public async Task BackTestKlines_ExportThenImport()
         {
@@ -179,10 +179,12 @@ namespace BridaVio.Tests.Engine
 
                 bot.mExportKlinesToCsv(klines, "binanceklines_months3.csv");
                 var read = await bot.mImportKlinesFromCsv("binanceklines_months3.csv");
+                bot.mExportKlinesToCsv(read.Take(1).ToList(), "binanceklines_months3.csv");
 
                 Assert.True(File.Exists(Path.Combine(exchange.Folder, "binanceklines_months3.csv")));
                 Assert.NotEmpty(klines);
                 Assert.Equal(klines.Select(k => (k.OpenTime, k.ClosePrice)), read.Select(k => (k.OpenTime, k.ClosePrice)));
+                Assert.Single(await bot.mImportKlinesFromCsv("binanceklines_months3.csv"));
             }
         }
 
