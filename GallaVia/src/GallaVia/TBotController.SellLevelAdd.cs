@@ -26,12 +26,12 @@ namespace GallaVia
     {
         /// <summary>
         /// Every rejecting rule simply returns, so a call may or may not grow vSellv2.Levels.
-        /// buyLevel is read on the first check and must not be null.
+        /// buyLevel is null from the peak-reset callers; the new level then has parent 0.
         /// </summary>
         private async Task mTryAddSellLevelAsync(TDcaLevel buyLevel, decimal currentPrice, decimal buyPercent, decimal volFinal, bool stableUp, bool strictParentCap, string symbol, TSellServiceV2 vSellv2)
         {
             //1) Skip if we already have a SELL (pending or executed) tied to a specific dca level...
-            if (SellService.Levels.FirstOrDefault(t => !t.IsLayeredEntry && t.ParentId == buyLevel.LevelId && t.EntryPrice == buyLevel.ExecutedPrice) != null)
+            if (SellService.Levels.FirstOrDefault(t => !t.IsLayeredEntry && t.ParentId == buyLevel?.LevelId && t.EntryPrice == buyLevel?.ExecutedPrice) != null)
             {
                 return;
             }
@@ -146,7 +146,7 @@ namespace GallaVia
             // the entry is the divisor. This check reads vSellv2.Levels, while the first duplicate
             // check reads SellService.Levels.
             bool vSimilarSell = vSellv2.Levels.Any(t =>
-                 t.ParentId == buyLevel.LevelId &&
+                 t.ParentId == (buyLevel?.LevelId ?? 0) &&
                   t.EntryPrice > 0 &&
                  Math.Abs(t.EntryPrice - currentPrice) / t.EntryPrice <= windowPct);
 

@@ -135,6 +135,25 @@ namespace BridaVio.Tests.Engine
             }
         }
 
+        // On a peak reset the buy-level builders ask for a sell level without a buy level; an
+        // existing sell level does not keep the new one from being added.
+        [Fact]
+        public async Task PeakResetSellLevel_WithoutBuyLevel_IsAddedBesideAnExistingOne()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.PriceTracker.PositionSize = 1m;
+                bot.SellService.Levels = new List<TSellLevel> { new TSellLevel { EntryPrice = 90m, TriggerPercent = 3m, Portion = 100m } };
+                var sellV2 = new TSellServiceV2(0m, bot.SellService.Levels, bot);
+                var add = typeof(TBotController).GetMethod("mTryAddSellLevelAsync", BindingFlags.Instance | BindingFlags.NonPublic);
+
+                await (Task)add.Invoke(bot, new object[] { null, 100m, 1.5m, 1m, false, true, TestExchange.Symbol, sellV2 });
+
+                Assert.Equal(2, bot.SellService.Levels.Count);
+            }
+        }
+
         // The form's start builds the controller and then loads its levels (Form1_Shown →
         // mLoadAllLevels); FrmCrypro cannot be built under Mono, so both run on an uninitialized form.
         // The first start has no level files and saves the defaults; the next one loads the saved levels.
