@@ -134,11 +134,10 @@ namespace GallaVia
                         return (false, 0);
                     }
 
-                    // Because a negative position already returned above, this spending cap only
-                    // applies when the position is exactly zero; while a position is open, further
-                    // levels can still buy. The cap is MaxCashInvestment plus the current static
-                    // balance, counted from TradingStartDate.
-                    if (Trades.mHasReachedExpendTradeLimit(TradingStartDate, MaxCashInvestment + PriceTracker.CurrentBalance) == true && priceTracker.PositionSize <= 0)
+                    // The spending cap applies whether or not a position is open, so further
+                    // levels cannot buy past it. The cap is MaxCashInvestment plus the current
+                    // static balance, counted from TradingStartDate.
+                    if (Trades.mHasReachedExpendTradeLimit(TradingStartDate, MaxCashInvestment + PriceTracker.CurrentBalance) == true)
                     {
 
                         TLogger.mLog($"Attempt {attempt}: Reach limit maximum invest cash ${Trades.LastTradeStats.TotalInvested:F2} of {_maxcashInvestment:F2} of {symbol} at ${price:F2}");
@@ -491,18 +490,18 @@ namespace GallaVia
                     triggerok = true;
 
                     cuminvested += trigger.AmountUSD;
-                    // Both the recorded quantity and the position update below use
-                    // trigger.AmountUSD, while cashBalance gets amountUsdToSell. When AmountUSD is
-                    // positive and the checks above pass, the two are equal.
-                    decimal soldQty = trigger.AmountUSD / currentPrice;
+                    // The recorded quantity, the position update below and cashBalance all use
+                    // amountUsdToSell, so a portion-only level (AmountUSD of zero) also reduces
+                    // the holdings it is paid for.
+                    decimal soldQty = amountUsdToSell / currentPrice;
                     int tradecounter = simtrades.mGetAllTrades().Count() + 1;
                     // Cash is credited before the trade is recorded and the totals are updated.
                     cashBalance += amountUsdToSell;
                     simtrades.mAddTrade(tradecounter
-                        , true, DateTime.UtcNow, "Sell", "BTCUSDT", symbol, soldQty, currentPrice, trigger.AmountUSD
+                        , true, DateTime.UtcNow, "Sell", "BTCUSDT", symbol, soldQty, currentPrice, amountUsdToSell
                         , 0, null, "fullfilled", cuminvested, costBasis, simtrades.PriceTracker.CurrentBalance, simtrades.PriceTracker.OriginalInvestment);
 
-                    mUpdatePositionBackTesting(trigger.AmountUSD, isBuy: false, currentPrice, ref totalInvested, ref totalQuantity, ref averageBuyPrice, ref realizedProfit);
+                    mUpdatePositionBackTesting(amountUsdToSell, isBuy: false, currentPrice, ref totalInvested, ref totalQuantity, ref averageBuyPrice, ref realizedProfit);
                     // Local function that marks the sold level executed, adds it to
                     // sellService.Levels if nothing matches its percent and amount, then saves
                     // both level lists.
@@ -781,7 +780,7 @@ namespace GallaVia
                         {
                             availableQty = trigger.AmountUSD / price;
                         }
-                        costBasis = trigger.AmountUSD / Trades.LastTradeStats.AvgBuyPrice;
+                        costBasis = availableQty * Trades.LastTradeStats.AvgBuyPrice;
                     }
                     else if (trigger.Portion > 0)
                     {

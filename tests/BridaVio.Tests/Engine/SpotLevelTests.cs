@@ -78,6 +78,82 @@ namespace BridaVio.Tests.Engine
             }
         }
 
+        // With a position open and 1000 already spent against a 500 cap, a further DCA level
+        // does not buy.
+        [Fact]
+        public async Task DcaLevel_WithPositionOpenAndSpendingPastTheCap_DoesNotBuy()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.DCA.Levels = new List<TDcaLevel> { new TDcaLevel { EntryPrice = 100m, TriggerPercent = 3m, AmountUSD = 100m } };
+                bot.MaxCashInvestment = 500m;
+                bot.PriceTracker.CurrentBalance = 0m;
+                bot.PriceTracker.PositionSize = 10m;
+                bot.Trades.mAddTrade(1, true, DateTime.UtcNow.AddMinutes(-1), "Buy", "USDT", TestExchange.Symbol, 10m, 100m, 1000m, 0m, "USDT", "FILLED", 1000m, 0m, 0m, 1000m);
+
+                var buy = await bot.mFullFillDCA(TestExchange.Symbol, true, 96m, DateTime.UtcNow.Ticks, 1, 0);
+
+                Assert.False(buy.Success);
+            }
+        }
+
+        // A fixed-USD take-profit of 110 at 110 sells 1 unit bought at an average of 100: its cost
+        // basis is 100 dollars, so the profit is 10.
+        [Fact]
+        public async Task FixedUsdTakeProfit_CostBasisIsTheSoldQuantityAtTheAverageBuyPrice()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.SellService.Levels = new List<TSellLevel> { new TSellLevel { EntryPrice = 100m, TriggerPercent = 5m, AmountUSD = 110m } };
+                bot.Trades.LastTradeStats.AvgBuyPrice = 100m;
+                bot.Trades.LastTradeStats.TotalQuantity = 2m;
+                bot.PriceTracker.PositionSize = 2m;
+
+                var sell = await bot.mFullFillTakeProfit(TestExchange.Symbol, true, 110m, 1, 0);
+
+                Assert.Equal((true, 1m, 100m), (sell.Success, sell.Quantity, sell.CostBasis));
+            }
+        }
+
+        // A back-test sell on a portion-only level: half of 2 units at 110 pays 110 and leaves
+        // 1 unit with 100 invested.
+        [Fact]
+        public void BackTestPortionSell_ReducesTheHoldingsItIsPaidFor()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.SellService.Levels = new List<TSellLevel> { new TSellLevel { EntryPrice = 100m, TriggerPercent = 5m, Portion = 50m } };
+                decimal cash = 0m, cumInvested = 200m, invested = 200m, quantity = 2m, average = 100m, profit = 0m;
+
+                Assert.True(bot.mFullFillTakeProfitBackTesting(bot.Trades, ref cash, ref cumInvested, TestExchange.Symbol, 110m,
+                    ref invested, ref quantity, ref average, ref profit));
+
+                Assert.Equal((110m, 1m, 100m, 10m), (cash, quantity, invested, profit));
+            }
+        }
+
+        // On a peak reset the buy-level builders ask for a sell level without a buy level; an
+        // existing sell level does not keep the new one from being added.
+        [Fact]
+        public async Task PeakResetSellLevel_WithoutBuyLevel_IsAddedBesideAnExistingOne()
+        {
+            using (new TestExchange(100m))
+            {
+                var bot = EngineTestSetup.NewBot();
+                bot.PriceTracker.PositionSize = 1m;
+                bot.SellService.Levels = new List<TSellLevel> { new TSellLevel { EntryPrice = 90m, TriggerPercent = 3m, Portion = 100m } };
+                var sellV2 = new TSellServiceV2(0m, bot.SellService.Levels, bot);
+                var add = typeof(TBotController).GetMethod("mTryAddSellLevelAsync", BindingFlags.Instance | BindingFlags.NonPublic);
+
+                await (Task)add.Invoke(bot, new object[] { null, 100m, 1.5m, 1m, false, true, TestExchange.Symbol, sellV2 });
+
+                Assert.Equal(2, bot.SellService.Levels.Count);
+            }
+        }
+
         // The form's start builds the controller and then loads its levels (Form1_Shown →
         // mLoadAllLevels); FrmCrypro cannot be built under Mono, so both run on an uninitialized form.
         // The first start has no level files and saves the defaults; the next one loads the saved levels.
@@ -111,7 +187,7 @@ namespace BridaVio.Tests.Engine
 
         // The back-test saves its hourly klines under the bare name binanceklines_months{N}.csv,
         // so in the working folder (the program's, like the level files), and a later run without
-        // the exchange reads the same candles back.
+        // the exchange reads the same candles back; a later save under that name replaces the file.
         [Fact]
         public async Task BackTestKlines_ExportThenImport()
         {
@@ -122,10 +198,12 @@ namespace BridaVio.Tests.Engine
 
                 bot.mExportKlinesToCsv(klines, "binanceklines_months3.csv");
                 var read = await bot.mImportKlinesFromCsv("binanceklines_months3.csv");
+                bot.mExportKlinesToCsv(read.Take(1).ToList(), "binanceklines_months3.csv");
 
                 Assert.True(File.Exists(Path.Combine(exchange.Folder, "binanceklines_months3.csv")));
                 Assert.NotEmpty(klines);
                 Assert.Equal(klines.Select(k => (k.OpenTime, k.ClosePrice)), read.Select(k => (k.OpenTime, k.ClosePrice)));
+                Assert.Single(await bot.mImportKlinesFromCsv("binanceklines_months3.csv"));
             }
         }
 
